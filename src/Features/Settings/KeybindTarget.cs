@@ -1,0 +1,9 @@
+namespace TelvaRen.Features.Settings;
+
+public enum KeybindTarget
+{
+    /// <summary>
+    /// Menu is 0, so default(KeybindTarget) is Menu.
+    /// </summary>
+    Menu = 0,
+}
