@@ -1,5 +1,4 @@
 using System;
-using TelvaRen.Core.Contracts.Compatibility;
 using TelvaRen.UI;
 using TelvaRen.Core;
 using TelvaRen.UI.Features;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using TelvaRen.Features;
-using TelvaRen.Features.Self;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;

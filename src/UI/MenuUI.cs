@@ -336,7 +336,7 @@ public class MenuUI : MonoBehaviour
                 CancelColorPicker();
             RenderFeatureOverlays();
             RenderDiscordPrompt();
-            Features.Settings.RuntimeKeybinds.RenderPendingConfirmation();
+            TelvaRen.Features.Settings.RuntimeKeybinds.RenderPendingConfirmation();
             RenderNotifications();
             return;
         }
@@ -405,7 +405,7 @@ public class MenuUI : MonoBehaviour
         HandleDrag();
         RenderFeatureOverlays();
         RenderDiscordPrompt();
-        Features.Settings.RuntimeKeybinds.RenderPendingConfirmation();
+        TelvaRen.Features.Settings.RuntimeKeybinds.RenderPendingConfirmation();
         RenderNotifications();
     }
 
@@ -503,7 +503,7 @@ public class MenuUI : MonoBehaviour
         _clickGui.Render(_scale);
         RenderFeatureOverlays();
         RenderDiscordPrompt();
-        Features.Settings.RuntimeKeybinds.RenderPendingConfirmation();
+        TelvaRen.Features.Settings.RuntimeKeybinds.RenderPendingConfirmation();
         RenderNotifications();
     }
 
@@ -2200,7 +2200,7 @@ public class MenuUI : MonoBehaviour
             return;
 
         var hint = string.Empty;
-        var runtimeHint = Features.Settings.RuntimeKeybinds.GetFeatureBindDescription((Feature)SelectedRow()!);
+        var runtimeHint = TelvaRen.Features.Settings.RuntimeKeybinds.GetFeatureBindDescription((Feature)SelectedRow()!);
         if (!string.IsNullOrEmpty(runtimeHint))
             hint += runtimeHint;
 
@@ -2256,7 +2256,7 @@ public class MenuUI : MonoBehaviour
     {
         // While a keybind is being captured, controller input is reset, so buttons pressed for the
         // bind do not also move the menu.
-        if (Features.Settings.RuntimeKeybinds.IsCapturing)
+        if (TelvaRen.Features.Settings.RuntimeKeybinds.IsCapturing)
         {
             MenuControllerInput.Reset();
             return;
@@ -2404,7 +2404,7 @@ public class MenuUI : MonoBehaviour
         if (current.type != EventType.KeyDown)
             return;
 
-        if (Features.Settings.RuntimeKeybinds.IsCapturing)
+        if (TelvaRen.Features.Settings.RuntimeKeybinds.IsCapturing)
             return;
 
         if (_editingNumber)
@@ -2454,7 +2454,7 @@ public class MenuUI : MonoBehaviour
             case KeyCode.F8:
                 if (SelectedRow() is Feature keybindFeature)
                 {
-                    Features.Settings.RuntimeKeybinds.BeginCapture(keybindFeature);
+                    TelvaRen.Features.Settings.RuntimeKeybinds.BeginCapture(keybindFeature);
                     current.Use();
                 }
                 break;
@@ -3094,7 +3094,7 @@ public class MenuUI : MonoBehaviour
     {
         return IsOpen &&
                _features != null &&
-               !Features.Settings.RuntimeKeybinds.IsCapturing;
+               !TelvaRen.Features.Settings.RuntimeKeybinds.IsCapturing;
     }
 
     private void ClampWindowToScreen()

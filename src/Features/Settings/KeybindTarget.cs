@@ -6,4 +6,5 @@ public enum KeybindTarget
     /// Menu is 0, so default(KeybindTarget) is Menu.
     /// </summary>
     Menu = 0,
+    Cheat = Menu,
 }

@@ -27,6 +27,6 @@ public class AutoLoadOnStartConfig : Feature, ISettingsFeature
         // shutdown. This way, loading a config does not rewrite the file.
         if (!TelvaRen.Core.ConfigService.IsApplying &&
             !TelvaRen.Core.ConfigService.IsShuttingDown)
-            TelvaRen.Core.ConfigService.SaveCurrent(force: true);
+            TelvaRen.Core.ConfigService.SaveCurrent();
     }
 }

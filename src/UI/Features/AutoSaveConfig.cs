@@ -27,6 +27,6 @@ public class AutoSaveConfig : Feature, ISettingsFeature
         // config is being applied or during shutdown.
         if (!TelvaRen.Core.ConfigService.IsApplying &&
             !TelvaRen.Core.ConfigService.IsShuttingDown)
-            TelvaRen.Core.ConfigService.SaveCurrent(force: true);
+            TelvaRen.Core.ConfigService.SaveCurrent();
     }
 }

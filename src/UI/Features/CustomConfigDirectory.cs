@@ -67,7 +67,6 @@ public class CustomConfigDirectory : Feature, IMenuRowProvider, IMenuSidePanelPr
                 new InfoFeature("Updated", FormatUtc(entry.UpdatedAtUtc)),
                 new InfoFeature("Modified", fileInfo == null ? "-" : fileInfo.LastWriteTime.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture))
             },
-            description: null,
             tags: BuildTags(entry));
         return true;
     }

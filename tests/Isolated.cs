@@ -1,0 +1,55 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
+using System.Runtime.Loader;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TelvaRen.Tests;
+
+/// <summary>
+/// Runs a test again in a load context of its own, with fresh copies of the plug-in and the
+/// stand-ins and an empty data folder, so no static state carries over between tests.
+/// </summary>
+internal static class Isolated
+{
+    private static readonly string[] FreshAssemblies =
+        { "TelvaRen", "TelvaRen.Tests", "UnityEngine", "Assembly-CSharp", "PhotonUnityNetworking", "BepInEx", "0Harmony", "Newtonsoft.Json" };
+
+    /// <summary>
+    /// Outside the isolated context this runs the calling test inside one and returns true, so
+    /// the caller returns; inside it returns false and the test body runs.
+    /// </summary>
+    public static bool Outside(object test, object?[]? arguments = null, [CallerMemberName] string name = "")
+    {
+        if (AssemblyLoadContext.GetLoadContext(typeof(Isolated).Assembly) != AssemblyLoadContext.Default)
+            return false;
+
+        var dataFolder = Directory.CreateTempSubdirectory("telvaren-test-").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dataFolder);
+        try
+        {
+            var type = new FreshContext().LoadFromAssemblyName(typeof(Isolated).Assembly.GetName()).GetType(test.GetType().FullName!)!;
+            type.GetMethod(name)!.Invoke(Activator.CreateInstance(type), arguments);
+        }
+        catch (TargetInvocationException ex)
+        {
+            ExceptionDispatchInfo.Capture(ex.InnerException!).Throw();
+        }
+        finally
+        {
+            Directory.Delete(dataFolder, true);
+        }
+
+        return true;
+    }
+
+    private sealed class FreshContext : AssemblyLoadContext
+    {
+        protected override Assembly? Load(AssemblyName name) =>
+            Array.IndexOf(FreshAssemblies, name.Name) < 0
+                ? null
+                : LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"));
+    }
+}
