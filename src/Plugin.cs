@@ -8,7 +8,6 @@ using TelvaRen.Features.Settings;
 using TelvaRen.Runtime.Diagnostics;
 using TelvaRen.Runtime.Lifecycle;
 using TelvaRen.UI;
-using UnityEngine;
 
 namespace TelvaRen;
 
@@ -40,7 +39,6 @@ public class Plugin : BaseUnityPlugin
         // The config comes before the menu, so MenuUI opens according to the stored flag.
         ConfigService.Initialize(_features);
         ApplyPatches();
-        MenuInputCapture.ReleaseGameInputsHandler = Input.ResetInputAxes;
         MenuUi = _components.Track(gameObject.AddComponent<MenuUI>());
         MenuUi.Bind(_features);
         NotificationSystem.MarkReady();
@@ -74,7 +72,6 @@ public class Plugin : BaseUnityPlugin
     private void Update()
     {
         MenuInputCapture.Tick();
-        RuntimeKeybinds.TickCapture();
         // Both are read every frame: each keeps its own edge and release state.
         var suppressed = RuntimeKeybinds.ShouldSuppressMenuToggle();
         var toggle = MenuControllerInput.ToggleMenuPressed() |
@@ -83,6 +80,8 @@ public class Plugin : BaseUnityPlugin
             !MenuUi!.BlocksGlobalHotkeys)
             MenuUi.IsOpen = !MenuUi.IsOpen;
 
+        // Binds fire before the rows tick, and a key capture advances in its row's tick, so the
+        // key just captured does not also fire its new bind.
         RuntimeKeybinds.TickFeatureBinds(_features);
         _features?.Tick();
         ConfigService.Tick();

@@ -65,4 +65,21 @@ public class KeybindTests
         Assert.True(Game.Feature<Watermark>().Enabled);
         Assert.False(Game.Feature<TelvaRen.Features.Settings.HUD___UI.RoomInfoHud>().Enabled);
     }
+
+    [Fact]
+    public void KeysTypedIntoAFieldFireNoKeybind()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+
+        Game.Go("Settings", "HUD & UI");
+        Game.Select("Watermark");
+        Game.Press(KeyCode.F8, KeyCode.K);
+        Game.Home();
+        Game.Go("Search", "Search");
+        Game.Type("k");
+
+        Assert.False(Game.Feature<Watermark>().Enabled);
+        Assert.True(Game.Menu.IsOpen);
+    }
 }

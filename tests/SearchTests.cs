@@ -16,6 +16,7 @@ public class SearchTests
         Game.Start();
 
         Game.Go("Search", "Search");
+        Assert.DoesNotContain("Search Directory", Game.Screen);
         Game.Type("width");
         Game.Press(KeyCode.Return);
         Assert.Contains("Settings > Layout > Menu Width", Game.Screen);

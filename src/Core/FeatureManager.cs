@@ -89,10 +89,16 @@ namespace TelvaRen.Core
                 feature.CaptureDefaults();
         }
 
+        /// <summary>
+        /// Row and side-panel providers are registered but are no rows themselves: the menu asks
+        /// them for rows and panels instead.
+        /// </summary>
         internal void Register(Feature feature, string category)
         {
             feature.Category = category;
             _all.Add(feature);
+            if (feature is IMenuRowProvider or IMenuSidePanelProvider)
+                return;
             if (!_byCategory.TryGetValue(category, out var rows))
                 _byCategory[category] = rows = new List<Feature>();
             rows.Add(feature);

@@ -133,7 +133,6 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => StandInEngine.KeysDown.Contains(key);
         public static bool anyKey => StandInEngine.KeysDown.Count > 0;
         public static bool anyKeyDown => StandInEngine.KeysDown.Count > 0;
-        public static void ResetInputAxes() => StandInEngine.KeysDown.Clear();
     }
 
     public delegate void LogCallback(string condition, string stackTrace, LogType type);
