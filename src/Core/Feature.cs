@@ -110,8 +110,6 @@ namespace TelvaRen.Core
 
         public void SetValue(float value)
         {
-            if (float.IsNaN(value))
-                return;
             value = Mathf.Clamp(value, Min, Max);
             if (value == Value)
                 return;

@@ -22,12 +22,11 @@ public static class GameActions
             .Where(item => item)
             .ToList();
 
-    public static Item LoadItemPrefab(string path)
+    public static Item LoadItemPrefab(string prefabName)
     {
-        if (string.IsNullOrWhiteSpace(path))
+        if (string.IsNullOrWhiteSpace(prefabName))
             return null;
-        path = path.Trim();
-        var prefab = Resources.Load<GameObject>(path.Contains('/') ? path : GetItemResourcePath(path));
+        var prefab = Resources.Load<GameObject>(GetItemResourcePath(prefabName.Trim()));
         return prefab ? prefab.GetComponent<Item>() : null;
     }
 
