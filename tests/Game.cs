@@ -102,7 +102,7 @@ internal static class Game
     {
         if (!Menu.IsOpen)
             Press(KeyCode.Insert);
-        for (var i = 0; i < 8 && typeof(MenuUI).GetField("_category", Private)!.GetValue(Menu) != null; i++)
+        for (var i = 0; i < 8 && MenuField("_category") != null; i++)
             Press(KeyCode.Escape);
     }
 
@@ -117,11 +117,13 @@ internal static class Game
     {
         get
         {
-            var rows = (IList)typeof(MenuUI).GetField("_rows", Private)!.GetValue(Menu)!;
-            var selected = (int)typeof(MenuUI).GetField("_selected", Private)!.GetValue(Menu)!;
+            var rows = (IList)MenuField("_rows")!;
+            var selected = (int)MenuField("_selected")!;
             return selected < rows.Count ? rows[selected] : null;
         }
     }
+
+    private static object? MenuField(string name) => typeof(MenuUI).GetField(name, Private)!.GetValue(Menu);
 
     private static string? SelectedName => SelectedRow is Feature feature ? feature.Name : SelectedRow as string;
 

@@ -84,7 +84,7 @@ public class HudTests
         var label = Make<VersionString>("Version");
         Make<TextMeshProUGUI>("Text").transform.SetParent(label.transform, false);
         label.GetComponentInChildren<TextMeshProUGUI>(true).text = "v1.2.a";
-        Game.Frames(2);
+        Game.Frames(61);
 
         Assert.Contains(Game.Screen, text => text.Contains("Item Cache Rebuild Needed"));
         Assert.Contains(Game.Screen, text => text.StartsWith("Game v1.2a") && text.Contains("Cached v1.1a"));

@@ -1,21 +1,26 @@
 using TMPro;
+using UnityEngine;
 
 namespace TelvaRen.Features.Game;
 
 /// <summary>
 /// The game's version as its own version label shows it (for example "v1.2.a"). Until a label
-/// text has been captured, the label is looked up in the scene.
+/// text has been captured, the label is looked up in the scene, at most once a second because
+/// the HUD asks every frame.
 /// </summary>
 public static class GameVersionState
 {
+    private const float LabelLookupInterval = 1f;
     private static string _currentVersionText = string.Empty;
+    private static float _nextLabelLookupAt;
 
     public static string CurrentVersionText
     {
         get
         {
-            if (string.IsNullOrWhiteSpace(_currentVersionText))
+            if (string.IsNullOrWhiteSpace(_currentVersionText) && Time.unscaledTime >= _nextLabelLookupAt)
             {
+                _nextLabelLookupAt = Time.unscaledTime + LabelLookupInterval;
                 var versionString = Object.FindAnyObjectByType<VersionString>();
                 var text = versionString ? versionString.GetComponentInChildren<TextMeshProUGUI>(true) : null;
                 CaptureDisplayText(text ? text.text : null);
