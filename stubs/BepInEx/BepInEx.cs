@@ -6,13 +6,13 @@ using UnityEngine;
 namespace BepInEx
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public class BepInPlugin : Attribute
+    public partial class BepInPlugin : Attribute
     {
         public BepInPlugin(string GUID, string Name, string Version) => this.Name = Name;
         public string Name { get; }
     }
 
-    public abstract class BaseUnityPlugin : MonoBehaviour
+    public abstract partial class BaseUnityPlugin : MonoBehaviour
     {
         protected BaseUnityPlugin() => Logger = new ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>()?.Name ?? GetType().Name);
         protected ManualLogSource Logger { get; }
@@ -22,7 +22,7 @@ namespace BepInEx
 namespace BepInEx.Logging
 {
     // Writes through UnityEngine.Debug with BepInEx's console prefix, e.g. "[Info   :Name] text".
-    public class ManualLogSource
+    public partial class ManualLogSource
     {
         private readonly string _sourceName;
         public ManualLogSource(string sourceName) => _sourceName = sourceName;

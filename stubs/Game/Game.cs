@@ -2,7 +2,7 @@
 using TMPro;
 using UnityEngine;
 
-public class Character : MonoBehaviour
+public partial class Character : MonoBehaviour
 {
     public static Character localCharacter;
     public static Character observedCharacter;
@@ -10,16 +10,16 @@ public class Character : MonoBehaviour
     public Vector3 VirtualCenter { get; set; }
 }
 
-public class CharacterRefs
+public partial class CharacterRefs
 {
     public Bodypart hip;
     public Bodypart head;
     public CharacterAfflictions afflictions;
 }
 
-public class Bodypart : MonoBehaviour { }
+public partial class Bodypart : MonoBehaviour { }
 
-public class CharacterAfflictions : MonoBehaviour
+public partial class CharacterAfflictions : MonoBehaviour
 {
     public enum STATUSTYPE { Injury, Hunger, Cold, Poison, Crab, Curse, Drowsy, Weight, Hot, Thorns, Spores, Web }
     public float[] currentStatuses = new float[Enum.GetValues<STATUSTYPE>().Length];
@@ -31,13 +31,13 @@ public class CharacterAfflictions : MonoBehaviour
     public float LastAddedStatus(STATUSTYPE type) => lastAddedStatus[(int)type];
 }
 
-public class ThornOnMe : MonoBehaviour
+public partial class ThornOnMe : MonoBehaviour
 {
     public bool stuckIn;
     private float popOutTime; // read by name via reflection
 }
 
-public class GUIManager : MonoBehaviour
+public partial class GUIManager : MonoBehaviour
 {
     public static GUIManager instance;
     public StaminaBar bar;
@@ -46,54 +46,54 @@ public class GUIManager : MonoBehaviour
     public TextMeshProUGUI interactPromptText;
 }
 
-public class StaminaBar : MonoBehaviour
+public partial class StaminaBar : MonoBehaviour
 {
     public RectTransform fullBar, staminaBar, staminaBarOutline, extraBarStamina, extraBarOutline;
     public BarAffliction[] afflictions;
     private float desiredStaminaSize, desiredExtraStaminaSize; // read by name via reflection
 }
 
-public class BarAffliction : MonoBehaviour
+public partial class BarAffliction : MonoBehaviour
 {
     public RectTransform rtf;
     public CharacterAfflictions.STATUSTYPE afflictionType;
     public float size;
 }
 
-public class DayNightManager : MonoBehaviour
+public partial class DayNightManager : MonoBehaviour
 {
     public static DayNightManager instance;
     public float timeOfDay, dayStart, dayEnd;
 }
 
-public class MapHandler : Zorro.Core.Singleton<MapHandler>
+public partial class MapHandler : Zorro.Core.Singleton<MapHandler>
 {
     public string currentBiomeForStandIn = ""; // stand-in storage: what GetCurrentBiome returns
     public string GetCurrentBiome() => currentBiomeForStandIn;
 }
 
-public static class Ascents
+public static partial class Ascents
 {
     public static int currentAscent;
     static Ascents() => StandInEngine.Resetting += () => currentAscent = 0;
 }
 
-public class Item : MonoBehaviour
+public partial class Item : MonoBehaviour
 {
     [Flags] public enum ItemTags { }
-    public class ItemUIData { public string itemName; }
+    public partial class ItemUIData { public string itemName; }
     public int totalUses;
     public ItemTags itemTags;
     public ItemUIData UIData;
 }
 
-public class Backpack : Item { }
+public partial class Backpack : Item { }
 
-public class VersionString : MonoBehaviour { }
+public partial class VersionString : MonoBehaviour { }
 
 namespace Zorro.Core
 {
-    public class Singleton<T> : MonoBehaviour where T : Singleton<T>
+    public partial class Singleton<T> : MonoBehaviour where T : Singleton<T>
     {
         public static T Instance { get; set; }
     }

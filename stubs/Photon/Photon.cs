@@ -3,7 +3,7 @@ using Photon.Realtime;
 
 namespace Photon.Pun
 {
-    public static class PhotonNetwork
+    public static partial class PhotonNetwork
     {
         public static bool InRoom { get; set; }
         public static Room CurrentRoom { get; set; }
@@ -20,7 +20,7 @@ namespace Photon.Pun
 
 namespace Photon.Realtime
 {
-    public class Room
+    public partial class Room
     {
         public Room(string roomName) => Name = roomName;
         public string Name { get; }

@@ -10,7 +10,7 @@ namespace UnityEngine
     public enum LogType { Error, Assert, Warning, Log, Exception }
     public enum CursorLockMode { None }
 
-    public class Object
+    public partial class Object
     {
         internal static readonly List<Object> Live = new();
         private static int _nextId;
@@ -39,7 +39,7 @@ namespace UnityEngine
             Live.OfType<T>().Where(o => o).ToArray();
     }
 
-    public sealed class GameObject : Object
+    public sealed partial class GameObject : Object
     {
         internal readonly List<Component> components = new();
 
@@ -72,7 +72,7 @@ namespace UnityEngine
                 .FirstOrDefault(c => c is not null);
     }
 
-    public class Component : Object
+    public partial class Component : Object
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
@@ -80,7 +80,7 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
     }
 
-    public class Transform : Component
+    public partial class Transform : Component
     {
         internal readonly List<Transform> children = new();
         internal Transform parent;
@@ -96,7 +96,7 @@ namespace UnityEngine
         public void SetAsLastSibling() { if (parent != null) { parent.children.Remove(this); parent.children.Add(this); } }
     }
 
-    public class Behaviour : Component
+    public partial class Behaviour : Component
     {
         private bool _enabled = true;
         public bool enabled
@@ -112,13 +112,13 @@ namespace UnityEngine
         internal bool isActiveAndEnabled => this && _enabled;
     }
 
-    public class MonoBehaviour : Behaviour
+    public partial class MonoBehaviour : Behaviour
     {
         internal bool started;
         public void StopAllCoroutines() { } // nothing here starts coroutines
     }
 
-    public static class Time
+    public static partial class Time
     {
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
@@ -127,7 +127,7 @@ namespace UnityEngine
         public static float timeScale { get; set; } = 1f;
     }
 
-    public static class Input
+    public static partial class Input
     {
         public static bool GetKeyDown(KeyCode key) => StandInEngine.KeysDown.Contains(key);
         public static bool GetKey(KeyCode key) => StandInEngine.KeysDown.Contains(key);
@@ -137,7 +137,7 @@ namespace UnityEngine
 
     public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
-    public static class Debug
+    public static partial class Debug
     {
         public static void Log(object message) => Write(message, LogType.Log);
         public static void LogWarning(object message) => Write(message, LogType.Warning);
@@ -151,7 +151,7 @@ namespace UnityEngine
         }
     }
 
-    public static class Application
+    public static partial class Application
     {
         public static event LogCallback logMessageReceived;
         internal static void RaiseLog(string text, LogType type) => logMessageReceived?.Invoke(text, "", type);
@@ -160,7 +160,7 @@ namespace UnityEngine
         public static void OpenURL(string url) => Debug.Log("OpenURL: " + url);
     }
 
-    public static class Resources
+    public static partial class Resources
     {
         internal static readonly Dictionary<string, Object> Assets = new();
         public static T Load<T>(string path) where T : Object => Assets.TryGetValue(path, out var a) ? a as T : null;
@@ -168,7 +168,7 @@ namespace UnityEngine
             Assets.Where(kv => kv.Key.StartsWith(path.TrimEnd('/') + "/")).Select(kv => kv.Value as T).Where(a => a).ToArray();
     }
 
-    public static class PlayerPrefs
+    public static partial class PlayerPrefs
     {
         internal static readonly Dictionary<string, string> Values = new();
         public static string GetString(string key, string defaultValue) => Values.GetValueOrDefault(key, defaultValue);
@@ -176,20 +176,20 @@ namespace UnityEngine
         public static void Save() { }
     }
 
-    public static class Screen
+    public static partial class Screen
     {
         public static int width { get; set; } = 1920; // settable by the host
         public static int height { get; set; } = 1080;
     }
 
-    public static class Cursor
+    public static partial class Cursor
     {
         public static CursorLockMode lockState { get; set; }
         public static bool visible { get; set; } = true;
     }
 
     /// <summary>Stand-in host hooks (not a Unity API): drive frames, feed keys and clicks, read drawn text.</summary>
-    public static class StandInEngine
+    public static partial class StandInEngine
     {
         public const float FrameTime = 1f / 60f;
         internal static readonly List<Object> PendingDestroy = new();
@@ -354,7 +354,7 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single }
 
-    public struct Scene
+    public partial struct Scene
     {
         internal Scene(string name, int handle) { this.name = name; this.handle = handle; }
         internal readonly int handle;
@@ -363,7 +363,7 @@ namespace UnityEngine.SceneManagement
         public override int GetHashCode() => handle;
     }
 
-    public static class SceneManager
+    public static partial class SceneManager
     {
         internal static Scene Active;
         public static event Action<Scene, LoadSceneMode> sceneLoaded;

@@ -13,7 +13,7 @@ namespace UnityEngine
     public enum TextureWrapMode { Clamp = 1 }
     public enum FilterMode { Bilinear = 1 }
 
-    public class Event
+    public partial class Event
     {
         public static Event current { get; set; }
         public EventType type { get; set; }
@@ -25,20 +25,20 @@ namespace UnityEngine
         public void Use() => type = EventType.Used;
     }
 
-    public class GUIContent
+    public partial class GUIContent
     {
         public GUIContent() { }
         public GUIContent(string text) => this.text = text;
         public string text { get; set; } = "";
     }
 
-    public class GUIStyleState
+    public partial class GUIStyleState
     {
         public Color textColor { get; set; }
         public Texture2D background { get; set; }
     }
 
-    public class GUIStyle
+    public partial class GUIStyle
     {
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
@@ -82,13 +82,13 @@ namespace UnityEngine
         }
     }
 
-    public class GUISkin
+    public partial class GUISkin
     {
         public GUIStyle label { get; } = new() { wordWrap = true };
         public GUIStyle button { get; } = new() { alignment = TextAnchor.MiddleCenter };
     }
 
-    public static class GUI
+    public static partial class GUI
     {
         private static readonly Stack<Vector2> Groups = new();
         private static string _nextControlName, _focused = "";
@@ -148,7 +148,7 @@ namespace UnityEngine
         }
     }
 
-    public class Texture : Object
+    public partial class Texture : Object
     {
         public virtual int width { get; set; }
         public virtual int height { get; set; }
@@ -156,7 +156,7 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
     }
 
-    public class Texture2D : Texture
+    public partial class Texture2D : Texture
     {
         private static Texture2D _white;
         private readonly Color[] _pixels;
@@ -171,5 +171,5 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
-    public class Font : Object { }
+    public partial class Font : Object { }
 }

@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Vector2
+    public partial struct Vector2
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
@@ -15,7 +15,7 @@ namespace UnityEngine
         public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
     }
 
-    public struct Vector3
+    public partial struct Vector3
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
@@ -25,7 +25,7 @@ namespace UnityEngine
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
     }
 
-    public struct Quaternion
+    public partial struct Quaternion
     {
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
@@ -41,7 +41,7 @@ namespace UnityEngine
             a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x, a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
     }
 
-    public struct Matrix4x4
+    public partial struct Matrix4x4
     {
         private float[] _m; // row-major 4x4; null means identity
         private float[] M => _m ?? new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
@@ -69,7 +69,7 @@ namespace UnityEngine
         }
     }
 
-    public struct Color
+    public partial struct Color
     {
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
@@ -103,7 +103,7 @@ namespace UnityEngine
         }
     }
 
-    public struct Color32
+    public partial struct Color32
     {
         public byte r, g, b, a;
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
@@ -112,7 +112,7 @@ namespace UnityEngine
         private static byte B(float v) => (byte)Math.Round(Mathf.Clamp01(v) * 255f);
     }
 
-    public struct Rect
+    public partial struct Rect
     {
         public float x { get; set; }
         public float y { get; set; }
@@ -126,7 +126,7 @@ namespace UnityEngine
         public bool Contains(Vector2 p) => p.x >= x && p.x < xMax && p.y >= y && p.y < yMax;
     }
 
-    public class RectOffset
+    public partial class RectOffset
     {
         public RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
@@ -137,7 +137,7 @@ namespace UnityEngine
         public int horizontal => left + right;
     }
 
-    public static class Mathf
+    public static partial class Mathf
     {
         public static float Abs(float f) => Math.Abs(f);
         public static int Abs(int v) => Math.Abs(v);
@@ -160,7 +160,7 @@ namespace UnityEngine
         public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Abs(t - length); }
     }
 
-    public static class ColorUtility
+    public static partial class ColorUtility
     {
         public static string ToHtmlStringRGB(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}"; }
         public static bool TryParseHtmlString(string s, out Color color)

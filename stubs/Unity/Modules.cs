@@ -3,18 +3,18 @@ namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay }
 
-    public class Camera : Behaviour
+    public partial class Camera : Behaviour
     {
         public static Camera main => Object.Live.OfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled);
     }
 
-    public sealed class Canvas : Behaviour
+    public sealed partial class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
         public Camera worldCamera { get; set; }
     }
 
-    public sealed class RectTransform : Transform
+    public sealed partial class RectTransform : Transform
     {
         public Vector2 anchorMin { get; set; }
         public Vector2 anchorMax { get; set; }
@@ -36,7 +36,7 @@ namespace UnityEngine
     }
 
     // Screen space equals world space here (overlay canvas, no camera projection).
-    public static class RectTransformUtility
+    public static partial class RectTransformUtility
     {
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => worldPoint;
         public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
@@ -49,7 +49,7 @@ namespace UnityEngine
 
 namespace UnityEngine.UI
 {
-    public class Graphic : Behaviour
+    public partial class Graphic : Behaviour
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
@@ -61,7 +61,7 @@ namespace UnityEngine.InputSystem
     using UnityEngine.InputSystem.Controls;
 
     // Gamepad.current is null unless the host sets one; the host presses buttons by setting isPressed.
-    public class Gamepad
+    public partial class Gamepad
     {
         public static Gamepad current { get; set; }
         public static List<Gamepad> all { get; } = new();
@@ -74,12 +74,12 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.InputSystem.Controls
 {
-    public class ButtonControl
+    public partial class ButtonControl
     {
         public bool isPressed { get; set; }
     }
 
-    public class DpadControl : ButtonControl
+    public partial class DpadControl : ButtonControl
     {
         public ButtonControl up { get; } = new();
         public ButtonControl down { get; } = new();

@@ -8,9 +8,9 @@ namespace TMPro
     public enum TextWrappingModes { NoWrap }
     public enum TextOverflowModes { Overflow }
 
-    public class TMP_FontAsset : UnityEngine.Object { }
+    public partial class TMP_FontAsset : UnityEngine.Object { }
 
-    public class TMP_Text : UnityEngine.UI.Graphic
+    public partial class TMP_Text : UnityEngine.UI.Graphic
     {
         public string text { get; set; }
         public TMP_FontAsset font { get; set; }
@@ -24,5 +24,5 @@ namespace TMPro
         public float outlineWidth { get; set; }
     }
 
-    public class TextMeshProUGUI : TMP_Text { }
+    public partial class TextMeshProUGUI : TMP_Text { }
 }
