@@ -195,7 +195,7 @@ namespace UnityEngine
         internal static readonly List<Object> PendingDestroy = new();
         internal static readonly HashSet<KeyCode> KeysDown = new();
         private static readonly Queue<(KeyCode[] keys, char ch)> KeyQueue = new();
-        private static readonly Queue<Vector2> ClickQueue = new();
+        private static readonly Queue<(Vector2 down, Vector2 up)> ClickQueue = new();
         private static readonly Dictionary<(Type, string), MethodInfo> Methods = new();
 
         /// <summary>Texts drawn (GUI.Label/Button/TextField) during the Repaint pass of the frame in progress.</summary>
@@ -222,7 +222,7 @@ namespace UnityEngine
         /// <summary>Types one character (with its KeyCode when it has one) for one frame.</summary>
         public static void QueueChar(char c) => QueueKey(KeyOf(c), c);
         /// <summary>Clicks once at a GUI position (top-left origin) in the next free frame: MouseDown then MouseUp events.</summary>
-        public static void QueueClick(Vector2 guiPosition) => ClickQueue.Enqueue(guiPosition);
+        public static void QueueClick(Vector2 guiPosition) => ClickQueue.Enqueue((guiPosition, guiPosition));
 
         private static char CharOf(KeyCode k) => k switch
         {
@@ -246,7 +246,7 @@ namespace UnityEngine
             Time.time += FrameTime * Time.timeScale;
             var press = KeyQueue.Count > 0 ? KeyQueue.Dequeue() : (keys: Array.Empty<KeyCode>(), ch: '\0');
             KeysDown.UnionWith(press.keys);
-            Vector2? click = ClickQueue.Count > 0 ? ClickQueue.Dequeue() : null;
+            (Vector2 down, Vector2 up)? click = ClickQueue.Count > 0 ? ClickQueue.Dequeue() : null;
 
             foreach (var b in Active()) if (!b.started && b.isActiveAndEnabled) { b.started = true; Call(b, "Start"); }
             Each("FixedUpdate");
@@ -254,11 +254,16 @@ namespace UnityEngine
             Each("LateUpdate");
 
             DrawnText = new List<string>();
-            DrawnButtons = new();
+            DrawnButtons = new(); DrawnSliders = new();
             var shift = KeysDown.Contains(KeyCode.LeftShift) || KeysDown.Contains(KeyCode.RightShift);
-            var mouse = click ?? default;
+            var mouse = click?.up ?? default;
             var events = new List<Event> { new() { type = EventType.Layout, mousePosition = mouse } };
-            if (click != null) events.AddRange(new[] { new Event { type = EventType.MouseDown, mousePosition = mouse }, new Event { type = EventType.MouseUp, mousePosition = mouse } });
+            if (click is var (down, up))
+            {
+                events.Add(new Event { type = EventType.MouseDown, mousePosition = down });
+                if (!down.Equals(up)) events.Add(new Event { type = EventType.MouseDrag, mousePosition = up, delta = up - down });
+                events.Add(new Event { type = EventType.MouseUp, mousePosition = up });
+            }
             if (press.keys.Length > 0) events.Add(new Event { type = EventType.KeyDown, keyCode = press.keys[^1], character = press.ch, shift = shift, mousePosition = mouse });
             events.Add(new Event { type = EventType.Repaint, mousePosition = mouse });
             foreach (var e in events)
@@ -271,7 +276,7 @@ namespace UnityEngine
                 }
             Event.current = null;
             LastFrameText = DrawnText;
-            LastFrameButtons = DrawnButtons;
+            LastFrameButtons = DrawnButtons; LastFrameSliders = DrawnSliders;
 
             foreach (var o in PendingDestroy.ToList()) DestroyNow(o);
             PendingDestroy.Clear();
@@ -298,7 +303,7 @@ namespace UnityEngine
             Resources.Assets.Clear();
             Application.ClearLogHandlers();
             Application.isFocused = true;
-            DrawnText = new(); LastFrameText = new(); DrawnButtons = new(); LastFrameButtons = new();
+            DrawnText = new(); LastFrameText = new(); DrawnButtons = new(); LastFrameButtons = new(); DrawnSliders = new(); LastFrameSliders = new();
             Screen.width = 1920; Screen.height = 1080;
             Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
             GUI.ResetState();
