@@ -353,18 +353,16 @@ namespace TelvaRen.UI
             GUI.Label(title, _page ?? string.Empty, Theme.Breadcrumb);
 
             var pickerH = _colorFeature != null ? S(PickerH) : 0f;
-            var descH = MenuConfig.ShowDescription ? S(DescH) : 0f;
-            var rowsArea = new Rect(rect.x, title.yMax, rect.width, rect.height - title.height - pickerH - descH);
+            var desc = new Rect(rect.x, rect.yMax - S(DescH), rect.width, S(DescH));
+            var rowsArea = new Rect(rect.x, title.yMax, rect.width, desc.y - pickerH - title.yMax);
             DrawRows(rowsArea);
             if (_colorFeature != null)
                 DrawColorPicker(new Rect(rect.x, rowsArea.yMax, rect.width, pickerH), _colorFeature);
-            if (descH > 0f)
-            {
-                var desc = new Rect(rect.x, rect.yMax - descH, rect.width, descH);
-                Theme.Fill(desc, Theme.DescBg);
-                Theme.Fill(new Rect(desc.x, desc.y, desc.width, 1f), Theme.Separator);
-                GUI.Label(desc, (_focusRow as Feature)?.Description ?? string.Empty, _descStyle);
-            }
+
+            // One line of the hovered row's description, as the list menu's description panel.
+            Theme.Fill(desc, Theme.DescBg);
+            Theme.Fill(new Rect(desc.x, desc.y, desc.width, 1f), Theme.Separator);
+            GUI.Label(desc, (_focusRow as Feature)?.Description ?? string.Empty, _descStyle);
         }
 
         private void DrawRows(Rect area)
@@ -403,7 +401,7 @@ namespace TelvaRen.UI
 
             GUI.EndGroup();
 
-            if (maxScroll > 0f && MenuConfig.ShowScrollbar)
+            if (maxScroll > 0f)
             {
                 var thumbH = Mathf.Max(S(16f), area.height * area.height / (_rows.Count * rowH));
                 var thumbY = area.y + (area.height - thumbH) * (_scrollY / maxScroll);

@@ -1,6 +1,6 @@
 // Stand-in host for BepInEx + the Unity player: loads the plug-in onto "BepInEx_Manager", runs frames,
 // presses keys read from stdin (one per line: a KeyCode name such as Insert/DownArrow/Return, one character to type,
-// or "click <text>" to click the button drawn with that text).
+// "click <text>" to click the button drawn with that text, or "drag <n> <fraction>" to drag the n-th slider drawn).
 using System.Reflection;
 using BepInEx;
 using UnityEngine;
@@ -23,6 +23,14 @@ while ((line = Console.ReadLine()) != null)
         StandInEngine.QueueChar(line[0]);
     else if (line.StartsWith("click ", StringComparison.OrdinalIgnoreCase))
         StandInEngine.QueueClick(StandInEngine.ButtonCenter(line[6..].Trim()));
+    else if (line.StartsWith("drag ", StringComparison.OrdinalIgnoreCase))
+    {
+        // "drag <n> <fraction>": the n-th slider drawn (1 = top) is pressed in its middle and dragged to that share of its width.
+        var dragArgs = line[5..].Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var slider = StandInEngine.SliderRect(int.Parse(dragArgs[0]) - 1);
+        var to = new Vector2(slider.x + slider.width * float.Parse(dragArgs[1], System.Globalization.CultureInfo.InvariantCulture), slider.center.y);
+        StandInEngine.QueueDrag(slider.center, to);
+    }
     else if (Enum.TryParse<KeyCode>(line.Trim(), true, out var key) && Enum.IsDefined(key) && !char.IsDigit(line.Trim()[0]))
         StandInEngine.QueueKey(key);
     else
