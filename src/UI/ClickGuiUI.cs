@@ -87,6 +87,7 @@ namespace TelvaRen.UI
         private GUIStyle? _richRowStyle;
         private GUIStyle? _rightStyle;
         private GUIStyle? _centerStyle;
+        private GUIStyle? _checkStyle;
         private GUIStyle? _titleStyle;
         private GUIStyle? _sidebarStyle;
         private GUIStyle? _fieldStyle;
@@ -431,7 +432,8 @@ namespace TelvaRen.UI
                 return;
             }
 
-            var indent = S(PadX) + entry.Depth * S(IndentW);
+            // Every row leaves room for the submenu arrow, one step more per submenu level.
+            var indent = S(PadX) + (entry.Depth + 1) * S(IndentW);
             var right = new Rect(rowRect.x, rowRect.y, rowRect.width - S(PadX), rowRect.height);
             var tags = (row as IMenuTagProvider)?.Tags;
             var child = ChildCategory(row);
@@ -461,9 +463,15 @@ namespace TelvaRen.UI
                     break;
                 default:
                 {
+                    // The whole row is the button, checkbox included; its right padding keeps the
+                    // name clear of the value drawn there.
                     var leading = (row as SubmenuFeature)?.LeadingColorLabel;
-                    if (GUI.Button(new Rect(label.x, label.y, rowRect.xMax - label.x, label.height), leading ?? RowLabel(row),
-                            leading != null ? _richRowStyle : _rowStyle))
+                    var style = leading != null ? _richRowStyle! : _rowStyle!;
+                    style.padding.right = Mathf.RoundToInt(rowRect.xMax - label.xMax);
+                    var clicked = GUI.Button(new Rect(label.x, label.y, rowRect.xMax - label.x, label.height),
+                        leading ?? RowLabel(row), style);
+                    style.padding.right = 0;
+                    if (clicked)
                     {
                         Activate(entry, index);
                         Event.current.Use();
@@ -519,7 +527,8 @@ namespace TelvaRen.UI
             MenuDrawing.DrawRectOutline(box, on ? Theme.Accent : Theme.TextDim, Mathf.Max(1f, S(1f)));
             if (!on)
                 return;
-            Theme.Fill(MenuDrawing.Inset(box, Mathf.Max(1f, S(3f))), Theme.Accent);
+            Theme.Fill(MenuDrawing.Inset(box, Mathf.Max(1f, S(2f))), Theme.Accent);
+            GUI.Label(box, "✓", _checkStyle);
         }
 
         private void DrawNumberRow(RowEntry entry, int index, Rect rowRect, Rect label, NumberFeature number, Vector2 groupOrigin)
@@ -528,10 +537,11 @@ namespace TelvaRen.UI
             if (number is NumberBoolFeature toggled)
             {
                 x -= S(CheckSize);
-                DrawCheck(new Rect(x, rowRect.center.y - S(CheckSize) * 0.5f, S(CheckSize), S(CheckSize)), toggled.Enabled);
+                var check = new Rect(x, rowRect.center.y - S(CheckSize) * 0.5f, S(CheckSize), S(CheckSize));
+                DrawCheck(check, toggled.Enabled);
                 x -= S(12f);
-                // The name toggles the row, as Enter does in the list menu.
-                if (GUI.Button(new Rect(label.x, label.y, Mathf.Max(1f, x - label.x), label.height), number.Name, _rowStyle))
+                // The name and the checkbox toggle the row, as Enter does in the list menu.
+                if (GUI.Button(label, number.Name, _rowStyle) | GUI.Button(MenuDrawing.Inset(check, -S(4f)), string.Empty, _hiddenTextStyle))
                 {
                     Activate(entry, index);
                     Event.current.Use();
@@ -1106,6 +1116,7 @@ namespace TelvaRen.UI
                 focused = { textColor = Theme.Text }
             };
             _descStyle = new GUIStyle(Theme.DescBody) { wordWrap = false, clipping = TextClipping.Clip, alignment = TextAnchor.MiddleLeft, padding = new RectOffset(Mathf.RoundToInt(S(PadX)), Mathf.RoundToInt(S(PadX)), 0, 0) };
+            _checkStyle = new GUIStyle(_centerStyle) { fontSize = Mathf.Max(1, Mathf.RoundToInt(12f * _scale)), normal = { textColor = Theme.SelectedFg, background = Theme.TexTransparent } };
             _hiddenTextStyle = new GUIStyle { normal = { textColor = new Color(0f, 0f, 0f, 0f), background = Theme.TexTransparent } };
             _sliderStyle = new GUIStyle { normal = { background = Theme.TexTransparent } };
             _thumbStyle = new GUIStyle { padding = new RectOffset(Mathf.RoundToInt(S(5f)), Mathf.RoundToInt(S(5f)), 0, 0) };
