@@ -40,7 +40,7 @@ public class ClickGuiTests
     }
 
     [Fact]
-    public void KeysTypedIntoAFieldReachNeitherKeybindsNorTheMenuKey()
+    public void KeysTypedIntoAFieldReachNeitherTheGameNorTheMenu()
     {
         if (Isolated.Outside(this)) return;
         Game.Start();
