@@ -6,7 +6,19 @@ namespace TelvaRen.Features;
 /// </summary>
 public static class MenuFeatures
 {
+    public static bool AltTabFpsRecovery { get; set; }
+    public static bool ClampRemoteRagdollVelocity { get; set; }
+    public static bool DeadScoutColliderOptimization { get; set; }
+    public static bool DisableAirportMirror { get; set; }
+    public static bool FilterRedundantPhysics { get; set; }
     public static bool NumericalHud { get; set; }
     public static bool NumericalHudAfflictions { get; set; }
     public static bool NumericalHudAltitude { get; set; }
+    public static bool OptimizedCenterOfMass { get; set; }
+    public static bool RuntimeStateSafeguards { get; set; }
+    public static bool SkipExplosionPlume { get; set; }
+    public static bool SkipItemWind { get; set; }
+    public static bool SkipRemoteCharacterWind { get; set; }
+    public static bool SleepDistantMobs { get; set; }
+    public static bool ThrottleRemoteRagdolls { get; set; }
 }

@@ -5,7 +5,7 @@ using System.Reflection;
 namespace UnityEngine
 {
     public enum HideFlags { HideAndDontSave = 61 }
-    public enum FindObjectsInactive { Include = 1 }
+    public enum FindObjectsInactive { Exclude = 0, Include = 1 }
     public enum FindObjectsSortMode { None }
     public enum LogType { Error, Assert, Warning, Log, Exception }
     public enum CursorLockMode { None }
@@ -32,11 +32,12 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) { if (obj) StandInEngine.PendingDestroy.Add(obj); } // takes effect at end of frame
 
-        // Every object here is active; inactive-object filtering has nothing to filter.
+        // Exclude leaves out components of inactive GameObjects (GameObject.SetActive).
         public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindFirstObjectByType<T>() where T : Object => Live.OfType<T>().FirstOrDefault(o => o);
+        public static T FindFirstObjectByType<T>() where T : Object => Live.OfType<T>().FirstOrDefault(o => o && IsActiveForFind(o));
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
-            Live.OfType<T>().Where(o => o).ToArray();
+            Live.OfType<T>().Where(o => o && (findObjectsInactive == FindObjectsInactive.Include || IsActiveForFind(o))).ToArray();
+        private static bool IsActiveForFind(Object o) => o is not Component c || c.gameObject == null || c.gameObject.activeInHierarchy;
     }
 
     public sealed partial class GameObject : Object
@@ -109,7 +110,7 @@ namespace UnityEngine
                 if (this) StandInEngine.Call(this, value ? "OnEnable" : "OnDisable");
             }
         }
-        internal bool isActiveAndEnabled => this && _enabled;
+        public bool isActiveAndEnabled => this && _enabled && (gameObject == null || gameObject.activeInHierarchy);
     }
 
     public partial class MonoBehaviour : Behaviour
@@ -357,7 +358,7 @@ namespace UnityEngine.SceneManagement
     public partial struct Scene
     {
         internal Scene(string name, int handle) { this.name = name; this.handle = handle; }
-        internal readonly int handle;
+        public readonly int handle;
         public string name { get; }
         public bool IsValid() => handle != 0;
         public override int GetHashCode() => handle;
