@@ -74,7 +74,7 @@ public partial class CharacterRagdoll : MonoBehaviour
     private void FixedUpdate()
     {
         float step = Time.fixedDeltaTime;
-        StandInGameCalls.Record("CharacterRagdoll.FixedUpdate " + (step + Time.fixedDeltaTime) / 2f);
+        StandInGameCalls.Record("CharacterRagdoll.FixedUpdate " + ((step + Time.fixedDeltaTime) / 2f).ToString(System.Globalization.CultureInfo.InvariantCulture));
     }
 
     public static bool TryGetCharacterFromCollider(Collider collider, out Character character)

@@ -1,6 +1,7 @@
 // Stand-in host for BepInEx + the Unity player: loads the plug-in onto "BepInEx_Manager", runs frames,
 // presses keys read from stdin (one per line: a KeyCode name such as Insert/DownArrow/Return, one character to type,
-// or "click <text>" to click the button drawn with that text).
+// or "click <text>" to click the button drawn with that text), or a host line: "unfocus" / "focus" (the window loses or
+// regains focus, as on alt-tab).
 using System.Reflection;
 using BepInEx;
 using UnityEngine;
@@ -21,6 +22,8 @@ while ((line = Console.ReadLine()) != null)
 {
     if (line.Length == 1)
         StandInEngine.QueueChar(line[0]);
+    else if (line.Trim() is "focus" or "unfocus")
+        StandInEngine.SetFocus(line.Trim() == "focus");
     else if (line.StartsWith("click ", StringComparison.OrdinalIgnoreCase))
         StandInEngine.QueueClick(StandInEngine.ButtonCenter(line[6..].Trim()));
     else if (Enum.TryParse<KeyCode>(line.Trim(), true, out var key) && Enum.IsDefined(key) && !char.IsDigit(line.Trim()[0]))

@@ -221,3 +221,25 @@ namespace UnityEngine.UI
         public Sprite sprite { get; set; }
     }
 }
+
+namespace UnityEngine
+{
+    public static partial class StandInEngine
+    {
+        /// <summary>The window gains or loses focus (alt-tab): Application.isFocused follows, and every active behaviour
+        /// gets OnApplicationFocus(hasFocus), as the player sends it.</summary>
+        public static void SetFocus(bool hasFocus)
+        {
+            Application.isFocused = hasFocus;
+            const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public |
+                                                         System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly;
+            foreach (var b in Object.Live.OfType<MonoBehaviour>().Where(b => b.isActiveAndEnabled).ToList())
+                for (var t = b.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                    if (t.GetMethod("OnApplicationFocus", flags, new[] { typeof(bool) }) is { } m)
+                    {
+                        m.Invoke(b, new object[] { hasFocus });
+                        break;
+                    }
+        }
+    }
+}
