@@ -7,6 +7,7 @@ using TelvaRen.Core;
 using TelvaRen.Features.Settings;
 using TelvaRen.Runtime.Diagnostics;
 using TelvaRen.Runtime.Lifecycle;
+using TelvaRen.Runtime.Self;
 using TelvaRen.UI;
 
 namespace TelvaRen;
@@ -84,6 +85,8 @@ public class Plugin : BaseUnityPlugin
         // key just captured does not also fire its new bind.
         RuntimeKeybinds.TickFeatureBinds(_features);
         _features?.Tick();
+        // Collider restores that failed are retried here.
+        CharacterColliderSuppression.Tick();
         ConfigService.Tick();
     }
 

@@ -242,12 +242,11 @@ public class PerformanceTests
         Scout("Me", 0f, local: true);
         var item = Make<Item>("Rope");
         var renderer = Child<Renderer>(item, "Mesh");
-        var scoutmaster = Scout("Scoutmaster", 10f);
-        scoutmaster.isScoutmaster = true;
-        scoutmaster.data.dead = true;
-        scoutmaster.refs.ragdoll = scoutmaster.gameObject.AddComponent<CharacterRagdoll>();
-        var solid = Child<Collider>(scoutmaster, "Hip");
-        var trigger = Child<Collider>(scoutmaster, "Reach");
+        var dead = Scout("Dead Scout", 10f);
+        dead.data.dead = true;
+        dead.refs.ragdoll = dead.gameObject.AddComponent<CharacterRagdoll>();
+        var solid = Child<Collider>(dead, "Hip");
+        var trigger = Child<Collider>(dead, "Reach");
         trigger.isTrigger = true;
 
         Game.Go("Performance", "World Entities", "Simplified World Items");
@@ -266,6 +265,31 @@ public class PerformanceTests
         Assert.True(renderer.receiveShadows);
         Assert.Equal(MotionVectorGenerationMode.Object, renderer.motionVectorGenerationMode);
         Assert.True(solid.enabled);
+    }
+
+    [Fact]
+    public void DeadScoutCollidersFollowDeathAndRevival()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        var scout = Scout("Scout", 10f);
+        scout.refs.ragdoll = scout.gameObject.AddComponent<CharacterRagdoll>();
+        var hip = Child<Collider>(scout, "Hip");
+        var scoutmaster = Scout("Scoutmaster", 20f);
+        scoutmaster.isScoutmaster = true;
+        scoutmaster.data.dead = true;
+        scoutmaster.refs.ragdoll = scoutmaster.gameObject.AddComponent<CharacterRagdoll>();
+        var scoutmasterHip = Child<Collider>(scoutmaster, "Hip");
+        Game.Go("Performance", "World Entities", "Dead Scout Physics");
+        Assert.True(hip.enabled);
+        Assert.True(scoutmasterHip.enabled);
+
+        scout.data.dead = true;
+        Run(scout, "RPCA_Die");
+        Assert.False(hip.enabled);
+        scout.data.dead = false;
+        Run(scout, "ReviveCharacter");
+        Assert.True(hip.enabled);
     }
 
     [Fact]
@@ -401,8 +425,12 @@ public class PerformanceTests
         if (Isolated.Outside(this)) return;
         Game.Start();
         GUIManager.instance = Make<GUIManager>("GUIManager");
+        Make<IsLookedAt>("Name Tag");
+        var animations = Make<CharacterAnimations>("Animations");
+        Game.Frames(2);
 
         Run(GUIManager.instance, "UpdateEmoteWheel");
+        Run(animations, "ConfigureIK");
         Run(typeof(Peak.ItemOptimizationManager), "DeregisterItem", new object?[] { null });
         Assert.Empty(StandInGameCalls.Ran);
 
@@ -415,6 +443,7 @@ public class PerformanceTests
         Game.Go("Performance", "Runtime & Physics", "Runtime State Safeguards");
         Run(typeof(Peak.ItemOptimizationManager), "DeregisterItem", new object?[] { null });
         Assert.Equal(1, Ran("ItemOptimizationManager.DeregisterItem null"));
+        Assert.Contains("IsLookedAt.Update", StandInGameCalls.Ran);
     }
 
     [Fact]

@@ -107,7 +107,7 @@ namespace UnityEngine
             {
                 if (_enabled == value) return;
                 _enabled = value;
-                if (this) StandInEngine.Call(this, value ? "OnEnable" : "OnDisable");
+                if (this && (gameObject == null || gameObject.activeInHierarchy)) StandInEngine.Call(this, value ? "OnEnable" : "OnDisable");
             }
         }
         public bool isActiveAndEnabled => this && _enabled && (gameObject == null || gameObject.activeInHierarchy);

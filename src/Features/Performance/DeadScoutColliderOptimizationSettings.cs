@@ -84,8 +84,8 @@ namespace TelvaRen.Features.Performance
             if (!character || !character.data || !character.data.dead)
                 return false;
 
-            // Only dead characters flagged isScoutmaster are targeted.
-            return character.isScoutmaster;
+            // Dead scouts are targeted; the scoutmaster is left alone.
+            return !character.isScoutmaster;
         }
 
         private static bool SetCollision(Character character, bool enabled)
