@@ -1,5 +1,7 @@
 using System.Reflection;
 using HarmonyLib;
+using Newtonsoft.Json.Linq;
+using TelvaRen.Core;
 using TelvaRen.Features.Performance;
 using TelvaRen.Features.Performance.Frame_Rate;
 using TelvaRen.UI;
@@ -67,6 +69,36 @@ public class PerformanceTests
                      "AirportPhotoboothKiosk.Awake"
                  })
             Assert.Contains(target, patched);
+    }
+
+    [Fact]
+    public void RowsAreSavedUnderTheIdsOfTheBuiltCopies()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        Game.Feature<AltTabFpsRecovery>().Enabled = true;
+        Game.Feature<TelvaRen.Features.Performance.Rendering.DisablePostProcessing>().Enabled = true;
+        Game.Feature<SkipItemWind>().Enabled = true;
+
+        Assert.True(ConfigService.SaveCurrent());
+        var enabled = JObject.Parse(File.ReadAllText(Game.DataFile("Configs", "config.json")))["features"]!
+            .Where(feature => (bool)feature["enabled"]!).Select(feature => (string?)feature["id"]).ToList();
+        Assert.Contains("TelvaRen.Features.Performance.AltTabFpsRecovery", enabled);
+        Assert.Contains("TelvaRen.Features.Performance.DisablePostProcessing", enabled);
+        Assert.Contains("TelvaRen.Features.Visuals.SkipItemWind", enabled);
+    }
+
+    [Fact]
+    public void ASavedDistantMobUpdateCullTurnsOnDistantMobSleep()
+    {
+        if (Isolated.Outside(this)) return;
+        Directory.CreateDirectory(Game.DataFile("Configs"));
+        File.WriteAllText(Game.DataFile("Configs", "config.json"),
+            "{\"version\":4,\"features\":[{\"id\":\"TelvaRen.Features.Visuals.DistantMobUpdateCull\",\"enabled\":true,\"hasNumber\":true,\"numberValue\":900}]}");
+        Game.Start();
+
+        Assert.True(Game.Feature<MobCullDistance>().Enabled);
+        Assert.Equal(900f, Game.Feature<MobCullDistance>().Value);
     }
 
     [Fact]
