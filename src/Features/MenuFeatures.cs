@@ -9,4 +9,15 @@ public static class MenuFeatures
     public static bool NumericalHud { get; set; }
     public static bool NumericalHudAfflictions { get; set; }
     public static bool NumericalHudAltitude { get; set; }
+    public static bool HeldItemStats { get; set; }
+    public static bool SkyColorOverride { get; set; }
+    public static bool SunColorOverride { get; set; }
+    public static bool HideSun { get; set; }
+    public static bool MoonColorOverride { get; set; }
+    public static bool HideMoon { get; set; }
+    public static bool RainColorOverride { get; set; }
+    public static bool RainIntensityOverride { get; set; }
+    public static bool HideRain { get; set; }
+    public static bool PingDistanceDisplay { get; set; }
+    public static bool GhostPing { get; set; }
 }

@@ -21,7 +21,7 @@ public partial class Bodypart : MonoBehaviour { }
 
 public partial class CharacterAfflictions : MonoBehaviour
 {
-    public enum STATUSTYPE { Injury, Hunger, Cold, Poison, Crab, Curse, Drowsy, Weight, Hot, Thorns, Spores, Web }
+    public enum STATUSTYPE { Injury, Hunger, Cold, Poison, Crab, Curse, Drowsy, Weight, Hot, Thorns, Spores, Web, Arrow, Petrify, Yeti }
     public float[] currentStatuses = new float[Enum.GetValues<STATUSTYPE>().Length];
     public float[] lastAddedStatus = new float[Enum.GetValues<STATUSTYPE>().Length]; // stand-in storage for LastAddedStatus
     public List<ThornOnMe> physicalThorns = new();

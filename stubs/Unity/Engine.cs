@@ -5,7 +5,7 @@ using System.Reflection;
 namespace UnityEngine
 {
     public enum HideFlags { HideAndDontSave = 61 }
-    public enum FindObjectsInactive { Include = 1 }
+    public enum FindObjectsInactive { Exclude, Include }
     public enum FindObjectsSortMode { None }
     public enum LogType { Error, Assert, Warning, Log, Exception }
     public enum CursorLockMode { None }
@@ -83,7 +83,7 @@ namespace UnityEngine
     public partial class Transform : Component
     {
         internal readonly List<Transform> children = new();
-        internal Transform parent;
+        public Transform parent { get; internal set; }
         public Vector3 position { get; set; }
 
         public void SetParent(Transform p, bool worldPositionStays)
@@ -357,7 +357,7 @@ namespace UnityEngine.SceneManagement
     public partial struct Scene
     {
         internal Scene(string name, int handle) { this.name = name; this.handle = handle; }
-        internal readonly int handle;
+        public int handle { get; }
         public string name { get; }
         public bool IsValid() => handle != 0;
         public override int GetHashCode() => handle;

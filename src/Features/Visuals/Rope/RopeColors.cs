@@ -167,7 +167,7 @@ internal static class RopeColorRuntime
         public RopeColors(RopeBoneVisualizer visualizer)
         {
             _rope = visualizer.GetComponent<global::Rope>();
-            _preview = new Runtime.Visuals.LocalMaterialTint(visualizer.ghostMaterial, null, 0, keepTexture: true);
+            _preview = new Runtime.Visuals.LocalMaterialTint(visualizer.ghostMaterial, null, 0, vertexGhost: true);
             _placed = new Runtime.Visuals.LocalMaterialTint(visualizer.ropeMaterial, null, 0);
         }
 
