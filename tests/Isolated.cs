@@ -14,8 +14,12 @@ namespace TelvaRen.Tests;
 /// </summary>
 internal static class Isolated
 {
+    /// <summary>
+    /// Harmony is shared: the proxy assembly it loads from bytes binds to the default context's copy, so a fresh
+    /// copy could apply no patch.
+    /// </summary>
     private static readonly string[] FreshAssemblies =
-        { "TelvaRen", "TelvaRen.Tests", "UnityEngine", "Assembly-CSharp", "PhotonUnityNetworking", "BepInEx", "0Harmony", "Newtonsoft.Json" };
+        { "TelvaRen", "TelvaRen.Tests", "UnityEngine", "Assembly-CSharp", "PhotonUnityNetworking", "BepInEx", "Newtonsoft.Json" };
 
     /// <summary>
     /// Outside the isolated context this runs the calling test inside one and returns true, so

@@ -16,7 +16,7 @@ public class MenuTests
         if (Isolated.Outside(this)) return;
         Game.Start();
 
-        Assert.Contains(Game.Log, line => line.Contains("TelvaRen 3.6.0 loaded: pages Settings, Search"));
+        Assert.Contains(Game.Log, line => line.Contains("TelvaRen 3.6.0 loaded: pages Items, World, Settings, Search"));
         Assert.DoesNotContain("Settings", Game.Screen);
         Game.Press(KeyCode.Insert);
         Assert.Contains("Settings", Game.Screen);

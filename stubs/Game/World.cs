@@ -287,8 +287,9 @@ public static partial class StandInGame
         return ping;
     }
 
-    /// <summary>An instance of the item is in the level (spawned with an AudioSource the first time) and plays its sound.</summary>
-    public static void Play(string prefab)
+    /// <summary>An instance of the item is in the level (spawned with an AudioSource the first time) and, unless
+    /// play is false, plays its sound.</summary>
+    public static void Play(string prefab, bool play = true)
     {
         var item = UnityEngine.Object.FindObjectsByType<Item>(FindObjectsInactive.Include, FindObjectsSortMode.None)
             .FirstOrDefault(i => i.name == prefab && i.gameObject.activeSelf);
@@ -301,7 +302,8 @@ public static partial class StandInGame
             sound.AddComponent<AudioSource>();
             sound.transform.SetParent(item.transform, false);
         }
-        foreach (var source in item.GetComponentsInChildren<AudioSource>(true)) source.Play();
+        if (play)
+            foreach (var source in item.GetComponentsInChildren<AudioSource>(true)) source.Play();
     }
 
     private static Light MakeLight(string name, Color color)

@@ -21,6 +21,11 @@ while ((line = Console.ReadLine()) != null)
 {
     if (line.Length == 1)
         StandInEngine.QueueChar(line[0]);
+    else if (WorldLines.Run(line.Trim()))
+    {
+        RunFrames(1 + IdleFramesAfterKey);
+        continue;
+    }
     else if (line.StartsWith("click ", StringComparison.OrdinalIgnoreCase))
         StandInEngine.QueueClick(StandInEngine.ButtonCenter(line[6..].Trim()));
     else if (Enum.TryParse<KeyCode>(line.Trim(), true, out var key) && Enum.IsDefined(key) && !char.IsDigit(line.Trim()[0]))
