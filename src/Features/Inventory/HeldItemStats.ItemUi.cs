@@ -224,6 +224,7 @@ public partial class HeldItemStats
         var iconObject = hudSource
             ? UnityEngine.Object.Instantiate(hudSource, parent)
             : new GameObject(UiPrefix + SanitizeName(row.Label), typeof(RectTransform), typeof(TextMeshProUGUI));
+        iconObject.transform.SetParent(parent, false);
         iconObject.name = UiPrefix + SanitizeName(row.Label);
         // HideAndDontSave keeps rows out of the hierarchy view and out of saves. Cleanup therefore
         // has to destroy them explicitly.
@@ -319,6 +320,7 @@ public partial class HeldItemStats
         var textObject = ui && ui.nameText
             ? UnityEngine.Object.Instantiate(ui.nameText.gameObject, iconParent)
             : new GameObject("Text", typeof(RectTransform), typeof(TextMeshProUGUI));
+        textObject.transform.SetParent(iconParent, false);
         textObject.name = "Text";
         textObject.hideFlags = HideFlags.HideAndDontSave;
 
