@@ -37,7 +37,8 @@ public sealed class InventoryDirectory : Feature, IMenuRowProvider, IMenuSidePan
         if (category == null || !category.StartsWith(SlotCategoryPrefix, StringComparison.Ordinal))
             return Array.Empty<object>();
 
-        // "Items/Slot 2" is slot 1; "Items/Slot 2/Food" is its Food group.
+        // "Items/Slot 2" is slot 1; "Items/Slot 2/Food & Drinks" is its Food group, named as
+        // shown so the search lists it under that name.
         string remainder = category.Substring(SlotCategoryPrefix.Length);
         int separatorIndex = remainder.IndexOf('/');
         string slotName = separatorIndex < 0 ? remainder : remainder.Substring(0, separatorIndex);
@@ -122,7 +123,7 @@ public sealed class InventoryDirectory : Feature, IMenuRowProvider, IMenuSidePan
                 continue;
             rows.Add(new SubmenuFeature(
                 group.Name,
-                category + "/" + group.Id,
+                category + "/" + group.Name,
                 group.Description,
                 new List<MenuTag> { CountTag(count) },
                 group.Id == "All" ? null : InventoryState.GetGroupColor(group.Id)));
@@ -131,8 +132,15 @@ public sealed class InventoryDirectory : Feature, IMenuRowProvider, IMenuSidePan
         return rows;
     }
 
-    private IEnumerable<object> BuildGroupRows(int slot, string groupId)
+    private IEnumerable<object> BuildGroupRows(int slot, string groupName)
     {
+        string groupId = null;
+        foreach (InventoryState.ItemGroup group in InventoryState.ItemGroups)
+            if (string.Equals(group.Name, groupName, StringComparison.Ordinal))
+                groupId = group.Id;
+        if (groupId == null)
+            return Array.Empty<object>();
+
         var rows = new List<object> { GetSearchRow(slot), new SeparatorFeature() };
         foreach (InventoryState.ItemEntry entry in InventoryState.ItemEntries)
         {
