@@ -137,7 +137,7 @@ public class WorldTests
         if (Isolated.Outside(this)) return;
         StartInLevel();
         StandInGame.AddItemPrefab("Bugle");
-        StandInGame.Play("Bugle", play: false);
+        StandInGame.Spawn("Bugle");
 
         Game.Go("World", "Environment", "Disable Bugle SFX");
         StandInGame.Play("Bugle");

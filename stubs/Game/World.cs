@@ -287,23 +287,25 @@ public static partial class StandInGame
         return ping;
     }
 
-    /// <summary>An instance of the item is in the level (spawned with an AudioSource the first time) and, unless
-    /// play is false, plays its sound.</summary>
-    public static void Play(string prefab, bool play = true)
+    /// <summary>An instance of the item is in the level; the first one is spawned with an AudioSource.</summary>
+    public static Item Spawn(string prefab)
     {
         var item = UnityEngine.Object.FindObjectsByType<Item>(FindObjectsInactive.Include, FindObjectsSortMode.None)
             .FirstOrDefault(i => i.name == prefab && i.gameObject.activeSelf);
-        if (!item)
-        {
-            item = new GameObject(prefab).AddComponent<Item>();
-            var database = Resources.Load<GameObject>(ItemFolder + "/" + prefab);
-            item.UIData = database ? database.GetComponent<Item>().UIData : null;
-            var sound = new GameObject(prefab + " SFX");
-            sound.AddComponent<AudioSource>();
-            sound.transform.SetParent(item.transform, false);
-        }
-        if (play)
-            foreach (var source in item.GetComponentsInChildren<AudioSource>(true)) source.Play();
+        if (item) return item;
+        item = new GameObject(prefab).AddComponent<Item>();
+        var database = Resources.Load<GameObject>(ItemFolder + "/" + prefab);
+        item.UIData = database ? database.GetComponent<Item>().UIData : null;
+        var sound = new GameObject(prefab + " SFX");
+        sound.AddComponent<AudioSource>();
+        sound.transform.SetParent(item.transform, false);
+        return item;
+    }
+
+    /// <summary>The item in the level (spawned if none is) plays its sound.</summary>
+    public static void Play(string prefab)
+    {
+        foreach (var source in Spawn(prefab).GetComponentsInChildren<AudioSource>(true)) source.Play();
     }
 
     private static Light MakeLight(string name, Color color)

@@ -21,7 +21,7 @@ internal static class WorldLines
             case "item": Item(rest); return true;
             case "slot": Slot(rest); return true;
             case "slots": PrintSlots(); return true;
-            case "spawn": StandInGame.Play(rest, play: false); return true;
+            case "spawn": StandInGame.Spawn(rest); return true;
             case "play": StandInGame.Play(rest); return true;
             case "ping": Ping(rest); return true;
             case "scene": PrintScene(); return true;
