@@ -46,6 +46,7 @@ public class ClickGuiTests
         Game.Start();
 
         Game.Go("Settings", "Appearance", "Click GUI");
+        Game.Click("Settings");
         Game.Click("HUD & UI");
         Game.Click("Watermark");
         Game.Press(KeyCode.F8, KeyCode.K);

@@ -129,10 +129,6 @@ public partial class Action_ShowBinocularOverlay : MonoBehaviour
     public void TestLookAtSun() => StandInGameCalls.Record("Action_ShowBinocularOverlay.TestLookAtSun");
 }
 
-public partial class DayNightManager
-{
-    public Light sun;
-}
 
 public partial class MainCamera : MonoBehaviour
 {

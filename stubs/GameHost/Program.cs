@@ -24,6 +24,11 @@ while ((line = Console.ReadLine()) != null)
         StandInEngine.QueueChar(line[0]);
     else if (line.Trim() is "focus" or "unfocus")
         StandInEngine.SetFocus(line.Trim() == "focus");
+    else if (WorldLines.Run(line.Trim()))
+    {
+        RunFrames(1 + IdleFramesAfterKey);
+        continue;
+    }
     else if (line.StartsWith("click ", StringComparison.OrdinalIgnoreCase))
         StandInEngine.QueueClick(StandInEngine.ButtonCenter(line[6..].Trim()));
     else if (line.StartsWith("drag ", StringComparison.OrdinalIgnoreCase))

@@ -84,7 +84,7 @@ namespace UnityEngine
     public partial class Transform : Component
     {
         internal readonly List<Transform> children = new();
-        internal Transform parent;
+        public Transform parent { get; internal set; }
         public Vector3 position { get; set; }
 
         public void SetParent(Transform p, bool worldPositionStays)
