@@ -59,8 +59,8 @@ public class HudTests
         Game.Start();
 
         Assert.Contains(Game.Screen, text => text.StartsWith("Room : Not connected"));
-        PhotonNetwork.InRoom = true;
-        PhotonNetwork.CurrentRoom = new Room("ABCD") { MaxPlayers = 4, PlayerCount = 2 };
+        PhotonHost.CreateRoom("ABCD", "Me");
+        PhotonHost.Join("Ann");
         PhotonNetwork.CloudRegion = "eu";
         Game.Go("Settings", "HUD & UI", "Watermark");
         Game.Frames(40);

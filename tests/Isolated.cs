@@ -17,7 +17,7 @@ internal static class Isolated
     // Harmony stays shared: the proxies it emits at run time bind to the copy in the default context. Its patch
     // registry is keyed by method, and each run patches the methods of its own fresh stand-ins.
     private static readonly string[] FreshAssemblies =
-        { "TelvaRen", "TelvaRen.Tests", "UnityEngine", "Assembly-CSharp", "PhotonUnityNetworking", "BepInEx", "Newtonsoft.Json" };
+        { "TelvaRen", "TelvaRen.Tests", "UnityEngine", "Assembly-CSharp", "PhotonUnityNetworking", "com.rlabrecque.steamworks.net", "BepInEx", "Newtonsoft.Json" };
 
     /// <summary>
     /// Outside the isolated context this runs the calling test inside one and returns true, so

@@ -25,6 +25,6 @@ namespace Photon.Realtime
         public Room(string roomName) => Name = roomName;
         public string Name { get; }
         public int MaxPlayers { get; set; }
-        public int PlayerCount { get; set; }
+        public int PlayerCount => Players.Count;
     }
 }
