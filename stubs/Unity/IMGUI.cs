@@ -10,8 +10,8 @@ namespace UnityEngine
     public enum FontStyle { Normal, Bold, Italic }
     public enum ScaleMode { StretchToFill }
     public enum TextureFormat { RGBA32 = 4 }
-    public enum TextureWrapMode { Clamp = 1 }
-    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
 
     public partial class Event
     {

@@ -7,6 +7,8 @@ using TelvaRen.Features.Visuals;
 
 namespace TelvaRen.Patches.Visuals
 {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>
     /// On non-master clients, this re-applies the fog origin for the segment named by a spawn RPC.
     /// It retries until the fog handler exists or already matches.

@@ -1,0 +1,62 @@
+// Stand-in for the game's own assembly (Assembly-CSharp): the spawner's spawn RPCs and the fog handler that the
+// fog-sync patches (Patches/Visuals/FogSyncPatches.cs) hook and repair. Plain fields; the RPC methods do nothing.
+using Photon.Pun;
+using UnityEngine;
+
+/// <summary>A map segment; its value is the segment index the spawn RPCs carry.</summary>
+public enum Segment { }
+
+public partial class CharacterSpawner : MonoBehaviour
+{
+    public void RPC_NewPlayerSpawn(Segment currentMapStage, PhotonMessageInfo info) { }
+    public void RPC_ReconnectingPlayerSpawn(Segment currentMapStage, PhotonMessageInfo info) { }
+    public void RPC_MiniRunPlayerSpawn(Segment miniRunSegment, PhotonMessageInfo info) { }
+}
+
+public partial class OrbFogHandler : MonoBehaviour
+{
+    public static OrbFogHandler Instance; // set by the host
+    public int currentID;
+    public bool hasArrived;
+
+    public void SetFogOrigin(int id)
+    {
+        currentID = id;
+        Debug.Log("OrbFogHandler.SetFogOrigin: " + id);
+    }
+
+    public void RPCA_SyncFog(float s, bool moving) { }
+}
+
+public partial class Character
+{
+    public bool isBot, isZombie;
+    public bool IsRegisteredToPlayer { get; set; }
+    public Vector3 LastLivingPosition { get; set; }
+    public Vector3 Head { get; set; }
+    public PlayerGhost Ghost;
+    public float maxStaminaForStandIn = 1f; // stand-in storage: what GetMaxStamina returns
+    public float GetMaxStamina() => maxStaminaForStandIn;
+}
+
+public partial class PlayerGhost : MonoBehaviour { }
+
+public partial class CharacterData
+{
+    public float currentStamina, extraStamina;
+}
+
+public partial class CharacterRefs
+{
+    public CharacterCustomization customization;
+}
+
+public partial class CharacterCustomization : MonoBehaviour
+{
+    public Color PlayerColor { get; set; }
+}
+
+public partial class CharacterAfflictions
+{
+    public Color colorInjury, colorCold, colorPoison, colorCrab, colorCurse, colorDrowsy, colorHot, colorThorns, colorSpores;
+}
