@@ -32,4 +32,9 @@ public static class MenuFeatures
     public static bool HideRain { get; set; }
     public static bool PingDistanceDisplay { get; set; }
     public static bool GhostPing { get; set; }
+    public static bool Fov { get; set; }
+    public static bool ZoomiesHoldZoom { get; set; }
+    public static bool ThirdPersonCamera { get; set; }
+    public static bool InfiniteEmote { get; set; }
+    public static bool PeakKickDropMode { get; set; }
 }

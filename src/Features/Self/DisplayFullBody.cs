@@ -5,7 +5,6 @@ using TelvaRen.Core;
 using HarmonyLib;
 using UnityEngine;
 using Zorro.Core;
-using Object = UnityEngine.Object;
 
 namespace TelvaRen.Features.Self
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Reflection;
-using TelvaRen.Features.Player;
 using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;

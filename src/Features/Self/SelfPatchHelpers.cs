@@ -1,4 +1,3 @@
-using TelvaRen.Features.Player;
 using TelvaRen.Features.World;
 using HarmonyLib;
 using UnityEngine;
