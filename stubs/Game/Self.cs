@@ -48,10 +48,12 @@ public partial class CharacterAfflictions
 public partial class CharacterAnimations
 {
     private float sinceEmoteStart;
+    private bool emotingForStandIn; // stand-in storage: an emote is playing
 
     public void PlayEmote(string emoteName)
     {
         sinceEmoteStart = 0f;
+        emotingForStandIn = true;
         StandInGameCalls.Record("CharacterAnimations.PlayEmote " + emoteName);
     }
 
@@ -59,7 +61,11 @@ public partial class CharacterAnimations
     public void Update()
     {
         sinceEmoteStart += Time.unscaledDeltaTime * Time.timeScale; // the frame's scaled step
-        if (sinceEmoteStart > 2f) StandInGameCalls.Record("CharacterAnimations.Update emote timed out");
+        if (emotingForStandIn && sinceEmoteStart > 2f)
+        {
+            emotingForStandIn = false;
+            StandInGameCalls.Record("CharacterAnimations.Update emote stopped");
+        }
     }
 }
 
