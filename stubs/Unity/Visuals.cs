@@ -59,10 +59,6 @@ namespace UnityEngine
         public override int GetHashCode() => HashCode.Combine(x, y, z);
     }
 
-    public partial class Component
-    {
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-    }
 
     public static partial class GUI
     {
