@@ -32,4 +32,5 @@ public static class MenuFeatures
     public static bool HideRain { get; set; }
     public static bool PingDistanceDisplay { get; set; }
     public static bool GhostPing { get; set; }
+    public static bool ExcludeSelfFromAllActions { get; set; } = true;
 }

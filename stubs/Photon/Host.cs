@@ -1,0 +1,9 @@
+// Stand-in for Photon PUN (Photon.Pun): the connection state the Host page's and the actions' checks read. Being in a
+// room means being connected.
+namespace Photon.Pun
+{
+    public static partial class PhotonNetwork
+    {
+        public static bool IsConnected => InRoom;
+    }
+}
