@@ -40,6 +40,7 @@ internal static class Game
 
         StandInEngine.Reset();
         Application.logMessageReceived += (message, _, _) => Log.Add(message);
+        _ = typeof(Steamworks.CSteamID).Assembly; // loaded at start, as Unity loads every game assembly
         new GameObject("BepInEx_Manager").AddComponent(typeof(Plugin));
         Frames(2);
     }

@@ -33,4 +33,10 @@ public static class MenuFeatures
     public static bool PingDistanceDisplay { get; set; }
     public static bool GhostPing { get; set; }
     public static bool ExcludeSelfFromAllActions { get; set; } = true;
+    public static bool MoreScouts { get; set; }
+    public static bool ExtraCampfireFood { get; set; }
+    public static bool ReviveLateJoinPlayers { get; set; }
+    public static bool LateJoinAntiFling { get; set; }
+    public static bool HostOnlyKiosk { get; set; }
+    public static bool CustomMap { get; set; }
 }

@@ -12,6 +12,8 @@ StandInEngine.Reset();
 var manager = new GameObject("BepInEx_Manager");
 
 // The chainloader's job: find the [BepInPlugin] class in the plug-in assembly and add it (Awake, OnEnable).
+// Unity loads every managed assembly of the game at start (the plug-in finds Steamworks types by name).
+Assembly.Load("com.rlabrecque.steamworks.net");
 var pluginType = Assembly.Load("TelvaRen").GetTypes()
     .First(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null);
 manager.AddComponent(pluginType);

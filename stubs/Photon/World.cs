@@ -8,7 +8,10 @@ namespace Photon.Pun
         public bool IsMine { get; set; }
         public int ViewID { get; set; }
 
-        public void RPC(string methodName, RpcTarget target, params object[] parameters) =>
+        public void RPC(string methodName, RpcTarget target, params object[] parameters)
+        {
             UnityEngine.Debug.Log("RPC " + methodName + " to " + target + " (" + string.Join(", ", parameters) + ")");
+            RunLocally(methodName, target, parameters);
+        }
     }
 }

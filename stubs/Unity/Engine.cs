@@ -116,7 +116,7 @@ namespace UnityEngine
     public partial class MonoBehaviour : Behaviour
     {
         internal bool started;
-        public void StopAllCoroutines() { } // nothing here starts coroutines
+        public void StopAllCoroutines() => Coroutine.StopAll(this);
     }
 
     public static partial class Time
@@ -252,6 +252,7 @@ namespace UnityEngine
             foreach (var b in Active()) if (!b.started && b.isActiveAndEnabled) { b.started = true; Call(b, "Start"); }
             Each("FixedUpdate");
             Each("Update");
+            Coroutine.StepAll();
             Each("LateUpdate");
 
             DrawnText = new List<string>();

@@ -8,6 +8,8 @@ using UnityEngine;
 
 namespace TelvaRen.Features.Visuals;
 
+using Player = Photon.Realtime.Player;
+
 internal static class VisualPlayerText
 {
     /// <summary>
