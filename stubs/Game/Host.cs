@@ -241,3 +241,93 @@ public partial class CharacterAfflictions
 {
     public void UpdateWeight() => Debug.Log("Game: " + name + " carry weight updated");
 }
+
+/// <summary>Stand-in host hooks (not game API) for the Host page: the airport, the map catalog, characters of the
+/// room's players, the Steam lobby, ground, a campfire reached and the host's Start.</summary>
+public static partial class StandInGame
+{
+    /// <summary>The airport scene: the ascent sync object (with its view), the game-over handler, the kiosk, the
+    /// boarding pass, the network connector and the next-level service.</summary>
+    public static void Airport()
+    {
+        var utils = new GameObject("GameUtils", typeof(Photon.Pun.PhotonView)).AddComponent<GameUtils>();
+        GameUtils.instance = utils;
+        new GameObject("GameOverHandler").AddComponent<GameOverHandler>();
+        new GameObject("AirportCheckInKiosk", typeof(Photon.Pun.PhotonView)).AddComponent<AirportCheckInKiosk>();
+        new GameObject("BoardingPass").AddComponent<BoardingPass>();
+        new GameObject("NetworkConnector").AddComponent<NetworkConnector>();
+        if (GameHandler.GetService<NextLevelService>() == null) GameHandler.ServicesForStandIn.Add(new NextLevelService());
+        Debug.Log("Level loaded: Airport");
+    }
+
+    /// <summary>The baked map catalog (one biome list per map, e.g. "Shore,Tropics,Alpine") and the server's daily
+    /// map index.</summary>
+    public static void Maps(int dailyIndex, params string[] biomeLists)
+    {
+        var baker = new MapBaker
+        {
+            ScenePaths = biomeLists.Select((_, i) => "Assets/Scenes/Level_" + i + ".unity").ToArray(),
+            selectedBiomes = biomeLists.Select(list => new MapBaker.BiomeResult
+            {
+                biomeTypes = list.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(Enum.Parse<Biome.BiomeType>).ToList()
+            }).ToList()
+        };
+        Zorro.Core.SingletonAsset<MapBaker>.Instance = baker;
+        var service = GameHandler.GetService<NextLevelService>();
+        if (service == null) GameHandler.ServicesForStandIn.Add(service = new NextLevelService());
+        service.Data = new LoginResponse { VersionOkay = true, LevelIndex = dailyIndex, Message = "daily" };
+    }
+
+    /// <summary>The character of a room player in the level: its view owned by that player, a ragdoll of one part, its
+    /// afflictions; dead or alive. The local player's becomes Character.localCharacter.</summary>
+    public static Character AddCharacter(Photon.Realtime.Player owner, Vector3 position, bool dead = false)
+    {
+        var go = new GameObject("Character [" + owner.NickName + "]", typeof(Photon.Pun.PhotonView));
+        go.transform.position = position;
+        var view = go.GetComponent<Photon.Pun.PhotonView>();
+        view.Owner = view.Controller = owner;
+        view.IsMine = owner.IsLocal;
+        view.ViewID = owner.ActorNumber * 1000 + 1;
+        var character = go.AddComponent<Character>();
+        character.data = go.AddComponent<CharacterData>();
+        character.data.dead = dead;
+        character.player = go.AddComponent<Player>();
+        character.player.character = character;
+        character.refs = new CharacterRefs { view = view, afflictions = go.AddComponent<CharacterAfflictions>(), ragdoll = go.AddComponent<CharacterRagdoll>() };
+        var hip = new GameObject("Hip", typeof(Rigidbody));
+        hip.transform.SetParent(go.transform, false);
+        var part = hip.AddComponent<Bodypart>();
+        part.Rig = hip.GetComponent<Rigidbody>();
+        character.refs.ragdoll.partList.Add(part);
+        character.refs.hip = part;
+        if (dead) character.Ghost = new GameObject("Ghost [" + owner.NickName + "]").AddComponent<PlayerGhost>();
+        Character.AllCharacters.Add(character);
+        if (owner.IsLocal) Character.localCharacter = character;
+        return character;
+    }
+
+    /// <summary>The local player is in this Steam lobby (the game's lobby handler service knows it).</summary>
+    public static void Lobby(ulong lobbyId) => GameHandler.ServicesForStandIn.Add(new SteamLobbyHandler(lobbyId));
+
+    /// <summary>Solid ground at this height.</summary>
+    public static void Ground(float height)
+    {
+        var ground = new GameObject("Ground", typeof(Collider));
+        ground.transform.position = new Vector3(0f, height, 0f);
+    }
+
+    /// <summary>The party reaches a campfire: the map handler spawns its items there.</summary>
+    public static GameObject Campfire(string name)
+    {
+        if (!MapHandler.Instance) MapHandler.Instance = new GameObject("MapHandler").AddComponent<MapHandler>();
+        var root = new GameObject(name);
+        new GameObject("Campfire").AddComponent<Campfire>().transform.SetParent(root.transform, false);
+        MapHandler.Instance.SpawnCampfireItems(root, false);
+        return root;
+    }
+
+    /// <summary>The host presses Start on the boarding pass.</summary>
+    public static void Board() =>
+        typeof(BoardingPass).GetMethod("StartGame", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+            .Invoke(UnityEngine.Object.FindFirstObjectByType<BoardingPass>(), null);
+}
