@@ -32,4 +32,11 @@ public static class MenuFeatures
     public static bool HideRain { get; set; }
     public static bool PingDistanceDisplay { get; set; }
     public static bool GhostPing { get; set; }
+    public static bool RawNicknameOverride { get; set; }
+    public static bool VoiceChatFixer { get; set; } = true;
+    public static bool HearPassedOutPlayers { get; set; }
+    public static bool TextChat { get; set; }
+    public static bool ChatShowAvatars { get; set; } = true;
+    public static bool ChatShowTimestamps { get; set; } = true;
+    public static bool ChatAllowRichText { get; set; }
 }

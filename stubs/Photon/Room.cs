@@ -92,7 +92,7 @@ namespace Photon.Pun
         public static void RemoveCallbackTarget(object target) => PhotonHost.Targets.Remove(target);
     }
 
-    public class MonoBehaviourPunCallbacks : MonoBehaviourPun, IInRoomCallbacks
+    public partial class MonoBehaviourPunCallbacks : MonoBehaviourPun, IInRoomCallbacks
     {
         public virtual void OnEnable() => PhotonNetwork.AddCallbackTarget(this);
         public virtual void OnDisable() => PhotonNetwork.RemoveCallbackTarget(this);
@@ -109,7 +109,7 @@ namespace Photon.Pun
     /// The host's side of the network: what the Photon servers and the other clients would do. Only GameHost lines and
     /// tests call it.
     /// </summary>
-    public static class PhotonHost
+    public static partial class PhotonHost
     {
         internal static readonly List<object> Targets = new();
         private static int _nextActor;

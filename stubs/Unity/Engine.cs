@@ -116,7 +116,7 @@ namespace UnityEngine
     public partial class MonoBehaviour : Behaviour
     {
         internal bool started;
-        public void StopAllCoroutines() { } // nothing here starts coroutines
+        public void StopAllCoroutines() => Coroutine.StopAll(this);
     }
 
     public static partial class Time

@@ -228,7 +228,7 @@ internal sealed class SteamLobbyJoinStatusRuntime : MonoBehaviourPunCallbacks
     /// </summary>
     private void Fail(string reason)
     {
-        TelvaRenDiagnostics.Warning("Steam Lobby Join Failed", reason, log: true);
+        TelvaRenDiagnostics.Warning("Steam Lobby Join Failed", reason, notify: true);
         SteamLobbyJoinCoordinator.Cancel("Steam lobby join failed");
         ReturnToTitle();
     }

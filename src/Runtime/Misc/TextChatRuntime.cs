@@ -10,6 +10,8 @@ using UnityEngine.SceneManagement;
 
 namespace TelvaRen.Runtime.Misc
 {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>
     /// Lives as a component on the plugin's game object. It receives room events only while
     /// registered as a Photon callback target, and it draws through OnGUI.
