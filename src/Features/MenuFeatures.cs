@@ -32,4 +32,12 @@ public static class MenuFeatures
     public static bool HideRain { get; set; }
     public static bool PingDistanceDisplay { get; set; }
     public static bool GhostPing { get; set; }
+    public static bool SkipIntroOnStartup { get; set; }
+    public static bool BypassLoginVersionCheck { get; set; }
+    public static bool DisableClientSideTimeout { get; set; }
+    public static bool JoinLeaveNotifications { get; set; } = true;
+    public static bool HostChangeNotifications { get; set; } = true;
+    public static bool GameTextTagNotifications { get; set; } = true;
+    public static bool PlayerLifeNotifications { get; set; } = true;
+    public static bool RpcNotifications { get; set; } = true;
 }
