@@ -27,7 +27,6 @@ namespace Zorro.Core.Serizalization
 public partial class Character
 {
     public bool isBot, isZombie;
-    public Photon.Pun.PhotonView photonView => GetComponent<Photon.Pun.PhotonView>();
     public bool IsRegisteredToPlayer => player;
     public bool IsPlayerControlled => !isBot;
 
@@ -63,17 +62,8 @@ public static partial class PlayerHandler
     }
 }
 
-/// <summary>The game's services; the host (GameHost lines, tests) registers the ones a session has.</summary>
-public partial class GameHandler : MonoBehaviour
-{
-    public static List<object> ServicesForStandIn { get; private set; } = new(); // stand-in storage
-    static GameHandler() => StandInEngine.Resetting += () => ServicesForStandIn = new();
-    public static T GetService<T>() => ServicesForStandIn.OfType<T>().FirstOrDefault();
-}
-
 public partial class LoginResponse
 {
-    public bool VersionOkay;
     public int HoursUntilLevel, MinutesUntilLevel, SecondsUntilLevel, LevelIndex;
     public string Message;
 }
@@ -88,19 +78,6 @@ public partial class NextLevelService
     {
         Data = response;
         Debug.Log("Game: next level index " + response.LevelIndex + " (" + response.Message + ")");
-    }
-}
-
-/// <summary>The game's Steam lobby handler; the host sets the lobby the local player is in.</summary>
-public partial class SteamLobbyHandler
-{
-    private Steamworks.CSteamID m_currentLobby;
-    public SteamLobbyHandler(ulong lobby) => m_currentLobby = new Steamworks.CSteamID(lobby); // stand-in: the host's lobby
-
-    public bool InSteamLobby(out Steamworks.CSteamID lobbyID)
-    {
-        lobbyID = m_currentLobby;
-        return m_currentLobby.IsValid();
     }
 }
 
@@ -199,10 +176,9 @@ public partial class Item
     public void SetKinematicNetworked(bool value, Vector3 position, Quaternion rotation) { }
 }
 
-public partial class NetworkConnector : Photon.Pun.MonoBehaviourPunCallbacks
+public partial class NetworkConnector
 {
     public void OnCreatedRoom() { }
-    public override void OnJoinedRoom() { }
 }
 
 namespace Zorro.Core
@@ -256,7 +232,7 @@ public static partial class StandInGame
         new GameObject("AirportCheckInKiosk", typeof(Photon.Pun.PhotonView)).AddComponent<AirportCheckInKiosk>();
         new GameObject("BoardingPass").AddComponent<BoardingPass>();
         new GameObject("NetworkConnector").AddComponent<NetworkConnector>();
-        if (GameHandler.GetService<NextLevelService>() == null) GameHandler.ServicesForStandIn.Add(new NextLevelService());
+        if (GameHandler.GetService<NextLevelService>() == null) GameHandler.RegisterServiceForStandIn(new NextLevelService());
         Debug.Log("Level loaded: Airport");
     }
 
@@ -274,7 +250,7 @@ public static partial class StandInGame
         };
         Zorro.Core.SingletonAsset<MapBaker>.Instance = baker;
         var service = GameHandler.GetService<NextLevelService>();
-        if (service == null) GameHandler.ServicesForStandIn.Add(service = new NextLevelService());
+        service ??= GameHandler.RegisterServiceForStandIn(new NextLevelService());
         service.Data = new LoginResponse { VersionOkay = true, LevelIndex = dailyIndex, Message = "daily" };
     }
 
@@ -285,7 +261,8 @@ public static partial class StandInGame
         var go = new GameObject("Character [" + owner.NickName + "]", typeof(Photon.Pun.PhotonView));
         go.transform.position = position;
         var view = go.GetComponent<Photon.Pun.PhotonView>();
-        view.Owner = view.Controller = owner;
+        view.OwnerActorNr = owner.ActorNumber;
+        view.Controller = owner;
         view.IsMine = owner.IsLocal;
         view.ViewID = owner.ActorNumber * 1000 + 1;
         var character = go.AddComponent<Character>();
@@ -307,7 +284,12 @@ public static partial class StandInGame
     }
 
     /// <summary>The local player is in this Steam lobby (the game's lobby handler service knows it).</summary>
-    public static void Lobby(ulong lobbyId) => GameHandler.ServicesForStandIn.Add(new SteamLobbyHandler(lobbyId));
+    public static void Lobby(ulong lobbyId)
+    {
+        GameHandler.RegisterServiceForStandIn(new SteamLobbyHandler());
+        Steamworks.SteamLobbyHost.Add(lobbyId, 0, Photon.Pun.PhotonNetwork.PlayerList.Length, 4);
+        Steamworks.SteamLobbyHost.CurrentLobby = lobbyId;
+    }
 
     /// <summary>Solid ground at this height.</summary>
     public static void Ground(float height)

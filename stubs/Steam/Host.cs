@@ -1,5 +1,5 @@
-// Stand-in for Steamworks.NET (SteamMatchmaking): the lobby calls the Host page makes (lock, member limit) and the
-// lobby creation its More Scouts patch raises. Each call is one log line; Steam answers yes.
+// Stand-in for Steamworks.NET (SteamMatchmaking): the lobby creation that the Host page's More Scouts patch raises
+// (one log line).
 namespace Steamworks
 {
     public enum ELobbyType { k_ELobbyTypePrivate = 0, k_ELobbyTypeFriendsOnly = 1, k_ELobbyTypePublic = 2, k_ELobbyTypeInvisible = 3 }
@@ -15,18 +15,6 @@ namespace Steamworks
         {
             UnityEngine.Debug.Log("Steam: CreateLobby " + eLobbyType + " for " + cMaxMembers + " members");
             return default;
-        }
-
-        public static bool SetLobbyJoinable(CSteamID steamIDLobby, bool bLobbyJoinable)
-        {
-            UnityEngine.Debug.Log("Steam: SetLobbyJoinable " + steamIDLobby + " " + bLobbyJoinable);
-            return true;
-        }
-
-        public static bool SetLobbyMemberLimit(CSteamID steamIDLobby, int cMaxMembers)
-        {
-            UnityEngine.Debug.Log("Steam: SetLobbyMemberLimit " + steamIDLobby + " " + cMaxMembers);
-            return true;
         }
     }
 }

@@ -1,8 +1,6 @@
-// Stand-in for UnityEngine: what the Host page's runtimes use: coroutines (stepped once a frame after Update; null,
-// WaitForSeconds, WaitForSecondsRealtime, a nested IEnumerator or Coroutine), vector and math helpers, Random,
+// Stand-in for UnityEngine: what the Host page's runtimes use: vector and math helpers, Random,
 // component look-ups, and Physics.RaycastAll, where each enabled non-trigger collider is a flat floor at the height of
 // its transform (the stand-in has no shapes).
-using System.Collections;
 using System.Globalization;
 
 namespace UnityEngine
@@ -82,78 +80,5 @@ namespace UnityEngine
                 .Select(h => new RaycastHit { collider = h.collider, distance = h.distance, point = new Vector3(origin.x, h.collider.transform.position.y, origin.z), normal = Vector3.up })
                 .ToArray();
         }
-    }
-
-    public partial class WaitForSeconds
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) => this.seconds = seconds;
-    }
-
-    public partial class WaitForSecondsRealtime
-    {
-        internal readonly float seconds;
-        public WaitForSecondsRealtime(float time) => seconds = time;
-    }
-
-    public sealed partial class Coroutine
-    {
-        private static readonly List<Coroutine> Running = new();
-        private readonly Stack<IEnumerator> _stack = new();
-        private readonly MonoBehaviour _owner;
-        private float _waitUntil = float.MinValue, _waitUntilRealtime = float.MinValue;
-        private Coroutine _waitFor;
-        internal bool done;
-
-        static Coroutine() => StandInEngine.Resetting += Running.Clear;
-
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            _owner = owner;
-            _stack.Push(routine);
-            Running.Add(this);
-            Step(); // runs to its first yield at once, as Unity does
-        }
-
-        internal static void StepAll()
-        {
-            foreach (var routine in Running.ToList())
-            {
-                if (!routine.done) routine.Step();
-                if (routine.done) Running.Remove(routine);
-            }
-        }
-
-        internal static void StopAll(MonoBehaviour owner)
-        {
-            foreach (var routine in Running.Where(r => r._owner == (object)owner)) routine.done = true;
-        }
-
-        private void Step()
-        {
-            if (!_owner || !_owner.isActiveAndEnabled) { done = true; return; }
-            if (Time.time < _waitUntil || Time.unscaledTime < _waitUntilRealtime || (_waitFor != null && !_waitFor.done)) return;
-            _waitFor = null;
-            while (_stack.Count > 0)
-            {
-                var top = _stack.Peek();
-                if (!top.MoveNext()) { _stack.Pop(); continue; }
-                switch (top.Current)
-                {
-                    case IEnumerator nested: _stack.Push(nested); continue;
-                    case WaitForSeconds wait: _waitUntil = Time.time + wait.seconds; return;
-                    case WaitForSecondsRealtime wait: _waitUntilRealtime = Time.unscaledTime + wait.seconds; return;
-                    case Coroutine other: _waitFor = other; return;
-                    default: return;
-                }
-            }
-            done = true;
-        }
-    }
-
-    public partial class MonoBehaviour
-    {
-        public Coroutine StartCoroutine(IEnumerator routine) => new(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
     }
 }
