@@ -37,4 +37,26 @@ public static class MenuFeatures
     public static bool ThirdPersonCamera { get; set; }
     public static bool InfiniteEmote { get; set; }
     public static bool PeakKickDropMode { get; set; }
+    public static bool ExcludeSelfFromAllActions { get; set; } = true;
+    public static bool MoreScouts { get; set; }
+    public static bool ExtraCampfireFood { get; set; }
+    public static bool ReviveLateJoinPlayers { get; set; }
+    public static bool LateJoinAntiFling { get; set; }
+    public static bool HostOnlyKiosk { get; set; }
+    public static bool CustomMap { get; set; }
+    public static bool RawNicknameOverride { get; set; }
+    public static bool VoiceChatFixer { get; set; } = true;
+    public static bool HearPassedOutPlayers { get; set; }
+    public static bool TextChat { get; set; }
+    public static bool ChatShowAvatars { get; set; } = true;
+    public static bool ChatShowTimestamps { get; set; } = true;
+    public static bool ChatAllowRichText { get; set; }
+    public static bool SkipIntroOnStartup { get; set; }
+    public static bool BypassLoginVersionCheck { get; set; }
+    public static bool DisableClientSideTimeout { get; set; }
+    public static bool JoinLeaveNotifications { get; set; } = true;
+    public static bool HostChangeNotifications { get; set; } = true;
+    public static bool GameTextTagNotifications { get; set; } = true;
+    public static bool PlayerLifeNotifications { get; set; } = true;
+    public static bool RpcNotifications { get; set; } = true;
 }

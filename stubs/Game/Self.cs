@@ -137,7 +137,6 @@ public partial class BackpackSlot : ItemSlot
 public partial class Player
 {
     public static Player localPlayer;
-    public BackpackSlot backpackSlot;
 }
 
 public partial class BackpackVisuals : MonoBehaviour

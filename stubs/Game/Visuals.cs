@@ -30,11 +30,6 @@ public partial class OrbFogHandler : MonoBehaviour
 
 public partial class Character
 {
-    public bool isBot, isZombie;
-    public bool IsRegisteredToPlayer { get; set; }
-    public Vector3 LastLivingPosition { get; set; }
-    public Vector3 Head { get; set; }
-    public PlayerGhost Ghost;
     public float maxStaminaForStandIn = 1f; // stand-in storage: what GetMaxStamina returns
     public float GetMaxStamina() => maxStaminaForStandIn;
 }

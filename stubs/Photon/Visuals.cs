@@ -11,11 +11,3 @@ namespace Photon.Pun
     }
 }
 
-namespace Photon.Pun
-{
-    public partial class PhotonView
-    {
-        public Photon.Realtime.Player Owner { get; set; }      // set by the host
-        public Photon.Realtime.Player Controller { get; set; } // set by the host
-    }
-}

@@ -35,7 +35,6 @@ namespace UnityEngine
 
     public partial struct RaycastHit
     {
-        public float distance { get; set; }
         public Transform transform { get; set; }
     }
 
@@ -94,7 +93,6 @@ namespace UnityEngine
 {
     public partial struct Vector3
     {
-        public Vector3 normalized { get { var v = this; v.Normalize(); return v; } }
 
         public void Normalize()
         {
@@ -128,9 +126,4 @@ namespace UnityEngine
         public Vector3 right => localRotation * new Vector3(1f, 0f, 0f);
     }
 
-    public partial class Component
-    {
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-    }
 }
