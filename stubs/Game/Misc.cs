@@ -42,3 +42,86 @@ public static class CloudAPI
 {
     public static void CheckVersion(Action<LoginResponse> response) => Debug.Log("CloudAPI.CheckVersion: request sent to the login server");
 }
+
+/// <summary>Spawns the players' characters; the Crossplay Network Fix wraps its spawn routines.</summary>
+public class CharacterSpawner : MonoBehaviour { }
+
+/// <summary>
+/// A character's voice: it checks whether the local user may talk with each player (Steam's block list). The check
+/// reads the player's user ID; the asynchronous form waits a frame and then checks.
+/// </summary>
+public class CharacterVoiceHandler : MonoBehaviour
+{
+    private void Start() { }
+    private void OnDisable() { }
+    private void OnDestroy() { }
+
+    private void CheckCommunicationWithUser(Photon.Realtime.Player p)
+    {
+        object userId = p.UserId;
+        Debug.Log("CharacterVoiceHandler: checked communication with user " + (string)userId);
+    }
+
+    private System.Collections.IEnumerator AsyncCheckCommunicationWithUser(Photon.Realtime.Player p)
+    {
+        yield return null;
+        CheckCommunicationWithUser(p);
+    }
+}
+
+public partial class Character
+{
+    public bool isBot, isZombie;
+}
+
+public partial class CharacterData
+{
+    public bool isMuted, isBlocked;
+}
+
+public class MushroomZombie : MonoBehaviour { }
+public class Scoutmaster : MonoBehaviour { }
+
+public enum ItemState { Ground, Held, InBackpack }
+
+public partial class Item
+{
+    public ItemState itemState;
+    public Character holderCharacter, wearerCharacter;
+}
+
+/// <summary>The game's scene state and services; the host sets them as its scenes load.</summary>
+public static class GameHandler
+{
+    public static bool Initialized { get; set; }
+    public static bool IsInMultiplayerScene { get; set; }
+    public static bool IsInGameplayScene { get; set; }
+    public static bool IsOnIslandAndInitialized { get; set; }
+    public static List<object> Services { get; } = new(); // host hook: the services the game has started
+    public static T GetService<T>() where T : class => Services.OfType<T>().FirstOrDefault();
+    static GameHandler() => StandInEngine.Resetting += () =>
+    {
+        Initialized = IsInMultiplayerScene = IsInGameplayScene = IsOnIslandAndInitialized = false;
+        Services.Clear();
+    };
+}
+
+/// <summary>Loads the installed expedition map bundles; a bundle the host holds answers at once.</summary>
+public class MapBundleService
+{
+    public List<MapBundleData> Installed { get; } = new(); // host hook: the installed bundles by map index
+
+    public MapBundleData LoadBundlesNearestIndex(int index, bool unloadOthers)
+    {
+        Debug.Log("MapBundleService: loading the bundle nearest map " + index);
+        return Installed.OrderBy(data => Math.Abs(data.Index - index)).FirstOrDefault();
+    }
+
+    public class MapBundleData
+    {
+        public int Index; // host hook
+        public bool Loading { get; set; }
+        private AssetBundle m_assetBundle;
+        public void SetBundle(AssetBundle bundle) => m_assetBundle = bundle; // host hook
+    }
+}
