@@ -195,4 +195,23 @@ public class MiscTests
         new JoinDiscord().Execute();
         Assert.Contains("OpenURL: https://discord.gg/exampleinvite", Game.Log);
     }
+
+    [Fact]
+    public void KeybindToggleToastsFollowTheirNotificationToggle()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        Game.Go("Settings", "HUD & UI");
+        Game.Select("Watermark");
+        Game.Press(KeyCode.F8, KeyCode.K);
+        Game.Press(KeyCode.Insert);
+
+        Game.Press(KeyCode.K);
+        Assert.Contains("Keybind Toggle\nWatermark - Enabled by K", Game.Screen);
+
+        TelvaRen.UI.NotificationSettings.KeybindToggles = false;
+        Game.Press(KeyCode.K);
+        Assert.DoesNotContain("Keybind Toggle\nWatermark - Disabled by K", Game.Screen);
+        Assert.False(Game.Feature<TelvaRen.Features.Visuals.Watermark>().Enabled);
+    }
 }
