@@ -43,9 +43,6 @@ public static class CloudAPI
     public static void CheckVersion(Action<LoginResponse> response) => Debug.Log("CloudAPI.CheckVersion: request sent to the login server");
 }
 
-/// <summary>Spawns the players' characters; the Crossplay Network Fix wraps its spawn routines.</summary>
-public class CharacterSpawner : MonoBehaviour { }
-
 /// <summary>
 /// A character's voice: it checks whether the local user may talk with each player (Steam's block list). The check
 /// reads the player's user ID; the asynchronous form waits a frame and then checks.
@@ -69,11 +66,6 @@ public class CharacterVoiceHandler : MonoBehaviour
     }
 }
 
-public partial class Character
-{
-    public bool isBot, isZombie;
-}
-
 public partial class CharacterData
 {
     public bool isMuted, isBlocked;
@@ -82,11 +74,8 @@ public partial class CharacterData
 public class MushroomZombie : MonoBehaviour { }
 public class Scoutmaster : MonoBehaviour { }
 
-public enum ItemState { Ground, Held, InBackpack }
-
 public partial class Item
 {
-    public ItemState itemState;
     public Character holderCharacter, wearerCharacter;
 }
 
