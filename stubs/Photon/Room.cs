@@ -147,9 +147,11 @@ namespace Photon.Pun
         }
 
         /// <summary>A remote player enters the room (the next actor number).</summary>
-        public static Player Join(string nick, string userId = null)
+        public static Player Join(string nick, string userId = null, Hashtable properties = null)
         {
             var player = new Player(_nextActor++, nick, false) { UserId = userId ?? Guid.NewGuid().ToString() };
+            // A joiner's properties arrive with its join, before the enter callback.
+            foreach (var pair in properties ?? new Hashtable()) player.CustomProperties[pair.Key] = pair.Value;
             PhotonNetwork.CurrentRoom.Players[player.ActorNumber] = player;
             UnityEngine.Debug.Log("Photon: " + player + " entered the room");
             Raise(c => c.OnPlayerEnteredRoom(player));

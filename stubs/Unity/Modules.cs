@@ -21,7 +21,7 @@ namespace UnityEngine
         public Vector2 pivot { get; set; } = new(0.5f, 0.5f);
         public Vector2 sizeDelta { get; set; }
         public Vector2 anchoredPosition { get; set; }
-        private Rect rect => new(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
+        public Rect rect => new(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
 
         // Corners: bottom-left, top-left, top-right, bottom-right (no rotation or scale).
         public void GetWorldCorners(Vector3[] fourCornersArray)

@@ -9,6 +9,14 @@ namespace TelvaRen.Features.Actions;
 internal static class PlayerOwnershipActions
 {
     /// <summary>
+    /// Called on every room join, leave and disconnect. The kick above keeps nothing between
+    /// calls, so there is no per-room state to clear.
+    /// </summary>
+    internal static void ResetRoomState()
+    {
+    }
+
+    /// <summary>
     /// Checks run in order: room, view, controller, self, host. Each failed check warns and returns
     /// before any kick is sent.
     /// </summary>

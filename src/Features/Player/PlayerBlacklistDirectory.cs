@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using TelvaRen.Core;
-using TelvaRen.Features.Network.Blacklist;
-using TelvaRen.Features.Network.Recent_Players;
 using TelvaRen.Runtime.Player;
 using UnityEngine;
 

@@ -9,10 +9,8 @@
 namespace TelvaRen.Features.Player
 {
     using TelvaRen.Core;
-    using TelvaRen.Features.Room;
     using TelvaRen.Runtime.Player;
     using TelvaRen.UI;
-    using TelvaRen.UI.Display;
     using UnityEngine;
 
     /// <summary>

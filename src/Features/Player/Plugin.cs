@@ -11,43 +11,18 @@ using System.Linq.Expressions;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Globalization;
-using UnityEngine.Profiling;
 using TelvaRen.Runtime.World;
-using TelvaRen.Features.Overlay;
 using TelvaRen.Runtime;
 using TelvaRen.Core;
-using TelvaRen.Features.Highway;
-using TelvaRen.Features.Monkey;
 using TelvaRen.Runtime.Player;
-using TelvaRen.Runtime.Audio;
-using TelvaRen.UI.Discord;
-using TelvaRen.Runtime.Photon;
-using TelvaRen.Harmony.Patches;
 using TelvaRen.Features.Player;
-using TelvaRen.Features.UI;
-using TelvaRen.Features.Movement;
-using TelvaRen.Features.Projectiles;
-using TelvaRen.Features.Audio;
-using TelvaRen.Features.Teleport;
 using TelvaRen.Features.World;
-using TelvaRen.Features.Misc;
-using TelvaRen.UI.Pages;
-using TelvaRen.UI.Components;
-using TelvaRen.UI.Layout;
-using TelvaRen.UI.Notifications;
-using TelvaRen.UI.Input;
-using TelvaRen.UI.Theme;
-using TelvaRen.UI.WarningOverlay;
-using TelvaRen.Model;
 using BepInEx;
 using BepInEx.Logging;
-using BepInEx.Configuration;
 using HarmonyLib;
 using Photon.Realtime;
 using Photon.Pun;
-using Photon.Voice.PUN;
 using ExitGames.Client.Photon;
-using LocalCacheClasses;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
@@ -56,10 +31,8 @@ using UnityEngine.SceneManagement;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.LowLevel;
 using Steamworks;
 using Newtonsoft.Json;
-using TelvaRen.Harmony.Patches.Misc;
 
 namespace TelvaRen.Features.Player;
 
@@ -118,7 +91,7 @@ public static class RecentPlayersStore
         if (player == null || player.IsLocal)
             return;
 
-        string flagText = PlayerFlagDetector.GetFlagText(player, ignoreUnknown: true);
+        string flagText = PlayerFlagDetector.GetFlagText(player, includeDetectedModder: false);
 
         RecordLivePlayer(
             PlayerPlatform.Detect(player.CustomProperties?["PlatformFamily"], TryGetSteamId(player) != 0UL),
@@ -184,7 +157,7 @@ public static class RecentPlayersStore
             player.UserId,
             PhotonNetwork.CurrentRoom != null ? PhotonNetwork.CurrentRoom.Name : string.Empty,
             string.IsNullOrEmpty(PhotonNetwork.CloudRegion) ? string.Empty : PhotonNetwork.CloudRegion,
-            PlayerFlagDetector.GetFlagText(player, ignoreUnknown: true),
+            PlayerFlagDetector.GetFlagText(player, includeDetectedModder: false),
             PlayerPlatform.Detect(player.CustomProperties?["PlatformFamily"], TryGetSteamId(player) != 0UL));
     }
 

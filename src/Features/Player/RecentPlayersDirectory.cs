@@ -6,7 +6,6 @@ using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
 using TelvaRen.Core;
-using TelvaRen.Features.Network.Recent_Players;
 using TelvaRen.Runtime.Player;
 
 namespace TelvaRen.Features.Player;
@@ -179,7 +178,7 @@ public class RecentPlayersDirectory : Feature, IMenuRowProvider, IMenuSidePanelP
         rows.Add(PlayerBlacklistStore.Contains(record)
             ? new RemoveRecentPlayerFromBlacklist()
             : new AddRecentPlayerToBlacklist());
-        rows.Add(new SetPlayerNote(record.Id, record.Note, useClipboard: false));
+        rows.Add(new SetPlayerNote(record.Id, record.Note, isBlacklist: false));
         rows.Add(new RemoveRecentPlayer());
         return rows;
     }

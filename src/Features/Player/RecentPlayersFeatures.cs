@@ -11,10 +11,8 @@
 namespace TelvaRen.Features.Player
 {
     using TelvaRen.Core;
-    using TelvaRen.Features.Room;
     using TelvaRen.Runtime.Player;
     using TelvaRen.UI;
-    using TelvaRen.UI.Display;
     using System;
     using System.Globalization;
     using UnityEngine;

@@ -6,7 +6,6 @@
 namespace TelvaRen.Features.Player
 {
     using TelvaRen.Core;
-    using TelvaRen.Features.Room;
     using TelvaRen.Runtime.Player;
 
     /// <summary>

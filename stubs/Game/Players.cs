@@ -1,0 +1,73 @@
+// Stand-in for the game's own assembly (Assembly-CSharp): what Network > Players, Recent Players and the blacklist touch
+// (the player handler's kick, the spectate camera, the Steam lobby handler, the session kick). A kick is logged.
+using System.Collections.Generic;
+using Photon.Pun;
+using Steamworks;
+using UnityEngine;
+using Zorro.Core;
+
+public partial class MainCameraMovement : Singleton<MainCameraMovement> { }
+
+public partial class SteamLobbyHandler
+{
+    public CSteamID LobbySteamId => m_currentLobby;
+    private Optionable<CSteamID> m_currentlyRequestingRoomID;
+
+    private void SendRoomID() => Debug.Log("Steam: room id sent to lobby " + LobbySteamId.m_SteamID);
+    private void OnLobbyChat(LobbyChatMsg_t param) { }
+}
+
+public static partial class PlayerHandler
+{
+    public static Player GetPlayer(int actorNumber) => TryGetPlayer(actorNumber, out var player) ? player : null;
+    public static Player GetPlayer(Photon.Realtime.Player photonPlayer) => photonPlayer == null ? null : GetPlayer(photonPlayer.ActorNumber);
+
+    public static void Kick(int actorNumber) => Debug.Log("Game: PlayerHandler.Kick actor " + actorNumber);
+}
+
+namespace Peak.Network
+{
+    public static partial class NetCode
+    {
+        public static readonly SessionService Session = new();
+    }
+
+    public partial class SessionService
+    {
+        public void Kick(string userId) => Debug.Log("Game: session kick of user " + userId);
+    }
+}
+
+namespace Zorro.Core
+{
+    public partial struct Optionable<T>
+    {
+        public bool IsSome { get; private set; }
+        public bool IsNone => !IsSome;
+        public T Value { get; private set; }
+        public static Optionable<T> None => default;
+        public static Optionable<T> Some(T value) => new() { IsSome = true, Value = value };
+    }
+}
+
+namespace Zorro.Core.Serizalization
+{
+    using System.Text;
+    using Unity.Collections;
+
+    public partial class BinarySerializer : System.IDisposable
+    {
+        private readonly List<byte> _bytes = new();
+        public BinarySerializer(int size, Allocator allocator) { }
+        public NativeArray<byte> buffer => new(_bytes.ToArray());
+        public void WriteByte(byte value) => _bytes.Add(value);
+        public void WriteString(string value, Encoding encoding) => _bytes.AddRange(encoding.GetBytes(value ?? string.Empty));
+        public void Dispose() { }
+    }
+
+    public static partial class NativeArrayExtensions
+    {
+        public static byte[] ToByteArray(this NativeArray<byte> array) => array.ToArray();
+    }
+}
+
