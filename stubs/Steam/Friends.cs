@@ -128,3 +128,32 @@ namespace Steamworks
         }
     }
 }
+
+namespace Steamworks
+{
+    /// <summary>
+    /// The host's side of Steam: the users a session brings (the local user, other players, friends). Only GameHost lines
+    /// and tests call it.
+    /// </summary>
+    public static class SteamHost
+    {
+        public const uint GameAppId = 3527290u; // the game's Steam app id
+        private static ulong _users;
+
+        /// <summary>A Steam user with that persona name (the next individual account id).</summary>
+        public static CSteamID NewUser(string name)
+        {
+            var id = new CSteamID(76561198000000000ul + ++_users);
+            SteamFriends.PersonaNames[id.m_SteamID] = name;
+            return id;
+        }
+
+        /// <summary>A friend of the local user: online, or playing the game in that lobby (0: not in a lobby).</summary>
+        public static StandInFriend AddFriend(string name, bool playing = false, ulong lobby = 0)
+        {
+            var friend = new StandInFriend { Id = NewUser(name), Name = name, AppId = playing ? GameAppId : 0, Lobby = new CSteamID(lobby) };
+            SteamFriends.Friends.Add(friend);
+            return friend;
+        }
+    }
+}
