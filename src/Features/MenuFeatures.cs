@@ -39,4 +39,19 @@ public static class MenuFeatures
     public static bool LateJoinAntiFling { get; set; }
     public static bool HostOnlyKiosk { get; set; }
     public static bool CustomMap { get; set; }
+    public static bool RawNicknameOverride { get; set; }
+    public static bool VoiceChatFixer { get; set; } = true;
+    public static bool HearPassedOutPlayers { get; set; }
+    public static bool TextChat { get; set; }
+    public static bool ChatShowAvatars { get; set; } = true;
+    public static bool ChatShowTimestamps { get; set; } = true;
+    public static bool ChatAllowRichText { get; set; }
+    public static bool SkipIntroOnStartup { get; set; }
+    public static bool BypassLoginVersionCheck { get; set; }
+    public static bool DisableClientSideTimeout { get; set; }
+    public static bool JoinLeaveNotifications { get; set; } = true;
+    public static bool HostChangeNotifications { get; set; } = true;
+    public static bool GameTextTagNotifications { get; set; } = true;
+    public static bool PlayerLifeNotifications { get; set; } = true;
+    public static bool RpcNotifications { get; set; } = true;
 }

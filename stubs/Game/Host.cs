@@ -94,14 +94,8 @@ public partial class NextLevelService
 /// <summary>The game's Steam lobby handler; the host sets the lobby the local player is in.</summary>
 public partial class SteamLobbyHandler
 {
-    private Steamworks.CSteamID m_currentLobby;
-    public SteamLobbyHandler(ulong lobby) => m_currentLobby = new Steamworks.CSteamID(lobby); // stand-in: the host's lobby
-
-    public bool InSteamLobby(out Steamworks.CSteamID lobbyID)
-    {
-        lobbyID = m_currentLobby;
-        return m_currentLobby.IsValid();
-    }
+    public SteamLobbyHandler() { }
+    public SteamLobbyHandler(ulong lobby) => Steamworks.SteamLobbyHost.CurrentLobby = lobby; // stand-in: the host's lobby
 }
 
 public partial class GameUtils : MonoBehaviour
@@ -202,7 +196,6 @@ public partial class Item
 public partial class NetworkConnector : Photon.Pun.MonoBehaviourPunCallbacks
 {
     public void OnCreatedRoom() { }
-    public override void OnJoinedRoom() { }
 }
 
 namespace Zorro.Core

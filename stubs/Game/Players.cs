@@ -10,7 +10,7 @@ public partial class MainCameraMovement : Singleton<MainCameraMovement> { }
 
 public partial class SteamLobbyHandler
 {
-    public CSteamID LobbySteamId => m_currentLobby;
+    public CSteamID LobbySteamId => new(SteamLobbyHost.CurrentLobby);
     private Optionable<CSteamID> m_currentlyRequestingRoomID;
 
     private void SendRoomID() => Debug.Log("Steam: room id sent to lobby " + LobbySteamId.m_SteamID);

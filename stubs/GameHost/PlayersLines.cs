@@ -20,7 +20,8 @@ internal static class PlayersLines
         {
             case "room":
                 SteamUser.LocalId = SteamHost.NewUser("Me");
-                GameHandler.ServicesForStandIn.Add(new SteamLobbyHandler(Lobby));
+                SteamLobbyHost.Add(Lobby, SteamUser.LocalId.m_SteamID, 1, 4);
+                GameHandler.RegisterServiceForStandIn(new SteamLobbyHandler(Lobby));
                 return RoomLines.Run(line);
             case "join": Join(rest); return true;
             case "friend": Friend(rest); return true;

@@ -1,13 +1,5 @@
-// Stand-in for Photon PUN (Photon.Pun): the connection state the Host page's and the actions' checks read. Being in a
-// room means being connected.
-namespace Photon.Pun
-{
-    public static partial class PhotonNetwork
-    {
-        public static bool IsConnected => InRoom;
-    }
-}
-
+// Stand-in for Photon PUN (Photon.Pun): room requests, RPCs run on the sender, view owners and controllers that the Host
+// page and the actions use (PhotonNetwork.IsConnected is in Connection.cs).
 namespace Photon.Realtime
 {
     public partial class RoomOptions

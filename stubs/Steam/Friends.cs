@@ -107,20 +107,8 @@ namespace Steamworks
             => Debug.Log($"Steam: overlay {pchDialog} for {steamID.m_SteamID}");
     }
 
-    public static partial class SteamUtils
-    {
-        public static bool GetImageSize(int iImage, out uint pnWidth, out uint pnHeight) { pnWidth = pnHeight = 0; return false; }
-        public static bool GetImageRGBA(int iImage, byte[] pubDest, int nDestBufferSize) => false;
-    }
-
     public static partial class SteamMatchmaking
     {
-        public static bool InviteUserToLobby(CSteamID steamIDLobby, CSteamID steamIDInvitee)
-        {
-            Debug.Log($"Steam: invite {steamIDInvitee.m_SteamID} to lobby {steamIDLobby.m_SteamID}");
-            return steamIDLobby.m_SteamID != 0;
-        }
-
         public static bool SendLobbyChatMsg(CSteamID steamIDLobby, byte[] pvMsgBody, int cubMsgBody)
         {
             Debug.Log($"Steam: lobby {steamIDLobby.m_SteamID} chat message ({cubMsgBody} bytes: {System.Text.Encoding.ASCII.GetString(pvMsgBody, 0, cubMsgBody)})");

@@ -1,22 +1,10 @@
-// Stand-in for Unity (UnityEngine core, IMGUI clipboard, image decoding, uGUI, EventSystems, URP, Collections) as the
-// Network > Players part uses it: the clipboard of the copy rows, platform icons, render textures and bounds for the
+// Stand-in for Unity (UnityEngine core, image decoding, uGUI, EventSystems, URP, Collections) as the
+// Network > Players part uses it: platform icons, render textures and bounds for the
 // selected player's preview, and the uGUI window and camera of the spectate picture-in-picture.
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public partial class GUIUtility
-    {
-        private static string _copyBuffer = "";
-
-        /// <summary>The operating system clipboard; setting it is logged.</summary>
-        public static string systemCopyBuffer
-        {
-            get => _copyBuffer;
-            set { _copyBuffer = value ?? ""; Debug.Log("Clipboard: " + _copyBuffer); }
-        }
-    }
-
     public static partial class ImageConversion
     {
         /// <summary>The stand-in does not decode images: the texture keeps its size and the load reports success.</summary>
@@ -36,7 +24,6 @@ namespace UnityEngine
     public partial struct Rect
     {
         public float xMin => x;
-        public float yMin => y;
         public Vector2 size => new(width, height);
     }
 
