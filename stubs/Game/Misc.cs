@@ -31,6 +31,12 @@ public class PauseMenuHandler : MonoBehaviour
     private void OnDisable() { }
 }
 
+/// <summary>The login server's answer to the version check.</summary>
+public partial class LoginResponse
+{
+    public bool VersionOkay;
+}
+
 /// <summary>The game's calls to its login server. The server's answer never comes on the stand-in.</summary>
 public static class CloudAPI
 {

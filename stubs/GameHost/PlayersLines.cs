@@ -20,9 +20,9 @@ internal static class PlayersLines
         {
             case "room":
                 SteamUser.LocalId = SteamHost.NewUser("Me");
-                SteamLobbyHost.Add(Lobby, SteamUser.LocalId.m_SteamID, 1, 4);
-                GameHandler.RegisterServiceForStandIn(new SteamLobbyHandler(Lobby));
-                return RoomLines.Run(line);
+                RoomLines.Run(line);
+                StandInGame.Lobby(Lobby);
+                return true;
             case "join": Join(rest); return true;
             case "friend": Friend(rest); return true;
             default: return false;

@@ -1,5 +1,6 @@
-// Stand-in for Photon PUN (Photon.Pun): room requests, RPCs run on the sender, view owners and controllers that the Host
-// page and the actions use (PhotonNetwork.IsConnected is in Connection.cs).
+// Stand-in for Photon PUN and Realtime: the room requests the Host page's More Scouts patches watch (one log line
+// each), room-owned item instances, a view's controller, and RPCs to All run at once on the sender too.
+
 namespace Photon.Realtime
 {
     public partial class RoomOptions
@@ -54,9 +55,7 @@ namespace Photon.Pun
 
     public partial class PhotonView
     {
-        public Player Owner { get; set; }
         public Player Controller { get; set; }
-        public int OwnerActorNr => Owner?.ActorNumber ?? 0;
         public int ControllerActorNr => Controller?.ActorNumber ?? OwnerActorNr;
 
         /// <summary>PUN runs an RPC sent to All at once on the sender too: the [PunRPC] method of that name on the view's

@@ -59,3 +59,11 @@ namespace Photon.Voice.PUN
     }
 }
 
+namespace Photon.Pun
+{
+    public partial class PhotonView
+    {
+        public int OwnerActorNr { get; set; }
+        public Player Owner => PhotonNetwork.CurrentRoom?.GetPlayer(OwnerActorNr, false);
+    }
+}

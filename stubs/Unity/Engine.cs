@@ -252,7 +252,6 @@ namespace UnityEngine
             foreach (var b in Active()) if (!b.started && b.isActiveAndEnabled) { b.started = true; Call(b, "Start"); }
             Each("FixedUpdate");
             Each("Update");
-            Coroutine.StepAll();
             Each("LateUpdate");
 
             DrawnText = new List<string>();
