@@ -30,23 +30,17 @@ public partial class Character
     public PhotonView photonView => GetComponent<PhotonView>();
 }
 
-/// <summary>The game's services, looked up by type; the host registers the ones that exist.</summary>
+/// <summary>The game's services, one instance of each per game session, looked up by type.</summary>
 public partial class GameHandler : MonoBehaviour
 {
     private static readonly Dictionary<Type, object> Services = new();
 
     static GameHandler() => StandInEngine.Resetting += Services.Clear;
 
-    public static T GetService<T>() where T : class => Services.TryGetValue(typeof(T), out var service) ? (T)service : null;
+    public static T GetService<T>() where T : class =>
+        (T)(Services.TryGetValue(typeof(T), out var service) ? service : Services[typeof(T)] = Activator.CreateInstance(typeof(T)));
 
     public static void ClearStatus<T>() => Debug.Log("Game: ClearStatus " + typeof(T).Name);
-
-    /// <summary>Host hook: the service exists in the running game.</summary>
-    public static T RegisterServiceForStandIn<T>(T service) where T : class
-    {
-        Services[typeof(T)] = service;
-        return service;
-    }
 }
 
 public partial class IsDisconnectingForRegionSwap { }
@@ -90,6 +84,10 @@ public partial class SteamLobbyHandler
     public enum MessageType { LobbyInfo, RoomID }
 
     private CSteamID m_currentLobby;
+    private readonly Callback<LobbyEnter_t> m_lobbyEnter;
+
+    /// <summary>The game listens for Steam's lobby-enter results from the start.</summary>
+    public SteamLobbyHandler() => m_lobbyEnter = Callback<LobbyEnter_t>.Create(OnLobbyEnter);
 
     public bool InSteamLobby(out CSteamID lobbyID)
     {

@@ -19,7 +19,8 @@ public class UsernameValue : TextFeature, ITransientFeature
     {
         Name = "Username";
         Description = "Nickname to use in the room. Set applies it; Reset returns to the game's own name.";
-        MaxLength = 32;
+        // No limit here: the runtime cuts the sanitized name at whole text elements.
+        MaxLength = 0;
     }
 
     public override string GetDisplayValue() =>
