@@ -124,6 +124,7 @@ public class NetworkPart2Tests
         if (Isolated.Outside(this)) return;
         Game.Start();
         UseThisRunsSteam();
+        GameHandler.RegisterServiceForStandIn(new SteamLobbyHandler());
 
         Assert.False(SteamLobbyJoinCoordinator.RequestJoin(0UL, SteamJoinSource.TelvaRenMenu));
         Assert.True(SteamLobbyJoinCoordinator.RequestJoin(LobbyId, SteamJoinSource.SteamInvite));

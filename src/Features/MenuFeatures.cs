@@ -32,6 +32,13 @@ public static class MenuFeatures
     public static bool HideRain { get; set; }
     public static bool PingDistanceDisplay { get; set; }
     public static bool GhostPing { get; set; }
+    public static bool ExcludeSelfFromAllActions { get; set; } = true;
+    public static bool MoreScouts { get; set; }
+    public static bool ExtraCampfireFood { get; set; }
+    public static bool ReviveLateJoinPlayers { get; set; }
+    public static bool LateJoinAntiFling { get; set; }
+    public static bool HostOnlyKiosk { get; set; }
+    public static bool CustomMap { get; set; }
     public static bool RawNicknameOverride { get; set; }
     public static bool VoiceChatFixer { get; set; } = true;
     public static bool HearPassedOutPlayers { get; set; }

@@ -31,12 +31,6 @@ public class PauseMenuHandler : MonoBehaviour
     private void OnDisable() { }
 }
 
-/// <summary>The login server's answer to the version check.</summary>
-public class LoginResponse
-{
-    public bool VersionOkay;
-}
-
 /// <summary>The game's calls to its login server. The server's answer never comes on the stand-in.</summary>
 public static class CloudAPI
 {

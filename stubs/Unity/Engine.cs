@@ -252,6 +252,7 @@ namespace UnityEngine
             foreach (var b in Active()) if (!b.started && b.isActiveAndEnabled) { b.started = true; Call(b, "Start"); }
             Each("FixedUpdate");
             Each("Update");
+            Coroutine.StepAll();
             Each("LateUpdate");
 
             DrawnText = new List<string>();
