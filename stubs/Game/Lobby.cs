@@ -156,3 +156,27 @@ namespace Portningsbolaget.Platforms
         public static Platform Platform { get; } = new();
     }
 }
+
+namespace Portningsbolaget.Platforms
+{
+    public static partial class PlatformUtility
+    {
+        [Flags]
+        public enum PlatformFamily { Windows = 1, OSX = 2, Android = 4, IOS = 8, Switch = 16, PlayStation = 32, Xbox = 64 }
+    }
+}
+
+namespace Portningsbolaget.Utilities
+{
+    public static partial class Utilities
+    {
+        /// <summary>Host hook: what a room code's second character says (platform family, modded).</summary>
+        public static readonly Dictionary<char, (Platforms.PlatformUtility.PlatformFamily, bool)> CodesForStandIn = new();
+
+        static Utilities() => StandInEngine.Resetting += CodesForStandIn.Clear;
+
+        /// <summary>The game's decoding of a room code character; unknown characters give no platform, not modded.</summary>
+        public static (Platforms.PlatformUtility.PlatformFamily, bool) CodeToPlatformModState(char code) =>
+            CodesForStandIn.TryGetValue(char.ToUpperInvariant(code), out var state) ? state : (0, false);
+    }
+}

@@ -15,6 +15,15 @@ namespace ExitGames.Client.Photon
         public object CustomData;
     }
 
+    /// <summary>As in ExitGames, enumerating a Hashtable gives DictionaryEntry items.</summary>
+    public partial class Hashtable
+    {
+        public new IEnumerator<System.Collections.DictionaryEntry> GetEnumerator()
+        {
+            foreach (var pair in (Dictionary<object, object>)this) yield return new System.Collections.DictionaryEntry(pair.Key, pair.Value);
+        }
+    }
+
     public struct SendOptions
     {
         public bool Reliability;

@@ -7,7 +7,7 @@ using Photon.Realtime;
 
 namespace ExitGames.Client.Photon
 {
-    public class Hashtable : Dictionary<object, object>
+    public partial class Hashtable : Dictionary<object, object>
     {
         public new object this[object key]
         {
