@@ -81,6 +81,12 @@ public partial class NextLevelService
     }
 }
 
+/// <summary>The game's Steam lobby handler; the host sets the lobby the local player is in.</summary>
+public partial class SteamLobbyHandler
+{
+    public SteamLobbyHandler(ulong lobby) : this() => Steamworks.SteamLobbyHost.CurrentLobby = lobby; // stand-in: the host's lobby
+}
+
 public partial class GameUtils : MonoBehaviour
 {
     public static GameUtils instance;
