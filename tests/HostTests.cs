@@ -222,7 +222,7 @@ public class HostTests
         Assert.Equal(new Vector3(5f, 1f, 5f), Bob.transform.position);
 
         // The Exclude Self row of Network > All Players.
-        new ExcludeSelfFromAllActions().Enabled = false;
+        Game.Feature<ExcludeSelfFromAllActions>().Enabled = false;
         Game.Go("Teleport All To Me");
         Assert.Equal(1, Logged("Game: Character [Me] warped"));
     }

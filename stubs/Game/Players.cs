@@ -14,7 +14,8 @@ public partial class SteamLobbyHandler
     private Optionable<CSteamID> m_currentlyRequestingRoomID;
 
     private void SendRoomID() => Debug.Log("Steam: room id sent to lobby " + LobbySteamId.m_SteamID);
-    private void OnLobbyChat(LobbyChatMsg_t param) { }
+    // A lobby member's chat message asks for the room id: the game answers it.
+    private void OnLobbyChat(LobbyChatMsg_t param) => SendRoomID();
 }
 
 public static partial class PlayerHandler

@@ -2,9 +2,7 @@ using TelvaRen.Core;
 using TelvaRen.Features.Actions;
 using TelvaRen.Features.Misc;
 using TelvaRen.Features.Network;
-using TelvaRen.Features.Network.Blacklist;
 using TelvaRen.Features.Network.Friends;
-using TelvaRen.Features.Network.Recent_Players;
 using TelvaRen.Features.Player;
 
 namespace TelvaRen.Features.Pages;
