@@ -4,6 +4,6 @@ namespace Photon.Pun
 {
     public static partial class PhotonNetwork
     {
-        public static bool IsConnected => InRoom;
+        // IsConnected: see Connection.cs (issue 7), which follows the client state (joined while in a room).
     }
 }
