@@ -32,7 +32,7 @@ public class PauseMenuHandler : MonoBehaviour
 }
 
 /// <summary>The login server's answer to the version check.</summary>
-public class LoginResponse
+public partial class LoginResponse
 {
     public bool VersionOkay;
 }
