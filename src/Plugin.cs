@@ -4,6 +4,7 @@ using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
 using TelvaRen.Core;
+using TelvaRen.Features.Self;
 using TelvaRen.Features.Settings;
 using TelvaRen.Runtime.Diagnostics;
 using TelvaRen.Runtime.Lifecycle;
@@ -39,6 +40,8 @@ public class Plugin : BaseUnityPlugin
         _features = new FeatureManager(typeof(Plugin).Assembly);
         // The config comes before the menu, so MenuUI opens according to the stored flag.
         ConfigService.Initialize(_features);
+        // Protections.json is read (and written with defaults when missing) before any patch can ask.
+        ProtectionSettings.Initialize();
         ApplyPatches();
         MenuUi = _components.Track(gameObject.AddComponent<MenuUI>());
         MenuUi.Bind(_features);
@@ -112,6 +115,7 @@ public class Plugin : BaseUnityPlugin
         Theme.Shutdown();
         _features?.Dispose();
         _harmony?.UnpatchAll(Guid);
+        ProtectionLog.Close();
         TelvaRenCrashBreadcrumbs.Shutdown();
         MenuUi = null;
         Instance = null;

@@ -54,4 +54,5 @@ public static class MenuFeatures
     public static bool GameTextTagNotifications { get; set; } = true;
     public static bool PlayerLifeNotifications { get; set; } = true;
     public static bool RpcNotifications { get; set; } = true;
+    public static bool ProtectionLearnMode { get; set; }
 }

@@ -8,6 +8,8 @@ using UnityEngine;
 
 namespace TelvaRen.UI
 {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>
     /// Builds life-event notices for player characters. Repeats of the same event for the same
     /// character within Cooldown seconds produce only one notice.
@@ -64,7 +66,7 @@ namespace TelvaRen.UI
 
         private static void NotifyCharacterEvent(Character character, string title, NotificationKind kind, string key, RpcAttribution attribution, string remoteAction, string selfAction, bool localIsActor = false)
         {
-            if (!Features.MenuFeatures.PlayerLifeNotifications)
+            if (!global::TelvaRen.Features.MenuFeatures.PlayerLifeNotifications)
             {
                 return;
             }

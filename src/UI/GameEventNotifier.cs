@@ -187,7 +187,7 @@ namespace TelvaRen.UI
             }
 
             PlayerBlacklistStore.TryBlock(targetPlayer);
-            NameSpoofProtectionRuntime.CheckPlayer(targetPlayer, forceNotification: true);
+            NameSpoofProtectionRuntime.CheckPlayer(targetPlayer, force: true);
         }
 
         public override void OnMasterClientSwitched(Player newMasterClient)
@@ -201,7 +201,7 @@ namespace TelvaRen.UI
                 return;
 
             KnownCheaterProtectionRuntime.CheckAll("local master migration");
-            NameSpoofProtectionRuntime.CheckAll(forceNotification: true);
+            NameSpoofProtectionRuntime.CheckAll(force: true);
             PlayerBlacklistStore.EnforceCurrentRoomBlacklist();
         }
 
@@ -255,7 +255,7 @@ namespace TelvaRen.UI
                 yield break;
             }
 
-            NameSpoofProtectionRuntime.CheckPlayer(player, forceNotification: false);
+            NameSpoofProtectionRuntime.CheckPlayer(player, force: false);
             bool knownCheaterHandled = KnownCheaterProtectionRuntime.CheckKnownCheater(player, "room join");
             bool blacklistHandled = PlayerBlacklistStore.TryBlock(player);
             // A player handled by the known-cheater or blacklist check gets no join notice.
@@ -293,7 +293,7 @@ namespace TelvaRen.UI
                 if (IsPlayerStillInRoom(player))
                 {
                     PlayerBlacklistStore.TryBlock(player);
-                    NameSpoofProtectionRuntime.CheckPlayer(player, forceNotification: false);
+                    NameSpoofProtectionRuntime.CheckPlayer(player, force: false);
                 }
 
                 yield return null;

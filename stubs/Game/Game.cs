@@ -80,7 +80,7 @@ public static partial class Ascents
 
 public partial class Item : MonoBehaviour
 {
-    [Flags] public enum ItemTags { }
+    [Flags] public enum ItemTags { None = 0, Cargo_Mimic = 1, VacuumcubeTrowel = 2 }
     public partial class ItemUIData { public string itemName; }
     public int totalUses;
     public ItemTags itemTags;

@@ -29,11 +29,11 @@ public partial class Character
 
     private void Start() { }
     private void OnDestroy() { }
-    private void RPCA_Die() => StandInGameCalls.Record("Character.RPCA_Die");
+    [Photon.Pun.PunRPC] private void RPCA_Die() => StandInGameCalls.Record("Character.RPCA_Die");
     private void RPCA_SetDead() { }
     private void SetDeadAfterReconnect() { }
     private void ReviveCharacter() => StandInGameCalls.Record("Character.ReviveCharacter");
-    private void RPCA_ReviveAtPosition() { }
+    public void RPCA_ReviveAtPosition(Vector3 position, bool applyStatus, int statueSegment) => StandInGameCalls.Record("Character.RPCA_ReviveAtPosition");
 }
 
 public partial class CharacterRefs

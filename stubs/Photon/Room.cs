@@ -14,6 +14,12 @@ namespace ExitGames.Client.Photon
             get => TryGetValue(key, out var value) ? value : null;
             set => base[key] = value;
         }
+
+        /// <summary>As ExitGames' own table, a foreach yields DictionaryEntry items.</summary>
+        public new IEnumerator<System.Collections.DictionaryEntry> GetEnumerator()
+        {
+            foreach (var pair in (Dictionary<object, object>)this) yield return new System.Collections.DictionaryEntry(pair.Key, pair.Value);
+        }
     }
 }
 

@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using TelvaRen;
-using TelvaRen.Settings;
 using TelvaRen.Runtime.Network;
 using HarmonyLib;
 using Peak.Network;

@@ -84,7 +84,7 @@ internal static class IncomingPhotonDestroyGuard
                 attribution,
                 RpcValidationOutcome.Allowed,
                 "allowed destroy sender-role=" + RpcSenderContext.DescribeAuthorization(attribution, targetView),
-                sideEffectApplied: false);
+                blocked: false);
             return false;
         }
 
@@ -101,9 +101,9 @@ internal static class IncomingPhotonDestroyGuard
                 targetView,
                 "PhotonEvent " + photonEvent.Code.ToString(CultureInfo.InvariantCulture),
                 detail,
-                blockRequested: true,
+                confirmedAbuse: true,
                 attribution: attribution,
-                reason: "blocked sender-not-target/master"))
+                validationResult: "blocked sender-not-target/master"))
         {
             return false;
         }
@@ -147,7 +147,7 @@ internal static class IncomingPhotonDestroyGuard
                 attribution,
                 RpcValidationOutcome.Allowed,
                 "allowed ownership sender-role=" + RpcSenderContext.DescribeAuthorization(attribution, targetView),
-                sideEffectApplied: false);
+                blocked: false);
             return false;
         }
 
@@ -163,9 +163,9 @@ internal static class IncomingPhotonDestroyGuard
                 targetView,
                 "PhotonEvent " + photonEvent.Code.ToString(CultureInfo.InvariantCulture),
                 detail,
-                blockRequested: true,
+                confirmedAbuse: true,
                 attribution: attribution,
-                reason: "blocked ownership target=local sender-role=" + RpcSenderContext.DescribeAuthorization(attribution, targetView)))
+                validationResult: "blocked ownership target=local sender-role=" + RpcSenderContext.DescribeAuthorization(attribution, targetView)))
         {
             return false;
         }
@@ -275,10 +275,10 @@ internal static class IncomingPhotonDestroyGuard
                     view,
                     "PhotonEvent " + photonEvent.Code.ToString(CultureInfo.InvariantCulture),
                     detail,
-                    blockRequested: true,
-                    validationFailure: true,
+                    confirmedAbuse: true,
+                    automaticHostResponse: true,
                     attribution: attribution,
-                    reason: "blocked ownership-take sender-role=" + RpcSenderContext.DescribeAuthorization(attribution, view)))
+                    validationResult: "blocked ownership-take sender-role=" + RpcSenderContext.DescribeAuthorization(attribution, view)))
             {
                 // Stops at the first pair that Handle confirms as blocked. If Handle declines, the
                 // loop goes on to the remaining pairs.
@@ -351,10 +351,10 @@ internal static class IncomingPhotonDestroyGuard
             null,
             "PhotonEvent " + DestroyPlayerEventCode.ToString(CultureInfo.InvariantCulture),
             detail,
-            blockRequested: true,
-            validationFailure: true,
+            confirmedAbuse: true,
+            automaticHostResponse: true,
             attribution: attribution,
-            reason: "blocked destroy-others targetActor=" + targetActor.ToString(CultureInfo.InvariantCulture));
+            validationResult: "blocked destroy-others targetActor=" + targetActor.ToString(CultureInfo.InvariantCulture));
     }
 
     private static bool ShouldBlockRemoteDestroyCharacterViewEvent(EventData photonEvent, Photon.Realtime.Player? senderPlayer)
@@ -417,10 +417,10 @@ internal static class IncomingPhotonDestroyGuard
             view,
             "PhotonEvent " + DestroyEventCode.ToString(CultureInfo.InvariantCulture),
             detail,
-            blockRequested: true,
-            validationFailure: true,
+            confirmedAbuse: true,
+            automaticHostResponse: true,
             attribution: attribution,
-            reason: "blocked destroy-others sender-role=" + RpcSenderContext.DescribeAuthorization(attribution, view));
+            validationResult: "blocked destroy-others sender-role=" + RpcSenderContext.DescribeAuthorization(attribution, view));
     }
 
     private static bool IsRemoteCharacterView(PhotonView? view)

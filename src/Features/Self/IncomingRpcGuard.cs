@@ -384,7 +384,7 @@ namespace TelvaRen.Features.Self
             if (Time.realtimeSinceStartup >= timeoutUntil)
             {
                 SenderTimeoutsUntil.Remove(senderActor);
-                _ = ProtectionRuntime.Info(
+                ProtectionRuntime.Info(
                     "sender_spam_timeout",
                     $"Spam timeout lifted for {FormatSender(GetSender(senderActor))} after {SenderTimeoutSeconds.ToString("F0", CultureInfo.InvariantCulture)}s.");
                 return false;
@@ -1861,6 +1861,7 @@ namespace TelvaRen.Features.Self
                 RpcSenderContext.SetTarget(attribution, targetView ? targetView : view);
                 RpcSenderContext.SetValidation(attribution, RpcValidationOutcome.Allowed,
                     "allowed actual=" + RpcSenderContext.DescribeAuthorization(attribution, targetView ? targetView : view));
+                TelvaRen.UI.RpcEventNotifications.NotifyExecuted(methodName, sender, view);
                 return false;
             }
             RpcSenderContext.SetTarget(attribution, targetView ? targetView : view);
@@ -1934,6 +1935,8 @@ namespace TelvaRen.Features.Self
             // State resync and claw cleanup run only after a confirmed block, so an event that was
             // only reported leaves local state alone.
             if (blocked) ScheduleLocalStateResyncIfNeeded(eventName, targetView, methodName);
+            if (blocked) TelvaRen.UI.RpcEventNotifications.NotifyBlocked(methodName, sender);
+            else TelvaRen.UI.RpcEventNotifications.NotifyProtectionDetected(eventName, sender, targetView);
             if (blocked && string.Equals(methodName, "RPC_SyncAscent", StringComparison.Ordinal))
             {
                 // A blocked ascent change is followed by the host reasserting its own ascent.

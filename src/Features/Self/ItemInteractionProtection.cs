@@ -84,7 +84,7 @@ internal static class ItemInteractionProtection
                 {
                     return NetworkProtectionDecision.Deny(
                         "kick_shield", "Player Kick", sender, view, method,
-                        "local kick effect ignored by preference", confirmed: false, native: false);
+                        "local kick effect ignored by preference", confirmed: false, hostResponse: false);
                 }
                 break;
 

@@ -21,8 +21,8 @@ internal static class KnownCheaterProtectionRuntime
         string safeSource = string.IsNullOrWhiteSpace(source) ? "unknown" : source.Trim();
         string detail = $"flags={displayFlags} source={safeSource}";
         return ProtectionRuntime.Handle(
-            "known_cheater_auto_blacklist", "Known Cheater Client", player, sender: null,
-            "PlayerFlagDetector.IsKnownModClient", detail, confirmed: true, native: true);
+            "known_cheater_auto_blacklist", "Known Cheater Client", player, targetView: null,
+            "PlayerFlagDetector.IsKnownModClient", detail, confirmedAbuse: true, automaticHostResponse: true);
     }
 
     public static void CheckAll(string source)

@@ -9,7 +9,6 @@ using Peak.Network;
 using Photon.Pun;
 using Photon.Realtime;
 using Steamworks;
-using UI.Progress;
 using UnityEngine;
 using static TelvaRen.Runtime.Player.SteamPlayerActions;
 using TelvaRen.Features.Player;

@@ -110,6 +110,9 @@ internal static class ProtectionRuntime
 
             if (options.ShowNotification)
                 Notify(definition, safeEvent, senderText, block, outcome, sender, attribution, notificationDescription);
+            // Blocks outside an RPC (events, sync data, host changes) also go to the RPC notification feed.
+            if (block && RpcSenderContext.Current == null)
+                TelvaRen.UI.RpcEventNotifications.NotifyProtectionBlocked(safeEvent, sender);
 
             if (options.WriteLog)
             {

@@ -6,6 +6,8 @@ using UnityEngine;
 
 namespace TelvaRen.Patches.Network;
 
+using Player = Photon.Realtime.Player;
+
 [HarmonyPatch(typeof(PlayerConnectionLog))]
 internal static class PlayerConnectionLogKickPatch
 {

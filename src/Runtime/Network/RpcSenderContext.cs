@@ -758,7 +758,7 @@ namespace TelvaRen.Runtime.Network
             RpcAttribution attribution,
             RpcValidationOutcome outcome,
             string validationResult,
-            bool blocked)
+            bool blocked = false)
         {
             if (attribution == null)
             {
