@@ -45,6 +45,7 @@ public class Plugin : BaseUnityPlugin
         ApplyPatches();
         MenuUi = _components.Track(gameObject.AddComponent<MenuUI>());
         MenuUi.Bind(_features);
+        _components.Track(gameObject.AddComponent<GameEventNotifier>());
         NotificationSystem.MarkReady();
         Log.LogInfo($"TelvaRen {Version} loaded: pages {string.Join(", ", _features.Categories)}; {_features.All.Count} rows.");
     }

@@ -13,6 +13,8 @@ using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace TelvaRen.UI
 {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>
     /// Resets per-room state on join, leave and disconnect. Join and leave notices run a few frames
     /// late. While the local player is master, it re-applies the blacklist.
@@ -69,7 +71,7 @@ namespace TelvaRen.UI
             // Must start after CancelPendingLifecycleWork, since its StopAllCoroutines would
             // otherwise stop this audit.
             StartCoroutine(AuditExistingPlayersAfterJoin());
-            Features.Host.LateJoinAntiFlingRuntime.NoteJoin(PhotonNetwork.LocalPlayer?.ActorNumber ?? 0);
+            TelvaRen.Features.Host.LateJoinAntiFlingRuntime.NoteJoin(PhotonNetwork.LocalPlayer?.ActorNumber ?? 0);
         }
 
         public override void OnLeftRoom()
@@ -97,7 +99,7 @@ namespace TelvaRen.UI
             ProfileNameColorRuntime.OnLeftRoom();
             ChickenFeature.ResetRoomState();
             IncomingRpcGuard.NoteRoomLeft();
-            Features.Host.LateJoinAntiFlingRuntime.NoteRoomLeft();
+            TelvaRen.Features.Host.LateJoinAntiFlingRuntime.NoteRoomLeft();
         }
 
         public override void OnPlayerEnteredRoom(Player newPlayer)
@@ -106,7 +108,7 @@ namespace TelvaRen.UI
             // filter below.
             ChickenFeature.RefreshPublishedState(newPlayer);
             IncomingRpcGuard.NotePlayerJoined(newPlayer);
-            Features.Host.LateJoinAntiFlingRuntime.NoteJoin(newPlayer?.ActorNumber ?? 0);
+            TelvaRen.Features.Host.LateJoinAntiFlingRuntime.NoteJoin(newPlayer?.ActorNumber ?? 0);
             PlayerDirectory.RequestImmediateRefresh();
 
             if (newPlayer == null || newPlayer.IsLocal)
@@ -133,7 +135,7 @@ namespace TelvaRen.UI
         public override void OnPlayerLeftRoom(Player otherPlayer)
         {
             IncomingRpcGuard.NotePlayerLeft(otherPlayer);
-            Features.Host.LateJoinAntiFlingRuntime.NoteLeft(otherPlayer?.ActorNumber ?? 0);
+            TelvaRen.Features.Host.LateJoinAntiFlingRuntime.NoteLeft(otherPlayer?.ActorNumber ?? 0);
             PlayerDirectory.RequestImmediateRefresh();
 
             if (otherPlayer == null || otherPlayer.IsLocal)
@@ -192,7 +194,7 @@ namespace TelvaRen.UI
 
         public override void OnMasterClientSwitched(Player newMasterClient)
         {
-            Features.Self.Protections.HostTakeoverProtectionPatch.OnMasterChanged(newMasterClient);
+            TelvaRen.Features.Self.Protections.HostTakeoverProtectionPatch.OnMasterChanged(newMasterClient);
             PlayerDirectory.RequestImmediateRefresh();
             ProtectionLog.Write("INFO", "Host Authority", "Master client switched to " + GetPlayerName(newMasterClient) + ".");
             NotifyHostChanged(newMasterClient);
@@ -207,7 +209,7 @@ namespace TelvaRen.UI
 
         private static void NotifyHostChanged(Player newMasterClient)
         {
-            if (newMasterClient == null || !Features.MenuFeatures.HostChangeNotifications)
+            if (newMasterClient == null || !TelvaRen.Features.MenuFeatures.HostChangeNotifications)
                 return;
 
             string value = newMasterClient.IsLocal ? "You are now the host" : PlayerTagText.DescribeForMenu(newMasterClient, false);
@@ -262,7 +264,7 @@ namespace TelvaRen.UI
             bool handled = knownCheaterHandled || blacklistHandled;
             yield return null;
 
-            if (!handled && Features.MenuFeatures.JoinLeaveNotifications && IsPlayerStillInRoom(player))
+            if (!handled && TelvaRen.Features.MenuFeatures.JoinLeaveNotifications && IsPlayerStillInRoom(player))
             {
                 NotificationSystem.Push(
                     "Player Joined",
@@ -306,7 +308,7 @@ namespace TelvaRen.UI
             RecentPlayersStore.Record(player);
             yield return null;
 
-            if (Features.MenuFeatures.JoinLeaveNotifications)
+            if (TelvaRen.Features.MenuFeatures.JoinLeaveNotifications)
             {
                 NotificationSystem.Push(
                     "Player Left",
