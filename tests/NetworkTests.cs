@@ -205,6 +205,13 @@ public class NetworkTests
         Game.Go("Open Steam Profile");
         Assert.Equal(1, Logged("Steam: overlay steamid for 76561198000000777"));
 
+        Game.Go("Join Saved Lobby");
+        Assert.Equal(1, Logged("Steam: JoinLobby " + Lobby));
+        Game.Go("Note");
+        Game.Type("medic");
+        Game.Press(KeyCode.Return);
+        Assert.Contains("\"Note\": \"medic\"", Recent);
+
         Game.Go("Add To Blacklist");
         Assert.Contains("steam-76561198000000777", Blacklist);
         Game.Go("Remove Recent Player");
