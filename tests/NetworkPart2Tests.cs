@@ -132,8 +132,9 @@ public class NetworkPart2Tests
         Assert.True(SteamLobbyJoinCoordinator.IsPending);
         Assert.False(SteamLobbyJoinCoordinator.RequestJoin(LobbyId + 1, SteamJoinSource.TelvaRenMenu));
 
-        // Leaving the game cancels it; Steam's late "entered" answer for it is swallowed and the lobby left.
-        global::Player.LeaveCurrentGame();
+        // Leaving the game cancels it; Steam's late "entered" answer for it is swallowed and the lobby left. (Called
+        // through reflection: a direct call from this method may be compiled before the plug-in patches the target.)
+        typeof(global::Player).GetMethod(nameof(global::Player.LeaveCurrentGame))!.Invoke(null, null);
         Assert.False(SteamLobbyJoinCoordinator.IsPending);
         SteamLobbyHost.RaiseLobbyEnter(LobbyId, EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess);
         Assert.Contains("Steam: LeaveLobby " + LobbyId, Game.Log);
@@ -157,11 +158,66 @@ public class NetworkPart2Tests
         Assert.False(NetworkSessionRecovery.IsRecovering);
     }
 
+    // ---- Rules: chat limits ----
+
+    [Fact]
+    public void ChatCutsMessagesAt300DropsBlankOnesAndKeepsTheSetHistory()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        PhotonHost.CreateRoom("ROOM1", "Me");
+        var bob = PhotonHost.Join("Bob");
+        new TelvaRen.Features.Misc.TextChat().Enabled = true;
+        new TelvaRen.Features.Misc.ChatMaxHistory().SetValue(10);
+
+        PhotonHost.DeliverEvent(bob, 81, new object[] { "Bob", " " + new string('a', 400) });
+        PhotonHost.DeliverEvent(bob, 81, new object[] { "Bob", "   ", bob.UserId, false });
+        PhotonHost.DeliverEvent(bob, 77, new object[] { "Bob" });
+        Assert.Equal(new[] { new string('a', 300) }, ChatTexts());
+
+        for (var i = 0; i < 12; i++)
+            PhotonHost.DeliverEvent(bob, 77, new object[] { "Bob", "m" + i });
+        Assert.Equal(10, ChatTexts().Count);
+        Assert.Equal("m2", ChatTexts()[0]);
+
+        // Typed text goes out cut to 300 characters too; blank input sends nothing.
+        var runtime = TextChat();
+        runtime.GetType().GetMethod("SendChatMessage", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(runtime, new object[] { new string('b', 320) });
+        runtime.GetType().GetMethod("SendChatMessage", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(runtime, new object[] { "  " });
+        Assert.Single(Game.Log, line => line.StartsWith("Photon: RaiseEvent 81"));
+        Assert.Contains(Game.Log, line => line.StartsWith("Photon: RaiseEvent 81 to All (Me, " + new string('b', 300) + ","));
+    }
+
     // ---- Helpers ----
+
+    private static Component TextChat() =>
+        Plugin.Instance!.GetComponents<MonoBehaviour>().First(component => component.GetType().Name == "TextChatRuntime");
+
+    private static List<string> ChatTexts()
+    {
+        var runtime = TextChat();
+        var messages = (IList)runtime.GetType().GetField("_messages", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(runtime)!;
+        return messages.Cast<object>().Select(m => (string)m.GetType().GetField("Text")!.GetValue(m)!).ToList();
+    }
 
     private static Type SteamActions => typeof(Plugin).Assembly.GetType("TelvaRen.Runtime.Player.SteamPlayerActions")!;
 
     private static ExitGames.Client.Photon.Hashtable Local => PhotonNetwork.LocalPlayer.CustomProperties;
+
+    /// <summary>
+    /// As GameHost's room line: the local Steam user creates a room and its Steam lobby. Returns the user's Steam id.
+    /// </summary>
+    private static ulong EnterRoomWithLobby()
+    {
+        UseThisRunsSteam();
+        SteamUser.LocalId = SteamHost.NewUser("Me");
+        SteamLobbyHost.Add(LobbyId, SteamUser.LocalId.m_SteamID, 1, 4);
+        GameHandler.RegisterServiceForStandIn(new SteamLobbyHandler(LobbyId));
+        PhotonHost.CreateRoom("ROOM1", "Me");
+        return SteamUser.LocalId.m_SteamID;
+    }
+
+    private static void SteamPlayerCancel() => SteamActions.GetMethod("CancelPendingJoin")!.Invoke(null, null);
 
     private static void SetName(string name)
     {
@@ -181,6 +237,8 @@ public class NetworkPart2Tests
         cache["Steamworks.CSteamID"] = typeof(CSteamID);
         cache["Steamworks.SteamMatchmaking"] = typeof(SteamMatchmaking);
         cache["Steamworks.SteamFriends"] = typeof(SteamFriends);
+        cache["Steamworks.SteamUser"] = typeof(SteamUser);
+        cache["Steamworks.EFriendFlags"] = typeof(EFriendFlags);
         cache["SteamLobbyHandler"] = typeof(SteamLobbyHandler);
     }
 }
