@@ -27,18 +27,24 @@ public static partial class PlayerHandler
 public partial class Character
 {
     public string characterName { get; private set; }
+    public PhotonView photonView => GetComponent<PhotonView>();
 }
 
-/// <summary>The game's services (GetService in Host.cs); the host registers the ones that exist.</summary>
+/// <summary>The game's services, looked up by type; the host registers the ones that exist.</summary>
 public partial class GameHandler : MonoBehaviour
 {
+    private static readonly Dictionary<Type, object> Services = new();
+
+    static GameHandler() => StandInEngine.Resetting += Services.Clear;
+
+    public static T GetService<T>() where T : class => Services.TryGetValue(typeof(T), out var service) ? (T)service : null;
+
     public static void ClearStatus<T>() => Debug.Log("Game: ClearStatus " + typeof(T).Name);
 
-    /// <summary>Host hook: the service exists in the running game (replacing one of the same type).</summary>
+    /// <summary>Host hook: the service exists in the running game.</summary>
     public static T RegisterServiceForStandIn<T>(T service) where T : class
     {
-        ServicesForStandIn.RemoveAll(existing => existing is T);
-        ServicesForStandIn.Add(service);
+        Services[typeof(T)] = service;
         return service;
     }
 }

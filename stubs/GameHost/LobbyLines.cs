@@ -17,8 +17,8 @@ internal static class LobbyLines
         if (parts.Length == 0) return false;
         switch (parts[0])
         {
-            case "lobby" when parts.Length >= 4:
-                // lobby <id> <owner steam id> <members>/<limit> [Key=Value ...]
+            case "steamlobby" when parts.Length >= 4:
+                // steamlobby <id> <owner steam id> <members>/<limit> [Key=Value ...]
                 var counts = parts[3].Split('/');
                 var lobby = SteamLobbyHost.Add(ulong.Parse(parts[1], CultureInfo.InvariantCulture), ulong.Parse(parts[2], CultureInfo.InvariantCulture),
                     int.Parse(counts[0], CultureInfo.InvariantCulture), counts.Length > 1 ? int.Parse(counts[1], CultureInfo.InvariantCulture) : 0);

@@ -1,5 +1,5 @@
-// Stand-in for Steamworks.NET (SteamMatchmaking): the lobby creation the Host page's More Scouts patch raises (one log
-// line). The lock and member-limit calls are in Lobby.cs.
+// Stand-in for Steamworks.NET (SteamMatchmaking): the lobby creation that the Host page's More Scouts patch raises
+// (one log line).
 namespace Steamworks
 {
     public enum ELobbyType { k_ELobbyTypePrivate = 0, k_ELobbyTypeFriendsOnly = 1, k_ELobbyTypePublic = 2, k_ELobbyTypeInvisible = 3 }
