@@ -60,4 +60,5 @@ public static class MenuFeatures
     public static bool PlayerLifeNotifications { get; set; } = true;
     public static bool RpcNotifications { get; set; } = true;
     public static bool StutterFix { get; set; }
+    public static bool ProtectionLearnMode { get; set; }
 }

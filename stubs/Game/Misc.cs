@@ -47,7 +47,7 @@ public static class CloudAPI
 /// A character's voice: it checks whether the local user may talk with each player (Steam's block list). The check
 /// reads the player's user ID; the asynchronous form waits a frame and then checks.
 /// </summary>
-public class CharacterVoiceHandler : MonoBehaviour
+public partial class CharacterVoiceHandler : MonoBehaviour
 {
     private void Start() { }
     private void OnDisable() { }

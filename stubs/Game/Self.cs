@@ -83,13 +83,13 @@ public partial class CharacterItems
 
 public static partial class RunSettings
 {
-    public enum SETTINGTYPE { KickMode }
+    public enum SETTINGTYPE { KickMode, GrappleMode }
     public static Dictionary<SETTINGTYPE, int> valuesForStandIn = new(); // stand-in storage: what GetValue returns
     public static int GetValue(SETTINGTYPE setting, bool forceDefault) => !forceDefault && valuesForStandIn.TryGetValue(setting, out var value) ? value : 0;
     static RunSettings() => StandInEngine.Resetting += () => valuesForStandIn = new();
 }
 
-public partial class MainCameraMovement : MonoBehaviour
+public partial class MainCameraMovement
 {
     public static bool IsSpectating;
     static MainCameraMovement() => StandInEngine.Resetting += () => IsSpectating = false;
@@ -134,10 +134,6 @@ public partial class BackpackSlot : ItemSlot
     public BackpackType backpackType;
 }
 
-public partial class Player
-{
-    public static Player localPlayer;
-}
 
 public partial class BackpackVisuals : MonoBehaviour
 {
@@ -175,13 +171,3 @@ public partial class HideTheBody : MonoBehaviour
     public void SetShowing(Renderer renderer, float x) => StandInGameCalls.Record("HideTheBody.SetShowing " + renderer.name + " " + x);
 }
 
-namespace Zorro.Core
-{
-    public partial struct Optionable<T>
-    {
-        public bool IsSome { get; private set; }
-        public T Value { get; private set; }
-        public static Optionable<T> None => default;
-        public static Optionable<T> Some(T value) => new() { IsSome = true, Value = value };
-    }
-}

@@ -37,17 +37,9 @@ namespace Photon.Pun
 
 namespace Photon.Pun
 {
-    public struct InstantiateParameters
-    {
-        public string prefabName;
-        public int[] viewIDs;
-    }
-
     public partial class PhotonView
     {
         public bool isRuntimeInstantiated { get; set; }
-        public bool IsRoomView { get; set; }
-        public int InstantiationId { get; set; }
     }
 
     public static partial class PhotonNetwork
@@ -65,33 +57,6 @@ namespace Photon.Pun
         {
             UnityEngine.Debug.Log("Photon: destroy " + targetGo.name);
             UnityEngine.Object.DestroyImmediate(targetGo);
-        }
-
-        public static bool SendAllOutgoingCommands()
-        {
-            UnityEngine.Debug.Log("Photon: outgoing commands sent");
-            return true;
-        }
-
-        /// <summary>A destroy event (204) removes the view whose ID is under key 0.</summary>
-        public static void OnEvent(EventData photonEvent)
-        {
-            if (photonEvent.Code != 204 || photonEvent.CustomData is not Hashtable data || data[(byte)0] is not int viewId) return;
-            var view = GetPhotonView(viewId);
-            UnityEngine.Debug.Log("Photon: destroy event for view " + viewId);
-            if (view) UnityEngine.Object.DestroyImmediate(view.gameObject);
-        }
-
-        /// <summary>Creates the object with its views as the instantiate event asks.</summary>
-        public static UnityEngine.GameObject NetworkInstantiate(InstantiateParameters parameters, bool roomObject = false, bool instantiateEvent = false)
-        {
-            UnityEngine.Debug.Log("Photon: instantiate " + parameters.prefabName);
-            var go = new UnityEngine.GameObject(parameters.prefabName);
-            var view = go.AddComponent<PhotonView>();
-            view.ViewID = parameters.viewIDs?.FirstOrDefault() ?? 0;
-            view.isRuntimeInstantiated = true;
-            view.IsRoomView = roomObject;
-            return go;
         }
     }
 }
