@@ -33,7 +33,7 @@ public partial class Character
     private void RPCA_SetDead() { }
     private void SetDeadAfterReconnect() { }
     private void ReviveCharacter() => StandInGameCalls.Record("Character.ReviveCharacter");
-    public void RPCA_ReviveAtPosition(Vector3 position, bool applyStatus, int statueSegment) => StandInGameCalls.Record("Character.RPCA_ReviveAtPosition");
+    [Photon.Pun.PunRPC] public void RPCA_ReviveAtPosition(Vector3 position, bool applyStatus, int statueSegment) => StandInGameCalls.Record("Character.RPCA_ReviveAtPosition");
 }
 
 public partial class CharacterRefs

@@ -231,3 +231,16 @@ namespace Peak.Afflictions
         public void Deserialize(Zorro.Core.Serizalization.BinaryDeserializer deserializer) { }
     }
 }
+
+/// <summary>The game's kicked state: entering it is what a kick does to the local client.</summary>
+public partial class KickedState
+{
+    public void Enter() => Debug.Log("Game: kicked state entered");
+}
+
+public partial class NetworkConnector
+{
+    public void OnCreateRoomFailed(short returnCode, string message) => Debug.Log("Game: create room failed " + returnCode + ": " + message);
+    public override void OnJoinRoomFailed(short returnCode, string message) => Debug.Log("Game: join room failed " + returnCode + ": " + message);
+    public override void OnJoinRandomFailed(short returnCode, string message) => Debug.Log("Game: random join failed " + returnCode + ": " + message);
+}

@@ -49,8 +49,11 @@ internal static class ProtectionLines
         return view;
     }
 
+    /// <summary>true/false, a whole number, a decimal, x,y,z (a Vector3), else the text.</summary>
     private static object Argument(string text) =>
-        bool.TryParse(text, out var flag) ? flag
+        text.Split(',') is { Length: 3 } xyz && xyz.All(v => float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+            ? new Vector3(float.Parse(xyz[0], CultureInfo.InvariantCulture), float.Parse(xyz[1], CultureInfo.InvariantCulture), float.Parse(xyz[2], CultureInfo.InvariantCulture))
+        : bool.TryParse(text, out var flag) ? flag
         : int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number) ? number
         : float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var real) ? real
         : text;

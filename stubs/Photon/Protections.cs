@@ -145,7 +145,12 @@ namespace Photon.Pun
             foreach (var component in view.gameObject.GetComponents<UnityEngine.MonoBehaviour>())
             {
                 var target = component.GetType().GetMethod(method ?? "", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (target != null && target.GetParameters().Length == args.Length) target.Invoke(component, args);
+                if (target == null) continue;
+                var parameters = target.GetParameters();
+                // As PUN, a call whose arguments do not fit the method is reported, not run.
+                if (parameters.Length != args.Length || parameters.Where((p, i) => args[i] != null && !p.ParameterType.IsInstanceOfType(args[i])).Any())
+                    UnityEngine.Debug.LogError("PhotonView with ID " + view.ViewID + " has no RPC method " + method + " that takes these arguments");
+                else target.Invoke(component, args);
             }
         }
 
