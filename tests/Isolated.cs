@@ -32,7 +32,9 @@ internal static class Isolated
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dataFolder);
         try
         {
-            var type = new FreshContext().LoadFromAssemblyName(typeof(Isolated).Assembly.GetName()).GetType(test.GetType().FullName!)!;
+            PatchesResolveInCurrentRun();
+            _current = new FreshContext();
+            var type = _current.LoadFromAssemblyName(typeof(Isolated).Assembly.GetName()).GetType(test.GetType().FullName!)!;
             type.GetMethod(name)!.Invoke(Activator.CreateInstance(type), arguments);
         }
         catch (TargetInvocationException ex)
@@ -45,6 +47,32 @@ internal static class Isolated
         }
 
         return true;
+    }
+
+    private static AssemblyLoadContext? _current;
+    private static bool _resolverPatched;
+
+    /// <summary>
+    /// Harmony keeps the patches of a method serialized and finds each patch method again by its
+    /// module's id, which every copy of the plug-in shares; a method patched by a second patch class
+    /// would otherwise get the first one's method from another run's copy. The copy of this run wins.
+    /// </summary>
+    private static void PatchesResolveInCurrentRun()
+    {
+        if (_resolverPatched) return;
+        _resolverPatched = true;
+        new HarmonyLib.Harmony("telvaren.tests.isolated").Patch(
+            HarmonyLib.AccessTools.Method(typeof(HarmonyLib.AccessTools), nameof(HarmonyLib.AccessTools.GetMethodByModuleAndToken)),
+            prefix: new HarmonyLib.HarmonyMethod(typeof(Isolated), nameof(ResolveInCurrentRun)));
+    }
+
+    private static bool ResolveInCurrentRun(string moduleGUID, int token, ref MethodBase __result)
+    {
+        var module = _current?.Assemblies.SelectMany(assembly => assembly.GetLoadedModules())
+            .FirstOrDefault(candidate => candidate.ModuleVersionId.ToString() == moduleGUID);
+        if (module == null) return true;
+        __result = module.ResolveMethod(token)!;
+        return false;
     }
 
     private sealed class FreshContext : AssemblyLoadContext

@@ -268,7 +268,13 @@ public static partial class StandInGame
         var character = go.AddComponent<Character>();
         character.data = go.AddComponent<CharacterData>();
         character.data.dead = dead;
-        character.player = go.AddComponent<Player>();
+        // As in the game, the player object is a networked object of its own (its own view, same owner).
+        var playerObject = new GameObject("Player [" + owner.NickName + "]", typeof(Photon.Pun.PhotonView));
+        var playerView = playerObject.GetComponent<Photon.Pun.PhotonView>();
+        playerView.OwnerActorNr = owner.ActorNumber;
+        playerView.IsMine = owner.IsLocal;
+        playerView.ViewID = owner.ActorNumber * 1000 + 2;
+        character.player = playerObject.AddComponent<Player>();
         character.player.character = character;
         character.refs = new CharacterRefs { view = view, afflictions = go.AddComponent<CharacterAfflictions>(), ragdoll = go.AddComponent<CharacterRagdoll>() };
         var hip = new GameObject("Hip", typeof(Rigidbody));
