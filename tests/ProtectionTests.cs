@@ -134,6 +134,30 @@ public class ProtectionTests
     }
 
     [Fact]
+    public void B2_OnlyTheLobbyDataReplyThatWasAskedForReachesTheGame()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        var handler = new SteamLobbyHandler();
+        void Reply(ulong lobby, ulong member) =>
+            Run(handler, "OnLobbyDataUpdate", new Steamworks.LobbyDataUpdate_t { m_ulSteamIDLobby = lobby, m_ulSteamIDMember = member });
+
+        Reply(42, 42);
+        AccessTools.Field(typeof(SteamLobbyHandler), "m_currentlyFetchingGameVersion")
+            .SetValue(handler, Zorro.Core.Optionable<Steamworks.CSteamID>.Some(new Steamworks.CSteamID(42)));
+        Reply(42, 7);
+        Reply(43, 43);
+        Reply(42, 42);
+        Assert.Equal(new[] { "Game: lobby data of 42 taken" }, Game.Log.Where(line => line.StartsWith("Game: lobby data of")));
+
+        Run(handler, "TryJoinLobbyDuringSession", "77");
+        Reply(42, 42);
+        Reply(77, 77);
+        Assert.Equal(1, Logged("Game: lobby data of 77 taken"));
+        Assert.Equal(1, Logged("Game: lobby data of 42 taken"));
+    }
+
+    [Fact]
     public void B5_AnErrorLoggedThroughUnityLandsInTheCrashBreadcrumbs()
     {
         if (Isolated.Outside(this)) return;

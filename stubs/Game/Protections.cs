@@ -244,3 +244,20 @@ public partial class NetworkConnector
     public override void OnJoinRoomFailed(short returnCode, string message) => Debug.Log("Game: join room failed " + returnCode + ": " + message);
     public override void OnJoinRandomFailed(short returnCode, string message) => Debug.Log("Game: random join failed " + returnCode + ": " + message);
 }
+
+/// <summary>The game's lobby-data handling: a session join asks for one lobby's data, a version check (the lobby in
+/// m_currentlyFetchingGameVersion) for another; each Steam lobby-data reply is taken as the answer (one log line).</summary>
+public partial class SteamLobbyHandler
+{
+    private bool _joiningFromSession;
+    private Zorro.Core.Optionable<Steamworks.CSteamID> m_currentlyFetchingGameVersion;
+
+    public void TryJoinLobbyDuringSession(string idString)
+    {
+        _joiningFromSession = true;
+        Debug.Log("Game: lobby data requested for session join " + idString);
+    }
+
+    private void OnLobbyDataUpdate(Steamworks.LobbyDataUpdate_t param) =>
+        Debug.Log("Game: lobby data of " + param.m_ulSteamIDLobby + " taken");
+}
