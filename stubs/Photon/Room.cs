@@ -7,18 +7,12 @@ using Photon.Realtime;
 
 namespace ExitGames.Client.Photon
 {
-    public class Hashtable : Dictionary<object, object>
+    public partial class Hashtable : Dictionary<object, object>
     {
         public new object this[object key]
         {
             get => TryGetValue(key, out var value) ? value : null;
             set => base[key] = value;
-        }
-
-        /// <summary>As ExitGames' own table, a foreach yields DictionaryEntry items.</summary>
-        public new IEnumerator<System.Collections.DictionaryEntry> GetEnumerator()
-        {
-            foreach (var pair in (Dictionary<object, object>)this) yield return new System.Collections.DictionaryEntry(pair.Key, pair.Value);
         }
     }
 }
