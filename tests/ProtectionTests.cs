@@ -77,23 +77,24 @@ public class ProtectionTests
     }
 
     [Fact]
-    public void B1_AKnownCheaterPropertyIsActedOnAsItsEntrySays()
+    public void B1_AKnownCheaterPropertyOnAJoiningPlayerIsActedOnAsItsEntrySays()
     {
         if (Isolated.Outside(this)) return;
         StartInRoom();
         var blacklist = Game.DataFile("Blacklist", "blacklisted_players.json");
 
         // The entry blacklists by default.
-        Bob.CustomProperties["CherryUser"] = true;
-        Call("TelvaRen.Features.Self.KnownCheaterProtectionRuntime", "CheckKnownCheater", Bob, "room join");
-        Assert.Contains("Bob", File.ReadAllText(blacklist));
+        var carl = PhotonHost.Join("Carl");
+        carl.SetCustomProperties(new Hashtable { ["CherryUser"] = true });
+        Game.Frames(2);
+        Assert.Contains("Carl", File.ReadAllText(blacklist));
+        Assert.Contains("Known Cheater Client", ProtectionLogText());
 
         SetOption("known_cheater_auto_blacklist", "AddToBlacklist", false);
-        var carl = PhotonHost.Join("Carl");
-        carl.CustomProperties["pmx_ver"] = "1.2";
-        Call("TelvaRen.Features.Self.KnownCheaterProtectionRuntime", "CheckKnownCheater", carl, "room join");
-        Assert.DoesNotContain("Carl", File.ReadAllText(blacklist));
-        Assert.Contains("Known Cheater Client", ProtectionLogText());
+        var dora = PhotonHost.Join("Dora");
+        dora.SetCustomProperties(new Hashtable { ["pmx_ver"] = "1.2" });
+        Game.Frames(2);
+        Assert.DoesNotContain("Dora", File.ReadAllText(blacklist));
     }
 
     [Fact]
