@@ -22,6 +22,193 @@ public class NetworkPart2Tests
     private const ulong LobbyId = 109775240000000042UL;
     private const ulong HostSteamId = 76561190000000002UL;
 
+    // ---- Jobs, through Network > ... ----
+
+    [Fact]
+    public void N9_ProfileSetsAndResetsTheUsername()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        PhotonHost.CreateRoom("ROOM1", "Me");
+
+        Game.Go("Network", "Profile", "Username");
+        Game.Type("Alice");
+        Game.Press(KeyCode.Return);
+        Game.Go("Set Username");
+        Assert.Equal("Alice", PhotonNetwork.LocalPlayer.NickName);
+
+        Game.Go("Reset Username");
+        Assert.Equal("Me", PhotonNetwork.LocalPlayer.NickName);
+    }
+
+    [Fact]
+    public void N10_NameColorIsPublishedUniformOrPerLetterAndResetClearsIt()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        PhotonHost.CreateRoom("ROOM1", "Me");
+
+        Game.Go("Network", "Profile", "Name Color");
+        Game.Feature<SetUsernameColor>().SetColor(new Color(1f, 0f, 0f, 1f));
+        Game.Go("Apply Name Color");
+        Assert.Equal("v1;u;FF0000", Local[NameColorKey]);
+        Assert.Contains("Uniform custom color", Game.Screen);
+
+        Game.Go("Per-Letter Colors");
+        Game.Select("Letter 1 · M");
+        ((TelvaRen.Core.ColorFeature)Game.SelectedRow!).SetColor(new Color(0f, 0f, 1f, 1f));
+        Game.Go("Apply Per-Letter Colors");
+        Assert.Equal("v1;p;0000FF,FF0000", Local[NameColorKey]);
+
+        Game.Press(KeyCode.Escape);
+        Game.Go("Reset Name Color");
+        Assert.False(Local.ContainsKey(NameColorKey));
+        Assert.Contains("Game Default", Game.Screen);
+    }
+
+    [Fact]
+    public void N11_ConnectionCopiesTheJoinLinkRejoinsAndLeavesTheCurrentLobby()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        var me = EnterRoomWithLobby();
+
+        Game.Go("Network", "Connection", "Copy Join Link");
+        Assert.Contains($"Clipboard: steam://joinlobby/3527290/{LobbyId}/{me}", Game.Log);
+        Assert.Contains("CURRENT LOBBY", Game.Screen);
+
+        Game.Go("Rejoin Lobby");
+        Game.Frames(3);
+        Assert.Contains("Game: LeaveCurrentGame", Game.Log);
+        Assert.Contains("Steam: JoinLobby " + LobbyId, Game.Log);
+
+        // Steam and Photon let the player back in; Leave then leaves the lobby again.
+        SteamLobbyHost.RaiseLobbyEnter(LobbyId, EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess);
+        PhotonHost.CreateRoom("ROOM1", "Me");
+        Game.Go("Leave Lobby");
+        Assert.Equal(2, Game.Log.Count(line => line == "Steam: LeaveLobby " + LobbyId));
+        Assert.False(PhotonNetwork.InRoom);
+    }
+
+    [Fact]
+    public void N12_SteamJoinLinkShowsTheLobbyAndJoinsItOrTheRoomCode()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        UseThisRunsSteam();
+        GameHandler.RegisterServiceForStandIn(new SteamLobbyHandler());
+        var host = SteamHost.NewUser("Hostess").m_SteamID;
+        SteamLobbyHost.Add(LobbyId, host, 3, 4).Data["PeakVersion"] = "1.5";
+
+        Game.Go("Network", "Steam Join Link", "Lobby Link");
+        Game.Type($"steam://joinlobby/3527290/{LobbyId}/{host}");
+        Game.Press(KeyCode.Return);
+        Assert.Contains("Hostess", Game.Screen);
+        Assert.Contains("3 / 4", Game.Screen);
+        Game.Go("Join Lobby");
+        Assert.Contains("Steam: JoinLobby " + LobbyId, Game.Log);
+
+        // A room code with no known lobby joins the Photon room itself once Photon is ready.
+        SteamPlayerCancel();
+        PhotonNetwork.NetworkClientState = ClientState.ConnectedToMasterServer;
+        Game.Feature<JoinLobbyLinkValue>().SetText("abcd12");
+        Game.Go("Join Lobby");
+        Game.Frames(2);
+        Assert.Contains("Photon: JoinRoom ABCD12", Game.Log);
+
+        Game.Feature<JoinLobbyLinkValue>().SetText("steam://joinlobby/480/1/2");
+        Game.Go("Join Lobby");
+        Assert.Contains(Game.Screen, line => line.Contains("Invalid lobby link"));
+    }
+
+    [Fact]
+    public void N13_VoiceRowsRemoveFiltersAndLetPassedOutPlayersBeHeard()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        PhotonHost.CreateRoom("ROOM1", "Me");
+        var bob = new GameObject("Bob");
+        var character = bob.AddComponent<Character>();
+        character.data = bob.AddComponent<CharacterData>();
+        var source = bob.AddComponent<AudioSource>();
+        source.spatialBlend = 1f;
+        var reverb = bob.AddComponent<AudioReverbFilter>();
+        bob.AddComponent<Photon.Voice.Unity.Speaker>();
+        var voice = bob.AddComponent<CharacterVoiceHandler>();
+        voice.SetForStandIn(character, source, 0.8f, 0.25f);
+        Game.Frames(1);
+        Assert.Equal(0.2f, source.volume, 3);
+
+        Game.Go("Network", "Voice Chat", "Disable Voice Chat Filter");
+        Game.Frames(2);
+        Assert.Equal(0f, source.spatialBlend);
+        Assert.False(reverb.enabled);
+        Assert.Equal(0.8f, source.volume, 3);
+        Assert.Equal(1f, voice.MeasuredFalloffForStandIn);
+
+        Game.Press(KeyCode.Return);
+        Assert.Equal(1f, source.spatialBlend);
+        Assert.True(reverb.enabled);
+
+        character.data.passedOut = true;
+        Game.Go("Hear Passed Out Players");
+        Game.Frames(2);
+        Assert.Equal(0.8f, source.volume, 3);
+    }
+
+    [Fact]
+    public void N14_VoiceStatusListsPlayersAndReconnectRestartsTheVoiceClient()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        PhotonHost.CreateRoom("ROOM1", "Me");
+        var bob = PhotonHost.Join("Bob");
+        var client = new GameObject("PunVoiceClient").AddComponent<Photon.Voice.PUN.PunVoiceClient>();
+        client.ClientState = ClientState.Joined;
+        client.Client.CurrentRoom = new Room("ROOM1_voice_");
+        var view = new GameObject("Bob voice");
+        view.AddComponent<PhotonView>().OwnerActorNr = bob.ActorNumber;
+        var voiceView = view.AddComponent<Photon.Voice.PUN.PhotonVoiceView>();
+        voiceView.SpeakerInUse = view.AddComponent<Photon.Voice.Unity.Speaker>();
+        voiceView.IsSpeaking = true;
+
+        Game.Go("Network", "Voice Chat");
+        Assert.Contains("Voice Client: Connected", Game.Screen);
+        Assert.Contains("Me (You · Host)", Game.Screen);
+        Assert.Contains("Bob", Game.Screen);
+        Assert.Contains("Speaking", Game.Screen);
+
+        Game.Go("Reconnect Voice Chat");
+        Game.Frames(30);
+        Assert.Contains("Photon Voice: Disconnect", Game.Log);
+        Assert.Contains("Photon Voice: ConnectAndJoinRoom ROOM1_voice_", Game.Log);
+    }
+
+    [Fact]
+    public void N15_TextChatSendsTypedMessagesAsEvent81AndShowsReceivedOnes()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        PhotonHost.CreateRoom("ROOM1", "Me");
+        var bob = PhotonHost.Join("Bob");
+
+        Game.Go("Network", "Text Chat", "Text Chat");
+        Game.Press(KeyCode.Insert);
+        Game.Press(KeyCode.Slash);
+        Game.Type("hello all");
+        Game.Press(KeyCode.Return);
+        Assert.Contains($"Photon: RaiseEvent 81 to All (Me, hello all, {PhotonNetwork.LocalPlayer.UserId}, False)", Game.Log);
+        Assert.Contains("<color=#E4DED0>hello all</color>", Game.Screen);
+
+        // Remote markup is stripped unless Chat Rich Text is on.
+        PhotonHost.DeliverEvent(bob, 81, new object[] { "Bob", "<b>hi</b>", bob.UserId, false });
+        Game.Frames(2);
+        Assert.Contains("<color=#E4DED0>hi</color>", Game.Screen);
+        Game.Feature<TelvaRen.Features.Misc.ChatAllowRichText>().Enabled = true;
+        Game.Frames(2);
+        Assert.Contains("<color=#E4DED0><b>hi</b></color>", Game.Screen);
+    }
+
     // ---- Rules: Steam links, lobby ids and room codes ----
 
     [Theory]
@@ -132,8 +319,9 @@ public class NetworkPart2Tests
         Assert.True(SteamLobbyJoinCoordinator.IsPending);
         Assert.False(SteamLobbyJoinCoordinator.RequestJoin(LobbyId + 1, SteamJoinSource.TelvaRenMenu));
 
-        // Leaving the game cancels it; Steam's late "entered" answer for it is swallowed and the lobby left.
-        global::Player.LeaveCurrentGame();
+        // Leaving the game cancels it; Steam's late "entered" answer for it is swallowed and the lobby left. (Called
+        // through reflection: a direct call from this method may be compiled before the plug-in patches the target.)
+        typeof(global::Player).GetMethod(nameof(global::Player.LeaveCurrentGame))!.Invoke(null, null);
         Assert.False(SteamLobbyJoinCoordinator.IsPending);
         SteamLobbyHost.RaiseLobbyEnter(LobbyId, EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess);
         Assert.Contains("Steam: LeaveLobby " + LobbyId, Game.Log);
@@ -157,11 +345,66 @@ public class NetworkPart2Tests
         Assert.False(NetworkSessionRecovery.IsRecovering);
     }
 
+    // ---- Rules: chat limits ----
+
+    [Fact]
+    public void ChatCutsMessagesAt300DropsBlankOnesAndKeepsTheSetHistory()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        PhotonHost.CreateRoom("ROOM1", "Me");
+        var bob = PhotonHost.Join("Bob");
+        new TelvaRen.Features.Misc.TextChat().Enabled = true;
+        new TelvaRen.Features.Misc.ChatMaxHistory().SetValue(10);
+
+        PhotonHost.DeliverEvent(bob, 81, new object[] { "Bob", " " + new string('a', 400) });
+        PhotonHost.DeliverEvent(bob, 81, new object[] { "Bob", "   ", bob.UserId, false });
+        PhotonHost.DeliverEvent(bob, 77, new object[] { "Bob" });
+        Assert.Equal(new[] { new string('a', 300) }, ChatTexts());
+
+        for (var i = 0; i < 12; i++)
+            PhotonHost.DeliverEvent(bob, 77, new object[] { "Bob", "m" + i });
+        Assert.Equal(10, ChatTexts().Count);
+        Assert.Equal("m2", ChatTexts()[0]);
+
+        // Typed text goes out cut to 300 characters too; blank input sends nothing.
+        var runtime = TextChat();
+        runtime.GetType().GetMethod("SendChatMessage", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(runtime, new object[] { new string('b', 320) });
+        runtime.GetType().GetMethod("SendChatMessage", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(runtime, new object[] { "  " });
+        Assert.Single(Game.Log, line => line.StartsWith("Photon: RaiseEvent 81"));
+        Assert.Contains(Game.Log, line => line.StartsWith("Photon: RaiseEvent 81 to All (Me, " + new string('b', 300) + ","));
+    }
+
     // ---- Helpers ----
+
+    private static Component TextChat() =>
+        Plugin.Instance!.GetComponents<MonoBehaviour>().First(component => component.GetType().Name == "TextChatRuntime");
+
+    private static List<string> ChatTexts()
+    {
+        var runtime = TextChat();
+        var messages = (IList)runtime.GetType().GetField("_messages", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(runtime)!;
+        return messages.Cast<object>().Select(m => (string)m.GetType().GetField("Text")!.GetValue(m)!).ToList();
+    }
 
     private static Type SteamActions => typeof(Plugin).Assembly.GetType("TelvaRen.Runtime.Player.SteamPlayerActions")!;
 
     private static ExitGames.Client.Photon.Hashtable Local => PhotonNetwork.LocalPlayer.CustomProperties;
+
+    /// <summary>
+    /// As GameHost's room line: the local Steam user creates a room and its Steam lobby. Returns the user's Steam id.
+    /// </summary>
+    private static ulong EnterRoomWithLobby()
+    {
+        UseThisRunsSteam();
+        SteamUser.LocalId = SteamHost.NewUser("Me");
+        SteamLobbyHost.Add(LobbyId, SteamUser.LocalId.m_SteamID, 1, 4);
+        GameHandler.RegisterServiceForStandIn(new SteamLobbyHandler(LobbyId));
+        PhotonHost.CreateRoom("ROOM1", "Me");
+        return SteamUser.LocalId.m_SteamID;
+    }
+
+    private static void SteamPlayerCancel() => SteamActions.GetMethod("CancelPendingJoin")!.Invoke(null, null);
 
     private static void SetName(string name)
     {
@@ -181,6 +424,8 @@ public class NetworkPart2Tests
         cache["Steamworks.CSteamID"] = typeof(CSteamID);
         cache["Steamworks.SteamMatchmaking"] = typeof(SteamMatchmaking);
         cache["Steamworks.SteamFriends"] = typeof(SteamFriends);
+        cache["Steamworks.SteamUser"] = typeof(SteamUser);
+        cache["Steamworks.EFriendFlags"] = typeof(EFriendFlags);
         cache["SteamLobbyHandler"] = typeof(SteamLobbyHandler);
     }
 }
