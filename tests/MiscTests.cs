@@ -1,10 +1,13 @@
 using System.Reflection;
 using HarmonyLib;
+using System.Collections;
+using ExitGames.Client.Photon;
 using Photon.Pun;
 using TelvaRen.Features;
 using TelvaRen.Features.Misc.Discord_Community;
 using TelvaRen.Features.Misc.PauseMenuFeatures;
 using TelvaRen.Features.Misc.Startup;
+using TelvaRen.Features.Network;
 using UnityEngine;
 using Xunit;
 
@@ -25,8 +28,11 @@ public class MiscTests
         Assert.DoesNotContain(Game.Log, line => line.StartsWith("Harmony patch") && line.Contains("failed"));
         var patched = Harmony.GetAllPatchedMethods().Select(method => method.DeclaringType!.Name + "." + method.Name).ToList();
         foreach (var target in new[] { "Pretitle.Start", "Pretitle.Update", "PauseMenuHandler.OnEnable", "PauseMenuHandler.OnDisable",
-                     "CloudAPI.CheckVersion", "PhotonNetwork.ConnectUsingSettings" })
-            Assert.Contains(target, patched);
+                     "CloudAPI.CheckVersion", "PhotonNetwork.ConnectUsingSettings", "PhotonNetwork.LoadLevel", "PhotonNetwork.OnEvent",
+                     "PhotonNetwork.NetworkInstantiate", "CharacterVoiceHandler.Start", "CharacterVoiceHandler.OnDisable",
+                     "CharacterVoiceHandler.OnDestroy", "CharacterVoiceHandler.CheckCommunicationWithUser",
+                     "CharacterVoiceHandler.AsyncCheckCommunicationWithUser" })
+            Assert.True(patched.Contains(target), target);
     }
 
     [Fact]
@@ -64,6 +70,71 @@ public class MiscTests
 
         row.Enabled = false;
         Assert.True(background.activeSelf);
+    }
+
+    [Fact]
+    public void CrossplayFixChecksVoiceOnceThePlayersUserIdHasArrived()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        new CrossplayNetworkFix();
+        PhotonHost.CreateRoom("ROOM", "Me");
+        var ann = PhotonHost.Join("Ann");
+        ann.UserId = null;
+        var voice = new GameObject("Voice").AddComponent<CharacterVoiceHandler>();
+        Game.Frames(1);
+
+        var check = (IEnumerator)AccessTools.Method(typeof(CharacterVoiceHandler), "AsyncCheckCommunicationWithUser").Invoke(voice, new object[] { ann })!;
+        Assert.True(check.MoveNext() && check.MoveNext());
+        Assert.DoesNotContain(Game.Log, line => line.StartsWith("CharacterVoiceHandler"));
+        ann.UserId = "ann-1";
+        Assert.False(check.MoveNext());
+        Assert.Contains("CharacterVoiceHandler: checked communication with user ann-1", Game.Log);
+    }
+
+    [Fact]
+    public void CrossplayFixKeepsASceneViewFromDuplicateInstantiateAndDestroyEvents()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        var fix = new CrossplayNetworkFix();
+        PhotonHost.CreateRoom("ROOM", "Me");
+        var campfire = new GameObject("Campfire").AddComponent<PhotonView>();
+        campfire.ViewID = 7;
+
+        Assert.Null(PhotonNetwork.NetworkInstantiate(new InstantiateParameters { prefabName = "Backpack", viewIDs = new[] { 7 } }, false, true));
+        Assert.Contains(Game.Log, line => line.Contains("Skipped incoming 'Backpack': view 7 belongs to scene object 'Campfire'."));
+        var destroy = new EventData { Code = 204, CustomData = new ExitGames.Client.Photon.Hashtable { [(byte)0] = 7 } };
+        PhotonNetwork.OnEvent(destroy);
+        Assert.True(campfire);
+
+        fix.Enabled = false;
+        PhotonNetwork.OnEvent(destroy);
+        Assert.False(campfire);
+    }
+
+    [Fact]
+    public void CrossplayFixLoadsTheMapBundleBeforeAGuestLoadsTheLevel()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        var fix = new CrossplayNetworkFix();
+        PhotonHost.CreateRoom("ROOM", "Me");
+        PhotonHost.SwitchMaster(PhotonHost.Join("Host"));
+        var bundle = new MapBundleService.MapBundleData { Index = 3, Loading = true };
+        var service = new MapBundleService();
+        service.Installed.Add(bundle);
+        GameHandler.RegisterServiceForStandIn(service);
+
+        PhotonNetwork.LoadLevel("Level_3");
+        Assert.DoesNotContain("PhotonNetwork.LoadLevel: Level_3", Game.Log);
+        Assert.False(PhotonNetwork.IsMessageQueueRunning);
+
+        bundle.Loading = false;
+        bundle.SetBundle(new AssetBundle { ScenePaths = new[] { "Assets/Scenes/Level_3.unity" } });
+        Application.StreamedLevels.Add("Level_3");
+        fix.OnTick();
+        Assert.Contains("PhotonNetwork.LoadLevel: Level_3", Game.Log);
     }
 
     [Fact]
@@ -123,5 +194,24 @@ public class MiscTests
 
         new JoinDiscord().Execute();
         Assert.Contains("OpenURL: https://discord.gg/exampleinvite", Game.Log);
+    }
+
+    [Fact]
+    public void KeybindToggleToastsFollowTheirNotificationToggle()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        Game.Go("Settings", "HUD & UI");
+        Game.Select("Watermark");
+        Game.Press(KeyCode.F8, KeyCode.K);
+        Game.Press(KeyCode.Insert);
+
+        Game.Press(KeyCode.K);
+        Assert.Contains("Keybind Toggle\nWatermark - Enabled by K", Game.Screen);
+
+        TelvaRen.UI.NotificationSettings.KeybindToggles = false;
+        Game.Press(KeyCode.K);
+        Assert.DoesNotContain("Keybind Toggle\nWatermark - Disabled by K", Game.Screen);
+        Assert.False(Game.Feature<TelvaRen.Features.Visuals.Watermark>().Enabled);
     }
 }

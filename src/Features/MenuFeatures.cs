@@ -55,4 +55,5 @@ public static class MenuFeatures
     public static bool PlayerLifeNotifications { get; set; } = true;
     public static bool RpcNotifications { get; set; } = true;
     public static bool ProtectionLearnMode { get; set; }
+    public static bool StutterFix { get; set; }
 }

@@ -44,7 +44,7 @@ namespace TelvaRen.UI
             if (!string.IsNullOrEmpty(rawName) && !string.Equals(rawName, formatted, StringComparison.Ordinal))
                 message = message.Replace(rawName, formatted);
 
-            if (!Features.MenuFeatures.GameTextTagNotifications)
+            if (!TelvaRen.Features.MenuFeatures.GameTextTagNotifications)
                 return message;
 
             return message + PlayerTagText.BuildRichSuffix(_scopedPlayer, _scopedSessionTags);

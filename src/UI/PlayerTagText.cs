@@ -172,7 +172,7 @@ namespace TelvaRen.UI
         {
             try
             {
-                return Features.Player.RecentPlayersStore.TryGetSteamId(player);
+                return TelvaRen.Features.Player.RecentPlayersStore.TryGetSteamId(player);
             }
             catch
             {
@@ -198,7 +198,7 @@ namespace TelvaRen.UI
             {
                 // The actor number is passed as text, or as empty when not positive.
                 string actor = player.ActorNumber > 0 ? player.ActorNumber.ToString(CultureInfo.InvariantCulture) : string.Empty;
-                return Features.Player.PlayerBlacklistStore.ContainsIdentity(steamId, player.UserId, player.NickName, actor);
+                return TelvaRen.Features.Player.PlayerBlacklistStore.ContainsIdentity(steamId, player.UserId, player.NickName, actor);
             }
             catch
             {
@@ -210,7 +210,7 @@ namespace TelvaRen.UI
         {
             try
             {
-                return Features.Player.PlayerFlagDetector.BuildTags(Features.Player.PlayerFlagDetector.GetFlagText(player, true), 3);
+                return TelvaRen.Features.Player.PlayerFlagDetector.BuildTags(TelvaRen.Features.Player.PlayerFlagDetector.GetFlagText(player, true), 3);
             }
             catch
             {

@@ -42,3 +42,80 @@ public static class CloudAPI
 {
     public static void CheckVersion(Action<LoginResponse> response) => Debug.Log("CloudAPI.CheckVersion: request sent to the login server");
 }
+
+/// <summary>
+/// A character's voice: it checks whether the local user may talk with each player (Steam's block list). The check
+/// reads the player's user ID; the asynchronous form waits a frame and then checks.
+/// </summary>
+public partial class CharacterVoiceHandler : MonoBehaviour
+{
+    private void Start() { }
+    private void OnDisable() { }
+    private void OnDestroy() { }
+
+    private void CheckCommunicationWithUser(Photon.Realtime.Player p)
+    {
+        object userId = p.UserId;
+        Debug.Log("CharacterVoiceHandler: checked communication with user " + (string)userId);
+    }
+
+    private System.Collections.IEnumerator AsyncCheckCommunicationWithUser(Photon.Realtime.Player p)
+    {
+        yield return null;
+        CheckCommunicationWithUser(p);
+    }
+}
+
+public partial class CharacterData
+{
+    public bool isMuted, isBlocked;
+}
+
+public class MushroomZombie : MonoBehaviour { }
+public class Scoutmaster : MonoBehaviour { }
+
+public partial class Item
+{
+    public Character wearerCharacter;
+    public ItemState itemState;
+}
+
+/// <summary>The game's scene state; the host sets it as its scenes load.</summary>
+public partial class GameHandler
+{
+    public static bool Initialized { get; set; }
+    public static bool IsInMultiplayerScene { get; set; }
+    public static bool IsInGameplayScene { get; set; }
+    public static bool IsOnIslandAndInitialized { get; set; }
+    private static readonly bool ResetHooked = HookReset();
+    private static bool HookReset()
+    {
+        StandInEngine.Resetting += () => Initialized = IsInMultiplayerScene = IsInGameplayScene = IsOnIslandAndInitialized = false;
+        return true;
+    }
+}
+
+/// <summary>Loads the installed expedition map bundles; a bundle the host holds answers at once.</summary>
+public class MapBundleService
+{
+    public List<MapBundleData> Installed { get; } = new(); // host hook: the installed bundles by map index
+
+    public MapBundleData LoadBundlesNearestIndex(int index, bool unloadOthers)
+    {
+        Debug.Log("MapBundleService: loading the bundle nearest map " + index);
+        return Installed.OrderBy(data => Math.Abs(data.Index - index)).FirstOrDefault();
+    }
+
+    public class MapBundleData
+    {
+        public int Index; // host hook
+        public bool Loading { get; set; }
+        private AssetBundle m_assetBundle;
+        public void SetBundle(AssetBundle bundle) => m_assetBundle = bundle; // host hook
+    }
+}
+
+/// <summary>Spawns the players' characters (its spawn routines are started on it).</summary>
+public partial class CharacterSpawner : MonoBehaviour { }
+
+public enum ItemState { Ground, Held, InBackpack }

@@ -26,16 +26,11 @@ public static partial class PlayerHandler
     public static void Kick(int actorNumber) => Debug.Log("Game: PlayerHandler.Kick actor " + actorNumber);
 }
 
-namespace Peak.Network
+namespace Peak.Network.NetCode
 {
-    public static partial class NetCode
+    public static partial class Session
     {
-        public static readonly SessionService Session = new();
-    }
-
-    public partial class SessionService
-    {
-        public void Kick(string userId) => Debug.Log("Game: session kick of user " + userId);
+        public static void Kick(string userId) => Debug.Log("Game: session kick of user " + userId);
     }
 }
 

@@ -34,3 +34,29 @@ namespace Photon.Pun
         }
     }
 }
+
+namespace Photon.Pun
+{
+    public partial class PhotonView
+    {
+        public bool isRuntimeInstantiated { get; set; }
+    }
+
+    public static partial class PhotonNetwork
+    {
+        public static bool IsMessageQueueRunning { get; set; } = true;
+
+        public static IEnumerable<PhotonView> PhotonViewCollection =>
+            UnityEngine.Object.FindObjectsByType<PhotonView>(UnityEngine.FindObjectsInactive.Include, UnityEngine.FindObjectsSortMode.None);
+
+        public static PhotonView GetPhotonView(int viewID) => PhotonViewCollection.FirstOrDefault(view => view.ViewID == viewID);
+
+        public static void LoadLevel(string levelName) => UnityEngine.Debug.Log("PhotonNetwork.LoadLevel: " + levelName);
+
+        public static void Destroy(UnityEngine.GameObject targetGo)
+        {
+            UnityEngine.Debug.Log("Photon: destroy " + targetGo.name);
+            UnityEngine.Object.DestroyImmediate(targetGo);
+        }
+    }
+}

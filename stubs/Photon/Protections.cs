@@ -130,6 +130,13 @@ namespace Photon.Pun
                 ExecuteRpc(rpcData, sender);
                 return;
             }
+            if (photonEvent.Code == 204 && photonEvent.CustomData is Hashtable destroyData && destroyData[(byte)0] is int destroyedId)
+            {
+                var view = GetPhotonView(destroyedId); // a destroy event removes the view whose ID is under key 0
+                UnityEngine.Debug.Log("Photon: destroy event for view " + destroyedId);
+                if (view) UnityEngine.Object.DestroyImmediate(view.gameObject);
+                return;
+            }
 
             UnityEngine.Debug.Log("Photon: event " + photonEvent.Code + " from actor " + photonEvent.Sender + " handled");
         }

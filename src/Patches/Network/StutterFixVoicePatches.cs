@@ -15,6 +15,8 @@ using Photon.Realtime;
 
 namespace TelvaRen.Patches.Network
 {
+    using Player = Photon.Realtime.Player;
+
     [HarmonyPatch]
     // Leaves the game's own voice cleanup running and only swaps the
     // asynchronous communication check for the runtime's waiting routine.
@@ -101,12 +103,16 @@ namespace TelvaRen.Patches.Network
         /// Both hooks are patched, so a handler that is disabled and later destroyed is passed to
         /// ForgetVoiceHandler twice.
         /// </summary>
-        [HarmonyPatch(typeof(CharacterVoiceHandler), "OnDisable")]
         [HarmonyPatch(typeof(CharacterVoiceHandler), "OnDestroy")]
         [HarmonyPrefix]
         private static void Forget(CharacterVoiceHandler __instance)
         {
             StutterFixRuntime.ForgetVoiceHandler(__instance);
         }
+
+        // Harmony keeps one target per patch method, so OnDisable has its own.
+        [HarmonyPatch(typeof(CharacterVoiceHandler), "OnDisable")]
+        [HarmonyPrefix]
+        private static void ForgetOnDisable(CharacterVoiceHandler __instance) => Forget(__instance);
     }
 }

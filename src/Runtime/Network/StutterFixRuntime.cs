@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Runtime.CompilerServices;
+using HarmonyLib;
 using TelvaRen.Features;
 using Photon.Pun;
 using Photon.Realtime;
@@ -20,7 +22,7 @@ internal static class StutterFixRuntime
     private static Room? _room;
     private static int _generation;
 
-    private static bool Enabled
+    internal static bool Enabled
     {
         get => MenuFeatures.StutterFix;
         set => MenuFeatures.StutterFix = value;
@@ -160,4 +162,39 @@ internal static class StutterFixRuntime
             if (routine is IDisposable disposable) disposable.Dispose();
         }
     }
+    // Voice handlers between their Start and their OnDisable/OnDestroy; a wait for a handler that
+    // left this set ends without running the check.
+    private static readonly HashSet<CharacterVoiceHandler> _voiceHandlers = new();
+    private static readonly MethodInfo CheckCommunicationWithUser =
+        AccessTools.Method(typeof(CharacterVoiceHandler), "CheckCommunicationWithUser");
+
+    internal static void RegisterVoiceHandler(CharacterVoiceHandler handler)
+    {
+        if (handler) _voiceHandlers.Add(handler);
+    }
+
+    internal static void ForgetVoiceHandler(CharacterVoiceHandler handler) => _voiceHandlers.Remove(handler);
+
+    /// <summary>
+    /// Stands in for the game's AsyncCheckCommunicationWithUser: waits a frame at a time until the
+    /// player's user ID (what the check reads) has arrived, then runs the game's own check once.
+    /// The wait ends without a check when the handler is disabled or destroyed, the room changes,
+    /// the player has left, or 30 seconds of real time pass.
+    /// </summary>
+    internal static IEnumerator WaitForVoiceData(CharacterVoiceHandler handler, Player p)
+    {
+        Room? room = PhotonNetwork.CurrentRoom;
+        float deadline = Time.realtimeSinceStartup + 30f;
+        while (p != null && string.IsNullOrEmpty(p.UserId))
+        {
+            if (!IsCurrentVoiceCheck(handler, p, room) || Time.realtimeSinceStartup >= deadline) yield break;
+            yield return null;
+        }
+        if (p != null && IsCurrentVoiceCheck(handler, p, room))
+            CheckCommunicationWithUser.Invoke(handler, new object[] { p });
+    }
+
+    private static bool IsCurrentVoiceCheck(CharacterVoiceHandler handler, Player p, Room? room) =>
+        handler && _voiceHandlers.Contains(handler) && ReferenceEquals(room, PhotonNetwork.CurrentRoom) &&
+        (room == null || ReferenceEquals(room.GetPlayer(p.ActorNumber), p));
 }
