@@ -214,4 +214,54 @@ public class MiscTests
         Assert.DoesNotContain("Keybind Toggle\nWatermark - Disabled by K", Game.Screen);
         Assert.False(Game.Feature<TelvaRen.Features.Visuals.Watermark>().Enabled);
     }
+
+    [Fact]
+    public void ConnectionLogLinesCarryThePlayersTagsWhileTheTagToggleIsOn()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        PhotonHost.CreateRoom("ROOM", "Me");
+        new GameObject("ConnectionLog").AddComponent<PlayerConnectionLog>();
+
+        var ann = PhotonHost.Join("Ann");
+        PhotonHost.SwitchMaster(ann);
+        PhotonHost.Leave(ann);
+        Assert.Contains("Game: connection log: Ann joined", Game.Log);
+        Assert.Contains("Game: connection log: Ann is now the host", Game.Log); // the host-change line leaves YOU and HOST out
+        Assert.Contains(Game.Log, line => line.StartsWith("Game: connection log: Ann left <color=#") && line.EndsWith(">[HOST]</color>"));
+
+        MenuFeatures.GameTextTagNotifications = false;
+        var bob = PhotonHost.Join("Bob");
+        PhotonHost.SwitchMaster(bob);
+        PhotonHost.Leave(bob);
+        Assert.Contains("Game: connection log: Bob left", Game.Log);
+    }
+
+    [Fact]
+    public void DeathsPassOutsAndRevivesAreToastedWhileTheLifeToggleIsOn()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        PhotonHost.CreateRoom("ROOM", "Me");
+        var ann = PhotonHost.Join("Ann");
+        var character = StandInGame.AddCharacter(ann, Vector3.zero);
+
+        // The protections' RPC guard sees a remote pass-out (called directly: in isolated runs PUN's dispatch may be
+        // patched in another run's copy, as CloudAPI above).
+        var passOut = new ExitGames.Client.Photon.Hashtable { [(byte)0] = character.GetComponent<PhotonView>().ViewID, [(byte)3] = "RPCA_PassOut" };
+        typeof(Plugin).Assembly.GetType("TelvaRen.Features.Self.IncomingRpcGuard")!.GetMethod("ShouldBlock")!.Invoke(null, new object[] { passOut, ann });
+        character.data.dead = true; // as the game's RPCA_Die leaves it
+        AccessTools.Method(typeof(Character), "RPCA_Die").Invoke(character, null);
+        AccessTools.Method(typeof(Character), "ReviveCharacter").Invoke(character, null);
+        Game.Frames(2);
+        Assert.Contains("Player Passed Out\nAnn #2 > passed out", Game.Screen);
+        Assert.Contains("Player Died\nAnn #2 > died", Game.Screen);
+        Assert.Contains("Player Revived\nYou > revived > Ann #2", Game.Screen);
+
+        MenuFeatures.PlayerLifeNotifications = false;
+        var bob = StandInGame.AddCharacter(PhotonHost.Join("Bob"), Vector3.zero, dead: true);
+        AccessTools.Method(typeof(Character), "RPCA_Die").Invoke(bob, null);
+        Game.Frames(2);
+        Assert.DoesNotContain("Bob #3", Game.Screen);
+    }
 }

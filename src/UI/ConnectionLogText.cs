@@ -6,6 +6,8 @@ using Photon.Realtime;
 
 namespace TelvaRen.UI
 {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>
     /// Decorates connection-log lines for one player at a time. The scope is static, so every
     /// BeginScope needs a matching EndScope.

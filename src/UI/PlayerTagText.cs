@@ -8,6 +8,8 @@ using UnityEngine;
 
 namespace TelvaRen.UI
 {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>
     /// Builds tag suffixes (YOU, HOST, FRIEND, BLACKLIST, mod flags) from one list, in plain and
     /// rich-text forms.

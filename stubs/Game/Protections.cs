@@ -68,7 +68,7 @@ public partial class PhotonBinaryStreamSerializer<T> : MonoBehaviour
 
 public partial class PlayerConnectionLog : MonoBehaviourPunCallbacks
 {
-    public override void OnPlayerLeftRoom(Photon.Realtime.Player newPlayer) => Debug.Log("Game: connection log: " + newPlayer.NickName + " left");
+    public override void OnPlayerLeftRoom(Photon.Realtime.Player newPlayer) => AddMessage(newPlayer.NickName + " left");
 }
 
 public partial class UI_Notifications : MonoBehaviour

@@ -1862,6 +1862,7 @@ namespace TelvaRen.Features.Self
                 RpcSenderContext.SetValidation(attribution, RpcValidationOutcome.Allowed,
                     "allowed actual=" + RpcSenderContext.DescribeAuthorization(attribution, targetView ? targetView : view));
                 TelvaRen.UI.RpcEventNotifications.NotifyExecuted(methodName, sender, view);
+                if (methodName == "RPCA_PassOut") TelvaRen.UI.CharacterEventNotifications.NotifyPassedOut(view.GetComponent<Character>(), attribution);
                 return false;
             }
             RpcSenderContext.SetTarget(attribution, targetView ? targetView : view);

@@ -216,6 +216,7 @@ namespace TelvaRen.Patches.Performance
         private static void CharacterDiePostfix(Character __instance)
         {
             Features.Performance.DeadScoutColliderOptimizationSettings.ApplyForDeath(__instance);
+            UI.CharacterEventNotifications.NotifyDied(__instance, Runtime.Network.RpcSenderContext.Current);
         }
 
         [HarmonyPatch(typeof(Character), "RPCA_SetDead")]
@@ -241,6 +242,7 @@ namespace TelvaRen.Patches.Performance
         private static void CharacterRevivePrefix(Character __instance)
         {
             Features.Performance.DeadScoutColliderOptimizationSettings.ApplyForRevive(__instance);
+            UI.CharacterEventNotifications.NotifyRevived(__instance, Runtime.Network.RpcSenderContext.Current);
         }
 
         [HarmonyPatch(typeof(Character), "RPCA_ReviveAtPosition")]
@@ -248,6 +250,7 @@ namespace TelvaRen.Patches.Performance
         private static void CharacterReviveAtPositionPrefix(Character __instance)
         {
             Features.Performance.DeadScoutColliderOptimizationSettings.ApplyForRevive(__instance);
+            UI.CharacterEventNotifications.NotifyRevived(__instance, Runtime.Network.RpcSenderContext.Current);
         }
     }
 
