@@ -14,8 +14,8 @@ using Xunit;
 namespace TelvaRen.Tests;
 
 /// <summary>
-/// Misc page (M1 to M8). The rows of Network and Notifications live in Features/Misc/ChatSettingsGroup.cs, which
-/// is not in the build yet (see README), so those jobs are driven through the flag their row writes.
+/// Misc page (M1 to M8). MiscPage.cs waits for the pause-menu player list (M5, see README), so its rows are on no page
+/// yet and these jobs are driven through the row or the flag it writes.
 /// </summary>
 public class MiscTests
 {

@@ -32,6 +32,9 @@ internal static class MiscLines
                 _pauseMenu?.SetActive(false);
                 Console.WriteLine("[Host] pause menu closed, background " + (_pauseMenu && _pauseMenu.transform.Find("Background").gameObject.activeSelf ? "shown" : "hidden"));
                 return true;
+            case "connectionlog":
+                new GameObject("ConnectionLog").AddComponent<PlayerConnectionLog>();
+                return true;
             case "connect":
                 PhotonNetwork.ConnectUsingSettings();
                 return true;
