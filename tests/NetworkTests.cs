@@ -384,4 +384,34 @@ public class NetworkTests
         Assert.Null(PlayerDirectory.SelectedPlayer);
         Assert.Contains(FeatureManager.Current!.Find<FriendsDirectory>()!.GetRows("Network/Friends").Cast<Feature>(), row => row is InfoFeature);
     }
+
+    [Fact]
+    public void SpectatingAPlayerTurnsTheCameraOrOpensThePictureInPictureUntilChosenAgain()
+    {
+        if (Isolated.Outside(this)) return;
+        StartInRoom("Ann");
+        StandInGame.AddCharacter(PhotonHost.Find("Me"), Vector3.zero);
+        StandInGame.AddCharacter(PhotonHost.Find("Ann"), new Vector3(9f, 0f, 0f));
+        StandInGame.AddCameraRig();
+
+        Game.Go("Network", "Players", "Ann", "Spectate");
+        Game.Frames(2);
+        Assert.Equal(1, Logged("Game: camera spectates Ann"));
+        Game.Press(KeyCode.Escape);
+        Game.Go("Me", "Spectate"); // on yourself it stops
+        Game.Frames(2);
+        Assert.Equal(1, Logged("Game: camera follows the local character"));
+
+        Game.Press(KeyCode.Escape);
+        Game.Go("Ann");
+        Game.Select("Spectate");
+        Game.Press(KeyCode.RightArrow); // Picture in Picture
+        Game.Press(KeyCode.Return);
+        Game.Frames(2);
+        Assert.NotNull(GameObject.Find("TelvaRen Spectate PiP"));
+        Assert.Equal(1, Logged("Game: camera spectates Ann"));
+        Game.Press(KeyCode.Return); // chosen again: the window closes
+        Game.Frames(2);
+        Assert.Null(GameObject.Find("TelvaRen Spectate PiP"));
+    }
 }

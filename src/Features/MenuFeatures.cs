@@ -61,4 +61,6 @@ public static class MenuFeatures
     public static bool RpcNotifications { get; set; } = true;
     public static bool StutterFix { get; set; }
     public static bool ProtectionLearnMode { get; set; }
+    public static bool PlayerSpectate { get; set; }
+    public static bool FreeCam { get; set; }
 }

@@ -94,11 +94,7 @@ public partial class MainCameraMovement
     public static bool IsSpectating;
     static MainCameraMovement() => StandInEngine.Resetting += () => IsSpectating = false;
 
-    private void LateUpdate()
-    {
-        StandInGameCalls.Record("MainCameraMovement.LateUpdate");
-        if (!IsSpectating) CharacterCam();
-    }
+    // LateUpdate: in stubs/Game/Spectate.cs (the spectate condition its transpiler needs).
 
     // As the game's does: the character camera follows one body part of the observed character.
     public void CharacterCam()

@@ -8,7 +8,7 @@ namespace UnityEngine
     public enum FindObjectsInactive { Exclude = 0, Include = 1 }
     public enum FindObjectsSortMode { None }
     public enum LogType { Error, Assert, Warning, Log, Exception }
-    public enum CursorLockMode { None }
+    public enum CursorLockMode { None, Locked }
 
     public partial class Object
     {

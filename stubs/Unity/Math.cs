@@ -121,7 +121,7 @@ namespace UnityEngine
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public float xMax => x + width;
         public float yMax => y + height;
-        public Vector2 position => new(x, y);
+        public Vector2 position { get => new(x, y); set { x = value.x; y = value.y; } }
         public Vector2 center => new(x + width / 2f, y + height / 2f);
         public bool Contains(Vector2 p) => p.x >= x && p.x < xMax && p.y >= y && p.y < yMax;
     }

@@ -34,6 +34,11 @@ public class PlayerDirectory : Feature, IMenuRowProvider, IMenuSidePanelProvider
     {
         Name = "Player Directory";
         Description = "Builds live player rows for the Network menu.";
+        // Spectate is one shared row shown on every player's page; it is registered once as a
+        // provider without rows of its own, so the manager ticks it (and Free Cam can find it).
+        var manager = FeatureManager.Current;
+        if (manager != null && manager.Find<PlayerSpectate>() == null)
+            manager.Register(PlayerSpectate.Instance, PlayersCategory);
     }
 
     public sealed class SelectedPlayerInfo
@@ -256,7 +261,8 @@ public class PlayerDirectory : Feature, IMenuRowProvider, IMenuSidePanelProvider
         {
             new OpenSelectedPlayerSteamProfile(),
             new AddSelectedPlayerOnSteam(),
-            IsBlacklisted(player) ? new RemoveSelectedPlayerFromBlacklist() : new AddSelectedPlayerToBlacklist()
+            IsBlacklisted(player) ? new RemoveSelectedPlayerFromBlacklist() : new AddSelectedPlayerToBlacklist(),
+            PlayerSpectate.Instance
         };
     }
 

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { Center = 514, Right = 516 }
+    public enum TextAlignmentOptions { Left = 513, Center = 514, Right = 516, BottomRight = 1028 }
     public enum VerticalAlignmentOptions { Middle = 512, Capline = 8192 }
     public enum TextWrappingModes { NoWrap }
     public enum TextOverflowModes { Overflow }
