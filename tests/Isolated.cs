@@ -43,7 +43,9 @@ internal static class Isolated
         }
         finally
         {
-            Directory.Delete(dataFolder, true);
+            // The plug-in's background saves (recent players, blacklist) may still be writing here.
+            try { Directory.Delete(dataFolder, true); }
+            catch (IOException) { }
         }
 
         return true;
