@@ -37,3 +37,10 @@ public partial class MagicBean : MonoBehaviour
         Photon.Pun.PhotonNetwork.InstantiateRoomObject("MagicBeanVine", transform.position, Quaternion.identity, 0, null);
     }
 }
+
+public partial class CharacterMovement : MonoBehaviour { }
+
+public partial class CharacterRefs
+{
+    public CharacterMovement movement;
+}
