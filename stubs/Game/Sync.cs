@@ -44,3 +44,34 @@ public partial class CharacterRefs
 {
     public CharacterMovement movement;
 }
+
+public partial class Item
+{
+    public void Interact(Character interactor) => Debug.Log("Game: Interact " + name + " by " + (interactor ? interactor.name : "none"));
+}
+
+public partial class Player
+{
+    [Photon.Pun.PunRPC] public void SyncInventoryRPC(byte[] data, bool forceSync) => Debug.Log("Game: SyncInventoryRPC " + (data?.Length ?? 0) + " bytes");
+}
+
+public partial class CharacterItems
+{
+    private void OnPickupAccepted(byte slotID) => Debug.Log("Game: OnPickupAccepted slot " + slotID);
+}
+
+public partial class Item
+{
+    public ushort itemID;
+    public Item isSecretlyOtherItemPrefab;
+}
+
+public partial class CharacterData
+{
+    public bool isClimbingAnything;
+}
+
+public partial class CharacterItems
+{
+    public void EquipSlot(Zorro.Core.Optionable<byte> slotID) => Debug.Log("Game: EquipSlot " + (slotID.IsSome ? slotID.Value.ToString() : "none"));
+}

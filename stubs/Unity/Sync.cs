@@ -6,3 +6,12 @@ namespace UnityEngine
         public static float deltaTime => unscaledDeltaTime * timeScale;
     }
 }
+
+namespace UnityEngine
+{
+    public partial class Transform
+    {
+        // Like position, the stand-in keeps no parent chain for it.
+        public Quaternion rotation { get => localRotation; set => localRotation = value; }
+    }
+}
