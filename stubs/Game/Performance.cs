@@ -27,7 +27,7 @@ public partial class Character
 
     static Character() => StandInEngine.Resetting += () => AllCharacters = new();
 
-    private void Start() { }
+    public void Start() { }
     private void OnDestroy() { }
     [Photon.Pun.PunRPC] private void RPCA_Die() => StandInGameCalls.Record("Character.RPCA_Die");
     private void RPCA_SetDead() { }

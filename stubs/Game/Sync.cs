@@ -75,3 +75,96 @@ public partial class CharacterItems
 {
     public void EquipSlot(Zorro.Core.Optionable<byte> slotID) => Debug.Log("Game: EquipSlot " + (slotID.IsSome ? slotID.Value.ToString() : "none"));
 }
+
+// The name labels Network > Profile > Name Color re-colours, and the character registry the stutter fix swaps in.
+public partial class CharacterData
+{
+    private Photon.Pun.PhotonView m_photonView;
+    private static System.Collections.Generic.Dictionary<Photon.Realtime.Player, CharacterData> m_instances = new();
+
+    /// <summary>Stand-in body: the game registers the data under its view's owner (first one wins).</summary>
+    public void Awake()
+    {
+        m_photonView = GetComponentInParent<Photon.Pun.PhotonView>();
+        if (m_photonView && m_photonView.Owner != null)
+            m_instances.TryAdd(m_photonView.Owner, this);
+    }
+
+    public void OnDestroy()
+    {
+        if (m_photonView && m_photonView.Owner != null)
+            m_instances.Remove(m_photonView.Owner);
+    }
+}
+
+public partial class AudioLevelSlider : MonoBehaviour
+{
+    public TMPro.TextMeshProUGUI playerName;
+    public void Init(Photon.Realtime.Player newPlayer) { if (playerName) playerName.text = newPlayer?.NickName; }
+}
+
+public partial class BackpackOnBackVisuals
+{
+    public Character character;
+    public string GetName() => character ? character.characterName + "'s Backpack" : "Backpack";
+}
+
+public partial class BoardingPass
+{
+    public TMPro.TextMeshProUGUI playerName;
+    public void OnOpen() { }
+}
+
+public partial class EndScreenScoutWindow : MonoBehaviour
+{
+    public TMPro.TextMeshProUGUI scoutName;
+    public void Init(Character character) { if (scoutName) scoutName.text = character ? character.characterName : ""; }
+}
+
+public partial class CharacterInteractible : MonoBehaviour
+{
+    public Character character;
+    public string GetName() => character ? character.characterName : "";
+}
+
+public partial class PassportManager : MonoBehaviour
+{
+    public TMPro.TextMeshProUGUI nameText;
+    public void Initialize() { }
+}
+
+public partial class Skelleton
+{
+    public string GetName() => spawnedFromCharacter ? spawnedFromCharacter.characterName.ToUpperInvariant() : "";
+}
+
+public partial class GUIManager
+{
+    public TMPro.TextMeshProUGUI spectatingNameText;
+    public void UpdateSpectate() { }
+}
+
+public partial class MainCameraMovement
+{
+    public static Character specCharacter;
+}
+
+public partial class PlayerName : MonoBehaviour
+{
+    public TMPro.TextMeshProUGUI text;
+}
+
+public partial class UIPlayerNames
+{
+    public PlayerName[] playerNameText;
+    private int usedForStandIn;
+
+    /// <summary>Stand-in body: the next label shows the character's name; the callback gets its index.</summary>
+    public void Init(CharacterInteractible characterInteractable, System.Action<int> callback)
+    {
+        int index = usedForStandIn++;
+        if (playerNameText != null && index < playerNameText.Length && playerNameText[index] && playerNameText[index].text && characterInteractable && characterInteractable.character)
+            playerNameText[index].text.text = characterInteractable.character.characterName;
+        callback?.Invoke(index);
+    }
+}
