@@ -53,6 +53,17 @@ public class NetworkPart2Tests
         Game.Go("Apply Name Color");
         Assert.Equal("v1;u;FF0000", Local[NameColorKey]);
         Assert.Contains("Uniform custom color", Game.Screen);
+        // A world name label of the local player's character is re-coloured.
+        var body = new GameObject("Me");
+        var interactible = body.AddComponent<CharacterInteractible>();
+        interactible.character = body.AddComponent<Character>();
+        body.AddComponent<PhotonView>().OwnerActorNr = PhotonNetwork.LocalPlayer.ActorNumber;
+        var label = new GameObject("Label").AddComponent<PlayerName>();
+        label.text = label.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+        var names = new GameObject("Names").AddComponent<UIPlayerNames>();
+        names.playerNameText = new[] { label };
+        names.Init(interactible, _ => { });
+        Assert.Contains("FF0000", label.text.text);
 
         Game.Go("Per-Letter Colors");
         Game.Select("Letter 1 · M");
