@@ -1,0 +1,158 @@
+// Stand-in for the game's own assembly (Assembly-CSharp): what the state-sync patches of the stability part patch and
+// read (the reconnect handler's records, the magic bean's Update, weather, zombies, inventory cleanup). A game method
+// that would visibly act logs one line.
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class ReconnectHandler : MonoBehaviour
+{
+    private readonly Dictionary<string, object> _reconnectRecords = new();
+    private readonly Dictionary<string, SerializableRunBasedValues> _achievementProgress = new();
+
+    public void RegisterPlayer(Player player) => Debug.Log("Game: ReconnectHandler.RegisterPlayer " + (player ? player.name : "none"));
+}
+
+public partial class SerializableRunBasedValues
+{
+    public static SerializableRunBasedValues ConstructNew() => new();
+}
+
+namespace Peak.Network
+{
+    public static partial class NetworkingUtilities
+    {
+        public static string GetUserId(Player player) => player && player.photonView ? player.photonView.Owner?.UserId : null;
+    }
+}
+
+/// <summary>The game's magic bean: once, the master grows its vine as a room object (a non-host skips).</summary>
+public partial class MagicBean : MonoBehaviour
+{
+    private bool grown;
+
+    private void Update()
+    {
+        if (!Photon.Pun.PhotonNetwork.IsMasterClient || grown) return;
+        grown = true;
+        Photon.Pun.PhotonNetwork.InstantiateRoomObject("MagicBeanVine", transform.position, Quaternion.identity, 0, null);
+    }
+}
+
+
+public partial class Item
+{
+    public void Interact(Character interactor) => Debug.Log("Game: Interact " + name + " by " + (interactor ? interactor.name : "none"));
+}
+
+public partial class Player
+{
+    [Photon.Pun.PunRPC] public void SyncInventoryRPC(byte[] data, bool forceSync) => Debug.Log("Game: SyncInventoryRPC " + (data?.Length ?? 0) + " bytes");
+}
+
+public partial class CharacterItems
+{
+    private void OnPickupAccepted(byte slotID) => Debug.Log("Game: OnPickupAccepted slot " + slotID);
+}
+
+public partial class Item
+{
+    public ushort itemID;
+    public Item isSecretlyOtherItemPrefab;
+}
+
+public partial class CharacterData
+{
+}
+
+public partial class CharacterItems
+{
+}
+
+// The name labels Network > Profile > Name Color re-colours, and the character registry the stutter fix swaps in.
+public partial class CharacterData
+{
+    private Photon.Pun.PhotonView m_photonView;
+    private static System.Collections.Generic.Dictionary<Photon.Realtime.Player, CharacterData> m_instances = new();
+
+    /// <summary>Stand-in body: the game registers the data under its view's owner (first one wins).</summary>
+    public void Awake()
+    {
+        m_photonView = GetComponentInParent<Photon.Pun.PhotonView>();
+        if (m_photonView && m_photonView.Owner != null)
+            m_instances.TryAdd(m_photonView.Owner, this);
+    }
+
+    public void OnDestroy()
+    {
+        if (m_photonView && m_photonView.Owner != null)
+            m_instances.Remove(m_photonView.Owner);
+    }
+}
+
+public partial class AudioLevelSlider : MonoBehaviour
+{
+    public TMPro.TextMeshProUGUI playerName;
+    public void Init(Photon.Realtime.Player newPlayer) { if (playerName) playerName.text = newPlayer?.NickName; }
+}
+
+public partial class BackpackOnBackVisuals
+{
+    public Character character;
+    public string GetName() => character ? character.characterName + "'s Backpack" : "Backpack";
+}
+
+public partial class BoardingPass
+{
+    public TMPro.TextMeshProUGUI playerName;
+    public void OnOpen() { }
+}
+
+public partial class EndScreenScoutWindow : MonoBehaviour
+{
+    public TMPro.TextMeshProUGUI scoutName;
+    public void Init(Character character) { if (scoutName) scoutName.text = character ? character.characterName : ""; }
+}
+
+public partial class CharacterInteractible : MonoBehaviour
+{
+    public Character character;
+    public string GetName() => character ? character.characterName : "";
+}
+
+public partial class PassportManager : MonoBehaviour
+{
+    public TMPro.TextMeshProUGUI nameText;
+    public void Initialize() { }
+}
+
+public partial class Skelleton
+{
+    public string GetName() => spawnedFromCharacter ? spawnedFromCharacter.characterName.ToUpperInvariant() : "";
+}
+
+public partial class GUIManager
+{
+    public TMPro.TextMeshProUGUI spectatingNameText;
+    public void UpdateSpectate() { }
+}
+
+
+public partial class PlayerName : MonoBehaviour
+{
+    public TMPro.TextMeshProUGUI text;
+}
+
+public partial class UIPlayerNames
+{
+    public PlayerName[] playerNameText;
+    private int usedForStandIn;
+
+    /// <summary>Stand-in body: the next label shows the character's name; the callback gets its index.</summary>
+    public void Init(CharacterInteractible characterInteractable, System.Action<int> callback)
+    {
+        int index = usedForStandIn++;
+        if (playerNameText != null && index < playerNameText.Length && playerNameText[index] && playerNameText[index].text && characterInteractable && characterInteractable.character)
+            playerNameText[index].text.text = characterInteractable.character.characterName;
+        callback?.Invoke(index);
+    }
+}
