@@ -63,4 +63,5 @@ public static class MenuFeatures
     public static bool ProtectionLearnMode { get; set; }
     public static bool PlayerSpectate { get; set; }
     public static bool FreeCam { get; set; }
+    public static bool PauseMenuPlayerList { get; set; } = true;
 }

@@ -1,7 +1,7 @@
 // Stand-in for Photon PUN (Photon.Pun): the view members the World page's ping code names.
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient, AllViaServer }
+    public enum RpcTarget { All, Others, MasterClient, AllViaServer, AllBuffered, AllBufferedViaServer }
 
     public partial class PhotonView : UnityEngine.MonoBehaviour
     {

@@ -11,6 +11,7 @@ namespace TelvaRen.Features.Player
     /// </summary>
     internal static class PlayerPlatform
     {
+        public const string Key = "PlatformFamily";
         public static PlayerPlatformKind Detect(object family, bool hasSteamIdentity = false)
         {
             // Enums, numbers and strings all arrive as text, matched ignoring case after trimming.

@@ -10,6 +10,7 @@ using UnityEngine.UI;
 
 namespace TelvaRen.Patches.Misc
 {
+    using Player = Photon.Realtime.Player;
     /// <summary>Portrait ownership and decoded-source selection for one pause-menu row.
     /// The row stays portrait-ready, and native Steam remains authoritative for Steam peers.</summary>
     internal sealed class PauseMenuPlayerAvatar : MonoBehaviour

@@ -10,6 +10,7 @@ using ExitGames.Client.Photon;
 using TMPro;
 
 namespace TelvaRen.Patches.Misc;
+using Player = Photon.Realtime.Player;
 
 /// <summary>
 /// Lays out one pause-menu player row at a fixed 56-unit height, scaled, and records every value it

@@ -3,10 +3,10 @@ using UnityEngine;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { Left = 513, Center = 514, Right = 516, BottomRight = 1028 }
+    public enum TextAlignmentOptions { Left = 513, Center = 514, Right = 516, BottomRight = 1028, MidlineLeft = 4097, MidlineRight = 4100 }
     public enum VerticalAlignmentOptions { Middle = 512, Capline = 8192 }
     public enum TextWrappingModes { NoWrap }
-    public enum TextOverflowModes { Overflow }
+    public enum TextOverflowModes { Overflow, Ellipsis }
 
     public partial class TMP_FontAsset : UnityEngine.Object { }
 
