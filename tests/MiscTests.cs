@@ -14,8 +14,7 @@ using Xunit;
 namespace TelvaRen.Tests;
 
 /// <summary>
-/// Misc page (M1 to M8). MiscPage.cs waits for the pause-menu player list (M5, see README), so its rows are on no page
-/// yet and these jobs are driven through the row or the flag it writes.
+/// Misc page (M1 to M8). Most jobs are driven through the row or the flag it writes; one test walks the page itself.
 /// </summary>
 public class MiscTests
 {
@@ -31,7 +30,7 @@ public class MiscTests
                      "CloudAPI.CheckVersion", "PhotonNetwork.ConnectUsingSettings", "PhotonNetwork.LoadLevel", "PhotonNetwork.OnEvent",
                      "PhotonNetwork.NetworkInstantiate", "CharacterVoiceHandler.Start", "CharacterVoiceHandler.OnDisable",
                      "CharacterVoiceHandler.OnDestroy", "CharacterVoiceHandler.CheckCommunicationWithUser",
-                     "CharacterVoiceHandler.AsyncCheckCommunicationWithUser" })
+                     "CharacterVoiceHandler.AsyncCheckCommunicationWithUser", "AudioLevels.UpdateSliders", "AudioLevelSlider.Init" })
             Assert.True(patched.Contains(target), target);
     }
 
@@ -263,5 +262,61 @@ public class MiscTests
         AccessTools.Method(typeof(Character), "RPCA_Die").Invoke(bob, null);
         Game.Frames(2);
         Assert.DoesNotContain("Bob #3", Game.Screen);
+    }
+
+    [Fact]
+    public void OpeningThePauseMenuCompactsItsPlayerRowsWithNameAvatarAndVolume()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        PhotonHost.CreateRoom("ROOM", "Me");
+        PhotonHost.Join("Ann");
+        PhotonHost.Join("Bob");
+        var list = new GameObject("List", typeof(RectTransform));
+        ((RectTransform)list.transform).sizeDelta = new Vector2(400f, 700f);
+        var levels = new GameObject("AudioLevels").AddComponent<AudioLevels>();
+        for (int i = 0; i < 3; i++)
+        {
+            var row = new GameObject("Row" + i, typeof(RectTransform)).AddComponent<AudioLevelSlider>();
+            row.transform.SetParent(list.transform, false);
+            T Child<T>(string name) where T : Component
+            {
+                var child = new GameObject(name, typeof(RectTransform)).AddComponent<T>();
+                child.transform.SetParent(row.transform, false);
+                return child;
+            }
+            row.playerName = Child<TMPro.TextMeshProUGUI>("Name");
+            row.percent = Child<TMPro.TextMeshProUGUI>("Percent");
+            row.slider = Child<UnityEngine.UI.Slider>("Slider");
+            row.m_PlayerUI = Child<PlayerUI>("PlayerUI");
+            row.m_PlayerUI.playerAvatar = Child<UnityEngine.UI.Image>("Avatar");
+            row.m_PlayerUI.playerAvatar.transform.SetParent(row.m_PlayerUI.transform, false);
+            levels.sliders.Add(row);
+        }
+
+        levels.UpdateSliders(); // what the game does when the pause menu opens
+        Game.Frames(2);
+        for (int i = 0; i < 3; i++)
+        {
+            var row = levels.sliders[i];
+            var rect = (RectTransform)row.transform;
+            Assert.Equal(PhotonNetwork.PlayerList[i].NickName, row.playerName.text);
+            Assert.Equal(56f, rect.sizeDelta.y);
+            Assert.Equal(-(6f + i * 60f), rect.anchoredPosition.y);
+            Assert.True(row.m_PlayerUI.playerAvatar.preserveAspect);
+            Assert.Equal("100%", row.percent.text);
+        }
+    }
+
+    [Fact]
+    public void MiscRowsAreReachableThroughTheMiscPage()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        new GameObject("Pretitle").AddComponent<Pretitle>();
+        Game.Go("Misc", "Startup", "Skip Intro on Startup");
+        Game.Frames(2);
+        Assert.True(MenuFeatures.SkipIntroOnStartup);
+        Assert.Contains("Pretitle: load scene Title", Game.Log);
     }
 }

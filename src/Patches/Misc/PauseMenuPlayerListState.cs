@@ -7,7 +7,7 @@ namespace TelvaRen.Patches.Misc;
 /// Lays the pause-menu roster out on the AudioLevels object: every active row is compacted by its
 /// PauseMenuPlayerRowScale at the scale PauseMenuPlayerListGeometry fits to the parent, stacked from
 /// the top with the geometry's padding and gap. Above MaxVisiblePlayers the rows scroll by the mouse
-/// wheel. RequestRefresh lays the last rows out again on the next frame; Restore undoes the rows.
+/// wheel. RequestRefresh has the runtime refresh the roster on the next frame; Restore undoes the rows.
 /// </summary>
 internal sealed class PauseMenuPlayerListState : MonoBehaviour
 {
@@ -48,11 +48,12 @@ internal sealed class PauseMenuPlayerListState : MonoBehaviour
         if (_rows.Count > PauseMenuPlayerListGeometry.MaxVisiblePlayers && _root)
         {
             var wheel = Input.mouseScrollDelta.y;
-            if (wheel != 0f) { _scroll -= wheel * PauseMenuPlayerListGeometry.RowHeight; _refresh = true; }
+            if (wheel != 0f) { _scroll -= wheel * PauseMenuPlayerListGeometry.RowHeight; Layout(); }
         }
         if (!_refresh) return;
         _refresh = false;
-        if (PauseMenuPlayerListRuntime.IsEnabled) Layout();
+        // The runtime binds the rows, orders them and calls Apply with the active ones.
+        if (PauseMenuPlayerListRuntime.IsEnabled) PauseMenuPlayerListRuntime.Refresh(GetComponent<AudioLevels>());
     }
 
     private void Layout()
