@@ -89,11 +89,6 @@ public partial class CharacterData
     }
 }
 
-public partial class AudioLevelSlider : MonoBehaviour
-{
-    public TMPro.TextMeshProUGUI playerName;
-    public void Init(Photon.Realtime.Player newPlayer) { if (playerName) playerName.text = newPlayer?.NickName; }
-}
 
 public partial class BackpackOnBackVisuals
 {
@@ -145,12 +140,12 @@ public partial class PlayerName : MonoBehaviour
 public partial class UIPlayerNames
 {
     public PlayerName[] playerNameText;
-    private int usedForStandIn;
+    private int indexCounter;
 
     /// <summary>Stand-in body: the next label shows the character's name; the callback gets its index.</summary>
     public void Init(CharacterInteractible characterInteractable, System.Action<int> callback)
     {
-        int index = usedForStandIn++;
+        int index = indexCounter++;
         if (playerNameText != null && index < playerNameText.Length && playerNameText[index] && playerNameText[index].text && characterInteractable && characterInteractable.character)
             playerNameText[index].text.text = characterInteractable.character.characterName;
         callback?.Invoke(index);
