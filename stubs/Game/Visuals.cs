@@ -8,9 +8,17 @@ public enum Segment { }
 
 public partial class CharacterSpawner : MonoBehaviour
 {
-    public void RPC_NewPlayerSpawn(Segment currentMapStage, PhotonMessageInfo info) { }
-    public void RPC_ReconnectingPlayerSpawn(Segment currentMapStage, PhotonMessageInfo info) { }
-    public void RPC_MiniRunPlayerSpawn(Segment miniRunSegment, PhotonMessageInfo info) { }
+    public void RPC_NewPlayerSpawn(Segment currentMapStage, PhotonMessageInfo info) => StartCoroutine(SpawnForStandIn("new player"));
+    public void RPC_ReconnectingPlayerSpawn(Segment currentMapStage, PhotonMessageInfo info) => ReconnectingPlayerSpawn();
+    public void RPC_MiniRunPlayerSpawn(Segment miniRunSegment, PhotonMessageInfo info) => StartCoroutine(SpawnForStandIn("mini run"));
+    private void ReconnectingPlayerSpawn() => StartCoroutine(SpawnForStandIn("reconnecting player"));
+
+    // The game's spawn routine: the stand-in only logs that it ran.
+    private System.Collections.IEnumerator SpawnForStandIn(string kind)
+    {
+        Debug.Log("Game: " + kind + " spawn");
+        yield break;
+    }
 }
 
 public partial class OrbFogHandler : MonoBehaviour
