@@ -110,18 +110,8 @@ public class ApplyUniformNameColor : ButtonFeature
         ButtonLabel = "Apply";
     }
 
-    public override void Execute()
-    {
-        try
-        {
-            ProfileNameColorRuntime.ApplyUniform();
-            NotificationSystem.Push("Name Color Applied", "#" + ColorUtility.ToHtmlStringRGB(ProfileNameColorRuntime.StagedUniform), NotificationKind.Success);
-        }
-        catch (Exception exception)
-        {
-            NotificationSystem.Push("Name Color Not Applied", exception.GetBaseException().Message, NotificationKind.Warning);
-        }
-    }
+    public override void Execute() =>
+        NameColorFeedback.Run(ProfileNameColorRuntime.ApplyUniform, "Name Color Applied", () => "#" + ColorUtility.ToHtmlStringRGB(ProfileNameColorRuntime.StagedUniform), "Name Color Not Applied");
 }
 
 public class ApplyPerLetterNameColors : ButtonFeature
@@ -133,18 +123,8 @@ public class ApplyPerLetterNameColors : ButtonFeature
         ButtonLabel = "Apply";
     }
 
-    public override void Execute()
-    {
-        try
-        {
-            ProfileNameColorRuntime.ApplyPerLetter();
-            NotificationSystem.Push("Name Colors Applied", ProfileNameColorRuntime.LocalModeDescription, NotificationKind.Success);
-        }
-        catch (Exception exception)
-        {
-            NotificationSystem.Push("Name Colors Not Applied", exception.GetBaseException().Message, NotificationKind.Warning);
-        }
-    }
+    public override void Execute() =>
+        NameColorFeedback.Run(ProfileNameColorRuntime.ApplyPerLetter, "Name Colors Applied", () => ProfileNameColorRuntime.LocalModeDescription, "Name Colors Not Applied");
 }
 
 public class ResetUsernameColor : ButtonFeature
@@ -156,16 +136,25 @@ public class ResetUsernameColor : ButtonFeature
         ButtonLabel = "Reset";
     }
 
-    public override void Execute()
+    public override void Execute() =>
+        NameColorFeedback.Run(ProfileNameColorRuntime.ResetToGameDefault, "Name Color Reset", () => ProfileNameColorRuntime.LocalModeDescription, "Name Color Not Reset");
+}
+
+/// <summary>
+/// Runs a name-color change and toasts its outcome: the message on success, the error on failure.
+/// </summary>
+internal static class NameColorFeedback
+{
+    public static void Run(Action change, string doneTitle, Func<string> doneMessage, string failedTitle)
     {
         try
         {
-            ProfileNameColorRuntime.ResetToGameDefault();
-            NotificationSystem.Push("Name Color Reset", ProfileNameColorRuntime.LocalModeDescription, NotificationKind.Success);
+            change();
+            NotificationSystem.Push(doneTitle, doneMessage(), NotificationKind.Success);
         }
         catch (Exception exception)
         {
-            NotificationSystem.Push("Name Color Not Reset", exception.GetBaseException().Message, NotificationKind.Warning);
+            NotificationSystem.Push(failedTitle, exception.GetBaseException().Message, NotificationKind.Warning);
         }
     }
 }
