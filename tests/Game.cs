@@ -41,8 +41,22 @@ internal static class Game
         StandInEngine.Reset();
         Application.logMessageReceived += (message, _, _) => Log.Add(message);
         _ = typeof(Steamworks.CSteamID).Assembly; // loaded at start, as Unity loads every game assembly
+        UseThisRunsSteam();
         new GameObject("BepInEx_Manager").AddComponent(typeof(Plugin));
         Frames(2);
+    }
+
+    /// <summary>
+    /// SteamPlayerActions finds Steamworks and game types by name over every loaded assembly; in an
+    /// isolated run that would be another run's copy, so its cache is pointed at this run's.
+    /// </summary>
+    private static void UseThisRunsSteam()
+    {
+        var cache = (Dictionary<string, Type>)typeof(Plugin).Assembly.GetType("TelvaRen.Runtime.Player.SteamPlayerActions")!
+            .GetField("SteamworksTypeCache", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        foreach (var type in typeof(Steamworks.CSteamID).Assembly.GetTypes().Where(type => type.IsPublic))
+            cache[type.FullName!] = type;
+        cache["SteamLobbyHandler"] = typeof(SteamLobbyHandler);
     }
 
     public static void Quit() => StandInEngine.Quit();

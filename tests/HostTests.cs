@@ -37,19 +37,7 @@ public class HostTests
     private static object? Call(Type type, string method, params object?[] arguments) =>
         AccessTools.Method(type, method).Invoke(null, arguments);
 
-    /// <summary>
-    /// SteamPlayerActions finds Steamworks and game types by name over every loaded assembly; in an
-    /// isolated run that would be another run's copy, so its cache is pointed at this run's.
-    /// </summary>
-    private static void InSteamLobby(ulong lobbyId)
-    {
-        StandInGame.Lobby(lobbyId);
-        var cache = (Dictionary<string, Type>)typeof(Plugin).Assembly.GetType("TelvaRen.Runtime.Player.SteamPlayerActions")!
-            .GetField("SteamworksTypeCache", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
-        cache["Steamworks.CSteamID"] = typeof(Steamworks.CSteamID);
-        cache["Steamworks.SteamMatchmaking"] = typeof(Steamworks.SteamMatchmaking);
-        cache["SteamLobbyHandler"] = typeof(SteamLobbyHandler);
-    }
+    private static void InSteamLobby(ulong lobbyId) => StandInGame.Lobby(lobbyId);
 
     [Fact]
     public void AscentIsAppliedThroughTheGameSync()

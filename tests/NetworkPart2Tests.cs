@@ -106,7 +106,6 @@ public class NetworkPart2Tests
     {
         if (Isolated.Outside(this)) return;
         Game.Start();
-        UseThisRunsSteam();
         GameHandler.RegisterServiceForStandIn(new SteamLobbyHandler());
         var host = SteamHost.NewUser("Hostess").m_SteamID;
         SteamLobbyHost.Add(LobbyId, host, 3, 4).Data["PeakVersion"] = "1.5";
@@ -321,7 +320,6 @@ public class NetworkPart2Tests
     {
         if (Isolated.Outside(this)) return;
         Game.Start();
-        UseThisRunsSteam();
         GameHandler.RegisterServiceForStandIn(new SteamLobbyHandler());
 
         Assert.False(SteamLobbyJoinCoordinator.RequestJoin(0UL, SteamJoinSource.TelvaRenMenu));
@@ -407,7 +405,6 @@ public class NetworkPart2Tests
     /// </summary>
     private static ulong EnterRoomWithLobby()
     {
-        UseThisRunsSteam();
         SteamUser.LocalId = SteamHost.NewUser("Me");
         SteamLobbyHost.Add(LobbyId, SteamUser.LocalId.m_SteamID, 1, 4);
         GameHandler.RegisterServiceForStandIn(new SteamLobbyHandler(LobbyId));
@@ -422,21 +419,5 @@ public class NetworkPart2Tests
         new UsernameValue().SetText(name);
         new SetUsername().Execute();
         Game.Frames(2);
-    }
-
-    /// <summary>
-    /// SteamPlayerActions finds the Steam and lobby-handler types by name among the loaded assemblies, which in
-    /// isolated runs may give another run's copy first. This points its cache at this run's copies, as in the game,
-    /// where there is one.
-    /// </summary>
-    private static void UseThisRunsSteam()
-    {
-        var cache = (IDictionary)SteamActions.GetField("SteamworksTypeCache", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
-        cache["Steamworks.CSteamID"] = typeof(CSteamID);
-        cache["Steamworks.SteamMatchmaking"] = typeof(SteamMatchmaking);
-        cache["Steamworks.SteamFriends"] = typeof(SteamFriends);
-        cache["Steamworks.SteamUser"] = typeof(SteamUser);
-        cache["Steamworks.EFriendFlags"] = typeof(EFriendFlags);
-        cache["SteamLobbyHandler"] = typeof(SteamLobbyHandler);
     }
 }

@@ -24,7 +24,6 @@ public class NetworkTests
     private static void StartInRoom(params string[] others)
     {
         Game.Start();
-        UseThisRunsSteam();
         SteamUser.LocalId = SteamHost.NewUser("Me");
         PhotonHost.CreateRoom("ABCD", "Me");
         StandInGame.Lobby(Lobby);
@@ -44,19 +43,6 @@ public class NetworkTests
     }
 
     private static string SteamIdOf(string nick) => PhotonHost.Find(nick).UserId;
-
-    /// <summary>
-    /// SteamPlayerActions finds Steamworks and game types by name over every loaded assembly; in an
-    /// isolated run that would be another run's copy, so its cache is pointed at this run's.
-    /// </summary>
-    private static void UseThisRunsSteam()
-    {
-        var cache = (Dictionary<string, Type>)typeof(Plugin).Assembly.GetType("TelvaRen.Runtime.Player.SteamPlayerActions")!
-            .GetField("SteamworksTypeCache", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
-        foreach (var type in typeof(CSteamID).Assembly.GetTypes().Where(type => type.IsPublic))
-            cache[type.FullName!] = type;
-        cache["SteamLobbyHandler"] = typeof(SteamLobbyHandler);
-    }
 
     /// <summary>
     /// The names of the rows the menu shows once it has polled the directories again (once a
@@ -376,7 +362,6 @@ public class NetworkTests
     {
         if (Isolated.Outside(this)) return;
         Game.Start();
-        UseThisRunsSteam();
         var players = FeatureManager.Current!.Find<PlayerDirectory>()!;
 
         Assert.Equal("Join a room to see its players.", players.GetRows("Network/Players").Cast<Feature>().Single().Description);
