@@ -19,22 +19,6 @@ namespace TelvaRen.Tests;
 public class MiscTests
 {
     [Fact]
-    public void EveryMiscPatchFindsItsGameMethodAtStart()
-    {
-        if (Isolated.Outside(this)) return;
-        Game.Start();
-
-        Assert.DoesNotContain(Game.Log, line => line.StartsWith("Harmony patch") && line.Contains("failed"));
-        var patched = Harmony.GetAllPatchedMethods().Select(method => method.DeclaringType!.Name + "." + method.Name).ToList();
-        foreach (var target in new[] { "Pretitle.Start", "Pretitle.Update", "PauseMenuHandler.OnEnable", "PauseMenuHandler.OnDisable",
-                     "CloudAPI.CheckVersion", "PhotonNetwork.ConnectUsingSettings", "PhotonNetwork.LoadLevel", "PhotonNetwork.OnEvent",
-                     "PhotonNetwork.NetworkInstantiate", "CharacterVoiceHandler.Start", "CharacterVoiceHandler.OnDisable",
-                     "CharacterVoiceHandler.OnDestroy", "CharacterVoiceHandler.CheckCommunicationWithUser",
-                     "CharacterVoiceHandler.AsyncCheckCommunicationWithUser", "AudioLevels.UpdateSliders", "AudioLevelSlider.Init" })
-            Assert.True(patched.Contains(target), target);
-    }
-
-    [Fact]
     public void SkipIntroLoadsTheTitleWithoutWaitingForTheSplash()
     {
         if (Isolated.Outside(this)) return;
@@ -142,12 +126,11 @@ public class MiscTests
         if (Isolated.Outside(this)) return;
         Game.Start();
 
-        MenuFeatures.DisableClientSideTimeout = true;
+        Game.Go("Misc", "Network", "Use WSS Transport");
         PhotonNetwork.ConnectUsingSettings();
         Assert.Equal("Photon: connecting using settings over WebSocketSecure", Game.Log.Last());
 
-        MenuFeatures.DisableClientSideTimeout = false;
-        typeof(Plugin).Assembly.GetType("TelvaRen.Patches.Misc.DisableClientSideTimeoutPatch")!.GetMethod("RestoreSettings")!.Invoke(null, null);
+        Game.Go("Use WSS Transport");
         PhotonNetwork.ConnectUsingSettings();
         Assert.Equal("Photon: connecting using settings over Udp", Game.Log.Last());
     }

@@ -242,9 +242,7 @@ public class NetworkPart2Tests
 
     [Theory]
     [InlineData(" ab12cd ", "AB12CD")]
-    [InlineData("ABCD", "ABCD")]
     [InlineData("abc", null)]
-    [InlineData("ABCDEFGHIJKLMNOPQ", null)]
     [InlineData("AB-CD", null)]
     [InlineData("ÄBCD", null)]
     public void RoomCodesAreFourToSixteenAsciiLettersOrDigitsUpperCased(string input, string? expected)

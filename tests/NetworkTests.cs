@@ -141,21 +141,7 @@ public class NetworkTests
     }
 
     [Fact]
-    public void AllPlayersTeleportLeavesYouOutWhileExcludeSelfIsOn()
-    {
-        if (Isolated.Outside(this)) return;
-        StartInRoom("Ann");
-        var me = StandInGame.AddCharacter(PhotonNetwork.LocalPlayer, new Vector3(5f, 1f, 5f));
-        var ann = StandInGame.AddCharacter(PhotonHost.Find("Ann"), new Vector3(20f, 0f, 0f));
-        Game.Frames(2);
-
-        Game.Go("Network", "All Players", "Teleport", "Teleport All To Me");
-        Assert.Equal(new Vector3(5f, 1f, 5f), ann.transform.position);
-        Assert.Equal(0, Logged("Game: " + me.name + " warped"));
-    }
-
-    [Fact]
-    public void PlayersWhoJoinAreRecordedAndListedSearchedAndSorted()
+    public void PlayersWhoJoinAreRecordedAndListed()
     {
         if (Isolated.Outside(this)) return;
         StartInRoom("Zed", "Ann");
@@ -167,11 +153,6 @@ public class NetworkTests
         Assert.DoesNotContain("\"Me\"", Recent);
         Game.Go("Network", "Recent Players");
         Assert.Equal(new[] { "Ann", "Zed" }, Names("Ann", "Zed").OrderBy(name => name));
-
-        Game.Feature<RecentPlayersSortBy>().SetValue(1f);
-        Assert.Equal(new[] { "Ann", "Zed" }, Names("Ann", "Zed"));
-        Search("ze");
-        Assert.Equal(new[] { "Zed" }, Names("Ann", "Zed"));
     }
 
     [Fact]

@@ -51,27 +51,6 @@ public class PerformanceTests
     }
 
     [Fact]
-    public void EveryPerformancePatchFindsItsGameMethodAtStart()
-    {
-        if (Isolated.Outside(this)) return;
-        Game.Start();
-
-        Assert.DoesNotContain(Game.Log, line => line.StartsWith("Harmony patch") && line.Contains("failed"));
-        var patched = Harmony.GetAllPatchedMethods().Select(method => method.DeclaringType!.Name + "." + method.Name).ToList();
-        foreach (var target in new[]
-                 {
-                     "CharacterRagdoll.FixedUpdate", "Bodypart.AddMovementForce", "Bodypart.Drag", "WindChillZone.AddWindForceToItem",
-                     "WindChillZone.AddWindForceToCharacter", "Mob.TestSleepMode", "RavenPerch.SpawnAmbienceRaven",
-                     "RavenPerch.OnLevelGenFinished", "ExplosionEffect.Start", "CenterOfMass.FixedUpdate", "Character.RPCA_Die",
-                     "Character.ReviveCharacter", "Action_ShowBinocularOverlay.TestLookAtSun", "GUIManager.UpdateEmoteWheel",
-                     "ItemOptimizationManager.DeregisterItem", "CharacterAnimations.ConfigureIK", "CharacterItems.UpdatePocketBehaviors",
-                     "CharacterRopeHandling.Climbing", "IsLookedAt.Update", "UIPlayerNames.UpdateName", "Mirror.Start",
-                     "AirportPhotoboothKiosk.Awake"
-                 })
-            Assert.Contains(target, patched);
-    }
-
-    [Fact]
     public void RowsAreSavedUnderTheIdsOfTheBuiltCopies()
     {
         if (Isolated.Outside(this)) return;

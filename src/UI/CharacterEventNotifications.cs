@@ -66,7 +66,7 @@ namespace TelvaRen.UI
 
         private static void NotifyCharacterEvent(Character character, string title, NotificationKind kind, string key, RpcAttribution attribution, string remoteAction, string selfAction, bool localIsActor = false)
         {
-            if (!global::TelvaRen.Features.MenuFeatures.PlayerLifeNotifications)
+            if (!TelvaRen.Features.MenuFeatures.PlayerLifeNotifications)
             {
                 return;
             }

@@ -66,7 +66,6 @@ namespace TelvaRen.UI
         private bool _focusFieldNext;
         private bool _hasPositionedWindow;
         private float _hoverY;
-        private float _hoverYTarget;
         private string? _page;
         private MenuSidePanel? _panel;
         private object? _panelSourceRow;
@@ -74,10 +73,7 @@ namespace TelvaRen.UI
         private float _scale = 1f;
         private float _scrollY;
         private float _rowsAreaHeight;
-        private float _sidebarY;
-        private float _sidebarYTarget;
         private Rect _window;
-        private int _lastAnimationFrame = -1;
         private int _lastRefreshFrame = -1;
         private float _nextProviderRefreshTime = float.NegativeInfinity;
         private float _nextSidePanelRefreshTime = float.NegativeInfinity;
@@ -212,7 +208,7 @@ namespace TelvaRen.UI
 
         /// <summary>
         /// Once per frame: rebuilds the rows when they changed or the providers are due (as in the
-        /// list menu, not while a number or colour is edited), and moves the highlights.
+        /// list menu, not while a number or colour is edited).
         /// </summary>
         private void RefreshForFrame()
         {
@@ -226,14 +222,6 @@ namespace TelvaRen.UI
                                 _editing is TextFeature { RefreshRowsWhileEditing: false };
             if (!editingBlocks && (_rowsDirty || now >= _nextProviderRefreshTime))
                 RebuildRows();
-
-            // The same frame-rate independent smoothing as the list menu's highlight.
-            var alpha = 1f - Mathf.Exp(-Mathf.Max(1f, MenuConfig.HighlightLerpSpeed) * Time.unscaledDeltaTime);
-            if (_lastAnimationFrame < 0)
-                alpha = 1f;
-            _lastAnimationFrame = frame;
-            _hoverY = Mathf.Lerp(_hoverY, _hoverYTarget, alpha);
-            _sidebarY = Mathf.Lerp(_sidebarY, _sidebarYTarget, alpha);
         }
 
         private void RebuildRows()
@@ -296,8 +284,7 @@ namespace TelvaRen.UI
         }
 
         /// <summary>
-        /// One entry per page: its icon with the name under it. The accent bar slides to the page
-        /// shown at the highlight speed.
+        /// One entry per page: its icon with the name under it. The accent bar marks the page shown.
         /// </summary>
         private void DrawSidebar(Rect rect)
         {
@@ -308,9 +295,8 @@ namespace TelvaRen.UI
 
             var entryH = Mathf.Min(S(SidebarEntryH), rect.height / pages.Count);
             var active = Mathf.Max(0, IndexOf(pages, _page));
-            _sidebarYTarget = active * entryH;
-            Theme.Fill(new Rect(rect.x, rect.y + _sidebarY, rect.width, entryH), Theme.RowBg);
-            Theme.Fill(new Rect(rect.x, rect.y + _sidebarY, Mathf.Max(1f, S(3f)), entryH), Theme.Accent);
+            Theme.Fill(new Rect(rect.x, rect.y + active * entryH, rect.width, entryH), Theme.RowBg);
+            Theme.Fill(new Rect(rect.x, rect.y + active * entryH, Mathf.Max(1f, S(3f)), entryH), Theme.Accent);
 
             for (var i = 0; i < pages.Count; i++)
             {
@@ -414,7 +400,7 @@ namespace TelvaRen.UI
         {
             _focusRow = entry.Row;
             _focusCategory = entry.Category;
-            _hoverYTarget = index * S(RowH);
+            _hoverY = index * S(RowH);
         }
 
         /// <summary>

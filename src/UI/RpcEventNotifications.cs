@@ -21,7 +21,7 @@ namespace TelvaRen.UI
 
         public static void NotifyExecuted(string methodName, Photon.Realtime.Player sender, Photon.Pun.PhotonView view)
         {
-            if (!global::TelvaRen.Features.MenuFeatures.RpcNotifications)
+            if (!TelvaRen.Features.MenuFeatures.RpcNotifications)
             {
                 return;
             }
@@ -32,7 +32,7 @@ namespace TelvaRen.UI
             }
 
             // The guard can suppress some fall RPCs before any throttling happens.
-            if (global::TelvaRen.Features.Self.IncomingRpcGuard.ShouldSuppressFallRpcNotification(methodName, sender, view))
+            if (TelvaRen.Features.Self.IncomingRpcGuard.ShouldSuppressFallRpcNotification(methodName, sender, view))
             {
                 return;
             }
@@ -55,7 +55,7 @@ namespace TelvaRen.UI
 
         public static void NotifyBlocked(string methodName, Photon.Realtime.Player sender)
         {
-            if (!global::TelvaRen.Features.MenuFeatures.RpcNotifications)
+            if (!TelvaRen.Features.MenuFeatures.RpcNotifications)
             {
                 return;
             }
@@ -79,7 +79,7 @@ namespace TelvaRen.UI
 
         public static void NotifyProtectionDetected(string eventName, Photon.Realtime.Player sender, Photon.Pun.PhotonView view)
         {
-            if (!global::TelvaRen.Features.MenuFeatures.RpcNotifications)
+            if (!TelvaRen.Features.MenuFeatures.RpcNotifications)
             {
                 return;
             }
@@ -109,7 +109,7 @@ namespace TelvaRen.UI
 
         public static void NotifyProtectionBlocked(string eventName, Photon.Realtime.Player sender)
         {
-            if (!global::TelvaRen.Features.MenuFeatures.RpcNotifications)
+            if (!TelvaRen.Features.MenuFeatures.RpcNotifications)
             {
                 return;
             }

@@ -9,7 +9,7 @@ namespace TelvaRen.Features.Actions;
 internal static class PlayerOwnershipActions
 {
     /// <summary>
-    /// Called on every room join, leave and disconnect. The kick above keeps nothing between
+    /// Called on every room join, leave and disconnect. KickFromLobby below keeps nothing between
     /// calls, so there is no per-room state to clear.
     /// </summary>
     internal static void ResetRoomState()

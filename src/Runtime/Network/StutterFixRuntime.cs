@@ -164,16 +164,16 @@ internal static class StutterFixRuntime
     }
     // Voice handlers between their Start and their OnDisable/OnDestroy; a wait for a handler that
     // left this set ends without running the check.
-    private static readonly HashSet<CharacterVoiceHandler> _voiceHandlers = new();
+    private static readonly HashSet<CharacterVoiceHandler> VoiceHandlers = new();
     private static readonly MethodInfo CheckCommunicationWithUser =
         AccessTools.Method(typeof(CharacterVoiceHandler), "CheckCommunicationWithUser");
 
     internal static void RegisterVoiceHandler(CharacterVoiceHandler handler)
     {
-        if (handler) _voiceHandlers.Add(handler);
+        if (handler) VoiceHandlers.Add(handler);
     }
 
-    internal static void ForgetVoiceHandler(CharacterVoiceHandler handler) => _voiceHandlers.Remove(handler);
+    internal static void ForgetVoiceHandler(CharacterVoiceHandler handler) => VoiceHandlers.Remove(handler);
 
     /// <summary>
     /// Stands in for the game's AsyncCheckCommunicationWithUser: waits a frame at a time until the
@@ -195,6 +195,6 @@ internal static class StutterFixRuntime
     }
 
     private static bool IsCurrentVoiceCheck(CharacterVoiceHandler handler, Player p, Room? room) =>
-        handler && _voiceHandlers.Contains(handler) && ReferenceEquals(room, PhotonNetwork.CurrentRoom) &&
+        handler && VoiceHandlers.Contains(handler) && ReferenceEquals(room, PhotonNetwork.CurrentRoom) &&
         (room == null || ReferenceEquals(room.GetPlayer(p.ActorNumber), p));
 }
