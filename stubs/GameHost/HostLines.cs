@@ -36,7 +36,9 @@ internal static class HostLines
         var position = parts.Length >= 5
             ? new Vector3(float.Parse(parts[2], Inv), float.Parse(parts[3], Inv), float.Parse(parts[4], Inv))
             : Vector3.zero;
-        StandInGame.AddCharacter(PhotonHost.Find(parts[1]), position, parts[^1] == "dead");
+        var owner = PhotonHost.Find(parts[1]);
+        if (owner == null) Console.WriteLine("[Host] character: no player " + parts[1] + " in the room");
+        else StandInGame.AddCharacter(owner, position, parts[^1] == "dead");
     }
 
     /// <summary>That player presses Start at the kiosk: the host's own start runs the kiosk's StartGame; another

@@ -32,7 +32,14 @@ while ((line = Console.ReadLine()) != null)
         continue;
     }
     else if (line.StartsWith("click ", StringComparison.OrdinalIgnoreCase))
-        StandInEngine.QueueClick(StandInEngine.ButtonCenter(line[6..].Trim()));
+    {
+        try { StandInEngine.QueueClick(StandInEngine.ButtonCenter(line[6..].Trim())); }
+        catch (InvalidOperationException)
+        {
+            Console.WriteLine("[Host] click: no button '" + line[6..].Trim() + "' on the last frame");
+            continue;
+        }
+    }
     else if (line.StartsWith("drag ", StringComparison.OrdinalIgnoreCase))
     {
         // "drag <n> <fraction>": the n-th slider drawn (1 = top) is pressed in its middle and dragged to that share of its width.
