@@ -169,12 +169,26 @@ namespace UnityEngine
             Assets.Where(kv => kv.Key.StartsWith(path.TrimEnd('/') + "/")).Select(kv => kv.Value as T).Where(a => a).ToArray();
     }
 
+    // As Unity's on Linux: kept in a file under the user's config folder (the data folder), read when the game starts.
     public static partial class PlayerPrefs
     {
         internal static readonly Dictionary<string, string> Values = new();
+        private static string FilePath => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity3d", "prefs");
         public static string GetString(string key, string defaultValue) => Values.GetValueOrDefault(key, defaultValue);
         public static void SetString(string key, string value) => Values[key] = value;
-        public static void Save() { }
+
+        public static void Save()
+        {
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(FilePath));
+            System.IO.File.WriteAllText(FilePath, System.Text.Json.JsonSerializer.Serialize(Values));
+        }
+
+        internal static void Load()
+        {
+            Values.Clear();
+            if (!System.IO.File.Exists(FilePath)) return;
+            foreach (var pair in System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(System.IO.File.ReadAllText(FilePath))) Values[pair.Key] = pair.Value;
+        }
     }
 
     public static partial class Screen
@@ -292,7 +306,8 @@ namespace UnityEngine
         }
 
         /// <summary>Fresh world: drops all objects (no callbacks; old references become == null), time, keys, clicks,
-        /// PlayerPrefs, Resources, log and scene handlers, drawn text, GUI/screen/cursor/focus/gamepad state; raises Resetting.</summary>
+        /// Resources, log and scene handlers, drawn text, GUI/screen/cursor/focus/gamepad state; reads PlayerPrefs
+        /// again from the data folder; raises Resetting.</summary>
         public static void Reset()
         {
             foreach (var o in Object.Live) o.destroyed = true;
@@ -300,7 +315,7 @@ namespace UnityEngine
             PendingDestroy.Clear(); KeysDown.Clear(); KeyQueue.Clear(); ClickQueue.Clear();
             Time.time = Time.unscaledTime = Time.unscaledDeltaTime = 0f;
             Time.frameCount = 0; Time.timeScale = 1f;
-            PlayerPrefs.Values.Clear();
+            PlayerPrefs.Load();
             Resources.Assets.Clear();
             Application.ClearLogHandlers();
             Application.isFocused = true;
