@@ -60,6 +60,7 @@ public partial class Item
     public int carryWeight;
     public ItemInstanceData data;
     public Renderer mainRenderer;
+    public ItemActionBase[] itemActions;
     public bool overrideJetpackFuel;
     public int overrideJetpackFuelAmount;
     public float overrideJetpackFuelPerFuelMult;

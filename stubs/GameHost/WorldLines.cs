@@ -29,9 +29,11 @@ internal static class WorldLines
         }
     }
 
-    /// <summary>The game's version label shows this text (as on its main menu).</summary>
+    /// <summary>The game's version label shows this text (as on its main menu); the build's version is the text without the
+    /// label's leading "v".</summary>
     private static void Version(string text)
     {
+        Application.VersionForStandIn = text.TrimStart('v');
         var label = new GameObject("VersionString").AddComponent<VersionString>();
         new GameObject("Text", typeof(RectTransform), typeof(TextMeshProUGUI)).transform.SetParent(label.transform, false);
         label.GetComponentInChildren<TextMeshProUGUI>(true).text = text;
@@ -56,6 +58,7 @@ internal static class WorldLines
                 case "hunger": item.gameObject.AddComponent<Action_RestoreHunger>().restorationAmount = value; break;
             }
         }
+        item.itemActions = item.GetComponents<ItemActionBase>();
     }
 
     /// <summary>slot &lt;1-3&gt; &lt;Prefab&gt;: the HUD's inventory slot shows that item, with all its uses and full fuel.</summary>
