@@ -1,4 +1,5 @@
 // Stand-in for the game's own assembly (Assembly-CSharp): plain fields; singletons are static fields the host sets.
+// Plus StandInGame.Hud, the level's HUD (its canvas, the hero text and the stamina bar).
 using TMPro;
 using UnityEngine;
 
@@ -7,7 +8,7 @@ public partial class Character : MonoBehaviour
     public static Character localCharacter;
     public static Character observedCharacter;
     public CharacterRefs refs;
-    public Vector3 VirtualCenter { get; set; }
+    public Vector3 VirtualCenter => Center;
 }
 
 public partial class CharacterRefs
@@ -51,6 +52,18 @@ public partial class StaminaBar : MonoBehaviour
     public RectTransform fullBar, staminaBar, staminaBarOutline, extraBarStamina, extraBarOutline;
     public BarAffliction[] afflictions;
     private float desiredStaminaSize, desiredExtraStaminaSize; // read by name via reflection
+
+    /// <summary>As the game's bar does each frame: the sizes follow the shown character's stamina and statuses, a full
+    /// bar being the width of fullBar.</summary>
+    private void Update()
+    {
+        var character = Character.observedCharacter ? Character.observedCharacter : Character.localCharacter;
+        if (!character) return;
+        var width = fullBar.sizeDelta.x;
+        desiredStaminaSize = character.data.currentStamina * width;
+        desiredExtraStaminaSize = character.data.extraStamina * width;
+        foreach (var affliction in afflictions) affliction.size = character.refs.afflictions.GetCurrentStatus(affliction.afflictionType) * width;
+    }
 }
 
 public partial class BarAffliction : MonoBehaviour
@@ -90,6 +103,47 @@ public partial class Item : MonoBehaviour
 public partial class Backpack : Item { }
 
 public partial class VersionString : MonoBehaviour { }
+
+public static partial class StandInGame
+{
+    /// <summary>The level's HUD: the GUIManager's canvas, its hero text (with the HUD font) and the stamina bar, 600 wide,
+    /// with an affliction bar per status type.</summary>
+    public static void Hud()
+    {
+        var manager = Gui;
+        manager.hudCanvas = new GameObject("HUDCanvas", typeof(RectTransform), typeof(Canvas)).GetComponent<Canvas>();
+        manager.heroDayText = HudPart<TextMeshProUGUI>("HeroDayText", manager.hudCanvas.transform);
+        manager.heroDayText.font = new TMP_FontAsset { name = "HUD Font" };
+        var bar = manager.bar = HudPart<StaminaBar>("BarGroup", manager.hudCanvas.transform);
+        RectTransform Rect(string name)
+        {
+            var rect = HudPart<RectTransform>(name, bar.transform);
+            rect.sizeDelta = new Vector2(600f, 40f);
+            return rect;
+        }
+        bar.fullBar = Rect("FullBar");
+        bar.staminaBar = Rect("Stamina");
+        bar.staminaBarOutline = Rect("StaminaOutline");
+        bar.extraBarStamina = Rect("ExtraStamina");
+        bar.extraBarOutline = Rect("ExtraOutline");
+        bar.afflictions = Enum.GetValues<CharacterAfflictions.STATUSTYPE>().Select(type =>
+        {
+            var affliction = HudPart<BarAffliction>(type.ToString(), bar.transform);
+            affliction.rtf = (RectTransform)affliction.transform;
+            affliction.afflictionType = type;
+            return affliction;
+        }).ToArray();
+    }
+
+    private static GUIManager Gui => GUIManager.instance ? GUIManager.instance : GUIManager.instance = new GameObject("GUIManager").AddComponent<GUIManager>();
+
+    private static T HudPart<T>(string name, Transform parent) where T : Component
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent, false);
+        return go.GetComponent<T>() ?? go.AddComponent<T>();
+    }
+}
 
 namespace Zorro.Core
 {

@@ -261,7 +261,7 @@ public static partial class StandInGame
     }
 
     /// <summary>The character of a room player in the level: its view owned by that player, a ragdoll of one part, its
-    /// afflictions; dead or alive. The local player's becomes Character.localCharacter.</summary>
+    /// afflictions, full stamina; dead or alive. The local player's becomes Character.localCharacter.</summary>
     public static Character AddCharacter(Photon.Realtime.Player owner, Vector3 position, bool dead = false)
     {
         var go = new GameObject("Character [" + owner.NickName + "]", typeof(Photon.Pun.PhotonView));
@@ -274,6 +274,7 @@ public static partial class StandInGame
         var character = go.AddComponent<Character>();
         character.data = go.AddComponent<CharacterData>();
         character.data.dead = dead;
+        character.data.currentStamina = 1f;
         // As in the game, the player object is a networked object of its own (its own view, same owner).
         var playerObject = new GameObject("Player [" + owner.NickName + "]", typeof(Photon.Pun.PhotonView));
         var playerView = playerObject.GetComponent<Photon.Pun.PhotonView>();

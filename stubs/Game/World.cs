@@ -202,7 +202,7 @@ public static partial class StandInGame
     public const string ItemFolder = "0_Items";
 
     /// <summary>The game loads the scene: a camera, the day/night manager with its sun, moon and sky profile, fog on,
-    /// a rain storm, a rope with its anchor, and a lava pool with rising lava.</summary>
+    /// a rain storm, a rope with its anchor, a lava pool with rising lava, and the HUD.</summary>
     public static void LoadLevel(string scene)
     {
         StandInEngine.LoadScene(scene);
@@ -240,6 +240,7 @@ public static partial class StandInGame
         anchor.normalPart = MakeRenderer("AnchorPart", colorShader, "RopeAnchor", new Color(0.5f, 0.5f, 0.5f)).gameObject;
         anchor.normalPart.transform.SetParent(anchor.transform, false);
 
+        Hud();
         MakeRenderer("LavaPool", colorShader, "Lava_Surface", new Color(0.9f, 0.3f, 0.05f));
         var rising = new GameObject("LavaRising").AddComponent<LavaRising>();
         rising.risingFieldType = LavaRising.RisingFieldType.LAVA;
@@ -263,8 +264,7 @@ public static partial class StandInGame
     /// three slots are created on first use.</summary>
     public static InventoryItemUI ShowInSlot(int slot, Item prefab, ItemInstanceData data)
     {
-        if (!GUIManager.instance) GUIManager.instance = new GameObject("GUIManager").AddComponent<GUIManager>();
-        var manager = GUIManager.instance;
+        var manager = Gui;
         manager.items ??= Enumerable.Range(0, 3)
             .Select(i => new GameObject("Slot " + (i + 1), typeof(RectTransform)).AddComponent<InventoryItemUI>()).ToArray();
         var ui = manager.items[slot];

@@ -1,6 +1,6 @@
 // Stand-in host: the GameHost input lines for the Host page (see README, "Host lines"): the airport, the baked map
-// catalog, characters of the room's players, the Steam lobby, ground, a campfire reached, the host's Start, a kiosk
-// start by any player, and a fling with its readout.
+// catalog, characters of the room's players and their statuses, the Steam lobby, ground, a campfire reached, the host's
+// Start, a kiosk start by any player, and a fling with its readout.
 using System.Globalization;
 using Photon.Pun;
 using UnityEngine;
@@ -19,6 +19,7 @@ internal static class HostLines
             case "airport": StandInGame.Airport(); return true;
             case "maps": StandInGame.Maps(int.Parse(parts[1], Inv), parts[2..]); return true;
             case "character": Character(parts); return true;
+            case "status": FindCharacter(parts[1]).refs.afflictions.SetStatus(Enum.Parse<CharacterAfflictions.STATUSTYPE>(parts[2], true), float.Parse(parts[3], Inv), true); return true;
             case "lobby": StandInGame.Lobby(ulong.Parse(parts[1], Inv)); return true;
             case "ground": StandInGame.Ground(float.Parse(parts[1], Inv)); return true;
             case "campfire": StandInGame.Campfire(parts.Length > 1 ? parts[1] : "Campfire"); return true;

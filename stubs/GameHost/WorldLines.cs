@@ -1,5 +1,5 @@
 // Stand-in host: the GameHost input lines for the World and Items pages (see README, "Host lines"): the game's
-// version label, a level, item prefabs, the HUD's inventory slots, items played in the level, pings, and two readouts.
+// version label, a level, item prefabs, the HUD's inventory slots, items played in the level, pings, and three readouts.
 using System.Globalization;
 using TMPro;
 using UnityEngine;
@@ -21,6 +21,7 @@ internal static class WorldLines
             case "item": Item(rest); return true;
             case "slot": Slot(rest); return true;
             case "slots": PrintSlots(); return true;
+            case "hud": PrintHud(); return true;
             case "spawn": StandInGame.Spawn(rest); return true;
             case "play": StandInGame.Play(rest); return true;
             case "ping": Ping(rest); return true;
@@ -84,6 +85,14 @@ internal static class WorldLines
     {
         foreach (var ui in GUIManager.instance ? GUIManager.instance.items ?? Array.Empty<InventoryItemUI>() : Array.Empty<InventoryItemUI>())
             Console.WriteLine("[Slots] " + ui.name + ": " + string.Join(" | ", ui.GetComponentsInChildren<TextMeshProUGUI>(true).Select(t => t.text)));
+    }
+
+    /// <summary>Prints the texts drawn on the HUD's canvas, with their font size.</summary>
+    private static void PrintHud()
+    {
+        var canvas = GUIManager.instance ? GUIManager.instance.hudCanvas : null;
+        var texts = canvas ? canvas.GetComponentsInChildren<TextMeshProUGUI>(true) : Array.Empty<TextMeshProUGUI>();
+        Console.WriteLine("[HUD] " + string.Join(" | ", texts.Where(t => t && !string.IsNullOrEmpty(t.text)).Select(t => t.name + ": " + t.text + " (" + t.fontSize.ToString(Inv) + ")")));
     }
 
     /// <summary>Prints what the level's sky, lights, fog, rain, rope, lava and pings look like now.</summary>
