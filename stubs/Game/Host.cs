@@ -228,10 +228,12 @@ public partial class CharacterAfflictions
 /// room's players, the Steam lobby, ground, a campfire reached and the host's Start.</summary>
 public static partial class StandInGame
 {
-    /// <summary>The airport scene: the ascent sync object (with its view), the game-over handler, the kiosk, the
-    /// boarding pass, the network connector and the next-level service.</summary>
+    /// <summary>The airport scene: a camera, the ascent sync object (with its view), the game-over handler, the kiosk,
+    /// the boarding pass, the network connector, the next-level service, and the mirror and photobooth.</summary>
     public static void Airport()
     {
+        StandInEngine.LoadScene("Airport");
+        if (!Camera.main) new GameObject("Main Camera", typeof(Camera));
         var utils = new GameObject("GameUtils", typeof(Photon.Pun.PhotonView)).AddComponent<GameUtils>();
         GameUtils.instance = utils;
         new GameObject("GameOverHandler").AddComponent<GameOverHandler>();
@@ -239,6 +241,7 @@ public static partial class StandInGame
         new GameObject("BoardingPass").AddComponent<BoardingPass>();
         new GameObject("NetworkConnector").AddComponent<NetworkConnector>();
         if (GameHandler.GetService<NextLevelService>() == null) GameHandler.RegisterServiceForStandIn(new NextLevelService());
+        AddAirportMirror();
         Debug.Log("Level loaded: Airport");
     }
 

@@ -1,7 +1,9 @@
 // Stand-in for the game's own assembly (Assembly-CSharp): the characters, ragdolls, mobs, wind, mirrors, grass and UI
 // that the Performance page's features and Harmony patches touch. Fields hold what the host or a test sets; each
-// patched game method does nothing but note its run in StandInGameCalls (and the engine reads it does), so a test
-// can see what a patch let through. Private members keep the exact names the patches name by string.
+// patched game method does nothing but note its run in StandInGameCalls (and the engine reads it does; the wind also
+// notes what it reached), so a test or the host's readout can see what a patch let through. Mobs, perches, ragdolls
+// and the wind-chill zone call them each frame as the game does. Private members keep the exact names the patches
+// name by string.
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.UI;
@@ -65,6 +67,7 @@ public partial class Player : MonoBehaviour
 public partial class CharacterRagdoll : MonoBehaviour
 {
     public List<Bodypart> partList = new();
+    public int updatesForStandIn; // stand-in storage: the updates run since the host's scene print last read them
     private Character character;
 
     private void Awake() => character = GetComponentInParent<Character>();
@@ -73,6 +76,7 @@ public partial class CharacterRagdoll : MonoBehaviour
     // plug-in's transpiler expects).
     private void FixedUpdate()
     {
+        updatesForStandIn++;
         float step = Time.fixedDeltaTime;
         StandInGameCalls.Record("CharacterRagdoll.FixedUpdate " + ((step + Time.fixedDeltaTime) / 2f).ToString(System.Globalization.CultureInfo.InvariantCulture));
     }
@@ -180,15 +184,40 @@ public partial class UIPlayerNames : MonoBehaviour
     }
 }
 
+// Each physics step the zone blows on the items and characters within its reach.
 public partial class WindChillZone : MonoBehaviour
 {
-    private void AddWindForceToItem(Item item) => StandInGameCalls.Record("WindChillZone.AddWindForceToItem");
-    private void AddWindForceToCharacter(Character character) => StandInGameCalls.Record("WindChillZone.AddWindForceToCharacter " + (character ? character.name : "null"));
+    public float radiusForStandIn; // stand-in storage: how far the zone reaches (the level sets it)
+    public HashSet<string> blownForStandIn = new(); // stand-in storage: what got wind in the last physics step
+
+    private void FixedUpdate()
+    {
+        blownForStandIn.Clear();
+        foreach (var item in FindObjectsByType<Item>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Where(Reaches))
+            AddWindForceToItem(item);
+        foreach (var character in Character.AllCharacters.Where(c => c && Reaches(c)).ToList())
+            AddWindForceToCharacter(character);
+    }
+
+    private bool Reaches(Component target) => (target.transform.position - transform.position).sqrMagnitude < radiusForStandIn * radiusForStandIn;
+
+    private void AddWindForceToItem(Item item)
+    {
+        StandInGameCalls.Record("WindChillZone.AddWindForceToItem");
+        blownForStandIn.Add(item.name);
+    }
+
+    private void AddWindForceToCharacter(Character character)
+    {
+        StandInGameCalls.Record("WindChillZone.AddWindForceToCharacter " + (character ? character.name : "null"));
+        blownForStandIn.Add(character ? character.name : "null");
+    }
 }
 
 public partial class Mob : MonoBehaviour
 {
     public float sleepDistance = 100f;
+    private void Update() => TestSleepMode();
     public void TestSleepMode() => StandInGameCalls.Record("Mob.TestSleepMode " + sleepDistance);
 }
 
@@ -253,7 +282,58 @@ namespace Peak.Island
     {
         private GameObject previewRaven;
         private bool isAmbiencePerch = true;
+        // An ambience perch spawns its ravens against the local player.
+        private void Update()
+        {
+            if (isAmbiencePerch && Character.localCharacter) SpawnAmbienceRaven();
+        }
         public void SpawnAmbienceRaven() => StandInGameCalls.Record("RavenPerch.SpawnAmbienceRaven");
         public void OnLevelGenFinished() => StandInGameCalls.Record("RavenPerch.OnLevelGenFinished " + isAmbiencePerch);
+    }
+}
+
+/// <summary>Stand-in host hooks (not game API) for the Performance page: what a level, the airport and a remote
+/// character hold that its rows act on.</summary>
+public static partial class StandInGame
+{
+    /// <summary>The level's camera post-effect quads, grass, a mob, an ambience raven perch (its level generation
+    /// finished), a dynamite explosion, a wind-chill zone over the level, and two items with renderers.</summary>
+    private static void AddPerformanceObjects()
+    {
+        foreach (var quad in new[] { "Blur", "Bloom", "Vignette", "Clouds", "Fog" })
+            new GameObject(quad).AddComponent<CameraQuad>().transform.SetParent(Camera.main.transform, false);
+        new GameObject("Grass").AddComponent<GrassRenderer>();
+        new GameObject("Mob").AddComponent<Mob>().transform.position = new Vector3(0f, 0f, 150f);
+        new GameObject("RavenPerch").AddComponent<Peak.Island.RavenPerch>().OnLevelGenFinished();
+        var explosion = new GameObject("Dynamite Explosion").AddComponent<ExplosionEffect>();
+        explosion.explosionPointCount = 12;
+        explosion.subExplosionPointCount = 4;
+        new GameObject("WindChillZone").AddComponent<WindChillZone>().radiusForStandIn = 1000f;
+        foreach (var name in new[] { "Stone", "Stick" })
+            new GameObject(name + " Mesh", typeof(Renderer)).transform.SetParent(new GameObject(name).AddComponent<Item>().transform, false);
+    }
+
+    /// <summary>The airport's mirror and photobooth, each with its cameras.</summary>
+    private static void AddAirportMirror()
+    {
+        var mirror = new GameObject("Mirror").AddComponent<Mirror>();
+        mirror.mirrorCamera = ChildCamera(mirror, "Mirror Camera");
+        var kiosk = new GameObject("Photobooth").AddComponent<AirportPhotoboothKiosk>();
+        kiosk.displayCamera = ChildCamera(kiosk, "Photobooth Display Camera");
+        kiosk.actualCamera = ChildCamera(kiosk, "Photobooth Camera");
+    }
+
+    private static Camera ChildCamera(Component parent, string name)
+    {
+        var camera = new GameObject(name).AddComponent<Camera>();
+        camera.transform.SetParent(parent.transform, false);
+        return camera;
+    }
+
+    /// <summary>A remote character's body: a solid collider on its hip and a skinned mesh.</summary>
+    public static void AddRemoteBody(Character character)
+    {
+        character.refs.hip.gameObject.AddComponent<Collider>();
+        new GameObject("Body", typeof(SkinnedMeshRenderer)).transform.SetParent(character.transform, false);
     }
 }

@@ -201,7 +201,7 @@ public static partial class StandInGame
     public const string ItemFolder = "0_Items";
 
     /// <summary>The game loads the scene: a camera, the day/night manager with its sun, moon and sky profile, fog on,
-    /// a rain storm, a rope with its anchor, and a lava pool with rising lava.</summary>
+    /// a rain storm, a rope with its anchor, a lava pool with rising lava, and what the Performance rows act on.</summary>
     public static void LoadLevel(string scene)
     {
         StandInEngine.LoadScene(scene);
@@ -244,6 +244,7 @@ public static partial class StandInGame
         rising.risingFieldType = LavaRising.RisingFieldType.LAVA;
         rising.lava = MakeRenderer("RisingLava", colorShader, "Lava_Rising", new Color(0.9f, 0.35f, 0.05f)).gameObject;
         rising.lava.transform.SetParent(rising.transform, false);
+        AddPerformanceObjects();
         Debug.Log("Level loaded: " + scene);
     }
 

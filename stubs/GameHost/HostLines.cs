@@ -30,13 +30,15 @@ internal static class HostLines
         }
     }
 
-    /// <summary>character &lt;nick&gt; [x y z] [dead]: that room player's character in the level.</summary>
+    /// <summary>character &lt;nick&gt; [x y z] [dead]: that room player's character in the level; a remote one has a
+    /// ragdoll collider and a skinned mesh.</summary>
     private static void Character(string[] parts)
     {
         var position = parts.Length >= 5
             ? new Vector3(float.Parse(parts[2], Inv), float.Parse(parts[3], Inv), float.Parse(parts[4], Inv))
             : Vector3.zero;
-        StandInGame.AddCharacter(PhotonHost.Find(parts[1]), position, parts[^1] == "dead");
+        var character = StandInGame.AddCharacter(PhotonHost.Find(parts[1]), position, parts[^1] == "dead");
+        if (!character.IsLocal) StandInGame.AddRemoteBody(character);
     }
 
     /// <summary>That player presses Start at the kiosk: the host's own start runs the kiosk's StartGame; another

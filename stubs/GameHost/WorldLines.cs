@@ -24,7 +24,8 @@ internal static class WorldLines
             case "spawn": StandInGame.Spawn(rest); return true;
             case "play": StandInGame.Play(rest); return true;
             case "ping": Ping(rest); return true;
-            case "scene": PrintScene(); return true;
+            case "scene": PrintScene(); PerformanceLines.PrintScene(); return true;
+            case "quality": PerformanceLines.PrintQuality(); return true;
             default: return false;
         }
     }
