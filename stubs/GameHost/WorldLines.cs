@@ -1,5 +1,6 @@
 // Stand-in host: the GameHost input lines for the World and Items pages (see README, "Host lines"): the game's
-// version label, a level, item prefabs, the HUD's inventory slots, items played in the level, pings, and two readouts.
+// version label, a level, item prefabs, the HUD's inventory slots, items played in the level, pings, and the readouts
+// (`slots`, `scene`, `quality`; the Performance page's parts print from PerformanceLines).
 using System.Globalization;
 using TMPro;
 using UnityEngine;
