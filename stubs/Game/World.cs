@@ -202,7 +202,7 @@ public static partial class StandInGame
     public const string ItemFolder = "0_Items";
 
     /// <summary>The game loads the scene: a camera, the day/night manager with its sun, moon and sky profile, fog on,
-    /// a rain storm, a rope with its anchor, a lava pool with rising lava, and the HUD.</summary>
+    /// a rain storm, a rope with its anchor, a lava pool with rising lava, the HUD, and what the Performance rows act on.</summary>
     public static void LoadLevel(string scene)
     {
         StandInEngine.LoadScene(scene);
@@ -246,6 +246,7 @@ public static partial class StandInGame
         rising.risingFieldType = LavaRising.RisingFieldType.LAVA;
         rising.lava = MakeRenderer("RisingLava", colorShader, "Lava_Rising", new Color(0.9f, 0.35f, 0.05f)).gameObject;
         rising.lava.transform.SetParent(rising.transform, false);
+        AddPerformanceObjects();
         Debug.Log("Level loaded: " + scene);
     }
 

@@ -1,5 +1,6 @@
 // Stand-in host: the GameHost input lines for the World and Items pages (see README, "Host lines"): the game's
-// version label, a level, item prefabs, the HUD's inventory slots, items played in the level, pings, and three readouts.
+// version label, a level, item prefabs, the HUD's inventory slots, items played in the level, pings, and the readouts
+// (`slots`, `scene`, `quality`; the Performance page's parts print from PerformanceLines).
 using System.Globalization;
 using TMPro;
 using UnityEngine;
@@ -25,7 +26,8 @@ internal static class WorldLines
             case "spawn": StandInGame.Spawn(rest); return true;
             case "play": StandInGame.Play(rest); return true;
             case "ping": Ping(rest); return true;
-            case "scene": PrintScene(); return true;
+            case "scene": PrintScene(); PerformanceLines.PrintScene(); return true;
+            case "quality": PerformanceLines.PrintQuality(); return true;
             default: return false;
         }
     }
