@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using TelvaRen.Features;
+using TelvaRen.Features.Self;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;

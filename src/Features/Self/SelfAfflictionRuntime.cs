@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Reflection;
+using TelvaRen.Features.Player;
 using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;

@@ -1,3 +1,4 @@
+using TelvaRen.Features.Player;
 using TelvaRen.Features.World;
 using HarmonyLib;
 using UnityEngine;

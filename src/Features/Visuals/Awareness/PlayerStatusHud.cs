@@ -169,7 +169,7 @@ namespace TelvaRen.Features.Visuals.Awareness
             // Row layout: name line at 7, stamina bar at 31 with height 16, and badges 8 below it
             // with a 10 px bottom margin. Keep this in step with the 66 in GetRowHeight.
             Rect staminaRect = new(rect.x + 13f * scale, rect.y + 31f * scale, rect.width - 26f * scale, 16f * scale);
-            PlayerVitalsRenderer.DrawStaminaBar(staminaRect, character, afflictions, scale, accent, showValue: true);
+            PlayerVitalsRenderer.DrawStaminaBar(staminaRect, character, afflictions, scale, accent, includeCarryWeight: true);
 
             Rect afflictionsRect = new(
                 rect.x + 13f * scale,
