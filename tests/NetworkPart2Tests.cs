@@ -132,6 +132,24 @@ public class NetworkPart2Tests
     }
 
     [Fact]
+    public void N12_ARoomCodeJoinedFromInARoomLeavesItAndJoinsTheRoom()
+    {
+        if (Isolated.Outside(this)) return;
+        Game.Start();
+        PhotonHost.CreateRoom("R1", "Me");
+        PhotonHost.Join("Ann");
+
+        Game.Go("Network", "Steam Join Link", "Lobby Link");
+        Game.Type("abcd");
+        Game.Press(KeyCode.Return);
+        Game.Go("Join Lobby");
+        Game.Frames(2);
+
+        Assert.Contains("Game: LeaveCurrentGame", Game.Log);
+        Assert.Contains("Photon: JoinRoom ABCD", Game.Log);
+    }
+
+    [Fact]
     public void N13_VoiceRowsRemoveFiltersAndLetPassedOutPlayersBeHeard()
     {
         if (Isolated.Outside(this)) return;

@@ -108,12 +108,13 @@ public static class RoomCodeJoinRuntime
             return false;
         }
 
+        Plugin.Log?.LogInfo("[Room Code Join] Joining room " + code + ".");
+        // Left before the join is marked pending, so the leave patches do not cancel this same join.
+        if (PhotonNetwork.InRoom)
+            global::Player.LeaveCurrentGame();
         _pendingCode = code;
         _deadline = Time.realtimeSinceStartup + JoinTimeoutSeconds;
         int generation = ++_generation;
-        Plugin.Log?.LogInfo("[Room Code Join] Joining room " + code + ".");
-        if (PhotonNetwork.InRoom)
-            global::Player.LeaveCurrentGame();
         Plugin.Instance!.StartCoroutine(JoinWhenReady(code, generation));
         message = "Joining room " + code + "...";
         return true;
