@@ -97,6 +97,26 @@ public class ProtectionTests
         Assert.DoesNotContain("Dora", File.ReadAllText(blacklist));
     }
 
+    /// <summary>
+    /// A block outside an RPC whose entry has its notify option off shows no toast (B1, M7).
+    /// </summary>
+    [Fact]
+    public void B1_AnEventSpamBlockWithItsEntrysNotifyOffShowsNoToast()
+    {
+        if (Isolated.Outside(this)) return;
+        StartInRoom();
+        SetOption("crash_event_spam", "ShowNotification", false);
+        // The first event starts the guard's join grace; nothing is counted for 8 s.
+        PhotonHost.DeliverNetworkEvent(Bob, 198);
+        Game.Frames(9 * 60);
+
+        for (var i = 0; i < 70; i++) PhotonHost.DeliverNetworkEvent(Bob, 150);
+        Game.Frames(2);
+
+        Assert.Contains("Photon Event Spam", ProtectionLogText());
+        Assert.DoesNotContain(Game.Screen, line => line.Contains("Protection Blocked"));
+    }
+
     [Fact]
     public void B2_AKickAndAFailedJoinReturnToTheTitleScreen()
     {

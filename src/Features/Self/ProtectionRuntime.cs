@@ -108,11 +108,11 @@ internal static class ProtectionRuntime
             // The sender text is formatted only when at least one output is enabled.
             var senderText = FormatSender(sender, attribution);
 
-            if (options.ShowNotification)
-                Notify(definition, safeEvent, senderText, block, outcome, sender, attribution, notificationDescription);
-            // Blocks outside an RPC (events, sync data, host changes) also go to the RPC notification feed.
-            if (block && RpcSenderContext.Current == null)
+            // Blocks outside an RPC (events, sync data, host changes) are shown through the RPC notification feed.
+            if (options.ShowNotification && block && RpcSenderContext.Current == null)
                 TelvaRen.UI.RpcEventNotifications.NotifyProtectionBlocked(safeEvent, sender);
+            else if (options.ShowNotification)
+                Notify(definition, safeEvent, senderText, block, outcome, sender, attribution, notificationDescription);
 
             if (options.WriteLog)
             {
