@@ -1,7 +1,8 @@
 // Stand-in for the game's own assembly (Assembly-CSharp): the characters, ragdolls, mobs, wind, mirrors, grass and UI
 // that the Performance page's features and Harmony patches touch. Fields hold what the host or a test sets; each
 // patched game method does nothing but note its run in StandInGameCalls (and the engine reads it does), so a test
-// can see what a patch let through. Private members keep the exact names the patches name by string.
+// can see what a patch let through (RPCA_Die also marks the character dead, as the game does). Private members keep the
+// exact names the patches name by string.
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.UI;
@@ -29,7 +30,12 @@ public partial class Character
 
     public void Start() { }
     private void OnDestroy() { }
-    [Photon.Pun.PunRPC] private void RPCA_Die() => StandInGameCalls.Record("Character.RPCA_Die");
+    /// <summary>As the game's: the character is dead from then on.</summary>
+    [Photon.Pun.PunRPC] private void RPCA_Die()
+    {
+        StandInGameCalls.Record("Character.RPCA_Die");
+        data.dead = true;
+    }
     private void RPCA_SetDead() { }
     private void SetDeadAfterReconnect() { }
     private void ReviveCharacter() => StandInGameCalls.Record("Character.ReviveCharacter");
