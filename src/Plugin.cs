@@ -44,7 +44,7 @@ public class Plugin : BaseUnityPlugin
         ProtectionSettings.Initialize();
         ApplyPatches();
         MenuUi = _components.Track(gameObject.AddComponent<MenuUI>());
-        MenuUi.Bind(_features);
+        MenuUi.Bind(_features, new SelectedPlayerPreviewPanel());
         _components.Track(gameObject.AddComponent<GameEventNotifier>());
         NotificationSystem.MarkReady();
         Log.LogInfo($"TelvaRen {Version} loaded: pages {string.Join(", ", _features.Categories)}; {_features.All.Count} rows.");

@@ -234,6 +234,7 @@ namespace TelvaRen.UI
             {
                 _target = new RenderTexture(TextureWidth, TextureHeight, 16, RenderTextureFormat.ARGB32)
                 {
+                    name = "TelvaRen Selected Player Live Preview",
                     hideFlags = HideFlags.HideAndDontSave,
                     filterMode = FilterMode.Bilinear,
                     wrapMode = TextureWrapMode.Clamp,

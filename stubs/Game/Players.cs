@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly (Assembly-CSharp): what Network > Players, Recent Players and the blacklist touch
-// (the player handler's kick, the spectate camera, the Steam lobby handler, the session kick). A kick is logged.
+// (the player handler's kick, the spectate camera, the Steam lobby handler, the session kick, what the selected player's
+// preview reads). A kick is logged.
 using System.Collections.Generic;
 using Photon.Pun;
 using Steamworks;
@@ -7,6 +8,48 @@ using UnityEngine;
 using Zorro.Core;
 
 public partial class MainCameraMovement : Singleton<MainCameraMovement> { }
+
+// The selected player's preview: the renderers it frames, the face it turns to, the inventory icons it reads.
+public partial class PlayerGhost
+{
+    public Renderer mouthRenderer;
+    public Renderer[] EyeRenderers;
+}
+
+public partial class CustomizationRefs
+{
+    public Renderer mouthRenderer;
+    public Renderer[] EyeRenderers;
+}
+
+public partial class CharacterCustomization
+{
+    public CustomizationRefs refs;
+}
+
+public partial class CharacterRefs
+{
+    public Transform animationPositionTransform;
+}
+
+public partial class Player
+{
+    public System.Action<ItemSlot[]> itemsChangedAction;
+}
+
+public partial class ItemSlot
+{
+    public string GetPrefabName() => prefab ? prefab.name : string.Empty;
+}
+
+public partial class Item
+{
+    public partial class ItemUIData
+    {
+        public Texture2D icon;
+        public Texture2D GetIcon() => icon;
+    }
+}
 
 public partial class SteamLobbyHandler
 {

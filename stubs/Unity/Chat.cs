@@ -10,7 +10,7 @@ namespace UnityEngine
 
     public static partial class GUI
     {
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => Record(image);
     }
 
     public partial class Texture2D

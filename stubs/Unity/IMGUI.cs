@@ -105,9 +105,11 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text, GUIStyle style) => Record(text);
         public static void Label(Rect position, GUIContent content, GUIStyle style) => Record(content?.text);
-        public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
+        /// <summary>A drawn texture shows in the frame's text by its name, when it has one.</summary>
+        private static void Record(Texture image) { if (image && !string.IsNullOrEmpty(image.name)) Record("texture " + image.name); }
+        public static void DrawTexture(Rect position, Texture image) => Record(image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => Record(image);
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) => Record(image);
         public static void BeginGroup(Rect position) => Groups.Push(position.position);
         public static void EndGroup() { if (Groups.Count > 0) Groups.Pop(); }
 

@@ -1,6 +1,6 @@
 // Stand-in for Unity (UnityEngine core, image decoding, uGUI, EventSystems, URP, Collections) as the
-// Network > Players part uses it: platform icons, render textures and bounds for the
-// selected player's preview, and the uGUI window and camera of the spectate picture-in-picture.
+// Network > Players part uses it: platform icons, the selected player's preview (its camera rendering into a render texture,
+// renderer bounds and property blocks; nothing is drawn), and the uGUI window and camera of the spectate picture-in-picture.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -54,8 +54,72 @@ namespace UnityEngine
         }
     }
 
-    public partial class RenderTexture : Texture { }
-    public partial struct Bounds { }
+    public partial class RenderTexture : Texture
+    {
+        public static RenderTexture active { get; set; }
+    }
+
+    public enum DepthTextureMode { None = 0 }
+    public enum RenderingPath { Forward = 1 }
+
+    /// <summary>The selected player's preview camera: its settings are kept; it draws nothing.</summary>
+    public partial class Camera
+    {
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; }
+        public bool allowHDR { get; set; }
+        public bool useOcclusionCulling { get; set; }
+        public DepthTextureMode depthTextureMode { get; set; }
+        public RenderingPath renderingPath { get; set; }
+    }
+
+    /// <summary>Nothing is drawn here, so a clear changes nothing.</summary>
+    public static partial class GL
+    {
+        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
+    }
+
+    public partial class Renderer
+    {
+        public Bounds bounds { get; set; }
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => SetPropertyBlock(properties, -1);
+    }
+
+    public partial class TrailRenderer : Renderer { }
+
+    public partial struct Bounds
+    {
+        public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; }
+        public Vector3 min => center - size * 0.5f;
+        public Vector3 max => center + size * 0.5f;
+
+        public void Encapsulate(Bounds bounds)
+        {
+            Vector3 a = min, b = max, c = bounds.min, d = bounds.max;
+            var low = new Vector3(Mathf.Min(a.x, c.x), Mathf.Min(a.y, c.y), Mathf.Min(a.z, c.z));
+            var high = new Vector3(Mathf.Max(b.x, d.x), Mathf.Max(b.y, d.y), Mathf.Max(b.z, d.z));
+            center = (low + high) * 0.5f;
+            size = high - low;
+        }
+    }
+
+    public partial struct Quaternion
+    {
+        /// <summary>The stand-in's transforms have no roll, so the up direction changes nothing.</summary>
+        public static Quaternion LookRotation(Vector3 forward, Vector3 upwards) => LookRotation(forward);
+    }
+
+    public partial struct Vector3
+    {
+        public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
+        {
+            var normalSqr = planeNormal.sqrMagnitude;
+            return normalSqr < float.Epsilon ? vector
+                : vector - planeNormal * ((vector.x * planeNormal.x + vector.y * planeNormal.y + vector.z * planeNormal.z) / normalSqr);
+        }
+    }
 }
 
 namespace Unity.Collections

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine (core, physics, rendering, URP and uGUI modules) as Network > Players > Spectate and the free
 // cam use them: rigidbody constraints, a second camera copied from the main one and rendering into a render texture, the
-// render pipeline's per-camera event, and the picture-in-picture window's raw image, button and pointer events.
+// render pipeline's per-camera events (the end one for the selected player's preview), and the picture-in-picture window's raw image, button and pointer events.
 using System;
 
 namespace UnityEngine
@@ -158,8 +158,8 @@ namespace UnityEngine.Rendering
 {
     public static partial class RenderPipelineManager
     {
-        public static event System.Action<ScriptableRenderContext, Camera> beginCameraRendering;
-        static RenderPipelineManager() => StandInEngine.Resetting += () => beginCameraRendering = null;
+        public static event System.Action<ScriptableRenderContext, Camera> beginCameraRendering, endCameraRendering;
+        static RenderPipelineManager() => StandInEngine.Resetting += () => beginCameraRendering = endCameraRendering = null;
     }
 }
 

@@ -4,7 +4,7 @@ namespace UnityEngine
 {
     public static partial class GUI
     {
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) => Record(image);
     }
 
     /// <summary>No colliders exist here, so no ray hits anything.</summary>
