@@ -179,6 +179,21 @@ public class ProtectionTests
     }
 
     [Fact]
+    public void B2_TheMasterDestroysAZombieWhoseOwnerLeftTheRoom()
+    {
+        if (Isolated.Outside(this)) return;
+        StartInRoom();
+        var zombie = StandInGame.AddZombie(Bob);
+        Game.Frames(2);
+
+        PhotonHost.Leave(Bob);
+        Game.Frames(3 * 60);
+
+        Assert.False(zombie);
+        Assert.Equal(1, Logged("[Zombie Sync] Master destroyed an orphaned zombie"));
+    }
+
+    [Fact]
     public void B5_AnErrorLoggedThroughUnityLandsInTheCrashBreadcrumbs()
     {
         if (Isolated.Outside(this)) return;

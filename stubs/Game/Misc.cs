@@ -71,7 +71,7 @@ public partial class CharacterData
     public bool isMuted, isBlocked;
 }
 
-public class MushroomZombie : MonoBehaviour { }
+public partial class MushroomZombie : MonoBehaviour { }
 public class Scoutmaster : MonoBehaviour { }
 
 public partial class Item

@@ -12,6 +12,54 @@ public partial class ReconnectHandler : MonoBehaviour
     public void RegisterPlayer(Player player) => Debug.Log("Game: ReconnectHandler.RegisterPlayer " + (player ? player.name : "none"));
 }
 
+/// <summary>The game's wind-chill zone: the master switches its wind when the timer runs out and sends the switch to the
+/// others.</summary>
+public partial class WindChillZone
+{
+    public bool windActive;
+    public float windIntensity, windPlayerFactor, timeUntilStorm, StormProgress;
+    private float untilSwitch, currentForceMult, hasBeenActiveFor;
+
+    private void Update() { }
+
+    /// <summary>Stand-in host hook (not game API): the wind blows, its switch timer at that value.</summary>
+    public void BlowForStandIn(float secondsUntilSwitch)
+    {
+        windActive = true;
+        untilSwitch = secondsUntilSwitch;
+    }
+}
+
+public partial class MushroomZombie
+{
+    private void Update() { }
+}
+
+public partial class CharacterClimbing
+{
+    public float climbingStamMinimumMultiplier = 1f;
+}
+
+public partial class CharacterRefs
+{
+    public CharacterClimbing climbing;
+}
+
+/// <summary>Stand-in host hooks (not game API): a mushroom zombie, its view owned by a room player.</summary>
+public static partial class StandInGame
+{
+    public static MushroomZombie AddZombie(Photon.Realtime.Player owner)
+    {
+        var go = new GameObject("MushroomZombie [" + owner.NickName + "]", typeof(Photon.Pun.PhotonView));
+        var view = go.GetComponent<Photon.Pun.PhotonView>();
+        view.OwnerActorNr = owner.ActorNumber;
+        view.Controller = owner;
+        view.IsMine = owner.IsLocal;
+        view.ViewID = owner.ActorNumber * 1000 + 3;
+        return go.AddComponent<MushroomZombie>();
+    }
+}
+
 public partial class SerializableRunBasedValues
 {
     public static SerializableRunBasedValues ConstructNew() => new();
