@@ -1,9 +1,9 @@
 // Stand-in for the game's own assembly (Assembly-CSharp): the characters, ragdolls, mobs, wind, mirrors, grass and UI
 // that the Performance page's features and Harmony patches touch. Fields hold what the host or a test sets; each
 // patched game method does nothing but note its run in StandInGameCalls (and the engine reads it does; the wind also
-// notes what it reached), so a test or the host's readout can see what a patch let through. Mobs, perches, ragdolls
-// and the wind-chill zone call them each frame as the game does. Private members keep the exact names the patches
-// name by string.
+// notes what it reached; RPCA_Die also marks the character dead, as the game does), so a test or the host's readout can
+// see what a patch let through. Mobs, perches, ragdolls and the wind-chill zone call them each frame as the game does.
+// Private members keep the exact names the patches name by string.
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.UI;
@@ -31,7 +31,12 @@ public partial class Character
 
     public void Start() { }
     private void OnDestroy() { }
-    [Photon.Pun.PunRPC] private void RPCA_Die() => StandInGameCalls.Record("Character.RPCA_Die");
+    /// <summary>As the game's: the character is dead from then on.</summary>
+    [Photon.Pun.PunRPC] private void RPCA_Die()
+    {
+        StandInGameCalls.Record("Character.RPCA_Die");
+        data.dead = true;
+    }
     private void RPCA_SetDead() { }
     private void SetDeadAfterReconnect() { }
     private void ReviveCharacter() => StandInGameCalls.Record("Character.ReviveCharacter");

@@ -110,9 +110,6 @@ internal static class ProtectionRuntime
 
             if (options.ShowNotification)
                 Notify(definition, safeEvent, senderText, block, outcome, sender, attribution, notificationDescription);
-            // Blocks outside an RPC (events, sync data, host changes) also go to the RPC notification feed.
-            if (block && RpcSenderContext.Current == null)
-                TelvaRen.UI.RpcEventNotifications.NotifyProtectionBlocked(safeEvent, sender);
 
             if (options.WriteLog)
             {
@@ -266,6 +263,13 @@ internal static class ProtectionRuntime
             : entry.Id + ":" + eventName + ":" + senderText + ":" + blocked;
         if (!ShouldPassCooldown(LastNotification, key, cooldown))
             return;
+
+        // Blocks outside an RPC (events, sync data, host changes) are shown through the RPC notification feed.
+        if (blocked && RpcSenderContext.Current == null)
+        {
+            TelvaRen.UI.RpcEventNotifications.NotifyProtectionBlocked(eventName, sender);
+            return;
+        }
 
         // Only an Allowed outcome shows as Info; every other outcome shows as Warning.
         var observed = outcome == RpcValidationOutcome.Allowed;
