@@ -255,29 +255,7 @@ public class MiscTests
         PhotonHost.CreateRoom("ROOM", "Me");
         PhotonHost.Join("Ann");
         PhotonHost.Join("Bob");
-        var list = new GameObject("List", typeof(RectTransform));
-        ((RectTransform)list.transform).sizeDelta = new Vector2(400f, 700f);
-        var levels = new GameObject("AudioLevels").AddComponent<AudioLevels>();
-        for (int i = 0; i < 3; i++)
-        {
-            var row = new GameObject("Row" + i, typeof(RectTransform)).AddComponent<AudioLevelSlider>();
-            row.transform.SetParent(list.transform, false);
-            T Child<T>(string name) where T : Component
-            {
-                var child = new GameObject(name, typeof(RectTransform)).AddComponent<T>();
-                child.transform.SetParent(row.transform, false);
-                return child;
-            }
-            row.playerName = Child<TMPro.TextMeshProUGUI>("Name");
-            row.percent = Child<TMPro.TextMeshProUGUI>("Percent");
-            row.slider = Child<UnityEngine.UI.Slider>("Slider");
-            row.m_PlayerUI = Child<PlayerUI>("PlayerUI");
-            row.m_PlayerUI.playerAvatar = Child<UnityEngine.UI.Image>("Avatar");
-            row.m_PlayerUI.playerAvatar.transform.SetParent(row.m_PlayerUI.transform, false);
-            levels.sliders.Add(row);
-        }
-
-        levels.UpdateSliders(); // what the game does when the pause menu opens
+        var levels = StandInGame.AddAudioLevels(new GameObject("PauseMenu").transform);
         Game.Frames(2);
         for (int i = 0; i < 3; i++)
         {

@@ -214,9 +214,7 @@ public class NetworkTests
         Blacklisted("Eve", eve);
 
         // Eve asks the lobby for the room id: the game's answer is replaced by a fake room.
-        var handler = GameHandler.GetService<SteamLobbyHandler>()!;
-        typeof(SteamLobbyHandler).GetMethod("OnLobbyChat", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(handler, new object[] { new LobbyChatMsg_t { m_ulSteamIDLobby = Lobby, m_ulSteamIDUser = eve } });
+        SteamLobbyHost.RaiseLobbyChat(eve);
         Assert.Equal(0, Logged("Steam: room id sent"));
         Assert.Equal(1, Logged("Steam: lobby " + Lobby + " chat message (33 bytes: \u0002"));
 

@@ -91,9 +91,14 @@ public partial class SteamLobbyHandler
 
     private CSteamID m_currentLobby;
     private readonly Callback<LobbyEnter_t> m_lobbyEnter;
+    private readonly Callback<LobbyChatMsg_t> m_lobbyChat;
 
-    /// <summary>The game listens for Steam's lobby-enter results from the start.</summary>
-    public SteamLobbyHandler() => m_lobbyEnter = Callback<LobbyEnter_t>.Create(OnLobbyEnter);
+    /// <summary>The game listens for Steam's lobby-enter results and lobby chat from the start.</summary>
+    public SteamLobbyHandler()
+    {
+        m_lobbyEnter = Callback<LobbyEnter_t>.Create(OnLobbyEnter);
+        m_lobbyChat = Callback<LobbyChatMsg_t>.Create(OnLobbyChat);
+    }
 
     public bool InSteamLobby(out CSteamID lobbyID)
     {

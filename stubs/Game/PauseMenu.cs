@@ -1,7 +1,7 @@
 // Stand-in for the game's own assembly (Assembly-CSharp): the pause menu's player list (AudioLevels with its
 // AudioLevelSlider rows, each with a PlayerUI avatar, a SelectableSlider container and a KickButton), the end screen,
 // the peak cutscene and the cursor handler that the pause-menu list patches name. Private members keep the exact
-// names the patches name by string. The rows are built by tests/host lines; nothing here invents players.
+// names the patches name by string. The host builds the list with its stock rows (AddAudioLevels); rows show the room's players only.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -28,6 +28,46 @@ public partial class AudioLevels : MonoBehaviour
     }
 
     public void Update() { }
+
+    // The game binds the rows to the room's players whenever the pause menu opens.
+    private void OnEnable() => UpdateSliders();
+}
+
+/// <summary>Stand-in host hook (not game API): the pause menu's player list as the game's menu holds it.</summary>
+public static partial class StandInGame
+{
+    /// <summary>AudioLevels under that parent, with a list of the four stock rows (name, volume, slider and avatar),
+    /// each 80 high, one under the other. It binds the rows once it is enabled with its parent.</summary>
+    public static AudioLevels AddAudioLevels(Transform parent)
+    {
+        var levels = new GameObject("AudioLevels").AddComponent<AudioLevels>();
+        levels.gameObject.SetActive(false);
+        levels.transform.SetParent(parent, false);
+        var list = new GameObject("List", typeof(RectTransform));
+        list.transform.SetParent(levels.transform, false);
+        ((RectTransform)list.transform).sizeDelta = new Vector2(400f, 700f);
+        for (int i = 0; i < 4; i++)
+        {
+            var row = new GameObject("Row" + i, typeof(RectTransform)).AddComponent<AudioLevelSlider>();
+            row.transform.SetParent(list.transform, false);
+            ((RectTransform)row.transform).sizeDelta = new Vector2(400f, 80f);
+            ((RectTransform)row.transform).anchoredPosition = new Vector2(0f, -80f * i);
+            T Child<T>(string name, Transform under) where T : Component
+            {
+                var child = new GameObject(name, typeof(RectTransform)).AddComponent<T>();
+                child.transform.SetParent(under, false);
+                return child;
+            }
+            row.playerName = Child<TextMeshProUGUI>("Name", row.transform);
+            row.percent = Child<TextMeshProUGUI>("Percent", row.transform);
+            row.slider = Child<Slider>("Slider", row.transform);
+            row.m_PlayerUI = Child<PlayerUI>("PlayerUI", row.transform);
+            row.m_PlayerUI.playerAvatar = Child<Image>("Avatar", row.m_PlayerUI.transform);
+            levels.sliders.Add(row);
+        }
+        levels.gameObject.SetActive(true);
+        return levels;
+    }
 }
 
 public partial class AudioLevelSlider : MonoBehaviour

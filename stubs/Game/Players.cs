@@ -56,7 +56,13 @@ public partial class SteamLobbyHandler
     public CSteamID LobbySteamId => new(SteamLobbyHost.CurrentLobby);
     private Optionable<CSteamID> m_currentlyRequestingRoomID;
 
-    private void SendRoomID() => Debug.Log("Steam: room id sent to lobby " + LobbySteamId.m_SteamID);
+    // The room id goes to the lobby chat: one byte 2, then the room name in ASCII.
+    private void SendRoomID()
+    {
+        var message = new byte[] { 2 }.Concat(System.Text.Encoding.ASCII.GetBytes(Photon.Pun.PhotonNetwork.CurrentRoom?.Name ?? "")).ToArray();
+        Debug.Log("Steam: room id sent to lobby " + LobbySteamId.m_SteamID);
+        SteamMatchmaking.SendLobbyChatMsg(LobbySteamId, message, message.Length);
+    }
     // A lobby member's chat message asks for the room id: the game answers it.
     private void OnLobbyChat(LobbyChatMsg_t param) => SendRoomID();
 }

@@ -24,9 +24,14 @@ internal static class MiscLines
                     _pauseMenu.SetActive(false);
                     _pauseMenu.AddComponent<PauseMenuHandler>();
                     new GameObject("Background").transform.SetParent(_pauseMenu.transform, false);
+                    StandInGame.AddAudioLevels(_pauseMenu.transform);
                 }
                 _pauseMenu.SetActive(true);
-                Console.WriteLine("[Host] pause menu open, background " + (_pauseMenu.transform.Find("Background").gameObject.activeSelf ? "shown" : "hidden"));
+                StandInEngine.RunFrame(); // the menu lays out its player list in its first frames
+                StandInEngine.RunFrame();
+                Console.WriteLine("[Host] pause menu open, background " + (_pauseMenu.transform.Find("Background").gameObject.activeSelf ? "shown" : "hidden")
+                    + "; players: " + string.Join(", ", _pauseMenu.GetComponentInChildren<AudioLevels>().sliders.Where(row => row && row.gameObject.activeSelf)
+                        .Select(row => $"{row.playerName.text} (y {((RectTransform)row.transform).anchoredPosition.y}, height {((RectTransform)row.transform).sizeDelta.y}, {row.percent.text})")));
                 return true;
             case "unpause":
                 _pauseMenu?.SetActive(false);

@@ -1,6 +1,7 @@
 // Stand-in host: the GameHost input lines for Network > Players, Recent Players, Blacklist and Friends (see README, "Host
 // lines"). A room also has the local Steam user and a Steam lobby; a player who joins has a Steam account, as the game
-// publishes it (Photon user id and "UserID" property); friends are the local user's Steam friends.
+// publishes it (Photon user id and "UserID" property); friends are the local user's Steam friends; a lobby member asks
+// the host for the room id.
 using System.Globalization;
 using ExitGames.Client.Photon;
 using Photon.Pun;
@@ -25,13 +26,20 @@ internal static class PlayersLines
                 return true;
             case "join": Join(rest); return true;
             case "friend": Friend(rest); return true;
+            case "roomreq":
+                // A lobby member asks the host for the room id through lobby chat: the Steam user of that name, or a new one.
+                var requester = SteamFriends.PersonaNames.FirstOrDefault(pair => pair.Value == rest).Key;
+                SteamLobbyHost.RaiseLobbyChat(requester != 0 ? requester : SteamHost.NewUser(rest).m_SteamID);
+                return true;
             default: return false;
         }
     }
 
     public static Photon.Realtime.Player Join(string nick)
     {
-        var steamId = SteamHost.NewUser(nick).m_SteamID.ToString(CultureInfo.InvariantCulture);
+        // A friend who joins plays on the friend's own Steam account.
+        var account = SteamFriends.Friends.FirstOrDefault(friend => friend.Name == nick)?.Id ?? SteamHost.NewUser(nick);
+        var steamId = account.m_SteamID.ToString(CultureInfo.InvariantCulture);
         return PhotonHost.Join(nick, steamId, new Hashtable { ["UserID"] = steamId });
     }
 

@@ -26,7 +26,7 @@ while ((line = Console.ReadLine()) != null)
         StandInEngine.QueueChar(line[0]);
     else if (line.Trim() is "focus" or "unfocus")
         StandInEngine.SetFocus(line.Trim() == "focus");
-    else if (WorldLines.Run(line.Trim()) || PlayersLines.Run(line.Trim()) || RoomLines.Run(line.Trim()) || LobbyLines.Run(line.Trim()) || HostLines.Run(line.Trim()) || ProtectionLines.Run(line.Trim()) || MiscLines.Run(line.Trim()) || SpectateLines.Run(line.Trim()) || SyncLines.Run(line.Trim()))
+    else if (RunHostLine(line.Trim()))
     {
         RunFrames(1 + IdleFramesAfterKey);
         continue;
@@ -61,6 +61,20 @@ while ((line = Console.ReadLine()) != null)
 
 RunFrames(FramesAtEnd);
 StandInEngine.Quit();
+
+// A host line that cannot be carried out (a player not in the room, say) is reported and the run goes on.
+static bool RunHostLine(string line)
+{
+    try
+    {
+        return WorldLines.Run(line) || PlayersLines.Run(line) || RoomLines.Run(line) || LobbyLines.Run(line) || HostLines.Run(line) || ProtectionLines.Run(line) || MiscLines.Run(line) || SpectateLines.Run(line) || SyncLines.Run(line);
+    }
+    catch (Exception e)
+    {
+        Console.WriteLine("[Host] " + line + ": " + e.Message);
+        return true;
+    }
+}
 
 static void RunFrames(int count)
 {
