@@ -6,7 +6,12 @@ using UnityEngine;
 
 public partial class Character
 {
-    [PunRPC] public void RPCA_PassOut() => Debug.Log("Game: RPCA_PassOut on " + name);
+    /// <summary>As the game's: the character is passed out from then on.</summary>
+    [PunRPC] public void RPCA_PassOut()
+    {
+        Debug.Log("Game: RPCA_PassOut on " + name);
+        data.passedOut = true;
+    }
     [PunRPC] public void RPCEndGame() => Debug.Log("Game: RPCEndGame on " + name);
 }
 

@@ -31,8 +31,8 @@ internal static class HostLines
         }
     }
 
-    /// <summary>character &lt;nick&gt; [x y z] [dead]: that room player's character in the level; a remote one has a
-    /// ragdoll collider and a skinned mesh.</summary>
+    /// <summary>character &lt;nick&gt; [x y z] [dead]: that room player's character in the level, with its voice parts; a
+    /// remote one has a ragdoll collider and a skinned mesh.</summary>
     private static void Character(string[] parts)
     {
         var position = parts.Length >= 5
@@ -40,7 +40,7 @@ internal static class HostLines
             : Vector3.zero;
         var owner = PhotonHost.Find(parts[1]);
         if (owner == null) Console.WriteLine("[Host] character: no player " + parts[1] + " in the room");
-        else if (StandInGame.AddCharacter(owner, position, parts[^1] == "dead") is { IsLocal: false } character)
+        else if (StandInGame.AddVoice(StandInGame.AddCharacter(owner, position, parts[^1] == "dead")) is { IsLocal: false } character)
             StandInGame.AddRemoteBody(character);
     }
 

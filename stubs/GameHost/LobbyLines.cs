@@ -32,6 +32,7 @@ internal static class LobbyLines
                 var voice = UnityEngine.Object.FindFirstObjectByType<PunVoiceClient>() ?? new GameObject("PunVoiceClient").AddComponent<PunVoiceClient>();
                 voice.ClientState = ClientState.Joined;
                 voice.Client.CurrentRoom = new Room((PhotonNetwork.CurrentRoom?.Name ?? "") + "_voice_");
+                StandInGame.LinkSpeakers();
                 return true;
             case "chat" when parts.Length >= 3:
                 // chat <nick> <text>: that player sends a chat message (event 81: nick, text, user id, dead).

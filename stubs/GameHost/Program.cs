@@ -26,7 +26,7 @@ while ((line = Console.ReadLine()) != null)
         StandInEngine.QueueChar(line[0]);
     else if (line.Trim() is "focus" or "unfocus")
         StandInEngine.SetFocus(line.Trim() == "focus");
-    else if (WorldLines.Run(line.Trim()) || PlayersLines.Run(line.Trim()) || RoomLines.Run(line.Trim()) || LobbyLines.Run(line.Trim()) || HostLines.Run(line.Trim()) || ProtectionLines.Run(line.Trim()) || MiscLines.Run(line.Trim()) || SpectateLines.Run(line.Trim()) || SyncLines.Run(line.Trim()))
+    else if (WorldLines.Run(line.Trim()) || PlayersLines.Run(line.Trim()) || RoomLines.Run(line.Trim()) || LobbyLines.Run(line.Trim()) || HostLines.Run(line.Trim()) || ProtectionLines.Run(line.Trim()) || MiscLines.Run(line.Trim()) || SpectateLines.Run(line.Trim()) || SyncLines.Run(line.Trim()) || VoiceLines.Run(line.Trim()))
     {
         RunFrames(1 + IdleFramesAfterKey);
         continue;

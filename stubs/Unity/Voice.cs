@@ -14,6 +14,7 @@ namespace UnityEngine
         public bool bypassListenerEffects { get; set; }
         public bool spatialize { get; set; }
         public float spatialBlend { get; set; }
+        public float minDistance { get; set; } = 1f;
         public float dopplerLevel { get; set; } = 1f;
         public float reverbZoneMix { get; set; } = 1f;
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
