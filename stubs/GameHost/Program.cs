@@ -67,7 +67,7 @@ static bool RunHostLine(string line)
 {
     try
     {
-        return WorldLines.Run(line) || PlayersLines.Run(line) || RoomLines.Run(line) || LobbyLines.Run(line) || HostLines.Run(line) || ProtectionLines.Run(line) || MiscLines.Run(line) || SpectateLines.Run(line) || SyncLines.Run(line);
+        return WorldLines.Run(line) || PlayersLines.Run(line) || RoomLines.Run(line) || LobbyLines.Run(line) || HostLines.Run(line) || ProtectionLines.Run(line) || MiscLines.Run(line) || SpectateLines.Run(line) || SyncLines.Run(line) || VoiceLines.Run(line);
     }
     catch (Exception e)
     {
