@@ -145,11 +145,11 @@ namespace Steamworks
         public static void RaiseLobbyData(ulong id) =>
             Callback<LobbyDataUpdate_t>.Raise(new LobbyDataUpdate_t { m_ulSteamIDLobby = id, m_ulSteamIDMember = id, m_bSuccess = (byte)(Lobbies.ContainsKey(id) ? 1 : 0) });
 
-        /// <summary>Steam reports the result of entering a lobby: LobbyEnter_t; on success it is the current lobby.</summary>
         /// <summary>A member of the current lobby sends a chat message (LobbyChatMsg_t).</summary>
         public static void RaiseLobbyChat(ulong user) =>
             Callback<LobbyChatMsg_t>.Raise(new LobbyChatMsg_t { m_ulSteamIDLobby = CurrentLobby, m_ulSteamIDUser = user });
 
+        /// <summary>Steam reports the result of entering a lobby: LobbyEnter_t; on success it is the current lobby.</summary>
         public static void RaiseLobbyEnter(ulong id, EChatRoomEnterResponse response)
         {
             if (response == EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess) CurrentLobby = id;
