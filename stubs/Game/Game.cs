@@ -112,12 +112,12 @@ public static partial class StandInGame
     {
         var manager = Gui;
         manager.hudCanvas = new GameObject("HUDCanvas", typeof(RectTransform), typeof(Canvas)).GetComponent<Canvas>();
-        manager.heroDayText = HudPart<TextMeshProUGUI>("HeroDayText", manager.hudCanvas.transform);
+        manager.heroDayText = UiPart<TextMeshProUGUI>("HeroDayText", manager.hudCanvas.transform);
         manager.heroDayText.font = new TMP_FontAsset { name = "HUD Font" };
-        var bar = manager.bar = HudPart<StaminaBar>("BarGroup", manager.hudCanvas.transform);
+        var bar = manager.bar = UiPart<StaminaBar>("BarGroup", manager.hudCanvas.transform);
         RectTransform Rect(string name)
         {
-            var rect = HudPart<RectTransform>(name, bar.transform);
+            var rect = UiPart<RectTransform>(name, bar.transform);
             rect.sizeDelta = new Vector2(600f, 40f);
             return rect;
         }
@@ -128,7 +128,7 @@ public static partial class StandInGame
         bar.extraBarOutline = Rect("ExtraOutline");
         bar.afflictions = Enum.GetValues<CharacterAfflictions.STATUSTYPE>().Select(type =>
         {
-            var affliction = HudPart<BarAffliction>(type.ToString(), bar.transform);
+            var affliction = UiPart<BarAffliction>(type.ToString(), bar.transform);
             affliction.rtf = (RectTransform)affliction.transform;
             affliction.afflictionType = type;
             return affliction;
@@ -137,7 +137,7 @@ public static partial class StandInGame
 
     private static GUIManager Gui => GUIManager.instance ? GUIManager.instance : GUIManager.instance = new GameObject("GUIManager").AddComponent<GUIManager>();
 
-    private static T HudPart<T>(string name, Transform parent) where T : Component
+    private static T UiPart<T>(string name, Transform parent) where T : Component
     {
         var go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(parent, false);

@@ -43,26 +43,18 @@ public static partial class StandInGame
         var levels = new GameObject("AudioLevels").AddComponent<AudioLevels>();
         levels.gameObject.SetActive(false);
         levels.transform.SetParent(parent, false);
-        var list = new GameObject("List", typeof(RectTransform));
-        list.transform.SetParent(levels.transform, false);
-        ((RectTransform)list.transform).sizeDelta = new Vector2(400f, 700f);
+        var list = UiPart<RectTransform>("List", levels.transform);
+        list.sizeDelta = new Vector2(400f, 700f);
         for (int i = 0; i < 4; i++)
         {
-            var row = new GameObject("Row" + i, typeof(RectTransform)).AddComponent<AudioLevelSlider>();
-            row.transform.SetParent(list.transform, false);
+            var row = UiPart<AudioLevelSlider>("Row" + i, list);
             ((RectTransform)row.transform).sizeDelta = new Vector2(400f, 80f);
             ((RectTransform)row.transform).anchoredPosition = new Vector2(0f, -80f * i);
-            T Child<T>(string name, Transform under) where T : Component
-            {
-                var child = new GameObject(name, typeof(RectTransform)).AddComponent<T>();
-                child.transform.SetParent(under, false);
-                return child;
-            }
-            row.playerName = Child<TextMeshProUGUI>("Name", row.transform);
-            row.percent = Child<TextMeshProUGUI>("Percent", row.transform);
-            row.slider = Child<Slider>("Slider", row.transform);
-            row.m_PlayerUI = Child<PlayerUI>("PlayerUI", row.transform);
-            row.m_PlayerUI.playerAvatar = Child<Image>("Avatar", row.m_PlayerUI.transform);
+            row.playerName = UiPart<TextMeshProUGUI>("Name", row.transform);
+            row.percent = UiPart<TextMeshProUGUI>("Percent", row.transform);
+            row.slider = UiPart<Slider>("Slider", row.transform);
+            row.m_PlayerUI = UiPart<PlayerUI>("PlayerUI", row.transform);
+            row.m_PlayerUI.playerAvatar = UiPart<Image>("Avatar", row.m_PlayerUI.transform);
             levels.sliders.Add(row);
         }
         levels.gameObject.SetActive(true);

@@ -38,9 +38,7 @@ internal static class HostLines
         var position = parts.Length >= 5
             ? new Vector3(float.Parse(parts[2], Inv), float.Parse(parts[3], Inv), float.Parse(parts[4], Inv))
             : Vector3.zero;
-        var owner = PhotonHost.Find(parts[1]);
-        if (owner == null) Console.WriteLine("[Host] character: no player " + parts[1] + " in the room");
-        else if (StandInGame.AddVoice(StandInGame.AddCharacter(owner, position, parts[^1] == "dead")) is { IsLocal: false } character)
+        if (StandInGame.AddVoice(StandInGame.AddCharacter(PhotonHost.Find(parts[1]), position, parts[^1] == "dead")) is { IsLocal: false } character)
             StandInGame.AddRemoteBody(character);
     }
 

@@ -15,9 +15,8 @@ internal static class VoiceLines
             case "passout" when words.Length == 2:
                 // That player's game passes their character out and sends the pass-out RPC on its view.
                 var from = PhotonHost.Find(words[1]);
-                var character = Character.AllCharacters.FirstOrDefault(c => c && from != null && c.refs.view.Owner == from);
-                if (!character) Console.WriteLine("[Host] passout: no character of " + words[1]);
-                else PhotonHost.DeliverRpc(from, character.refs.view.ViewID, "RPCA_PassOut");
+                var character = Character.AllCharacters.First(c => c && from != null && c.refs.view.Owner == from);
+                PhotonHost.DeliverRpc(from, character.refs.view.ViewID, "RPCA_PassOut");
                 return true;
             case "voices":
                 foreach (var c in Character.AllCharacters.Where(c => c && c.GetComponent<AudioSource>()))
