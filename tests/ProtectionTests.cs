@@ -98,23 +98,22 @@ public class ProtectionTests
     }
 
     /// <summary>
-    /// A block outside an RPC whose entry has its notify option off shows no toast (B1, M7).
+    /// A protection event shows one toast, the protection's own, and none while Misc > Notifications >
+    /// Notify Modder Detections &amp; Protections is off (B1, M7).
     /// </summary>
     [Fact]
-    public void B1_AnEventSpamBlockWithItsEntrysNotifyOffShowsNoToast()
+    public void B1_ABlockedRpcShowsOneToastAndNoneWithTheNotificationToggleOff()
     {
         if (Isolated.Outside(this)) return;
         StartInRoom();
-        SetOption("crash_event_spam", "ShowNotification", false);
-        // The first event starts the guard's join grace; nothing is counted for 8 s.
-        PhotonHost.DeliverNetworkEvent(Bob, 198);
-        Game.Frames(9 * 60);
 
-        for (var i = 0; i < 70; i++) PhotonHost.DeliverNetworkEvent(Bob, 150);
-        Game.Frames(2);
+        SendToMe("RPCA_Die");
+        Assert.StartsWith("Protection Blocked\nKill Scout from Bob #2", Assert.Single(Game.Screen, line => line.Contains(" from Bob #2")));
 
-        Assert.Contains("Photon Event Spam", ProtectionLogText());
-        Assert.DoesNotContain(Game.Screen, line => line.Contains("Protection Blocked"));
+        Game.Go("Misc", "Notifications", "Notify Modder Detections & Protections");
+        SendToMe("RPCEndGame");
+        Assert.Contains("BLOCKED | Fake Host Authority", ProtectionLogText());
+        Assert.Single(Game.Screen, line => line.Contains(" from Bob #2"));
     }
 
     [Fact]

@@ -1936,8 +1936,6 @@ namespace TelvaRen.Features.Self
             // State resync and claw cleanup run only after a confirmed block, so an event that was
             // only reported leaves local state alone.
             if (blocked) ScheduleLocalStateResyncIfNeeded(eventName, targetView, methodName);
-            if (blocked) TelvaRen.UI.RpcEventNotifications.NotifyBlocked(methodName, sender);
-            else TelvaRen.UI.RpcEventNotifications.NotifyProtectionDetected(eventName, sender, targetView);
             if (blocked && string.Equals(methodName, "RPC_SyncAscent", StringComparison.Ordinal))
             {
                 // A blocked ascent change is followed by the host reasserting its own ascent.

@@ -252,6 +252,9 @@ internal static class ProtectionRuntime
         // path; the direct guard hit stays quiet and product-focused.
         if (string.Equals(entry.Id, "known_cheater_auto_blacklist", StringComparison.Ordinal))
             return;
+        // Misc > Notifications > Notify Modder Detections & Protections.
+        if (!MenuFeatures.RpcNotifications)
+            return;
 
         var spamEntry = IsSpamEntry(entry.Id);
         var cooldown = spamEntry ? SpamNotifyCooldown : NotifyCooldown;
@@ -263,13 +266,6 @@ internal static class ProtectionRuntime
             : entry.Id + ":" + eventName + ":" + senderText + ":" + blocked;
         if (!ShouldPassCooldown(LastNotification, key, cooldown))
             return;
-
-        // Blocks outside an RPC (events, sync data, host changes) are shown through the RPC notification feed.
-        if (blocked && RpcSenderContext.Current == null)
-        {
-            TelvaRen.UI.RpcEventNotifications.NotifyProtectionBlocked(eventName, sender);
-            return;
-        }
 
         // Only an Allowed outcome shows as Info; every other outcome shows as Warning.
         var observed = outcome == RpcValidationOutcome.Allowed;
