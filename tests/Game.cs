@@ -39,6 +39,7 @@ internal static class Game
         }
 
         StandInEngine.Reset();
+        StandInGame.Start();
         Application.logMessageReceived += (message, _, _) => Log.Add(message);
         _ = typeof(Steamworks.CSteamID).Assembly; // loaded at start, as Unity loads every game assembly
         UseThisRunsSteam();

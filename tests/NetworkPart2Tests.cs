@@ -106,7 +106,6 @@ public class NetworkPart2Tests
     {
         if (Isolated.Outside(this)) return;
         Game.Start();
-        GameHandler.RegisterServiceForStandIn(new SteamLobbyHandler());
         var host = SteamHost.NewUser("Hostess").m_SteamID;
         SteamLobbyHost.Add(LobbyId, host, 3, 4).Data["PeakVersion"] = "1.5";
 
@@ -336,7 +335,6 @@ public class NetworkPart2Tests
     {
         if (Isolated.Outside(this)) return;
         Game.Start();
-        GameHandler.RegisterServiceForStandIn(new SteamLobbyHandler());
 
         Assert.False(SteamLobbyJoinCoordinator.RequestJoin(0UL, SteamJoinSource.TelvaRenMenu));
         Assert.True(SteamLobbyJoinCoordinator.RequestJoin(LobbyId, SteamJoinSource.SteamInvite));
@@ -423,7 +421,7 @@ public class NetworkPart2Tests
     {
         SteamUser.LocalId = SteamHost.NewUser("Me");
         SteamLobbyHost.Add(LobbyId, SteamUser.LocalId.m_SteamID, 1, 4);
-        GameHandler.RegisterServiceForStandIn(new SteamLobbyHandler(LobbyId));
+        SteamLobbyHost.CurrentLobby = LobbyId;
         PhotonHost.CreateRoom("ROOM1", "Me");
         return SteamUser.LocalId.m_SteamID;
     }

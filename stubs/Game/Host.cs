@@ -81,12 +81,6 @@ public partial class NextLevelService
     }
 }
 
-/// <summary>The game's Steam lobby handler; the host sets the lobby the local player is in.</summary>
-public partial class SteamLobbyHandler
-{
-    public SteamLobbyHandler(ulong lobby) : this() => Steamworks.SteamLobbyHost.CurrentLobby = lobby; // stand-in: the host's lobby
-}
-
 public partial class GameUtils : MonoBehaviour
 {
     public static GameUtils instance;
@@ -232,7 +226,12 @@ public static partial class StandInGame
     /// the boarding pass, the network connector, the next-level service, and the mirror and photobooth.</summary>
     public static void Airport()
     {
-        StandInEngine.LoadScene("Airport");
+        StandInEngine.LoadScene("Airport", BuildAirport);
+        Debug.Log("Level loaded: Airport");
+    }
+
+    private static void BuildAirport()
+    {
         if (!Camera.main) new GameObject("Main Camera", typeof(Camera));
         var utils = new GameObject("GameUtils", typeof(Photon.Pun.PhotonView)).AddComponent<GameUtils>();
         GameUtils.instance = utils;
@@ -242,7 +241,6 @@ public static partial class StandInGame
         new GameObject("NetworkConnector").AddComponent<NetworkConnector>();
         if (GameHandler.GetService<NextLevelService>() == null) GameHandler.RegisterServiceForStandIn(new NextLevelService());
         AddAirportMirror();
-        Debug.Log("Level loaded: Airport");
     }
 
     /// <summary>The baked map catalog (one biome list per map, e.g. "Shore,Tropics,Alpine") and the server's daily
@@ -299,10 +297,12 @@ public static partial class StandInGame
         return character;
     }
 
+    /// <summary>The game starts: the services it has from its start (the Steam lobby handler).</summary>
+    public static void Start() => GameHandler.RegisterServiceForStandIn(new SteamLobbyHandler());
+
     /// <summary>The local player is in this Steam lobby (the game's lobby handler service knows it).</summary>
     public static void Lobby(ulong lobbyId)
     {
-        GameHandler.RegisterServiceForStandIn(new SteamLobbyHandler());
         Steamworks.SteamLobbyHost.Add(lobbyId, 0, Photon.Pun.PhotonNetwork.PlayerList.Length, 4);
         Steamworks.SteamLobbyHost.CurrentLobby = lobbyId;
     }

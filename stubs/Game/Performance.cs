@@ -189,7 +189,7 @@ public partial class UIPlayerNames : MonoBehaviour
     }
 }
 
-// Each physics step the zone blows on the items and characters within its reach.
+// Each physics step while its wind is active the zone blows on the items and characters within its reach.
 public partial class WindChillZone : MonoBehaviour
 {
     public float radiusForStandIn; // stand-in storage: how far the zone reaches (the level sets it)
@@ -198,6 +198,7 @@ public partial class WindChillZone : MonoBehaviour
     private void FixedUpdate()
     {
         blownForStandIn.Clear();
+        if (!windActive) return;
         foreach (var item in FindObjectsByType<Item>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Where(Reaches))
             AddWindForceToItem(item);
         foreach (var character in Character.AllCharacters.Where(c => c && Reaches(c)).ToList())
@@ -302,7 +303,7 @@ namespace Peak.Island
 public static partial class StandInGame
 {
     /// <summary>The level's camera post-effect quads, grass, a mob, an ambience raven perch (its level generation
-    /// finished), a dynamite explosion, a wind-chill zone over the level, and two items with renderers.</summary>
+    /// finished), a dynamite explosion, a wind-chill zone over the level with its wind active, and two items with renderers.</summary>
     private static void AddPerformanceObjects()
     {
         foreach (var quad in new[] { "Blur", "Bloom", "Vignette", "Clouds", "Fog" })
@@ -313,19 +314,30 @@ public static partial class StandInGame
         var explosion = new GameObject("Dynamite Explosion").AddComponent<ExplosionEffect>();
         explosion.explosionPointCount = 12;
         explosion.subExplosionPointCount = 4;
-        new GameObject("WindChillZone").AddComponent<WindChillZone>().radiusForStandIn = 1000f;
+        var zone = new GameObject("WindChillZone").AddComponent<WindChillZone>();
+        zone.radiusForStandIn = 1000f;
+        zone.windActive = true;
         foreach (var name in new[] { "Stone", "Stick" })
             new GameObject(name + " Mesh", typeof(Renderer)).transform.SetParent(new GameObject(name).AddComponent<Item>().transform, false);
     }
 
-    /// <summary>The airport's mirror and photobooth, each with its cameras.</summary>
+    /// <summary>The airport's mirror and photobooth, each with its cameras set before it wakes, as a loaded scene's are.</summary>
     private static void AddAirportMirror()
     {
-        var mirror = new GameObject("Mirror").AddComponent<Mirror>();
+        var mirror = Loading<Mirror>("Mirror");
         mirror.mirrorCamera = ChildCamera(mirror, "Mirror Camera");
-        var kiosk = new GameObject("Photobooth").AddComponent<AirportPhotoboothKiosk>();
+        mirror.gameObject.SetActive(true);
+        var kiosk = Loading<AirportPhotoboothKiosk>("Photobooth");
         kiosk.displayCamera = ChildCamera(kiosk, "Photobooth Display Camera");
         kiosk.actualCamera = ChildCamera(kiosk, "Photobooth Camera");
+        kiosk.gameObject.SetActive(true);
+    }
+
+    private static T Loading<T>(string name) where T : Component
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        return go.AddComponent<T>();
     }
 
     private static Camera ChildCamera(Component parent, string name)

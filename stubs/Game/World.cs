@@ -205,7 +205,12 @@ public static partial class StandInGame
     /// a rain storm, a rope with its anchor, a lava pool with rising lava, the HUD, and what the Performance rows act on.</summary>
     public static void LoadLevel(string scene)
     {
-        StandInEngine.LoadScene(scene);
+        StandInEngine.LoadScene(scene, BuildLevel);
+        Debug.Log("Level loaded: " + scene);
+    }
+
+    private static void BuildLevel()
+    {
         if (!Camera.main) new GameObject("Main Camera", typeof(Camera));
         RenderSettings.fog = true;
 
@@ -247,7 +252,6 @@ public static partial class StandInGame
         rising.lava = MakeRenderer("RisingLava", colorShader, "Lava_Rising", new Color(0.9f, 0.35f, 0.05f)).gameObject;
         rising.lava.transform.SetParent(rising.transform, false);
         AddPerformanceObjects();
-        Debug.Log("Level loaded: " + scene);
     }
 
     /// <summary>An item prefab in the game's item database (Resources "0_Items/&lt;prefab&gt;"), kept inactive as prefabs are.</summary>

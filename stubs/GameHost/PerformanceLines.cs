@@ -25,7 +25,7 @@ internal static class PerformanceLines
     }
 
     /// <summary>Prints the post-effect quads and grass, the airport mirror and photobooth, the mob's sleep distance and the
-    /// ravens spawned since the last print, what got wind in the last physics step, the item renderers, and each character's
+    /// ravens spawned since the last print, each explosion's plume point counts, what got wind in the last physics step, the item renderers, and each character's
     /// skinning, ragdoll updates since the last print and colliders.</summary>
     public static void PrintScene()
     {
@@ -45,6 +45,8 @@ internal static class PerformanceLines
         var sleep = calls.LastOrDefault(c => c.StartsWith("Mob.TestSleepMode ", StringComparison.Ordinal));
         Console.WriteLine("[Scene] mob sleep distance " + (sleep == null ? "-" : sleep["Mob.TestSleepMode ".Length..])
             + " | ravens spawned " + calls.Count(c => c == "RavenPerch.SpawnAmbienceRaven"));
+        foreach (var explosion in All<ExplosionEffect>())
+            Console.WriteLine("[Scene] " + explosion.name + ": plume points " + explosion.explosionPointCount + ", sub-explosion points " + explosion.subExplosionPointCount);
         foreach (var zone in All<WindChillZone>())
             Console.WriteLine("[Scene] wind on " + string.Join(", ", zone.blownForStandIn));
         foreach (var item in Object.FindObjectsByType<Item>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))

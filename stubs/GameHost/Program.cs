@@ -9,6 +9,7 @@ using UnityEngine;
 const int IdleFramesAfterKey = 5, FramesAtEnd = 30;
 
 StandInEngine.Reset();
+StandInGame.Start();
 var manager = new GameObject("BepInEx_Manager");
 
 // The chainloader's job: find the [BepInPlugin] class in the plug-in assembly and add it (Awake, OnEnable).

@@ -1,5 +1,5 @@
 // Stand-in for Photon PUN (Photon.Pun), Photon Realtime and ExitGames: the server settings a connection is made
-// with, which the Misc page's "Use WSS Transport" row changes. Connecting is one Debug.Log line.
+// with, which the Misc page's "Use WSS Transport" row changes. Connecting is logged and reaches the master server at once.
 using ExitGames.Client.Photon;
 using Photon.Realtime;
 
@@ -30,6 +30,7 @@ namespace Photon.Pun
         public static bool ConnectUsingSettings()
         {
             UnityEngine.Debug.Log("Photon: connecting using settings over " + PhotonServerSettings.AppSettings.Protocol);
+            NetworkClientState = ClientState.ConnectedToMasterServer;
             return true;
         }
     }

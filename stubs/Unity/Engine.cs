@@ -58,9 +58,10 @@ namespace UnityEngine
         public Component AddComponent(Type componentType)
         {
             var c = Attach((Component)Activator.CreateInstance(componentType, true));
-            if (c is MonoBehaviour mb)
+            // As in Unity, a behaviour added to an inactive object wakes when the object becomes active.
+            if (c is MonoBehaviour mb && activeInHierarchy)
             {
-                StandInEngine.Call(mb, "Awake");
+                StandInEngine.Wake(mb);
                 if (mb.isActiveAndEnabled) StandInEngine.Call(mb, "OnEnable");
             }
             return c;
@@ -115,7 +116,7 @@ namespace UnityEngine
 
     public partial class MonoBehaviour : Behaviour
     {
-        internal bool started;
+        internal bool awake, started;
         public void StopAllCoroutines() => Coroutine.StopAll(this);
     }
 
@@ -221,8 +222,9 @@ namespace UnityEngine
         /// <summary>Centre of the button drawn last frame whose text (or its first line) is the given text; what a click aims at.</summary>
         public static Vector2 ButtonCenter(string text) =>
             LastFrameButtons.First(b => b.text == text || b.text.Split('\n')[0] == text).rect.center;
-        /// <summary>Makes a new scene (new handle) active: raises SceneManager.sceneLoaded (Single) and activeSceneChanged.</summary>
-        public static void LoadScene(string name) => SceneManagement.SceneManager.Load(name);
+        /// <summary>Makes a new scene (new handle) active, builds its objects (they wake as they are added), then raises
+        /// SceneManager.sceneLoaded (Single) and activeSceneChanged, as Unity does once a scene's objects are loaded.</summary>
+        public static void LoadScene(string name, Action build = null) => SceneManagement.SceneManager.Load(name, build);
         /// <summary>Registers an asset that Resources.Load/LoadAll find under the given path (e.g. "0_Items/Rope").</summary>
         public static void AddResource(string path, Object asset) => Resources.Assets[path] = asset;
         /// <summary>Raised by Reset; other stand-in assemblies reset their static state here.</summary>
@@ -362,6 +364,8 @@ namespace UnityEngine
             return Methods[(type, name)] = m;
         }
 
+        internal static void Wake(MonoBehaviour b) { b.awake = true; Call(b, "Awake"); }
+
         internal static void Call(Component c, string name)
         {
             var m = c is MonoBehaviour ? Find(c.GetType(), name) : null;
@@ -391,10 +395,11 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene, Scene> activeSceneChanged;
         public static Scene GetActiveScene() => Active;
         internal static void Reset() { Active = new("SampleScene", 1); sceneLoaded = null; activeSceneChanged = null; }
-        internal static void Load(string name)
+        internal static void Load(string name, Action build)
         {
             var previous = Active;
             Active = new(name, previous.handle + 1);
+            build?.Invoke();
             sceneLoaded?.Invoke(Active, LoadSceneMode.Single);
             activeSceneChanged?.Invoke(previous, Active);
         }

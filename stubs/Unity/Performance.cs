@@ -105,6 +105,7 @@ namespace UnityEngine
             if (_activeSelf == value) return;
             var before = Behaviours().Where(b => b.isActiveAndEnabled).ToList();
             _activeSelf = value;
+            foreach (var b in Behaviours().OfType<MonoBehaviour>().Where(b => !b.awake && b.gameObject.activeInHierarchy).ToList()) StandInEngine.Wake(b);
             var after = Behaviours().Where(b => b.isActiveAndEnabled).ToList();
             foreach (var b in before.Except(after)) StandInEngine.Call(b, "OnDisable");
             foreach (var b in after.Except(before)) StandInEngine.Call(b, "OnEnable");

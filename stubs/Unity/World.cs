@@ -16,27 +16,31 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Include, sortMode);
         public static void DestroyImmediate(Object obj) { if (obj) StandInEngine.DestroyNow(obj); }
 
-        /// <summary>Clones the object with its components (their fields copied) and children, under the parent.</summary>
+        /// <summary>Clones the object with its components and children, under the parent, as Unity does: each field and
+        /// transform value (position, RectTransform size and anchors) is copied, and a reference to an object inside the
+        /// cloned hierarchy points at the clone's own copy, before the clone wakes. Whether Start has run is the clone's own.</summary>
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             if (original is not GameObject go) throw new NotSupportedException("Instantiate: only GameObjects are cloned here");
-            var copy = Clone(go);
+            var copies = new Dictionary<Object, Object>();
+            var copy = Clone(go, copies);
+            foreach (var (from, to) in copies.Where(pair => pair.Key is Component))
+                for (var t = from.GetType(); t != typeof(MonoBehaviour) && t != typeof(Component) && t != null; t = t.BaseType)
+                    foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (!f.IsInitOnly) f.SetValue(to, f.GetValue(from) is Object o && copies.TryGetValue(o, out var own) ? own : f.GetValue(from));
             copy.transform.SetParent(parent, false);
+            foreach (var (from, to) in copies.Where(pair => pair.Key is GameObject)) ((GameObject)to).SetActive(((GameObject)from).activeSelf);
             return copy as T;
         }
 
-        private static GameObject Clone(GameObject original)
+        private static GameObject Clone(GameObject original, Dictionary<Object, Object> copies)
         {
             var copy = new GameObject(original.name, original.transform.GetType());
-            copy.SetActive(original.activeSelf);
-            foreach (var c in original.components.Where(c => c is not Transform && c))
-            {
-                var added = copy.AddComponent(c.GetType());
-                for (var t = c.GetType(); t != typeof(Component) && t != null; t = t.BaseType)
-                    foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (!f.IsInitOnly) f.SetValue(added, f.GetValue(c));
-            }
-            foreach (var child in original.transform.children.ToList()) Clone(child.gameObject).transform.SetParent(copy.transform, false);
+            copy.SetActive(false);
+            copies[original] = copy;
+            copies[original.transform] = copy.transform;
+            foreach (var c in original.components.Where(c => c is not Transform && c)) copies[c] = copy.AddComponent(c.GetType());
+            foreach (var child in original.transform.children.ToList()) Clone(child.gameObject, copies).transform.SetParent(copy.transform, false);
             return copy;
         }
     }
