@@ -91,6 +91,23 @@ public class HostTests
     }
 
     [Fact]
+    public void ATerrainFilterOnALaterSegmentStaysWhenAnEarlierOneIsSet()
+    {
+        if (Isolated.Outside(this)) return;
+        StartAsHost();
+        StandInGame.Maps(0, "Shore,Roots,Alpine", "Shore,Roots,Mesa");
+
+        Game.Go("Host", "Biome", "Terrain Customizer", "Segment 3", "Mesa");
+        Game.Press(KeyCode.Escape);
+        Game.Go("Segment 2", "Roots");
+        Game.Press(KeyCode.Escape);
+        Game.Go("Select First Match");
+        StandInGame.Board();
+
+        Assert.Equal(1, Logged("Game: island load Level_1 at ascent 0"));
+    }
+
+    [Fact]
     public void MoreScoutsRaisesTheRoomAndLobbyLimits()
     {
         if (Isolated.Outside(this)) return;

@@ -177,7 +177,7 @@ public sealed class TerrainCustomizerDirectory : Feature, IMenuRowProvider
     private static void SetFilter(int segmentIndex, Biome.BiomeType? biome)
     {
         if (!HostMapSelectionRuntime.EnsureHost("Terrain Customizer")) return;
-        EnsureFilterCount(segmentIndex + 1);
+        while (SegmentFilters.Count <= segmentIndex) SegmentFilters.Add(null);
         SegmentFilters[segmentIndex] = biome;
         int matches = CountMatches(HostMapSelectionRuntime.GetMaps());
         string label = biome.HasValue ? HostMapSelectionRuntime.FormatBiome(biome.Value) : "Any";
