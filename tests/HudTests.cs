@@ -29,10 +29,10 @@ public class HudTests
 
         Game.Go("Settings", "HUD & UI", "Numerical HUD");
         Game.Frames(3);
-        Assert.Contains("50", UnityEngine.Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsInactive.Include, FindObjectsSortMode.None).Select(text => text.text));
+        Assert.Contains("50", Resources.FindObjectsOfTypeAll<TextMeshProUGUI>().Select(text => text.text));
 
         Game.Press(KeyCode.Return);
-        Assert.Empty(UnityEngine.Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsInactive.Include, FindObjectsSortMode.None));
+        Assert.Empty(Resources.FindObjectsOfTypeAll<TextMeshProUGUI>());
     }
 
     [Fact]

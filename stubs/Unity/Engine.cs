@@ -4,7 +4,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { HideAndDontSave = 61 }
+    public enum HideFlags { DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsInactive { Exclude = 0, Include = 1 }
     public enum FindObjectsSortMode { None }
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -32,12 +32,14 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) { if (obj) StandInEngine.PendingDestroy.Add(obj); } // takes effect at end of frame
 
-        // Exclude leaves out components of inactive GameObjects (GameObject.SetActive).
+        // Exclude leaves out components of inactive GameObjects (GameObject.SetActive). As in Unity, no find returns an
+        // object marked DontSave, and a GameObject's flags count for its components; Resources.FindObjectsOfTypeAll returns them.
         public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindFirstObjectByType<T>() where T : Object => Live.OfType<T>().FirstOrDefault(o => o && IsActiveForFind(o));
+        public static T FindFirstObjectByType<T>() where T : Object => Live.OfType<T>().FirstOrDefault(o => o && IsSaved(o) && IsActiveForFind(o));
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
-            Live.OfType<T>().Where(o => o && (findObjectsInactive == FindObjectsInactive.Include || IsActiveForFind(o))).ToArray();
+            Live.OfType<T>().Where(o => o && IsSaved(o) && (findObjectsInactive == FindObjectsInactive.Include || IsActiveForFind(o))).ToArray();
         private static bool IsActiveForFind(Object o) => o is not Component c || c.gameObject == null || c.gameObject.activeInHierarchy;
+        private static bool IsSaved(Object o) => ((o.hideFlags | ((o as Component)?.gameObject?.hideFlags ?? 0)) & HideFlags.DontSave) == 0;
     }
 
     public sealed partial class GameObject : Object

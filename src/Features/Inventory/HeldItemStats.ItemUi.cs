@@ -87,9 +87,7 @@ public partial class HeldItemStats
 
         // This sweep also covers inactive objects. It catches prefixed rows no longer under a
         // known slot's stat parent. Destroy is deferred, so they stay until the end of the frame.
-        var rects = UnityEngine.Object.FindObjectsByType<RectTransform>(
-            FindObjectsInactive.Include,
-            FindObjectsSortMode.None);
+        var rects = Resources.FindObjectsOfTypeAll<RectTransform>();
         foreach (var rect in rects)
         {
             if (rect && rect.gameObject.name.StartsWith(UiPrefix, StringComparison.Ordinal))

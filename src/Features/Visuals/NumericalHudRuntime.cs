@@ -833,7 +833,7 @@ internal static class NumericalHudRuntime
         }
 
         _orphanCleanupPerformed = true;
-        RectTransform[] rects = UnityEngine.Object.FindObjectsByType<RectTransform>(FindObjectsInactive.Include, FindObjectsSortMode.None);
+        RectTransform[] rects = Resources.FindObjectsOfTypeAll<RectTransform>();
         for (int i = 0; i < rects.Length; i++)
         {
             RectTransform rect = rects[i];

@@ -775,9 +775,7 @@ namespace TelvaRen.Features.Settings.HUD___UI
             _orphanCleanupPerformed = true;
             // Includes inactive objects. Find runs before Build in the same tick, so the overlay
             // objects created right after are not in this array.
-            RectTransform[] rects = UnityEngine.Object.FindObjectsByType<RectTransform>(
-                FindObjectsInactive.Include,
-                FindObjectsSortMode.None);
+            RectTransform[] rects = Resources.FindObjectsOfTypeAll<RectTransform>();
             for (int i = 0; i < rects.Length; i++)
             {
                 RectTransform rect = rects[i];
