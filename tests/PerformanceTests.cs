@@ -198,6 +198,11 @@ public class PerformanceTests
         var mirror = Make<Mirror>("Mirror");
         Game.Frames(1);
         Assert.False(mirror.enabled);
+
+        // The photobooth wakes while the airport loads, before the scene counts as loaded.
+        StandInGame.Airport();
+        var kiosk = UnityEngine.Object.FindFirstObjectByType<AirportPhotoboothKiosk>();
+        Assert.False(kiosk.enabled || kiosk.displayCamera.enabled || kiosk.actualCamera.enabled);
     }
 
     [Fact]

@@ -224,7 +224,8 @@ namespace UnityEngine
         /// <summary>Centre of the button drawn last frame whose text (or its first line) is the given text; what a click aims at.</summary>
         public static Vector2 ButtonCenter(string text) =>
             LastFrameButtons.First(b => b.text == text || b.text.Split('\n')[0] == text).rect.center;
-        /// <summary>Makes a new scene (new handle) active, builds its objects (they wake as they are added), then raises
+        /// <summary>Makes a new scene (new handle) active, builds its objects (they wake as they are added, while the scene is
+        /// not yet isLoaded), then raises
         /// SceneManager.sceneLoaded (Single) and activeSceneChanged, as Unity does once a scene's objects are loaded.</summary>
         public static void LoadScene(string name, Action build = null) => SceneManagement.SceneManager.Load(name, build);
         /// <summary>Registers an asset that Resources.Load/LoadAll find under the given path (e.g. "0_Items/Rope").</summary>
@@ -393,15 +394,18 @@ namespace UnityEngine.SceneManagement
     public static partial class SceneManager
     {
         internal static Scene Active;
+        internal static bool Loading;
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene, Scene> activeSceneChanged;
         public static Scene GetActiveScene() => Active;
-        internal static void Reset() { Active = new("SampleScene", 1); sceneLoaded = null; activeSceneChanged = null; }
+        internal static void Reset() { Active = new("SampleScene", 1); Loading = false; sceneLoaded = null; activeSceneChanged = null; }
         internal static void Load(string name, Action build)
         {
             var previous = Active;
             Active = new(name, previous.handle + 1);
+            Loading = true;
             build?.Invoke();
+            Loading = false;
             sceneLoaded?.Invoke(Active, LoadSceneMode.Single);
             activeSceneChanged?.Invoke(previous, Active);
         }

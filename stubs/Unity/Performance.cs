@@ -210,8 +210,8 @@ namespace UnityEngine.SceneManagement
     public partial struct Scene
     {
         internal static readonly Scene DontDestroyOnLoadScene = new("DontDestroyOnLoad", -1);
-        // The active scene (loads are Single) and the DontDestroyOnLoad scene are loaded.
-        public bool isLoaded => handle == -1 || handle == SceneManager.GetActiveScene().handle;
+        // The active scene (loads are Single), once its objects are built, and the DontDestroyOnLoad scene are loaded.
+        public bool isLoaded => handle == -1 || handle == SceneManager.GetActiveScene().handle && !SceneManager.Loading;
     }
 }
 

@@ -159,7 +159,9 @@ namespace TelvaRen.Features.Performance
                 return;
 
             Photobooths.Add(kiosk);
-            if (_featureEnabled && IsAirportObject(kiosk))
+            // Awake can run before the scene counts as loaded, so only validity and name are checked.
+            Scene scene = kiosk.gameObject.scene;
+            if (_featureEnabled && scene.IsValid() && scene.name == "Airport")
                 DisablePhotobooth(kiosk);
         }
 

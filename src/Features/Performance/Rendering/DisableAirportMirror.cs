@@ -139,7 +139,9 @@ public class DisableAirportMirror : MigratedPerformanceFeature
             return;
 
         Photobooths.Add(kiosk);
-        if (MenuFeatures.DisableAirportMirror && IsAirportObject(kiosk))
+        // Awake can run before the scene counts as loaded, so only validity and name are checked.
+        Scene scene = kiosk.gameObject.scene;
+        if (MenuFeatures.DisableAirportMirror && scene.IsValid() && scene.name == "Airport")
             DisablePhotobooth(kiosk);
     }
 
