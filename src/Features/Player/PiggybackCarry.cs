@@ -20,6 +20,7 @@ namespace TelvaRen.Features.Player
         private static float _nextActionAt;
         private static float _nextDropAt;
         private static bool _teleportPending;
+        private static float _teleportPendingUntil;
 
         /// <summary>
         /// error is set before each check so any early false return carries the message for the
@@ -58,7 +59,7 @@ namespace TelvaRen.Features.Player
             error = "Please wait before starting another carry.";
             // _teleportPending blocks every new carry while any queued one waits, not only this
             // pair.
-            if (_teleportPending || Time.unscaledTime < _nextActionAt
+            if ((_teleportPending && Time.realtimeSinceStartup < _teleportPendingUntil) || Time.unscaledTime < _nextActionAt
                 || Features.Game.GameActions.IsTeleportPending(passenger))
                 return false;
             // 64 is 8 squared, so players 8 units or more apart are warped together first and the
@@ -71,6 +72,7 @@ namespace TelvaRen.Features.Player
                     return false;
                 }
                 _teleportPending = true;
+                _teleportPendingUntil = Time.realtimeSinceStartup + 12f;
                 carrier.StartCoroutine(CarryAfterTeleport(carrier, passenger));
                 error = null;
                 return true;
@@ -96,7 +98,7 @@ namespace TelvaRen.Features.Player
         private static IEnumerator CarryAfterTeleport(Character carrier, Character passenger)
         {
             // Real time rather than scaled time, so a slowed game still gives up after 12 s.
-            float deadline = Time.realtimeSinceStartup + 12f;
+            float deadline = _teleportPendingUntil;
             // These identities are captured now; if the room, either view or either owner changes
             // while waiting, the queued carry is dropped without a message.
             Room room = PhotonNetwork.CurrentRoom;
@@ -120,7 +122,7 @@ namespace TelvaRen.Features.Player
                     {
                         // Cleared before TryStart, which would otherwise refuse with the wait
                         // message.
-                        _teleportPending = false;
+                        if (_teleportPendingUntil == deadline) _teleportPending = false;
                         if (!TryStart(carrier, passenger, out string queuedError))
                             Features.Actions.ActionFeedback.NotifyWarning("Carry Failed", queuedError);
                         yield break;
@@ -136,7 +138,7 @@ namespace TelvaRen.Features.Player
             {
                 // Covers the timeout path and every yield break, so the flag cannot stay set after
                 // those exits.
-                _teleportPending = false;
+                if (_teleportPendingUntil == deadline) _teleportPending = false;
             }
         }
 
