@@ -206,6 +206,20 @@ public class NetworkTests
     }
 
     [Fact]
+    public void ANoteStoredWithABlacklistedPlayerIsKeptWhenTheBlacklistIsSavedAgain()
+    {
+        if (Isolated.Outside(this)) return;
+        Directory.CreateDirectory(Game.DataFile("Blacklist"));
+        System.IO.File.WriteAllText(Game.DataFile("Blacklist", "blacklisted_players.json"),
+            "{\"version\": 1, \"players\": [{\"Id\": \"steam-76561198000000701\", \"DisplayName\": \"Vic\", \"SteamId\": 76561198000000701, \"Note\": \"griefer\"}]}");
+        StartInRoom();
+
+        Blacklisted("Uma", 76561198000000702ul);
+        Assert.Contains("Uma", Blacklist);
+        Assert.Contains("\"Note\": \"griefer\"", Blacklist);
+    }
+
+    [Fact]
     public void BlacklistedPlayersGetAFakeRoomFromTheLobbyAndAreKickedOnJoin()
     {
         if (Isolated.Outside(this)) return;

@@ -591,6 +591,7 @@ namespace TelvaRen.Features.Player
                 Modded = source.Modded || !string.IsNullOrWhiteSpace(flags),
                 ModFlags = flags,
                 SpoofedName = source.SpoofedName,
+                Note = source.Note ?? string.Empty,
                 FirstSeenUtc = firstSeenUtc,
                 LastSeenUtc = lastSeenUtc,
                 TimesSeen = Math.Max(0, source.TimesSeen)
@@ -705,8 +706,8 @@ namespace TelvaRen.Features.Player
                 return;
             }
 
-            // Set before the try so a failing read is never retried. After a failed load Records
-            // stays empty, and the next Save writes only what is in memory at that point.
+            // Set before the try so a missing file is not retried. A failed read clears it again, so
+            // the load is retried and nothing is saved over the file meanwhile.
             _loaded = true;
             try
             {
@@ -743,11 +744,18 @@ namespace TelvaRen.Features.Player
                 {
                     Plugin.Log.LogError("Failed to load player blacklist: " + ex);
                 }
+
+                _loaded = false;
             }
         }
 
         private static void Save()
         {
+            if (!_loaded)
+            {
+                return;
+            }
+
             try
             {
                 Directory.CreateDirectory(DirectoryPath);
