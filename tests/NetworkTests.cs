@@ -220,6 +220,23 @@ public class NetworkTests
     }
 
     [Fact]
+    public void PlayerFilesThatCannotBeReadAreNotSavedOver()
+    {
+        if (Isolated.Outside(this)) return;
+        foreach (var (folder, name) in new[] { ("RecentPlayers", "recent_players.json"), ("Blacklist", "blacklisted_players.json") })
+        {
+            Directory.CreateDirectory(Game.DataFile(folder));
+            System.IO.File.WriteAllText(Game.DataFile(folder, name), "{\"players\": [");
+        }
+        StartInRoom("Zed");
+
+        Blacklisted("Uma", 76561198000000702ul);
+        Thread.Sleep(200);
+        Assert.Equal("{\"players\": [", File("RecentPlayers", "recent_players.json"));
+        Assert.Equal("{\"players\": [", Blacklist);
+    }
+
+    [Fact]
     public void BlacklistedPlayersGetAFakeRoomFromTheLobbyAndAreKickedOnJoin()
     {
         if (Isolated.Outside(this)) return;

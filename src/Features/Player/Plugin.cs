@@ -313,8 +313,8 @@ public static class RecentPlayersStore
         if (_loaded)
             return;
 
-        // This is set before the read, so a missing or failed file is not retried this session and
-        // the list keeps whatever was added before the failure.
+        // This is set before the read, so a missing file is not retried this session. A failed read
+        // clears it again, so the load is retried and nothing is saved over the file meanwhile.
         _loaded = true;
         try
         {
@@ -368,11 +368,15 @@ public static class RecentPlayersStore
         catch (Exception e)
         {
             Plugin.Log?.LogError("Failed to load recent players: " + e);
+            _loaded = false;
         }
     }
 
     private static void Save()
     {
+        if (!_loaded)
+            return;
+
         // The snapshot is cloned and trimmed on the caller's thread, so the worker writes it
         // without reading Records.
         var file = new RecentPlayersFile
