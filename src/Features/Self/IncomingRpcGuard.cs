@@ -1160,7 +1160,7 @@ namespace TelvaRen.Features.Self
                 var senderCenter = senderCharacter.Center;
                 var radius = dynamite.lightFuseRadius;
                 return IsFinite(position) && IsFinite(senderCenter) && IsFinite(radius) &&
-                       radius > 0f && (senderCenter - position).sqrMagnitude < radius;
+                       radius > 0f && (senderCenter - position).sqrMagnitude < radius * radius;
             }
             catch { return false; }
         }
