@@ -146,9 +146,9 @@ namespace TelvaRen.Features.Self
                 if (depth > 8) throw new FormatException();
                 byte mainCount = ReadByte();
                 if (mainCount < minimumSlots) throw new FormatException();
-                // Reads mainCount + 1 slots, one more than the header byte, before the separate
+                // Reads mainCount slots, as given by the header byte, before the separate
                 // backpack slot.
-                for (int i = 0; i < mainCount + 1; i++)
+                for (int i = 0; i < mainCount; i++)
                 {
                     System.ValueTuple<ushort, Guid> item = ReadSlot(depth);
                     if (depth == 0) _identity?.MainItems.Add(item);
