@@ -79,7 +79,7 @@ namespace TelvaRen.Patches.Misc
             if (icon) Apply(icon, false); else if (_placeholder) Apply(_placeholder, false);
             // Steam avatars are not owned and not flipped; only owned textures are destroyed on
             // release.
-            if (OwnsSteamAvatar) { if (steamId == 0) return; Texture2D steamAvatar = Features.Player.PlayerDirectory.LoadSteamAvatarFromCacheOrSteam(steamId); if (steamAvatar) SetPortrait(steamAvatar, true, false); return; }
+            if (OwnsSteamAvatar) { if (steamId == 0) return; Texture2D steamAvatar = Features.Player.PlayerDirectory.LoadSteamAvatarFromCacheOrSteam(steamId); if (steamAvatar) SetPortrait(steamAvatar, false, false); return; }
             // Never ask the current platform for another peer's PSN/XBL/SessionManager account.
             var platform = PlatformManager.Platform;
             // Only peers of the local platform's family with a non-zero numeric ID are looked up.
