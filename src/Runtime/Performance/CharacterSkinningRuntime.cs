@@ -20,11 +20,11 @@ namespace TelvaRen.Runtime.Performance
             }
 
             const SkinWeights twoBoneValue = SkinWeights.TwoBones;
-            // The value is already two bones or fewer, so ownership is not taken and Disable
-            // leaves it alone.
+            // The value is already two bones or fewer, so ownership is not newly taken; one already
+            // held is kept while the value is still TwoBones.
             if (QualitySettings.skinWeights <= twoBoneValue)
             {
-                _ownsValue = false;
+                _ownsValue &= QualitySettings.skinWeights == twoBoneValue;
                 return;
             }
 
