@@ -71,16 +71,18 @@ namespace TelvaRen.UI
             if (!wasBlocking && BlocksPlayerInput)
                 ReleaseGameInputs();
 
-            ApplyCursor();
+            if (OwnsCursor)
+                ApplyCursor();
         }
 
         public static void Tick()
         {
             if (_activeReasons != MenuInputCaptureReason.None)
             {
-                // The cursor is reapplied on every tick while a reason is active, which overrides
-                // any change made to it in between.
-                ApplyCursor();
+                // The cursor is reapplied on every tick while a cursor-owning reason is active, which
+                // overrides any change made to it in between.
+                if (OwnsCursor)
+                    ApplyCursor();
                 return;
             }
 
