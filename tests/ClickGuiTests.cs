@@ -7,7 +7,7 @@ using Xunit;
 namespace TelvaRen.Tests;
 
 /// <summary>
-/// Settings > Appearance > Click GUI (S3): the menu as a click GUI with a page sidebar.
+/// Settings > Appearance > Click GUI: the menu as a click GUI with a page sidebar.
 /// </summary>
 public class ClickGuiTests
 {

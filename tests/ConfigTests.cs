@@ -8,7 +8,7 @@ using Xunit;
 namespace TelvaRen.Tests;
 
 /// <summary>
-/// Settings > Config (S1, S2) and Reset to Defaults (S12).
+/// Settings > Config and Reset to Defaults.
 /// </summary>
 public class ConfigTests
 {

@@ -10,7 +10,7 @@ using Xunit;
 namespace TelvaRen.Tests;
 
 /// <summary>
-/// The Host page (H1 to H13) and Network > All Players > Teleport (N3), as the room's host with two
+/// The Host page and Network > All Players > Teleport, as the room's host with two
 /// other scouts (Ann alive, Bob dead) in the airport.
 /// </summary>
 public class HostTests

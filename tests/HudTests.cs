@@ -9,7 +9,7 @@ using Xunit;
 namespace TelvaRen.Tests;
 
 /// <summary>
-/// Settings > HUD & UI (S5 to S8) and Settings > Credits (S10).
+/// Settings > HUD & UI and Settings > Credits.
 /// </summary>
 public class HudTests
 {

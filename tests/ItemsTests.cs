@@ -5,7 +5,7 @@ using Xunit;
 namespace TelvaRen.Tests;
 
 /// <summary>
-/// The Items page: held item stats on the inventory slots (I1) and the item directory (I2).
+/// The Items page: held item stats on the inventory slots and the item directory.
 /// </summary>
 public class ItemsTests
 {

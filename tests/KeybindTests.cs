@@ -5,7 +5,7 @@ using Xunit;
 namespace TelvaRen.Tests;
 
 /// <summary>
-/// Settings > Keybinds (S9): the menu key and feature keybinds set with F8.
+/// Settings > Keybinds: the menu key and feature keybinds set with F8.
 /// </summary>
 public class KeybindTests
 {

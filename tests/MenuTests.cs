@@ -6,7 +6,7 @@ using Xunit;
 namespace TelvaRen.Tests;
 
 /// <summary>
-/// The start and the list menu (B4): open with Insert, move, enter submenus, edit rows, go back.
+/// The start and the list menu: open with Insert, move, enter submenus, edit rows, go back.
 /// </summary>
 public class MenuTests
 {

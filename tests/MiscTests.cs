@@ -14,7 +14,7 @@ using Xunit;
 namespace TelvaRen.Tests;
 
 /// <summary>
-/// Misc page (M1 to M8). Most jobs are driven through the row or the flag it writes; one test walks the page itself.
+/// Misc page. Most jobs are driven through the row or the flag it writes; one test walks the page itself.
 /// </summary>
 public class MiscTests
 {

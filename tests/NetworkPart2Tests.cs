@@ -13,7 +13,7 @@ using Xunit;
 namespace TelvaRen.Tests;
 
 /// <summary>
-/// Network page, part 2 (N9 to N15): Profile, Connection, Steam Join Link, Voice Chat, Text Chat, and the rules they
+/// Network page, part 2: Profile, Connection, Steam Join Link, Voice Chat, Text Chat, and the rules they
 /// rest on (link and room-code parsing, the name-colour payload, the join coordinator, chat limits).
 /// </summary>
 public class NetworkPart2Tests
@@ -25,7 +25,7 @@ public class NetworkPart2Tests
     // ---- Jobs, through Network > ... ----
 
     [Fact]
-    public void N9_ProfileSetsAndResetsTheUsername()
+    public void ProfileSetsAndResetsTheUsername()
     {
         if (Isolated.Outside(this)) return;
         Game.Start();
@@ -42,7 +42,7 @@ public class NetworkPart2Tests
     }
 
     [Fact]
-    public void N10_NameColorIsPublishedUniformOrPerLetterAndResetClearsIt()
+    public void NameColorIsPublishedUniformOrPerLetterAndResetClearsIt()
     {
         if (Isolated.Outside(this)) return;
         Game.Start();
@@ -78,7 +78,7 @@ public class NetworkPart2Tests
     }
 
     [Fact]
-    public void N11_ConnectionCopiesTheJoinLinkRejoinsAndLeavesTheCurrentLobby()
+    public void ConnectionCopiesTheJoinLinkRejoinsAndLeavesTheCurrentLobby()
     {
         if (Isolated.Outside(this)) return;
         Game.Start();
@@ -102,7 +102,7 @@ public class NetworkPart2Tests
     }
 
     [Fact]
-    public void N12_SteamJoinLinkShowsTheLobbyAndJoinsItOrTheRoomCode()
+    public void SteamJoinLinkShowsTheLobbyAndJoinsItOrTheRoomCode()
     {
         if (Isolated.Outside(this)) return;
         Game.Start();
@@ -131,7 +131,7 @@ public class NetworkPart2Tests
     }
 
     [Fact]
-    public void N12_ARoomCodeJoinedFromInARoomLeavesItAndJoinsTheRoom()
+    public void ARoomCodeJoinedFromInARoomLeavesItAndJoinsTheRoom()
     {
         if (Isolated.Outside(this)) return;
         Game.Start();
@@ -149,7 +149,7 @@ public class NetworkPart2Tests
     }
 
     [Fact]
-    public void N13_VoiceRowsRemoveFiltersAndLetPassedOutPlayersBeHeard()
+    public void VoiceRowsRemoveFiltersAndLetPassedOutPlayersBeHeard()
     {
         if (Isolated.Outside(this)) return;
         Game.Start();
@@ -184,7 +184,7 @@ public class NetworkPart2Tests
     }
 
     [Fact]
-    public void N14_VoiceStatusListsPlayersAndReconnectRestartsTheVoiceClient()
+    public void VoiceStatusListsPlayersAndReconnectRestartsTheVoiceClient()
     {
         if (Isolated.Outside(this)) return;
         Game.Start();
@@ -212,7 +212,7 @@ public class NetworkPart2Tests
     }
 
     [Fact]
-    public void N15_TextChatSendsTypedMessagesAsEvent81AndShowsReceivedOnes()
+    public void TextChatSendsTypedMessagesAsEvent81AndShowsReceivedOnes()
     {
         if (Isolated.Outside(this)) return;
         Game.Start();

@@ -14,7 +14,7 @@ using Xunit;
 namespace TelvaRen.Tests;
 
 /// <summary>
-/// Network > Players, All Players, Recent Players, Blacklist and Friends (N1 to N8), as the host of
+/// Network > Players, All Players, Recent Players, Blacklist and Friends, as the host of
 /// a room in a Steam lobby; players who join have Steam accounts, as the game publishes them.
 /// </summary>
 public class NetworkTests

@@ -11,7 +11,7 @@ using Xunit;
 namespace TelvaRen.Tests;
 
 /// <summary>
-/// The Performance page (P1 to P9) and the rules its rows rest on: distance bands and update
+/// The Performance page and the rules its rows rest on: distance bands and update
 /// intervals, and the restore of what a row changed once it is turned off.
 /// </summary>
 public class PerformanceTests

@@ -9,8 +9,8 @@ using Xunit;
 namespace TelvaRen.Tests;
 
 /// <summary>
-/// The jobs with no menu row: protections (B1), multiplayer stability fixes (B2) and crash
-/// breadcrumbs (B5), and the rules the protections rest on: who sent a message and how sure that
+/// The jobs with no menu row: protections, multiplayer stability fixes and crash
+/// breadcrumbs, and the rules the protections rest on: who sent a message and how sure that
 /// is, each entry's options, and the rate limits. Bob is a remote player who is not the host.
 /// </summary>
 public class ProtectionTests
@@ -57,7 +57,7 @@ public class ProtectionTests
     }
 
     [Fact]
-    public void B1_AKillAndAFakeHostRpcFromAnotherPlayerAreBlockedNotifiedAndLogged()
+    public void AKillAndAFakeHostRpcFromAnotherPlayerAreBlockedNotifiedAndLogged()
     {
         if (Isolated.Outside(this)) return;
         StartInRoom();
@@ -77,7 +77,7 @@ public class ProtectionTests
     }
 
     [Fact]
-    public void B1_AKnownCheaterPropertyOnAJoiningPlayerIsActedOnAsItsEntrySays()
+    public void AKnownCheaterPropertyOnAJoiningPlayerIsActedOnAsItsEntrySays()
     {
         if (Isolated.Outside(this)) return;
         StartInRoom();
@@ -99,10 +99,10 @@ public class ProtectionTests
 
     /// <summary>
     /// A protection event shows one toast, the protection's own, and none while Misc > Notifications >
-    /// Notify Modder Detections &amp; Protections is off (B1, M7).
+    /// Notify Modder Detections &amp; Protections is off.
     /// </summary>
     [Fact]
-    public void B1_ABlockedRpcShowsOneToastAndNoneWithTheNotificationToggleOff()
+    public void ABlockedRpcShowsOneToastAndNoneWithTheNotificationToggleOff()
     {
         if (Isolated.Outside(this)) return;
         StartInRoom();
@@ -117,7 +117,7 @@ public class ProtectionTests
     }
 
     [Fact]
-    public void B2_AKickAndAFailedJoinReturnToTheTitleScreen()
+    public void AKickAndAFailedJoinReturnToTheTitleScreen()
     {
         if (Isolated.Outside(this)) return;
         StartInRoom();
@@ -137,7 +137,7 @@ public class ProtectionTests
     }
 
     [Fact]
-    public void B2_AStatueReviveOfTheLocalScoutResyncsItsNetworkStateAndOtherRevivesDoNot()
+    public void AStatueReviveOfTheLocalScoutResyncsItsNetworkStateAndOtherRevivesDoNot()
     {
         if (Isolated.Outside(this)) return;
         StartInRoom();
@@ -154,7 +154,7 @@ public class ProtectionTests
     }
 
     [Fact]
-    public void B2_OnlyTheLobbyDataReplyThatWasAskedForReachesTheGame()
+    public void OnlyTheLobbyDataReplyThatWasAskedForReachesTheGame()
     {
         if (Isolated.Outside(this)) return;
         Game.Start();
@@ -178,7 +178,7 @@ public class ProtectionTests
     }
 
     [Fact]
-    public void B2_TheMasterDestroysAZombieWhoseOwnerLeftTheRoom()
+    public void TheMasterDestroysAZombieWhoseOwnerLeftTheRoom()
     {
         if (Isolated.Outside(this)) return;
         StartInRoom();
@@ -193,7 +193,7 @@ public class ProtectionTests
     }
 
     [Fact]
-    public void B5_AnErrorLoggedThroughUnityLandsInTheCrashBreadcrumbs()
+    public void AnErrorLoggedThroughUnityLandsInTheCrashBreadcrumbs()
     {
         if (Isolated.Outside(this)) return;
         Game.Start();

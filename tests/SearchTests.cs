@@ -5,7 +5,7 @@ using Xunit;
 namespace TelvaRen.Tests;
 
 /// <summary>
-/// The Search page (X1).
+/// The Search page.
 /// </summary>
 public class SearchTests
 {

@@ -5,7 +5,7 @@ using Xunit;
 namespace TelvaRen.Tests;
 
 /// <summary>
-/// The first-run tutorial and prompt on a fresh data folder, and Settings > Replay Tutorial (S11).
+/// The first-run tutorial and prompt on a fresh data folder, and Settings > Replay Tutorial.
 /// </summary>
 public class TutorialTests
 {

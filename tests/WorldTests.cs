@@ -8,7 +8,7 @@ using Xunit;
 namespace TelvaRen.Tests;
 
 /// <summary>
-/// The World page (W1 to W8) on the stand-in level that GameHost's "level" line loads.
+/// The World page on the stand-in level that GameHost's "level" line loads.
 /// </summary>
 public class WorldTests
 {
