@@ -625,7 +625,7 @@ public class SteamLobbyLinkInfoDirectory : Feature, IMenuRowProvider, IMenuSideP
             return false;
         }
 
-        return !System.StringComparer.OrdinalIgnoreCase.Equals(Trim(lobbyVersion), mine);
+        return !System.StringComparer.OrdinalIgnoreCase.Equals(ToMajorMinorVersion(lobbyVersion), mine);
     }
 
     private static bool IsCustomVersionGate(string lobbyVersion)
@@ -674,7 +674,7 @@ public class SteamLobbyLinkInfoDirectory : Feature, IMenuRowProvider, IMenuSideP
     {
         try
         {
-            return Trim(Application.version);
+            return ToMajorMinorVersion(Application.version);
         }
         catch
         {
@@ -682,7 +682,7 @@ public class SteamLobbyLinkInfoDirectory : Feature, IMenuRowProvider, IMenuSideP
         }
     }
 
-    private static string Trim(string version)
+    private static string ToMajorMinorVersion(string version)
     {
         if (string.IsNullOrWhiteSpace(version))
         {
@@ -767,11 +767,7 @@ public class SteamLobbyLinkInfoDirectory : Feature, IMenuRowProvider, IMenuSideP
     {
         // Platform and mod flag come from the code's second character, so codes reaching here need
         // at least two characters.
-        Portningsbolaget.Platforms.PlatformUtility.PlatformFamily platform;
-        bool modded;
-        (platform, modded) = Utilities.CodeToPlatformModState(roomCode[1]);
-        var family = platform;
-        var isModded = modded;
+        var (family, isModded) = Utilities.CodeToPlatformModState(roomCode[1]);
 
         // Live room details appear only when the current Photon room's name matches the code,
         // ignoring case.

@@ -174,14 +174,12 @@ public class PlayerBlacklistDirectory : Feature, IMenuRowProvider, IMenuSidePane
 
     private static bool IsOnline(RecentPlayerRecord record)
     {
-        var presence = SteamPlayerActions.GetFriendPresence(record?.SteamId ?? 0);
-        return presence.IsOnline;
+        return SteamPlayerActions.GetFriendPresence(record?.SteamId ?? 0).IsOnline;
     }
 
     private static bool IsJoinable(RecentPlayerRecord record)
     {
-        var presence = SteamPlayerActions.GetFriendPresence(record?.SteamId ?? 0);
-        return presence.IsJoinable;
+        return SteamPlayerActions.GetFriendPresence(record?.SteamId ?? 0).IsJoinable;
     }
 
     private static DateTime ParseUtc(string value)

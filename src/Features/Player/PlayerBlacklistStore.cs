@@ -9,7 +9,7 @@ using TelvaRen.UI;
 using ExitGames.Client.Photon;
 using Newtonsoft.Json;
 using Photon.Pun;
-using PlayerRecord = Photon.Realtime.Player;
+using PhotonPlayer = Photon.Realtime.Player;
 
 namespace TelvaRen.Features.Player
 {
@@ -29,8 +29,8 @@ namespace TelvaRen.Features.Player
         /// seconds. Entries are never removed one by one; only ResetEnforcementState empties the
         /// dictionary.
         /// </summary>
-        private static readonly Dictionary<PlayerRecord, float> EnforcementCooldowns =
-            new Dictionary<PlayerRecord, float>();
+        private static readonly Dictionary<PhotonPlayer, float> EnforcementCooldowns =
+            new Dictionary<PhotonPlayer, float>();
 
         private static readonly string DirectoryPath =
             AppDataPaths.DirectoryPath(BlacklistFolderName);
@@ -51,9 +51,9 @@ namespace TelvaRen.Features.Player
         {
             EnsureLoaded();
             // Sorted by name and then id, as copies.
-            return Records.OrderBy(FormatSortName)
-                .ThenBy(FormatSortId)
-                .Select(FormatCloneRecord)
+            return Records.OrderBy(GetSortName)
+                .ThenBy(GetSortId)
+                .Select(CloneRecord)
                 .ToList();
         }
 
@@ -67,9 +67,9 @@ namespace TelvaRen.Features.Player
 
             return Records.Where(delegate(RecentPlayerRecord t)
                 {
-                    return FormatSameId(t, id);
+                    return HasId(t, id);
                 })
-                .Select(FormatCloneRecord)
+                .Select(CloneRecord)
                 .FirstOrDefault();
         }
 
@@ -174,7 +174,7 @@ namespace TelvaRen.Features.Player
             // Ordinal id comparison. All entries sharing the id are removed.
             int removed = Records.RemoveAll(delegate(RecentPlayerRecord record)
             {
-                return FormatSameId(record, id);
+                return HasId(record, id);
             });
 
             if (removed <= 0)
@@ -210,7 +210,7 @@ namespace TelvaRen.Features.Player
             }
         }
 
-        public static bool TryBlock(PlayerRecord player)
+        public static bool TryBlock(PhotonPlayer player)
         {
             RecentPlayerRecord record;
             if (!TryFindMatch(player, out record))
@@ -269,7 +269,7 @@ namespace TelvaRen.Features.Player
                 return 0;
             }
 
-            PlayerRecord[] players;
+            PhotonPlayer[] players;
             // A throwing player list is treated like an empty room.
             try
             {
@@ -311,7 +311,7 @@ namespace TelvaRen.Features.Player
             return record == null ? null : RecentPlayersStore.Find(record.Id) ?? record;
         }
 
-        private static bool TryFindMatch(PlayerRecord player, out RecentPlayerRecord record)
+        private static bool TryFindMatch(PhotonPlayer player, out RecentPlayerRecord record)
         {
             record = null;
             if (player == null || player.IsLocal)
@@ -353,18 +353,18 @@ namespace TelvaRen.Features.Player
                 return false;
             }
 
-            PlayerRecord player = FindMatchingRoomPlayer(record);
+            PhotonPlayer player = FindMatchingRoomPlayer(record);
             return player != null && TryGameHostKick(player, phase);
         }
 
-        private static PlayerRecord FindMatchingRoomPlayer(RecentPlayerRecord record)
+        private static PhotonPlayer FindMatchingRoomPlayer(RecentPlayerRecord record)
         {
             if (record == null || !PhotonNetwork.InRoom)
             {
                 return null;
             }
 
-            PlayerRecord[] players;
+            PhotonPlayer[] players;
             try
             {
                 players = PhotonNetwork.PlayerListOthers;
@@ -379,7 +379,7 @@ namespace TelvaRen.Features.Player
                 return null;
             }
 
-            foreach (PlayerRecord player in players)
+            foreach (PhotonPlayer player in players)
             {
                 if (player == null || player.IsLocal)
                 {
@@ -410,7 +410,7 @@ namespace TelvaRen.Features.Player
             return null;
         }
 
-        private static bool TryGameHostKick(PlayerRecord player, string phase)
+        private static bool TryGameHostKick(PhotonPlayer player, string phase)
         {
             if (player == null
                 || player.IsLocal
@@ -425,8 +425,7 @@ namespace TelvaRen.Features.Player
             {
                 // A kick needs a non-blank "UserID" custom property other than "0". IsMasterClient
                 // is checked here as well as HostAuthority.
-                object value = player.CustomProperties?["UserID"];
-                string userId = value?.ToString();
+                string userId = player.CustomProperties?["UserID"]?.ToString();
                 if (!PhotonNetwork.IsMasterClient
                     || string.IsNullOrWhiteSpace(userId)
                     || userId == "0")
@@ -764,10 +763,10 @@ namespace TelvaRen.Features.Player
                 PlayerBlacklistFile file = new PlayerBlacklistFile
                 {
                     version = FileVersion,
-                    players = Records.OrderBy(FormatSortName)
-                        .ThenBy(FormatSortId)
+                    players = Records.OrderBy(GetSortName)
+                        .ThenBy(GetSortId)
                         .Take(MaxRecords)
-                        .Select(FormatCloneRecord)
+                        .Select(CloneRecord)
                         .ToList()
                 };
                 File.WriteAllText(FilePath, JsonConvert.SerializeObject(file, Formatting.Indented));
@@ -790,7 +789,7 @@ namespace TelvaRen.Features.Player
 
             for (int i = 0; i < Records.Count; i++)
             {
-                if (FormatSameId(Records[i], id))
+                if (HasId(Records[i], id))
                 {
                     return i;
                 }
@@ -806,7 +805,7 @@ namespace TelvaRen.Features.Player
         {
             Records.Sort(delegate(RecentPlayerRecord a, RecentPlayerRecord b)
             {
-                return string.Compare(FormatSortName(a), FormatSortName(b), StringComparison.OrdinalIgnoreCase);
+                return string.Compare(GetSortName(a), GetSortName(b), StringComparison.OrdinalIgnoreCase);
             });
             if (Records.Count > MaxRecords)
             {
@@ -814,7 +813,7 @@ namespace TelvaRen.Features.Player
             }
         }
 
-        private static string BuildPlayerName(PlayerRecord player)
+        private static string BuildPlayerName(PhotonPlayer player)
         {
             if (player == null)
             {
@@ -827,24 +826,24 @@ namespace TelvaRen.Features.Player
                 : playerName;
         }
 
-        private static bool FormatSameId(RecentPlayerRecord t, string id)
+        private static bool HasId(RecentPlayerRecord record, string id)
         {
-            return string.Equals(t.Id, id, StringComparison.Ordinal);
+            return string.Equals(record.Id, id, StringComparison.Ordinal);
         }
 
-        private static string FormatSortName(RecentPlayerRecord @record)
+        private static string GetSortName(RecentPlayerRecord record)
         {
-            return @record.DisplayName;
+            return record.DisplayName;
         }
 
-        private static string FormatSortId(RecentPlayerRecord t)
+        private static string GetSortId(RecentPlayerRecord record)
         {
-            return t.Id;
+            return record.Id;
         }
 
-        private static RecentPlayerRecord FormatCloneRecord(RecentPlayerRecord t)
+        private static RecentPlayerRecord CloneRecord(RecentPlayerRecord record)
         {
-            return t.Clone();
+            return record.Clone();
         }
     }
 }

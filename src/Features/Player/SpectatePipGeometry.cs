@@ -27,7 +27,7 @@ internal static class SpectatePipGeometry
     /// </summary>
     public static int TextureSize(float pixels)
     {
-        return (int)Math.Clamp(Math.Ceiling((double)(Finite(pixels, 256f) / 32f)) * 32d, 64d, 1536d);
+        return (int)Math.Clamp(Math.Ceiling(Finite(pixels, 256f) / 32f) * 32d, 64d, 1536d);
     }
 
     private static float Finite(float value, float fallback)

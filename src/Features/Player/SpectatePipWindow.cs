@@ -116,8 +116,7 @@ namespace TelvaRen.Features.Player
             // Claimed here as well, because OnEnable may have run before the window was built.
             _active = this;
             _window = Image((RectTransform)transform, "Window", new Color(.04f, .045f, .06f, .96f)).rectTransform;
-            RectTransform root = _window;
-            root.anchorMin = root.anchorMax = root.pivot = new Vector2(0, 1);
+            _window.anchorMin = _window.anchorMax = _window.pivot = new Vector2(0, 1);
             RectTransform title = Image(_window, "Title", new Color(.10f, .12f, .16f, 1f)).rectTransform;
             title.anchorMin = new Vector2(0, 1);
             title.anchorMax = Vector2.one;
