@@ -220,8 +220,8 @@ namespace TelvaRen.Features.Host
         {
             Name = "Ascent";
             Description = "Ascent difficulty to apply immediately to every scout in the current expedition.";
-            Min = -1f;
-            Max = 9f;
+            Min = HostAscentRuntime.MinAscent;
+            Max = HostAscentRuntime.MaxAscent;
             Value = HostAscentRuntime.SelectedAscent;
             Step = 1f;
             Decimals = 0;

@@ -15,7 +15,7 @@ public class FoodPerExtraScout : NumberFeature
     {
         Name = "Food Per Extra Scout";
         Description = "Bundles added for each scout beyond the vanilla 4. One bundle is a marshmallow and a hotdog. Raising this tops up campfires already stocked; lowering it only applies to campfires the party has not reached yet.";
-        (Min, Max) = (0f, 6f);
+        (Min, Max) = (MoreScoutsRuntime.MinFoodPerExtraScout, MoreScoutsRuntime.MaxFoodPerExtraScout);
         Value = MoreScoutsRuntime.FoodPerExtraScout;
         Step = 0.5f;
         Decimals = 1;
@@ -31,7 +31,7 @@ public class SpareFoodBundles : NumberFeature
     {
         Name = "Spare Bundles";
         Description = "Extra bundles added on top, regardless of scout count, so the last scout to reach the campfire still finds something to eat.";
-        (Min, Max) = (0f, 20f);
+        (Min, Max) = (MoreScoutsRuntime.MinSpareFoodBundles, MoreScoutsRuntime.MaxSpareFoodBundles);
         Value = MoreScoutsRuntime.SpareFoodBundles;
         Step = 1f;
         Decimals = 0;
@@ -282,7 +282,7 @@ public class MaxScouts : NumberFeature
     {
         Name = "Max Scouts";
         Description = "Maximum scouts allowed in host-created expedition rooms. Clamped from 1 to 30.";
-        (Min, Max) = (1f, 30f);
+        (Min, Max) = (MoreScoutsRuntime.MinMaxScouts, MoreScoutsRuntime.HardMaxScouts);
         Value = MoreScoutsRuntime.MaxScouts;
         Step = 1f;
         Decimals = 0;

@@ -105,7 +105,7 @@ namespace TelvaRen.Features.Host
             // leaves during the run do not change the food target.
             if (_expeditionScoutCount > 0) return _expeditionScoutCount;
 
-            _expeditionScoutCount = Mathf.Clamp(GetCurrentScoutCount(), 1, HardMaxScouts);
+            _expeditionScoutCount = Mathf.Clamp(GetCurrentScoutCount(), MinMaxScouts, HardMaxScouts);
             return _expeditionScoutCount;
         }
 

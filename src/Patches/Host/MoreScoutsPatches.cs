@@ -135,7 +135,7 @@ internal static class MoreScoutsPatches
         if (!MenuFeatures.MoreScouts || options is null) return;
 
         // Room size is held to 1–30 whatever the configured count. For example, 40 becomes 30.
-        options.MaxPlayers = Mathf.Clamp(MoreScoutsRuntime.ClampedMaxScouts, 1, 30);
+        options.MaxPlayers = Mathf.Clamp(MoreScoutsRuntime.ClampedMaxScouts, MoreScoutsRuntime.MinMaxScouts, MoreScoutsRuntime.HardMaxScouts);
     }
 }
 
