@@ -71,13 +71,12 @@ namespace TelvaRen.UI
 
         private static Texture2D Create(int width, int height)
         {
-            var t = new Texture2D(width, height, TextureFormat.RGBA32, false)
+            return new Texture2D(width, height, TextureFormat.RGBA32, false)
             {
                 hideFlags = HideFlags.HideAndDontSave,
                 wrapMode = TextureWrapMode.Clamp,
                 filterMode = FilterMode.Bilinear
             };
-            return t;
         }
     }
 }

@@ -341,8 +341,7 @@ namespace TelvaRen.UI
         {
             try
             {
-                var bind = RuntimeKeybinds.MenuBind;
-                return bind.ToString();
+                return RuntimeKeybinds.MenuBind.ToString();
             }
             catch
             {

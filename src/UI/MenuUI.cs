@@ -1200,7 +1200,7 @@ public class MenuUI : MonoBehaviour
     /// that runs past the padding. Example: 480 px row gives x = 264 and width 200. With a toggle
     /// slot, the value sits 8 px left of the toggle.
     /// </summary>
-    private Rect GetNumberValueRect(Rect rowRect, bool reserveToggleSlot, float compactValueWidth = 72f)
+    private Rect GetNumberValueRect(Rect rowRect, bool reserveToggleSlot, float compactValueWidth = NumberBoolValueW)
     {
         if (reserveToggleSlot)
         {
@@ -1620,8 +1620,7 @@ public class MenuUI : MonoBehaviour
         var previewSize = Mathf.Min(S(DescMinH), rect.height);
         var previewRect = new Rect(rect.x, rect.y, previewSize, previewSize);
         DrawColorSwatch(previewRect, _editingColorPreview, false, true);
-        var textX = rect.x;
-        var textRect = new Rect(textX, previewRect.yMax + S(10f), rect.width, rect.height - previewSize - S(10f));
+        var textRect = new Rect(rect.x, previewRect.yMax + S(10f), rect.width, rect.height - previewSize - S(10f));
         GUI.Label(new Rect(textRect.x, textRect.y, textRect.width, S(ColorHueStripW)),
             "#" + ColorUtility.ToHtmlStringRGB(_editingColorPreview), _colorPickerTitleStyle);
         var previewColor = _editingColorPreview;
@@ -1633,10 +1632,10 @@ public class MenuUI : MonoBehaviour
         var okW = S(58f);
         var okH = S(28f);
         var okGap = S(8f);
-        var okRect = new Rect(rect.xMax - okW, rect.yMax - okH, okW, okH);
-        var cancelRect = new Rect(okRect.x - okGap - okW, okRect.y, okW, okH);
+        var cancelRect = new Rect(rect.xMax - okW, rect.yMax - okH, okW, okH);
+        var okRect = new Rect(cancelRect.x - okGap - okW, cancelRect.y, okW, okH);
         // OK commits the preview to the feature. X closes the picker without applying it.
-        DrawEditorButtons(cancelRect, okRect, CommitColorPicker, CancelColorPicker);
+        DrawEditorButtons(okRect, cancelRect, CommitColorPicker, CancelColorPicker);
     }
 
     private void DrawColorPresetSwatches(Rect rect, ColorFeature color)
@@ -1803,8 +1802,8 @@ public class MenuUI : MonoBehaviour
         SharedLabelContent.text = _wrappedDescriptionText;
         var calculatedHeight = style.CalcHeight(SharedLabelContent, textWidth);
 
-        // 24 = DescPadTop + DescPadBottom. GetDescriptionTextRect subtracts the same amount back.
-        var topBottomPad = S(24f);
+        // GetDescriptionTextRect subtracts the same amount back.
+        var topBottomPad = S(DescPadTop + DescPadBottom);
         // The panel height is capped at 320 px or 35% of the screen, whichever is smaller, but
         // never below the 54 px minimum. Example: a 720 px screen caps it at 252.
         var maxHeight = Mathf.Max(S(DescMinH), Mathf.Min(S(DescMaxH), Screen.height * 0.35f));
@@ -1818,7 +1817,7 @@ public class MenuUI : MonoBehaviour
             rect.x + horizontalPad,
             rect.y + S(DescPadTop),
             Mathf.Max(1f, rect.width - horizontalPad * 2f),
-            Mathf.Max(1f, rect.height - S(24f)));
+            Mathf.Max(1f, rect.height - S(DescPadTop + DescPadBottom)));
     }
 
     private GUIStyle GetDescriptionTextStyle()
@@ -2047,8 +2046,8 @@ public class MenuUI : MonoBehaviour
         if (row == null)
             return "No items in this category.";
 
-        if (row is string)
-            return "Press Enter to open the " + (string)row + " menu.";
+        if (row is string pageName)
+            return "Press Enter to open the " + pageName + " menu.";
 
         if (row is SubmenuFeature submenu)
         {
@@ -2196,14 +2195,10 @@ public class MenuUI : MonoBehaviour
 
     private void DrawFooterKeybindHint(Rect rect)
     {
-        if (SelectedRow() is not Feature)
+        if (SelectedRow() is not Feature feature)
             return;
 
-        var hint = string.Empty;
-        var runtimeHint = TelvaRen.Features.Settings.RuntimeKeybinds.GetFeatureBindDescription((Feature)SelectedRow()!);
-        if (!string.IsNullOrEmpty(runtimeHint))
-            hint += runtimeHint;
-
+        var hint = TelvaRen.Features.Settings.RuntimeKeybinds.GetFeatureBindDescription(feature);
         if (string.IsNullOrEmpty(hint))
             return;
 

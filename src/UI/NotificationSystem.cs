@@ -402,19 +402,13 @@ public static class NotificationSystem
     private static void DrawToast(Rect rect, Notification notification, float now)
     {
         bool flashing = notification.IsFlashing(now);
-        const float borderWidth = 1f;
-        const float accentWidth = 3f;
-        const float paddingX = 13f;
-        const float paddingY = 10f;
-        const float timerHeight = 3f;
-
         var accent = GetColor(notification.Kind);
         // A flash tints the background more toward the accent and makes it more opaque for 0.25 s.
         var background = Color.Lerp(new Color(0.034f, 0.034f, 0.039f, 1f), accent, flashing ? 0.16f : 0.03f);
         background.a = flashing ? 0.96f : Opacity;
         Theme.Fill(rect, background);
-        DrawOutline(rect, WithAlpha(Color.white, 0.10f), S(borderWidth));
-        Theme.Fill(new Rect(rect.x, rect.y, S(accentWidth), rect.height), WithAlpha(accent, 0.85f));
+        DrawOutline(rect, WithAlpha(Color.white, 0.10f), S(BorderWidth));
+        Theme.Fill(new Rect(rect.x, rect.y, S(AccentStripWidth), rect.height), WithAlpha(accent, 0.85f));
 
         // Styles are shared, so the text colour is set on every draw.
         _contentStyle.normal.textColor = Color.white;
@@ -422,22 +416,22 @@ public static class NotificationSystem
 
         float countWidth = GetCountWidth(notification);
         var content = new Rect(
-            rect.x + S(accentWidth) + S(paddingX),
-            rect.y + S(paddingY),
-            Mathf.Max(1f, rect.width - S(accentWidth) - S(paddingX) * 2f - countWidth),
-            rect.height - S(paddingY) * 2f - S(timerHeight));
+            rect.x + S(AccentStripWidth) + S(TextPaddingX),
+            rect.y + S(TextPaddingY),
+            Mathf.Max(1f, rect.width - S(AccentStripWidth) - S(TextPaddingX) * 2f - countWidth),
+            rect.height - S(TextPaddingY) * 2f - S(TimerBarHeight));
         GUI.Label(content, notification.ContentLabel, _contentStyle);
 
         if (notification.Repeats > 0)
         {
             // countWidth already includes one text padding. Subtracting it leaves a right margin.
-            var count = new Rect(rect.xMax - countWidth, rect.y + S(paddingY), countWidth - S(paddingX), rect.height - S(paddingY) * 2f - S(timerHeight));
+            var count = new Rect(rect.xMax - countWidth, rect.y + S(TextPaddingY), countWidth - S(TextPaddingX), rect.height - S(TextPaddingY) * 2f - S(TimerBarHeight));
             GUI.Label(count, notification.CountLabel, _countStyle);
         }
 
-        float timerWidth = (rect.width - S(accentWidth)) * notification.GetTimerPercent(now);
+        float timerWidth = (rect.width - S(AccentStripWidth)) * notification.GetTimerPercent(now);
         if (timerWidth > 0f)
-            Theme.Fill(new Rect(rect.x + S(accentWidth), rect.yMax - S(timerHeight), timerWidth, S(timerHeight)), WithAlpha(accent, 0.95f));
+            Theme.Fill(new Rect(rect.x + S(AccentStripWidth), rect.yMax - S(TimerBarHeight), timerWidth, S(TimerBarHeight)), WithAlpha(accent, 0.95f));
     }
 
     private static void EnsureStyles()

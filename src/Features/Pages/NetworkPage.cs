@@ -49,16 +49,14 @@ public class NetworkPage : TelvaRen.Core.FeaturePage
 			friends.AddBreak();
 			friends.Add<FriendsDirectory>();
 		});
-		// This lambda parameter is named lobby, like the one in Connection, but it builds the
-		// Profile submenu.
-		page.AddSubmenu("Profile", delegate(FeaturePageBuilder lobby)
+		page.AddSubmenu("Profile", delegate(FeaturePageBuilder profile)
 		{
-			lobby.Add<UsernameValue>();
-			lobby.Add<SetUsername>();
-			lobby.Add<ResetUsername>();
+			profile.Add<UsernameValue>();
+			profile.Add<SetUsername>();
+			profile.Add<ResetUsername>();
 			// Status comes first, then the set and apply actions and the per-letter submenu, with
 			// reset last after a break.
-			lobby.AddSubmenu("Name Color", delegate(FeaturePageBuilder colors)
+			profile.AddSubmenu("Name Color", delegate(FeaturePageBuilder colors)
 			{
 				colors.Add<NameColorStatus>();
 				colors.AddBreak();

@@ -15,13 +15,12 @@ public sealed class PerformancePage : TelvaRen.Core.FeaturePage
 
     protected override void Build(FeaturePageBuilder page)
     {
-        // This lambda parameter is named preset, but it builds the Frame Rate submenu.
-        page.AddSubmenu("Frame Rate", (FeaturePageBuilder preset) =>
+        page.AddSubmenu("Frame Rate", (FeaturePageBuilder frameRate) =>
         {
-            preset.Add<FpsBoostMode>();
-            preset.Add<PerformanceTargetFps>();
-            preset.AddBreak();
-            preset.Add<AltTabFpsRecovery>();
+            frameRate.Add<FpsBoostMode>();
+            frameRate.Add<PerformanceTargetFps>();
+            frameRate.AddBreak();
+            frameRate.Add<AltTabFpsRecovery>();
         });
         page.AddSubmenu("Rendering", (FeaturePageBuilder rendering) =>
         {

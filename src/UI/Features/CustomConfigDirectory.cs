@@ -86,7 +86,7 @@ public class CustomConfigDirectory : Feature, IMenuRowProvider, IMenuSidePanelPr
         if (files.Count > 0)
             rows.Add(new SeparatorFeature());
 
-        rows.AddRange(files.Select(file => new ConfigFileSubmenu(file, categoryRoot)).Cast<object>());
+        rows.AddRange(files.Select(file => new ConfigFileSubmenu(file, categoryRoot)));
 
         if (files.Count == 0)
             rows.Add(new InfoFeature("Config Files", "None", "Save a custom config first."));
