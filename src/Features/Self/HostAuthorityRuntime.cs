@@ -597,8 +597,7 @@ internal static class ProtectionLog
     {
         try
         {
-            System.IO.StreamWriter writer = GetWriter();
-            writer?.WriteLine(line);
+            GetWriter()?.WriteLine(line);
         }
         catch
         {
@@ -607,8 +606,7 @@ internal static class ProtectionLog
             CloseWriter();
             try
             {
-                System.IO.StreamWriter writer = GetWriter();
-                writer?.WriteLine(line);
+                GetWriter()?.WriteLine(line);
             }
             catch
             {

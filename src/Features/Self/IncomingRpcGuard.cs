@@ -978,8 +978,7 @@ namespace TelvaRen.Features.Self
                 return false;
             }
             if (!ViewHasComponent<Character>(rpcView) || morale < 0f || morale > 5f || moraleStack < 0 || moraleStack > 64) return false;
-            var senderActor = RpcSenderContext.ResolveAuthoritativeActor(sender);
-            return senderActor > 0;
+            return RpcSenderContext.ResolveAuthoritativeActor(sender) > 0;
         }
 
         /// <summary>

@@ -87,7 +87,7 @@ internal static class InventoryAuthorityProtection
 
         float now = UnityEngine.Time.unscaledTime;
         // A claim of 65535 where this client still holds another id is recorded as a release.
-        if (claim.Backpack.Item1 == 65535 && local.Backpack.Item1 != 65535)
+        if (claim.Backpack.Item1 == ushort.MaxValue && local.Backpack.Item1 != ushort.MaxValue)
         {
             // The table is capped at 128 entries. Expired entries are pruned first, and the
             // release is refused if the table is still full.
@@ -101,7 +101,7 @@ internal static class InventoryAuthorityProtection
 
         // A pickup needs a local slot of 65535 and a release of the same guid and id that has not
         // expired. The entry is removed after use, so a release is consumed once.
-        if (local.Backpack.Item1 != 65535
+        if (local.Backpack.Item1 != ushort.MaxValue
             || !ReleasedBackpacks.TryGetValue(claim.Backpack.Item2, out var released)
             || released.Id != claim.Backpack.Item1
             || now > released.Until)

@@ -150,10 +150,10 @@ internal static class ItemInteractionProtection
                     // Otherwise only negative values are rejected.
                     if (color < 0 || (balloonColors is not null && color >= balloonColors.Length))
                         return DenyBalloon(sender, view, method, "invalid balloon colour");
-                    PhotonView? owner = PhotonView.Find(scout);
+                    PhotonView? scoutView = PhotonView.Find(scout);
                     // Ownership is checked only when the scout id resolves to a character view.
-                    if (owner && owner!.GetComponent<Character>() && owner.OwnerActorNr != actor && !fromMaster)
-                        return DenyBalloon(sender, owner, method, "balloon attached to someone else's scout");
+                    if (scoutView && scoutView!.GetComponent<Character>() && scoutView.OwnerActorNr != actor && !fromMaster)
+                        return DenyBalloon(sender, scoutView, method, "balloon attached to someone else's scout");
                 }
                 break;
         }

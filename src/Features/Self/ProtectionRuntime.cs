@@ -85,11 +85,11 @@ internal static class ProtectionRuntime
         var enforceable = RpcSenderContext.CanEnforce(attribution);
         var outcome = ResolveValidationOutcome(attribution, validationResult);
         var networkDecision = IsNetworkProtectionDecision(attribution, methodName);
-        var alreadyRateLimited = outcome == RpcValidationOutcome.Denied
+        var alreadyRejected = outcome == RpcValidationOutcome.Denied
             || outcome == RpcValidationOutcome.RateLimited;
         // Local/editable values are intentionally observed but never enforced.
         var block = options.BlockEvent && !learnMode && enforceable
-            && (!networkDecision || alreadyRateLimited);
+            && (!networkDecision || alreadyRejected);
         var safeEvent = string.IsNullOrWhiteSpace(eventName) ? definition.Name : eventName.Trim();
         var effectiveValidation = !string.IsNullOrWhiteSpace(validationResult)
             ? validationResult.Trim()

@@ -61,13 +61,13 @@ namespace TelvaRen.Features.Self
             ushort count = BitConverter.ToUInt16(data, 1);
             // A count of 2 requires exactly 15 bytes. The count may not exceed the number of known
             // settings.
-            if ((int)count > settingCount || data.Length != 3 + count * 6) return false;
+            if (count > settingCount || data.Length != 3 + count * 6) return false;
             // An out-of-range index or a repeated index rejects the whole payload.
             System.Collections.Generic.HashSet<ushort> seen = new System.Collections.Generic.HashSet<ushort>();
             for (int i = 0; i < count; i++)
             {
                 ushort index = BitConverter.ToUInt16(data, 3 + i * 6);
-                if ((int)index >= settingCount || !seen.Add(index)) return false;
+                if (index >= settingCount || !seen.Add(index)) return false;
             }
             return true;
         }
@@ -158,9 +158,9 @@ namespace TelvaRen.Features.Self
                 // A trailing Int32 follows; any nonzero value means one more item record comes
                 // next.
                 Require(4);
-                int ItemDataCount = BitConverter.ToInt32(_data, _position);
+                int itemDataCount = BitConverter.ToInt32(_data, _position);
                 _position += 4;
-                if (ItemDataCount != 0) ReadItem(depth);
+                if (itemDataCount != 0) ReadItem(depth);
             }
 
             private System.ValueTuple<ushort, Guid> ReadSlot(int depth)
@@ -207,7 +207,7 @@ namespace TelvaRen.Features.Self
                         case 5: if (ReadByte() != 0) Skip(1); break;
                         case 6: ReadInventory(4, depth + 1); break;
                         case 7:
-                            for (int item = 0; item < 4; item++) ReadFloat();
+                            for (int component = 0; component < 4; component++) ReadFloat();
                             break;
                         default: throw new FormatException();
                     }

@@ -55,7 +55,7 @@ namespace TelvaRen.Features.Self.Protections
 
         // Priority 600 runs this ahead of default-priority prefixes. It fails open: an exception
         // lets the RPC execute, and only the first failure is logged.
-        [HarmonyLib.HarmonyPriority(600)]
+        [HarmonyLib.HarmonyPriority(HarmonyLib.Priority.High)]
         private static bool Prefix(ExitGames.Client.Photon.Hashtable rpcData, Photon.Realtime.Player sender)
         {
             try { return !IncomingRpcGuard.ShouldBlock(rpcData, sender); }
@@ -133,7 +133,7 @@ namespace TelvaRen.Features.Self.Protections
         private static bool _failureLogged;
         // Checks run in a fixed order: overload, timed-out sender, generic event, then destroy.
         // The first match drops the event. Errors let it through.
-        [HarmonyLib.HarmonyPriority(600)]
+        [HarmonyLib.HarmonyPriority(HarmonyLib.Priority.High)]
         private static bool Prefix(ExitGames.Client.Photon.EventData photonEvent)
         {
             try
