@@ -20,7 +20,7 @@ public partial class HeldItemStats
         var sawPoisonModifier = false;
         // On items that turn the holder into a skeleton, curse changes are collected here and
         // shown once as a single Curse row.
-        var removesSkeleton = item.GetComponent<Action_BecomeSkeleton>();
+        var becomeSkeletonAction = item.GetComponent<Action_BecomeSkeleton>();
         var curseWhileSkeleton = 0f;
 
         foreach (var rawAction in GetItemActions(item))
@@ -63,7 +63,7 @@ public partial class HeldItemStats
                     rows.AddNumeric("Thorns", GetFloat(rawAction, "thornCount") * PercentFactor / 20f, StatIcon.Thorns, "%");
                     break;
                 case "Action_ModifyStatus":
-                    if (removesSkeleton && GetStatusIndex(GetMemberValue(rawAction, "statusType")) == (int)CharacterAfflictions.STATUSTYPE.Curse)
+                    if (becomeSkeletonAction && GetStatusIndex(GetMemberValue(rawAction, "statusType")) == (int)CharacterAfflictions.STATUSTYPE.Curse)
                     {
                         if (!GetBool(rawAction, "ifSkeleton") || !IsLocalSkeleton())
                         {
@@ -102,8 +102,7 @@ public partial class HeldItemStats
                         {
                             rows.SetText("Effect Radius", radius.ToString("F1", CultureInfo.InvariantCulture) + " m", StatIcon.Action);
                         }
-                        var ignoreCaster = GetBool(rawAction, "ignoreCaster");
-                        if (ignoreCaster)
+                        if (GetBool(rawAction, "ignoreCaster"))
                         {
                             rows.SetText("Affects", "Other scouts", StatIcon.Action);
                         }
@@ -141,7 +140,7 @@ public partial class HeldItemStats
         {
             rows.AddNumeric("Poison", cooking.Poison * PercentFactor, StatIcon.Poison, "%");
         }
-        if (removesSkeleton)
+        if (becomeSkeletonAction)
         {
             // The curse sign is flipped for display, so a change of 0.25 shows as -25%.
             rows.AddNumeric("Curse", -curseWhileSkeleton * PercentFactor, StatIcon.Curse, "%");

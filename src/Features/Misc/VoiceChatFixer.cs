@@ -93,7 +93,7 @@ namespace TelvaRen.Features.Misc
             // generation changed while this coroutine waited.
             int generation = _generation;
             Room room = PhotonNetwork.CurrentRoom;
-            PunVoiceClient voice = VoiceChatConnectionRuntime.GetConnection() as PunVoiceClient;
+            PunVoiceClient voice = VoiceChatConnectionRuntime.GetConnection();
             try
             {
                 // Waits up to DisconnectTimeout (10 s) for PeerCreated or Disconnected; after that
@@ -272,8 +272,8 @@ namespace TelvaRen.Features.Misc
     /// </summary>
     public class VoiceChatStatusDirectory : Feature, IMenuRowProvider, IMenuSidePanelProvider
     {
-        private static readonly UnityEngine.Color SpeakingColor = new(0.24f, 0.80f, 0.36f, 1f);
-        private static readonly UnityEngine.Color LocalColor = new(0.85f, 0.66f, 0.2f, 1f);
+        private static readonly UnityEngine.Color ConnectedColor = new(0.24f, 0.80f, 0.36f, 1f);
+        private static readonly UnityEngine.Color ConnectingColor = new(0.85f, 0.66f, 0.2f, 1f);
         private static readonly UnityEngine.Color OfflineColor = new(0.86f, 0.30f, 0.28f, 1f);
         private const string VoiceStatusCategory = "Network/Voice Chat";
 
@@ -373,8 +373,8 @@ namespace TelvaRen.Features.Misc
         {
             var color = state switch
             {
-                VoiceClientState.Connecting => LocalColor,
-                VoiceClientState.Connected => SpeakingColor,
+                VoiceClientState.Connecting => ConnectingColor,
+                VoiceClientState.Connected => ConnectedColor,
                 _ => OfflineColor
             };
             return new System.Collections.Generic.List<MenuTag>

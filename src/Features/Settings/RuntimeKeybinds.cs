@@ -414,16 +414,16 @@ namespace TelvaRen.Features.Settings
             GUI.Label(new Rect(window.x + 20f, window.y + 18f, window.width - 40f, 28f), "Confirm Hotkey", _promptTitleStyle);
             GUI.Label(new Rect(window.x + 20f, window.y + 52f, window.width - 40f, 62f), message, _promptBodyStyle);
 
-            Rect noButton = new Rect(window.x + window.width - 220f, window.yMax - 52f, 96f, 32f);
-            Rect yesButton = new Rect(window.x + window.width - 114f, window.yMax - 52f, 94f, 32f);
+            Rect confirmButton = new Rect(window.x + window.width - 220f, window.yMax - 52f, 96f, 32f);
+            Rect cancelButton = new Rect(window.x + window.width - 114f, window.yMax - 52f, 94f, 32f);
 
-            if (GUI.Button(noButton, "Yes", _promptButtonStyle))
+            if (GUI.Button(confirmButton, "Yes", _promptButtonStyle))
             {
                 ConfirmPendingAssignment();
                 Event.current.Use();
             }
 
-            if (GUI.Button(yesButton, "No", _promptButtonStyle))
+            if (GUI.Button(cancelButton, "No", _promptButtonStyle))
             {
                 CancelPendingAssignment();
                 Event.current.Use();

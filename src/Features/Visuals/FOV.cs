@@ -44,7 +44,7 @@ public class Fov : NumberBoolFeature
         Name = "FOV";
         Description = "Toggle custom camera field of view and adjust it from the game's default up to 130 degrees.";
         Min = _defaultFov;
-        Max = 130f;
+        Max = MaxFov;
         Value = _defaultFov;
         Step = 1;
         Decimals = 0;

@@ -83,25 +83,23 @@ public class DayNightTimeHud : Feature
         var panelColor = new Color(0.035f, 0.036f, 0.04f, 0.86f);
         var panelStroke = new Color(1f, 1f, 1f, 0.14f);
         var panelHighlight = new Color(1f, 1f, 1f, 0.07f);
-        // "amber" holds the active icon's colour and "blue" the base icon's, so at night amber is
-        // blue and blue is faint amber.
-        var amber = isDay
+        var activeColor = isDay
             ? new Color(1f, 0.78f, 0.20f, 1f)
             : new Color(0.45f, 0.72f, 1f, 1f);
-        var blue = isDay
+        var baseColor = isDay
             ? new Color(0.45f, 0.72f, 1f, 0.25f)
             : new Color(1f, 0.78f, 0.20f, 0.22f);
 
         Theme.Fill(panel, panelColor);
-        Theme.Fill(new Rect(panel.x, panel.y, 4f, panel.height), amber);
+        Theme.Fill(new Rect(panel.x, panel.y, 4f, panel.height), activeColor);
         Theme.Fill(new Rect(panel.x + 4f, panel.y + 1f, panel.width - 5f, 1f), panelHighlight);
         DrawOutline(panel, panelStroke, 1f);
 
         Theme.Fill(meter, new Color(1f, 1f, 1f, 0.12f));
         // The meter fills from the bottom with the share of the current day or night still
         // remaining.
-        Theme.Fill(new Rect(meter.x, meter.yMax - meter.height * cycleFill, meter.width, meter.height * cycleFill), amber);
-        DrawFilledIcon(icon, baseIcon, blue, activeIcon, amber, cycleFill);
+        Theme.Fill(new Rect(meter.x, meter.yMax - meter.height * cycleFill, meter.width, meter.height * cycleFill), activeColor);
+        DrawFilledIcon(icon, baseIcon, baseColor, activeIcon, activeColor, cycleFill);
         GUI.Label(textLabel, label, _titleStyle);
         GUI.Label(textValue, timeText, _bodyStyle);
     }

@@ -183,8 +183,8 @@ namespace TelvaRen.Features.Visuals.Awareness
         {
             // 318 is the 344 panel width minus the 26 px bar inset. The badges wrap at the same
             // width DrawPlayerRow gives them, so the measured height matches what is drawn.
-            float afflictions = PlayerVitalsRenderer.GetAfflictionBadgeHeight(player.Afflictions, 318f * scale, scale, maxRows: 2);
-            return (66f * scale) + afflictions;
+            float badgeHeight = PlayerVitalsRenderer.GetAfflictionBadgeHeight(player.Afflictions, 318f * scale, scale, maxRows: 2);
+            return (66f * scale) + badgeHeight;
         }
 
         private static string BuildMeta(Character character, float distance)

@@ -156,8 +156,7 @@ namespace TelvaRen.Features.Visuals.Trails
             // RemoveUnwanted and ClearAll.
             trail.autodestruct = false;
 
-            float lifetime = settings.Lifetime;
-            trail.time = lifetime;
+            trail.time = settings.Lifetime;
             // A multiplier of 1 makes start and end width the real world width, 0.01 to 0.35 after
             // clamping.
             trail.widthMultiplier = 1.0f;
