@@ -26,8 +26,7 @@ internal static class HighScoutClientUiPatches
     {
         if (__instance?.sliders == null)
             return;
-        int needed = GetNeededScoutCount();
-        EnsureAudioSliders(__instance, needed);
+        EnsureAudioSliders(__instance, GetNeededScoutCount());
         PauseMenuPlayerListRuntime.StabilizeAssignments(__instance);
 
         PauseMenuPlayerListRuntime.RequestLayoutRefresh(__instance);
@@ -258,7 +257,7 @@ internal static class HighScoutClientUiPatches
             result = Mathf.Max(result, live);
         }
         catch { }
-        return Mathf.Clamp(result, 1, 30);
+        return Mathf.Clamp(result, Features.Host.MoreScoutsRuntime.MinMaxScouts, Features.Host.MoreScoutsRuntime.HardMaxScouts);
     }
 
     /// <summary>
@@ -341,11 +340,11 @@ internal static class PauseMenuPlayerLayoutReadyPatch
     private static void Postfix(Peak.UI.SelectableSlider __instance)
     {
         // Lay the roster out again once the row's selectable has been initialised.
-        var row = __instance.GetComponent<PauseMenuPlayerRowBinding>();
+        var binding = __instance.GetComponent<PauseMenuPlayerRowBinding>();
         // Only rows with a binding component react, and those are added in RememberBinding while
         // the feature is on.
-        if (row && PauseMenuPlayerListRuntime.IsEnabled)
-            row.LayoutOwner?.RequestRefresh();
+        if (binding && PauseMenuPlayerListRuntime.IsEnabled)
+            binding.LayoutOwner?.RequestRefresh();
     }
 }
 

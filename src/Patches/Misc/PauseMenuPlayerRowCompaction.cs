@@ -67,16 +67,16 @@ internal sealed class PauseMenuPlayerRowScale : MonoBehaviour
         var contentWidth = ((RectTransform)_rect.parent).rect.width / scale;
         _rect.anchorMax = _rect.anchorMin = new Vector2(.5f, 1);
         _rect.pivot = new Vector2(.5f, 1);
-        _rect.sizeDelta = new Vector2(contentWidth, 56f);
+        _rect.sizeDelta = new Vector2(contentWidth, PauseMenuPlayerListGeometry.RowHeight);
         _rect.localScale = new Vector3(scale, scale, 1);
         _rect.localRotation = Quaternion.identity;
         _rect.anchoredPosition = new Vector2(0, -top);
         Top = top;
         // On-screen height, e.g. 56 * 0.8 = 44.8, while layout inside the row stays in unscaled
         // 56-unit space.
-        VisualHeight = 56f * scale;
+        VisualHeight = PauseMenuPlayerListGeometry.RowHeight * scale;
 
-        var rowBounds = new Rect(0, 0, contentWidth, 56f);
+        var rowBounds = new Rect(0, 0, contentWidth, PauseMenuPlayerListGeometry.RowHeight);
         var geometry = new PauseMenuPlayerRowGeometry(contentWidth, row.player?.IsLocal == true,
             row.player?.IsMasterClient == true);
 
@@ -110,11 +110,11 @@ internal sealed class PauseMenuPlayerRowScale : MonoBehaviour
                 TextAlignmentOptions.MidlineRight);
         }
 
-        var localControl = row.isNotLocalObject ? row.isNotLocalObject.transform : null;
-        if (localControl)
+        var notLocalControl = row.isNotLocalObject ? row.isNotLocalObject.transform : null;
+        if (notLocalControl)
         {
-            SetRect(localControl.Find("Decrease Volume Glyph") as RectTransform, geometry.Decrease);
-            SetRect(localControl.Find("Increase Voluime Glyph") as RectTransform, geometry.Increase);
+            SetRect(notLocalControl.Find("Decrease Volume Glyph") as RectTransform, geometry.Decrease);
+            SetRect(notLocalControl.Find("Increase Voluime Glyph") as RectTransform, geometry.Increase);
         }
 
         var kick = row.ParentContainer?.KickButton ?? row.GetComponentInChildren<KickButton>(true);

@@ -22,7 +22,7 @@ namespace TelvaRen.Patches.Network
         private static void Postfix(Character ___character, byte slotID)
         {
             // Only these two slot ids schedule a repair, and other slots are left alone.
-            if (slotID == 250 || slotID == 3)
+            if (slotID == Features.Inventory.InventoryState.TempSlotId || slotID == Features.Inventory.InventoryState.BackpackSlotId)
             {
                 Runtime.Player.InventoryStateCleanup.ScheduleLocalInventoryRepair(
                     ___character,

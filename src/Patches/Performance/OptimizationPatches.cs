@@ -415,7 +415,7 @@ internal static class RagdollMagnitudeProtection
         try
         {
             var scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
-            int handle = (int)scene.handle;
+            int handle = scene.handle;
             if (handle == _cachedSceneHandle) return _cachedAirportScene;
 
             _cachedSceneHandle = handle;

@@ -100,9 +100,8 @@ namespace TelvaRen.Patches.Visuals
             // The segment's enum value serves as the fog origin id, and only values 0 to 3 are
             // accepted.
             originId = (int)segment;
-            int segmentIndex = originId;
-            return segmentIndex >= 0 &&
-                segmentIndex < 4;
+            return originId >= 0 &&
+                originId < 4;
         }
     }
 

@@ -156,7 +156,7 @@ namespace TelvaRen.Runtime.Misc
         /// </summary>
         public static bool AnnounceSystem(string message)
         {
-            string text = Clamp(message, 300);
+            string text = Clamp(message, ChatConfig.MaxMessageLength);
             if (string.IsNullOrWhiteSpace(text))
                 return false;
             Ensure();
@@ -282,7 +282,7 @@ namespace TelvaRen.Runtime.Misc
         private void SendChatMessage(string text)
         {
             // Trims and cuts to 300 characters; blank or whitespace-only input sends nothing.
-            string message = Clamp(text, 300);
+            string message = Clamp(text, ChatConfig.MaxMessageLength);
             if (string.IsNullOrWhiteSpace(message))
                 return;
 
@@ -324,7 +324,7 @@ namespace TelvaRen.Runtime.Misc
 
             // Payload order is [nick, text, userId, dead]; HandleModern reads it by these indices.
             // DoNotCache means players who join later do not receive earlier messages.
-            object[] args = { PhotonNetwork.LocalPlayer?.NickName ?? "???", Clamp(message, 300), PhotonNetwork.LocalPlayer?.UserId ?? string.Empty, dead };
+            object[] args = { PhotonNetwork.LocalPlayer?.NickName ?? "???", Clamp(message, ChatConfig.MaxMessageLength), PhotonNetwork.LocalPlayer?.UserId ?? string.Empty, dead };
             var options = new RaiseEventOptions { Receivers = ReceiverGroup.All, CachingOption = EventCaching.DoNotCache };
             var send = new SendOptions { Reliability = true, Encrypt = true };
             try
@@ -344,7 +344,7 @@ namespace TelvaRen.Runtime.Misc
             if (photonEvent.CustomData is not object[] data || data.Length < 2)
                 return;
 
-            string message = Clamp(SafeString(data[1]), 300);
+            string message = Clamp(SafeString(data[1]), ChatConfig.MaxMessageLength);
             if (string.IsNullOrWhiteSpace(message))
                 return;
 
@@ -367,7 +367,7 @@ namespace TelvaRen.Runtime.Misc
             if (photonEvent.CustomData is not object[] data || data.Length < 2)
                 return;
 
-            string message = Clamp(SafeString(data[1]), 300);
+            string message = Clamp(SafeString(data[1]), ChatConfig.MaxMessageLength);
             if (string.IsNullOrWhiteSpace(message))
                 return;
 
@@ -573,7 +573,7 @@ namespace TelvaRen.Runtime.Misc
             // The control is named so it can be refocused every frame, which keeps keystrokes in
             // the field while chat is open.
             GUI.SetNextControlName("TelvaRen_TextChatInput");
-            _inputText = GUI.TextField(_inputTextRect, _inputText, 300, _inputStyle);
+            _inputText = GUI.TextField(_inputTextRect, _inputText, ChatConfig.MaxMessageLength, _inputStyle);
             // Anything entered on the frame the field opened, including the opening slash, is
             // discarded.
             if (_openedInputFrame == Time.frameCount)
@@ -871,7 +871,7 @@ namespace TelvaRen.Runtime.Misc
         private static string ClampName(string value)
         {
             // Names are limited to 64 characters, and an empty name is shown as "???".
-            string trimmed = Clamp(value, 64);
+            string trimmed = Clamp(value, ChatConfig.MaxSenderLength);
             return string.IsNullOrEmpty(trimmed) ? "???" : trimmed;
         }
 

@@ -455,8 +455,7 @@ namespace TelvaRen.Runtime.Network
                 attribution.Source = RpcAttributionSource.PunExecuteRpcSender;
                 attribution.Confidence = RpcSenderConfidence.Direct;
                 // PhotonMessageInfo is the timestamp used by the Photon event.
-                var messageInfo = new PhotonMessageInfo(sender, attribution.ServerTimestamp, attribution.TargetView);
-                attribution.MessageInfo = messageInfo;
+                attribution.MessageInfo = new PhotonMessageInfo(sender, attribution.ServerTimestamp, attribution.TargetView);
                 attribution.HasMessageInfo = true;
                 attribution.MessageInfoIsSynthetic = true;
             }

@@ -16,7 +16,7 @@ internal static class WeatherSyncRuntime
     /// </summary>
     public static void OnWindChillUpdate(WindChillZone zone, float untilSwitch)
     {
-        if (!(bool)zone || !(bool)Character.localCharacter)
+        if (!zone || !Character.localCharacter)
         {
             return;
         }
@@ -60,8 +60,8 @@ internal static class WeatherSyncRuntime
             trav.Field("hasBeenActiveFor").SetValue(0f);
 
             Character localCharacter = Character.localCharacter;
-            CharacterClimbing playerClimbing = (bool)localCharacter && localCharacter.refs != null ? localCharacter.refs.climbing : null;
-            if ((bool)playerClimbing)
+            CharacterClimbing playerClimbing = localCharacter && localCharacter.refs != null ? localCharacter.refs.climbing : null;
+            if (playerClimbing)
             {
                 // The multiplier is reset to 1 along with the wind state so climbing stamina is
                 // restored.

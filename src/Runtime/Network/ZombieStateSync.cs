@@ -23,7 +23,7 @@ internal static class ZombieStateSync
 
     public static void OnZombieUpdate(MushroomZombie zombie)
     {
-        if (!(bool)zombie || !PhotonNetwork.InRoom)
+        if (!zombie || !PhotonNetwork.InRoom)
         {
             return;
         }
@@ -50,7 +50,7 @@ internal static class ZombieStateSync
         PruneWatches();
 
         PhotonView photonView = zombie.GetComponent<PhotonView>();
-        if (!(bool)photonView)
+        if (!photonView)
         {
             return;
         }

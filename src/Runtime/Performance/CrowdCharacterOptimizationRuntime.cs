@@ -191,7 +191,7 @@ namespace TelvaRen.Runtime.Performance
             // Quality is capped at Bone2 and Auto becomes Bone2: Bone4 becomes Bone2, Bone1 stays.
             // Auto needs its own test because its value is below Bone2.
             const SkinQuality recommendedQuality = SkinQuality.Bone2;
-            SkinQuality quality = (int)renderer.quality > (int)recommendedQuality ||
+            SkinQuality quality = renderer.quality > recommendedQuality ||
                                   renderer.quality == SkinQuality.Auto
                 ? recommendedQuality
                 : renderer.quality;

@@ -221,8 +221,6 @@ namespace TelvaRen.Runtime.Self
                 lookDir = scout.transform ? scout.transform.forward : Vector3.forward;
             lookDir.Normalize();
 
-            const float CandidateRange = GrabCandidateRange;
-            const float ConeAngle = GrabCandidateConeAngle;
             float bestScore = float.MaxValue;
 
             foreach (Character other in characters)
@@ -245,11 +243,11 @@ namespace TelvaRen.Runtime.Self
                 }
 
                 float dist = toOther.magnitude;
-                if (dist > CandidateRange)
+                if (dist > GrabCandidateRange)
                     continue;
 
                 float angle = Vector3.Angle(lookDir, toOther);
-                if (angle > ConeAngle)
+                if (angle > GrabCandidateConeAngle)
                     continue;
 
                 // prefer facing and closeness
@@ -368,12 +366,12 @@ namespace TelvaRen.Runtime.Self
             const int minSegments = 40;
             // Segment count follows the circumference, clamped to 40–80. Radius 24 gives 38,
             // raised to 40. The outer ring at radius 38 gives 61.
-            int step = Mathf.Clamp(Mathf.RoundToInt(radius * 1.6f), minSegments, 80);
+            int segments = Mathf.Clamp(Mathf.RoundToInt(radius * 1.6f), minSegments, 80);
             Vector2 prev = center + new Vector2(radius, 0f);
 
-            for (int i = 1; i <= step; i++)
+            for (int i = 1; i <= segments; i++)
             {
-                float t = (float)i / step * Mathf.PI * 2f;
+                float t = (float)i / segments * Mathf.PI * 2f;
                 Vector2 next = center + new Vector2(Mathf.Cos(t) * radius, Mathf.Sin(t) * radius);
                 DrawOverlayLine(prev, next, color, thickness);
                 prev = next;
@@ -661,10 +659,9 @@ namespace TelvaRen.Runtime.Self
             position = origin + lookDir * forward;
             rotation = Quaternion.LookRotation(lookDir, lookUp);
 
-            const float emergencyDistance = AbsoluteMaxAnchorDistance;
             // A pose more than 4 m from the character centre is rejected. Returning false lets the
             // caller fall back to its normal camera.
-            if (Vector3.Distance(position, character.Center) > emergencyDistance)
+            if (Vector3.Distance(position, character.Center) > AbsoluteMaxAnchorDistance)
                 return false;
 
             return true;
@@ -937,8 +934,8 @@ namespace TelvaRen.Runtime.Self
 
                 EnsureCharacterRefs(_character);
 
-                Vector3 invalidLook = ResolveLookDirection();
-                Vector3 flat = invalidLook;
+                Vector3 look = ResolveLookDirection();
+                Vector3 flat = look;
                 flat.y = 0f;
                 if (!IsUsableDirection(flat))
                     flat = _lastStableLookDirection;
@@ -950,20 +947,20 @@ namespace TelvaRen.Runtime.Self
 
                 // up × look has zero length when looking straight up or down. In that case the
                 // transform's right is used instead.
-                Vector3 right = Vector3.Cross(Vector3.up, invalidLook);
+                Vector3 right = Vector3.Cross(Vector3.up, look);
                 if (!IsUsableDirection(right))
                     right = _character.transform ? _character.transform.right : Vector3.right;
                 right = IsUsableDirection(right) ? right.normalized : Vector3.right;
 
                 // look × right completes an orthonormal frame with the look direction.
-                Vector3 up = Vector3.Cross(invalidLook, right);
+                Vector3 up = Vector3.Cross(look, right);
                 if (!IsUsableDirection(up))
                     up = Vector3.up;
                 up.Normalize();
 
                 // The whole derived frame is written back, so every look vector in the data agrees
                 // with the one used for the head.
-                _character.data.lookDirection = invalidLook;
+                _character.data.lookDirection = look;
                 _character.data.lookDirection_Flat = flat;
                 _character.data.lookDirection_Right = right;
                 _character.data.lookDirection_Up = up;
@@ -981,7 +978,7 @@ namespace TelvaRen.Runtime.Self
                 if (!headTransform && !headRigidbody)
                     return;
 
-                Quaternion target = Quaternion.LookRotation(invalidLook, up);
+                Quaternion target = Quaternion.LookRotation(look, up);
                 if (!IsFinite(target))
                     return;
 

@@ -140,27 +140,27 @@ internal sealed class LocalMaterialTint
 
         foreach ((int ID, Color Color) tint in _tints)
         {
-            Color color32 = tint.Color;
+            Color tintColor = tint.Color;
             if (active)
             {
                 // Brightness is the largest channel. HDR colors keep it as the scale; otherwise
                 // 0.35 or brighter maps to 1, e.g. (0.14, 0.1, 0.07) gives 0.4.
-                float intensity = Mathf.Max(color32.r, Mathf.Max(color32.g, color32.b));
+                float intensity = Mathf.Max(tintColor.r, Mathf.Max(tintColor.g, tintColor.b));
                 float scale = intensity > 1f
                     ? intensity
                     : Mathf.Clamp01(intensity / 0.35f);
-                color32 = color * scale;
+                tintColor = color * scale;
                 // Alpha is restored because the scale also multiplied it.
-                color32.a = tint.Color.a;
+                tintColor.a = tint.Color.a;
             }
 
             if (_properties is not null)
             {
-                _properties.SetColor(tint.ID, color32);
+                _properties.SetColor(tint.ID, tintColor);
             }
             else
             {
-                _material.SetColor(tint.ID, color32);
+                _material.SetColor(tint.ID, tintColor);
             }
         }
 

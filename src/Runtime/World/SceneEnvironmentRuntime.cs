@@ -797,9 +797,9 @@ internal static class SceneEnvironmentRuntime
         {
             if (!_system)
                 return true;
-            ParticleSystem.MinMaxGradient main = _system.main.startColor;
+            ParticleSystem.MinMaxGradient startColor = _system.main.startColor;
             bool colorMatches = colorOverride
-                ? main.mode == ParticleSystemGradientMode.Color && main.color == color
+                ? startColor.mode == ParticleSystemGradientMode.Color && startColor.color == color
                 : !_colorApplied;
             if (!colorMatches)
                 return false;
