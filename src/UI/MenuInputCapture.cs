@@ -71,8 +71,7 @@ namespace TelvaRen.UI
             if (!wasBlocking && BlocksPlayerInput)
                 ReleaseGameInputs();
 
-            if (OwnsCursor)
-                ApplyCursor();
+            ApplyCursor();
         }
 
         public static void Tick()
@@ -81,8 +80,7 @@ namespace TelvaRen.UI
             {
                 // The cursor is reapplied on every tick while a cursor-owning reason is active, which
                 // overrides any change made to it in between.
-                if (OwnsCursor)
-                    ApplyCursor();
+                ApplyCursor();
                 return;
             }
 
@@ -158,8 +156,9 @@ namespace TelvaRen.UI
 
         private static void ApplyCursor()
         {
-            // The cursor is never changed while the window is unfocused.
-            if (!Application.isFocused) return;
+            // The cursor is never changed while the window is unfocused or by a reason that does not
+            // own it.
+            if (!Application.isFocused || !OwnsCursor) return;
 
             if (!Cursor.visible)
                 Cursor.visible = true;
