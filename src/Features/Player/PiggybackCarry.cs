@@ -19,7 +19,6 @@ namespace TelvaRen.Features.Player
     {
         private static float _nextActionAt;
         private static float _nextDropAt;
-        private static bool _teleportPending;
         private static float _teleportPendingUntil;
 
         /// <summary>
@@ -57,9 +56,9 @@ namespace TelvaRen.Features.Player
             if (!carrierView.IsMine && !passengerView.IsMine && !PhotonNetwork.IsMasterClient)
                 return false;
             error = "Please wait before starting another carry.";
-            // _teleportPending blocks every new carry while any queued one waits, not only this
-            // pair.
-            if ((_teleportPending && Time.realtimeSinceStartup < _teleportPendingUntil) || Time.unscaledTime < _nextActionAt
+            // A queued carry blocks every new one until it ends or its 12 s deadline passes, not only
+            // this pair.
+            if (Time.realtimeSinceStartup < _teleportPendingUntil || Time.unscaledTime < _nextActionAt
                 || Features.Game.GameActions.IsTeleportPending(passenger))
                 return false;
             // 64 is 8 squared, so players 8 units or more apart are warped together first and the
@@ -71,7 +70,6 @@ namespace TelvaRen.Features.Player
                     error = "The passenger could not be teleported to you.";
                     return false;
                 }
-                _teleportPending = true;
                 _teleportPendingUntil = Time.realtimeSinceStartup + 12f;
                 carrier.StartCoroutine(CarryAfterTeleport(carrier, passenger));
                 error = null;
@@ -122,7 +120,7 @@ namespace TelvaRen.Features.Player
                     {
                         // Cleared before TryStart, which would otherwise refuse with the wait
                         // message.
-                        if (_teleportPendingUntil == deadline) _teleportPending = false;
+                        if (_teleportPendingUntil == deadline) _teleportPendingUntil = 0f;
                         if (!TryStart(carrier, passenger, out string queuedError))
                             Features.Actions.ActionFeedback.NotifyWarning("Carry Failed", queuedError);
                         yield break;
@@ -136,9 +134,9 @@ namespace TelvaRen.Features.Player
             }
             finally
             {
-                // Covers the timeout path and every yield break, so the flag cannot stay set after
-                // those exits.
-                if (_teleportPendingUntil == deadline) _teleportPending = false;
+                // Covers the timeout path and every yield break, so the wait cannot outlast those
+                // exits.
+                if (_teleportPendingUntil == deadline) _teleportPendingUntil = 0f;
             }
         }
 
